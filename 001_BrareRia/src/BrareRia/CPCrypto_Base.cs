@@ -782,7 +782,7 @@ namespace BrareRia
                 // One missing thumbprint aborts the whole call before any encryption starts. An
                 // empty array passes an empty recipient list on.
                 if (!bFound)
-                    throw new CryptoException("Не удалось найти действительный сертификат получателя: '" + sThumb + "'");
+                    throw new CPCrypto_PInvoke.CryptoException("Не удалось найти действительный сертификат получателя: '" + sThumb + "'");
             }
             // The thumbprint overload only gathers certificates and leaves the encryption to the
             // certificate-array overload.

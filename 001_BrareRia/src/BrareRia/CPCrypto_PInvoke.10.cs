@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using CPCrypto;
 using System.ComponentModel;
 
 namespace BrareRia

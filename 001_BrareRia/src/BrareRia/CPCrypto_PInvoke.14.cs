@@ -29,6 +29,14 @@ namespace BrareRia
         static readonly IntPtr CERT_STORE_PROV_SYSTEM_W = new IntPtr(10);
         static readonly IntPtr CERT_STORE_PROV_MEMORY = new IntPtr(2);
         static ConcurrentDictionary<string, string> OidNames = new ConcurrentDictionary<string, string>();
+
+        /// <summary>
+        /// Oid with its friendly name; the names once looked up are kept in OidNames.
+        /// </summary>
+        static Oid GetOid(string oid)
+        {
+            return new Oid(oid, OidNames.GetOrAdd(oid, o => new Oid(o).FriendlyName));
+        }
         static readonly object _lockObject = new object();
 
         #region classes

@@ -242,7 +242,7 @@ namespace BrareRia {
                     // here but not in the decrypt check below, so with that flag alone the decrypt
                     // step is skipped.
                     if (testEncrypt && info.dwKeySpec == AT_KEYEXCHANGE && (ku == null || ku.KeyUsages.HasFlag(X509KeyUsageFlags.DataEncipherment) || ku.KeyUsages.HasFlag(X509KeyUsageFlags.KeyEncipherment) || ku.KeyUsages.HasFlag(X509KeyUsageFlags.EncipherOnly))) {
-                        enc = Encrypt(data);
+                        enc = Encrypt(data, new X509Certificate2[] { cert });
                         Result += "ok\n";
                     }
                     else Result += "skip\n";

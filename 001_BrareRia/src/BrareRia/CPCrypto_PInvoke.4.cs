@@ -313,11 +313,11 @@ namespace BrareRia
                                 if (load != null)
                                 {
                                     uint cbSize = 0;
-                                    if (!NativeMethods.CryptDecodeObject(CertEncodingType.X509_ASN_ENCODING, X509_NAME, certInfo.Issuer.pbData, certInfo.Issuer.cbData, 0, IntPtr.Zero, ref cbSize))
+                                    if (!NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, X509_NAME, certInfo.Issuer.pbData, certInfo.Issuer.cbData, 0, IntPtr.Zero, ref cbSize))
                                         throw new CryptoException("Ошибка при получении издателя сертификата", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 
                                     IntPtr pNameInfo = local.Alloc((int)cbSize, false);
-                                    if (!NativeMethods.CryptDecodeObject(CertEncodingType.X509_ASN_ENCODING, X509_NAME, certInfo.Issuer.pbData, certInfo.Issuer.cbData, 0, pNameInfo, ref cbSize))
+                                    if (!NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, X509_NAME, certInfo.Issuer.pbData, certInfo.Issuer.cbData, 0, pNameInfo, ref cbSize))
                                         throw new CryptoException("Ошибка при получении издателя сертификата", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 
                                     CERT_NAME_INFO nameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(pNameInfo, typeof(CERT_NAME_INFO));
@@ -729,6 +729,22 @@ namespace BrareRia
                 currentNode = currentNode.ParentNode;
             }
             return list;
+        }
+
+        private bool IsRedundantNamespace(XmlElement element, String prefix, String value)
+        {
+            if (element == null)
+                throw new ArgumentNullException("element");
+
+            // The declaration is redundant when an ancestor already commits the same one.
+            XmlElement ancestorElement = element.ParentNode as XmlElement;
+            while (ancestorElement != null)
+            {
+                if (IsCommittedNamespace(ancestorElement, prefix, value))
+                    return true;
+                ancestorElement = ancestorElement.ParentNode as XmlElement;
+            }
+            return false;
         }
 
         private bool IsCommittedNamespace(XmlElement element, String prefix, String value)

@@ -10,14 +10,9 @@ using System.IO;
 namespace BrareRia
 {
     //Реализация интерфейса для P/Invoke
-    public class CPCrypto_PInvoke : CPCrypto_Base, ICPCrypto
+    public partial class CPCrypto_PInvoke : CPCrypto_Base, ICPCrypto
     {
 
-        /// <summary>
-        /// This is the message parameter used to fetch the re-encoded container after it has been
-        /// changed.
-        /// </summary>
-        private const uint CMSG_ENCODED_MESSAGE = 29;
 
         #region IPCrypto Members
 

@@ -21,7 +21,7 @@ namespace BrareRia
         /// unwrapped on the token with the first matching private key. It throws if the message is
         /// not enveloped, has no recipients, or no recipient can be unwrapped.
         /// </summary>
-        public ObjectHandle DecryptKey(Session session, Stream encrypted)
+        public IObjectHandle DecryptKey(ISession session, Stream encrypted)
         {
             System.Diagnostics.Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
             try
@@ -93,10 +93,10 @@ namespace BrareRia
                     if (recipientCount == 0)
                         throw new CryptoException("Сообщение зашифровано без получателей!");
 
-                    List<ObjectAttribute> templateKeys = new List<ObjectAttribute>()
+                    List<IObjectAttribute> templateKeys = new List<IObjectAttribute>()
                     {
-                        new ObjectAttribute(CKA.CKA_TOKEN, true),
-                        new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)
+                        session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
+                        session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)
                     };
                     // All private keys on the token are tried against each recipient.
                     var keyHandles = session.FindAllObjects(templateKeys);
@@ -162,27 +162,27 @@ namespace BrareRia
                             Array.Copy(enc, 0, unwrappedKey, 0, enc.Length);
                             Array.Copy(ukm, 0, unwrappedKey, enc.Length, ukm.Length);
 
-                            foreach (ObjectHandle keyHandle in keyHandles)
+                            foreach (IObjectHandle keyHandle in keyHandles)
                             {
                                 try
                                 {
-                                    List<ObjectAttribute> keyTemplate = new List<ObjectAttribute>();
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_SECRET_KEY));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_GOST28147));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_GOST28147_PARAMS, new byte[] { 0x06, 0x07, 42, 0x85, 0x03, 0x02, 0x02, 0x1F, 0x01 }));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_TOKEN, false));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_MODIFIABLE, true));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_EXTRACTABLE, true));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_SENSITIVE, false));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_ENCRYPT, true));
-                                    keyTemplate.Add(new ObjectAttribute(CKA.CKA_DECRYPT, true));
+                                    List<IObjectAttribute> keyTemplate = new List<IObjectAttribute>();
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_SECRET_KEY));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_GOST28147));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_GOST28147_PARAMS, new byte[] { 0x06, 0x07, 42, 0x85, 0x03, 0x02, 0x02, 0x1F, 0x01 }));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, false));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EXTRACTABLE, true));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SENSITIVE, false));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ENCRYPT, true));
+                                    keyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DECRYPT, true));
 
                                     // Returns on the first private key that unwraps the blob. A
                                     // failure is only recorded in the errors text, and the next
                                     // token key is tried. The unwrapped key is a session object
                                     // that cannot be modified elsewhere, is extractable and not
                                     // sensitive, and can encrypt and decrypt.
-                                    return session.UnwrapKey(new Mechanism(CKM.CKM_GOSTR3410_KEY_WRAP, new CkGostr3410KeyWrapParams(null, null, keyHandle)), keyHandle, encryptedKey, keyTemplate);
+                                    return session.UnwrapKey(session.Factories.MechanismFactory.Create(CKM.CKM_GOSTR3410_KEY_WRAP, session.Factories.MechanismParamsFactory.CreateCkGostR3410KeyWrapParams(null, null, keyHandle.ObjectId)), keyHandle, encryptedKey, keyTemplate);
                                 }
                                 catch (Exception e)
                                 {
@@ -413,7 +413,7 @@ namespace BrareRia
         /// Decrypts the enveloped content on the token with sessionKey, which is usually the handle
         /// returned by DecryptKey, and writes the result to plain.
         /// </summary>
-        public void DecryptWithKey(Session session, Stream encrypted, Stream plain, ObjectHandle sessionKey)
+        public void DecryptWithKey(ISession session, Stream encrypted, Stream plain, IObjectHandle sessionKey)
         {
             System.Diagnostics.Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
             try
@@ -538,7 +538,7 @@ namespace BrareRia
 
                         // Uses the IV parameter from the envelope algorithm together with the
                         // session key that was unwrapped on the token.
-                        encryptedContentBuffer = session.Decrypt(new Mechanism(CKM.CKM_GOST28147, encryptedKeyAlgorithmParam), sessionKey, encryptedContentBuffer);
+                        encryptedContentBuffer = session.Decrypt(session.Factories.MechanismFactory.Create(CKM.CKM_GOST28147, encryptedKeyAlgorithmParam), sessionKey, encryptedContentBuffer);
 
                         plain.Write(encryptedContentBuffer, 0, encryptedContentBuffer.Length);
 

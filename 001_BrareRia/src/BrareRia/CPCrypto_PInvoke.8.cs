@@ -15,7 +15,7 @@ namespace BrareRia
 	/// <summary>
 	/// Класс для работы с криптопровайдером от ООО "КриптоПро"
 	/// </summary>
-	public partial class CPCrypto_PInvoke : CryptoImplement.CPCrypto_Base, ICPCrypto
+	public partial class CPCrypto_PInvoke : CPCrypto_Base, ICPCrypto
 	{
 		#region Создание сертификата
 		public byte[] CreateCertificate(byte[] bRequest, byte[] SerialNumber, DateTime dtNotBefore, DateTime dtNotAfter, byte[] SubjectUniqueId, Dictionary<string, object> Extensions, string SelfContainerName = null)

@@ -10,25 +10,14 @@ namespace BrareRia
     public partial class CPCrypto_PInvoke : CPCrypto_Base, ICPCrypto
     {
         // Defines
-        private const UInt32 CALG_PRO_EXPORT 			= 0x6621;
-		private const UInt32 CALG_PRO12_EXPORT 			= 0x6623;
 
-        // NonEx CryptoProviderType
-        private const UInt32 PROV_GOST_2001_DH = 75;
-        private const UInt32 PROV_GOST_2012 = 80;
-        private const UInt32 PROV_GOST_2012_Strong = 81;
-
-        private const uint CRYPT_VERIFYCONTEXT = 0xF0000000;
-
-        System.IO.Stream writeStream = null;
-
-        public uint CryptoProviderType { get; private set; }
-        public string CryptoProviderName{ get; private set; }
-        public uint HashAlgID { get; private set;}
-        public uint EncryptAlgID { get; private set;}
+        public uint CryptoProviderType { get { return CurrentProvider?.CryptoProviderType ?? 0; } }
+        public string CryptoProviderName{ get { return CurrentProvider?.CryptoProviderName; } }
+        public uint HashAlgID { get { return CurrentProvider?.HashAlgs.FirstOrDefault().Algid ?? 0; } }
+        public uint EncryptAlgID { get { return CurrentProvider?.EncAlgs.FirstOrDefault().Algid ?? 0; } }
+        public string SoftwareID { get { return _SoftwareID; } set { _SoftwareID = value; } }
 
 
-        private Dictionary<string, string> dOIDConvert = null;
 
         /// <summary>
         /// Lists every OID registered in CryptoAPI, grouped by dwGroupId. Each group keeps the

@@ -34,7 +34,7 @@ namespace BrareRia
         /// <param name="enrollment">Запрашиваемые поля сертификата</param>
         /// <param name="extraExtensions">Дополнительные расширения</param>
         /// <returns>Запрос на сертификат</returns>
-        public byte[] CreateCertRequest(string ContainerName, Session session, ObjectHandle ohPvt, ObjectHandle ohPub, string DN, string EKU, int KeySpec, int KeyUsage = 0, int CALength = 0, string AltName = null, string Template = null, Dictionary<string, Dictionary<string, string>> policy = null, Dictionary<string, string> enrollment = null, Dictionary<string, byte[]> extraExtensions = null)
+        public byte[] CreateCertRequest(string ContainerName, ISession session, IObjectHandle ohPvt, IObjectHandle ohPub, string DN, string EKU, int KeySpec, int KeyUsage = 0, int CALength = 0, string AltName = null, string Template = null, Dictionary<string, Dictionary<string, string>> policy = null, Dictionary<string, string> enrollment = null, Dictionary<string, byte[]> extraExtensions = null)
         {
             // A default mask is filled in only when the caller passed 0 and KeySpec is 1 or 2. Any
             // other KeySpec leaves the mask at 0, which is still encoded as the key-usage
@@ -77,7 +77,7 @@ namespace BrareRia
                     certificationRequestInfo.m_aChilds.Add(version);
                     // The subject DN is encoded through CryptoAPI and then reloaded as a Sequence,
                     // so the tree holds the same bytes CryptoAPI produced.
-                    CPCrypto_PInvoke.CRYPTOAPI_BLOB subjectBlob = CPCrypto_PInvoke._ConvertSubjectToBlob(memoryManager, DN);
+                    CPCrypto_PInvoke.CRYPTOAPI_BLOB subjectBlob = _ConvertSubjectToBlob(memoryManager, DN);
                     byte[] raw = new byte[(int)subjectBlob.cbData];
                     Marshal.Copy(subjectBlob.pbData, raw, 0, (int)subjectBlob.cbData);
                     using (MemoryStream memoryStream1 = new MemoryStream(raw))
@@ -101,7 +101,7 @@ namespace BrareRia
                     subjectPublicKeyInfoOIDParams.m_aChilds.Add(subjectPublicKeyInfoOIDParamKeyType);
                     // The public key parameters always name the CryptoPro A parameter set,
                     // whichever key algorithm the provider reports.
-                    subjectPublicKeyInfoOIDParamKeyType.sValue = this.szOID_GostR3410_2001_CryptoPro_A_ParamSet;
+                    subjectPublicKeyInfoOIDParamKeyType.sValue = szOID_GostR3410_2001_CryptoPro_A_ParamSet;
                     ASN1.Types.ObjectIdentifier subjectPublicKeyInfoOIDParamHashType = new ASN1.Types.ObjectIdentifier(subjectPublicKeyInfoOIDParams);
                     subjectPublicKeyInfoOIDParams.m_aChilds.Add(subjectPublicKeyInfoOIDParamHashType);
                     subjectPublicKeyInfoOIDParamHashType.sValue = CPCrypto_PInvoke.CurrentProvider.HashAlgs.FirstOrDefault<CPCrypto_PInvoke.CRYPT_OID_INFO>().pszOID;
@@ -670,7 +670,7 @@ namespace BrareRia
                         throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
                     Marshal.StructureToPtr(blobValue, new IntPtr(attrs2.rgAttr.ToInt64()), false);
-                    string ptrValueString = CPCrypto_PInvoke.CryptoProviderName + " v. " + CPCrypto_PInvoke.CurrentProvider.CryptoProviderVersion;
+                    string ptrValueString = CryptoProviderName + " v. " + CPCrypto_PInvoke.CurrentProvider.CryptoProviderVersion;
                     rawString = Encoding.Unicode.GetBytes(ptrValueString);
                     stringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
                     {
@@ -791,7 +791,7 @@ namespace BrareRia
                     // OnChangeValue must come first so that m_aRaw includes the attributes added
                     // last. Any change to that subtree after this line would leave the signature
                     // stale.
-                    byte[] signatureValue = session.Sign(new Mechanism(CKM.CKM_GOSTR3410_WITH_GOSTR3411_12_256), ohPvt, certificationRequestInfo.m_aRaw.ToArray());
+                    byte[] signatureValue = session.Sign(session.Factories.MechanismFactory.Create((CKM)0xD4321008 /* CKM_GOSTR3410_WITH_GOSTR3411_12_256, vendor range */), ohPvt, certificationRequestInfo.m_aRaw.ToArray());
                     // The leading zero is the unused-bits count of the signature BIT STRING. The
                     // raw token signature follows it unchanged.
                     signature.m_aByteValue.Add((byte)0);

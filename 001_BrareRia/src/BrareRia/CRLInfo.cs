@@ -62,25 +62,6 @@ namespace BrareRia
 	}
 
 	/// <summary>
-	/// CRL revoke information.
-	/// </summary>
-	public struct CertificateRevokeInfo
-	{
-		/// <summary>
-		/// Certificate serial number.
-		/// </summary>
-		public string CertSerial;
-		/// <summary>
-		/// Date and time of revocation.
-		/// </summary>
-		public DateTime dtRevokeTime;
-		/// <summary>
-		/// Cause of revocation.
-		/// </summary>
-		public CRLReason iRevocationReasonCode;
-	}
-
-	/// <summary>
 	/// Certificate Revocation List information.
 	/// </summary>
 	public interface ICRLInfo : IBaseInfo

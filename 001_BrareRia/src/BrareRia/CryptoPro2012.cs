@@ -45,7 +45,7 @@ namespace BrareRia
     /// Maps distinguished-name attribute names, Russian and Latin, to OIDs. Several keys share one
     /// OID, and lookup uses the default case-sensitive comparer.
     /// </summary>
-    private Dictionary<string, string> dOIDConvert = new Dictionary<string, string>()
+    private static Dictionary<string, string> dOIDConvert = new Dictionary<string, string>()
     {
       {   "E", "1.2.840.113549.1.9.1"}, 
       {   "C",   "2.5.4.6"}, 

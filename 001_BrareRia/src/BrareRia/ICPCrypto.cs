@@ -17,6 +17,33 @@ namespace BrareRia
 	public delegate X509Certificate2	LoadCertificate(string Serial, string Issuer);
 
 	/// <summary>
+	/// Custom check of a certificate before it is taken for signing.
+	/// </summary>
+	public delegate bool ValidateCertificate(X509Certificate2 cert);
+
+	/// <summary>
+	/// Which certificates of the chain go into a signature.
+	/// </summary>
+	public enum SignCertIncludeMode
+	{
+		/// <summary>The chain without its root.</summary>
+		ExcludeRoot,
+		/// <summary>The signer's certificate alone.</summary>
+		OnlyLast
+	}
+
+	/// <summary>
+	/// How deep a signature is checked.
+	/// </summary>
+	public enum SignCheckMode
+	{
+		/// <summary>The signature value alone.</summary>
+		Base,
+		/// <summary>The signature value and the signer's certificate chain.</summary>
+		Full
+	}
+
+	/// <summary>
 	/// World interface to CryptoPro engine.
 	/// </summary>
 	public interface ICPCrypto

@@ -1,20 +1,54 @@
 using System;
 using System.Runtime.InteropServices;
 
-using CRYPT_KEY_PROV_INFO = ZenneVex_PInvoke.CRYPT_KEY_PROV_INFO;
-using CRYPT_ALGORITHM_IDENTIFIER = ZenneVex_PInvoke.CRYPT_ALGORITHM_IDENTIFIER;
-using SYSTEMTIME = ZenneVex_PInvoke.SYSTEMTIME;
-using CERT_EXTENSIONS = ZenneVex_PInvoke.CERT_EXTENSIONS;
-using CRYPTOAPI_BLOB = ZenneVex_PInvoke.CRYPTOAPI_BLOB;
-using PFN_CRYPT_ENUM_OID_INFO = BrareRia.NativeMethods.PFN_CRYPT_ENUM_OID_INFO;
+using CRYPT_KEY_PROV_INFO = BrareRia.CPCrypto_PInvoke.CRYPT_KEY_PROV_INFO;
+using CRYPT_ALGORITHM_IDENTIFIER = BrareRia.CPCrypto_PInvoke.CRYPT_ALGORITHM_IDENTIFIER;
+using SYSTEMTIME = BrareRia.CPCrypto_PInvoke.SYSTEMTIME;
+using CERT_EXTENSIONS = BrareRia.CPCrypto_PInvoke.CERT_EXTENSIONS;
+using CRYPTOAPI_BLOB = BrareRia.CPCrypto_PInvoke.CRYPTOAPI_BLOB;
+using PFN_CRYPT_ENUM_OID_INFO = BrareRia.CPCrypto_PInvoke.NativeMethods.PFN_CRYPT_ENUM_OID_INFO;
 
 namespace BrareRia
 {
+    public partial class CPCrypto_PInvoke
+    {
     /// <summary>
     /// Provide PInvoke call for operation system functions
     /// </summary>
     internal static class NativeMethods
     {
+        // The constants of CPCrypto_PInvoke that the callers name through NativeMethods.
+        internal const uint MY_ENCODING_TYPE = CPCrypto_PInvoke.X509_ASN_ENCODING | CPCrypto_PInvoke.PKCS_7_ASN_ENCODING;
+        internal const int ERROR_NO_MORE_ITEMS = CPCrypto_PInvoke.Win32Error.ERROR_NO_MORE_ITEMS;
+        internal const string szOID_ENROLLMENT_NAME_VALUE_PAIR = CPCrypto_PInvoke.szOID_ENROLLMENT_NAME_VALUE_PAIR;
+        internal const uint AT_KEYEXCHANGE = CPCrypto_PInvoke.AT_KEYEXCHANGE;
+        internal const uint AT_SIGNATURE = CPCrypto_PInvoke.AT_SIGNATURE;
+        internal const uint CERT_FIND_ANY = CPCrypto_PInvoke.CERT_FIND_ANY;
+        internal const uint X509_ASN_ENCODING = CPCrypto_PInvoke.X509_ASN_ENCODING;
+        internal const uint PKCS_7_ASN_ENCODING = CPCrypto_PInvoke.PKCS_7_ASN_ENCODING;
+        internal const uint CERT_KEY_PROV_INFO_PROP_ID = CPCrypto_PInvoke.CERT_KEY_PROV_INFO_PROP_ID;
+        internal const uint CMSG_CONTENT_PARAM = CPCrypto_PInvoke.CMSG_CONTENT_PARAM;
+        internal const uint CMSG_HASHED = CPCrypto_PInvoke.CMSG_HASHED;
+        internal const uint CMSG_SIGNER_INFO_PARAM = CPCrypto_PInvoke.CMSG_SIGNER_INFO_PARAM;
+        internal const uint CRYPT_MACHINE_KEYSET = CPCrypto_PInvoke.CRYPT_MACHINE_KEYSET;
+        internal const uint CRYPT_SILENT = CPCrypto_PInvoke.CRYPT_SILENT;
+        internal const uint CRYPT_VERIFYCONTEXT = CPCrypto_PInvoke.CRYPT_VERIFYCONTEXT;
+        internal const uint CRYPT_FIRST = CPCrypto_PInvoke.CRYPT_FIRST;
+        internal const uint CRYPT_NEXT = CPCrypto_PInvoke.CRYPT_NEXT;
+        internal const uint CRYPT_NEWKEYSET = CPCrypto_PInvoke.CRYPT_NEWKEYSET;
+        internal const uint CRYPT_DELETEKEYSET = CPCrypto_PInvoke.CRYPT_DELETEKEYSET;
+        internal const uint CRYPT_USER_KEYSET = CPCrypto_PInvoke.CRYPT_USER_KEYSET;
+        internal const uint CRYPT_EXPORTABLE = CPCrypto_PInvoke.CRYPT_EXPORTABLE;
+        internal const uint HP_HASHVAL = CPCrypto_PInvoke.HP_HASHVAL;
+        internal const uint KP_ALGID = CPCrypto_PInvoke.KP_ALGID;
+        internal const uint PP_CONTAINER = CPCrypto_PInvoke.PP_CONTAINER;
+        internal const uint PP_ENUMCONTAINERS = CPCrypto_PInvoke.PP_ENUMCONTAINERS;
+        internal const uint PP_KEYEXCHANGE_PIN = CPCrypto_PInvoke.PP_KEYEXCHANGE_PIN;
+        internal const uint PP_KEYSET_SEC_DESCR = CPCrypto_PInvoke.PP_KEYSET_SEC_DESCR;
+        internal const uint PP_SIGNATURE_PIN = CPCrypto_PInvoke.PP_SIGNATURE_PIN;
+        internal const uint PP_UNIQUE_CONTAINER = CPCrypto_PInvoke.PP_UNIQUE_CONTAINER;
+        internal const uint PP_NAME = CPCrypto_PInvoke.PP_NAME;
+
         /// <summary>
         /// Declares the store-level add, so the disposition value decides what happens when a
         /// matching certificate already exists in the store. The ref context returned must be freed
@@ -733,6 +767,7 @@ namespace BrareRia
             [In]    IntPtr pInfo,
             [In]    IntPtr pvArg
             );
+    }
     }
 
 }

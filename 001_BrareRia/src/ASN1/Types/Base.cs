@@ -17,6 +17,11 @@ namespace ASN1.Types
 
         public abstract int Load(Stream pFile, bool bAutoConstruct, int MaxLevel = Int32.MaxValue, int MaxSize = Int32.MaxValue);
 
+        public int Load(Stream pFile)
+        {
+            return Load(pFile, true);
+        }
+
         public abstract string GetPrintableValue(bool skipData = false);
 
         public abstract void OnChangeValue();
