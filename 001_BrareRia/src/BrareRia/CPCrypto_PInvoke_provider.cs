@@ -43,17 +43,24 @@ namespace BrareRia
                 if (_InstalledProviders != null)
                     return _InstalledProviders;
 
-                // Алгоритмы, известные CryptoAPI, по группам OID.
-                var oids = new Dictionary<uint, List<CRYPT_OID_INFO>>();
-                NativeMethods.CryptEnumOIDInfo(0, 0, IntPtr.Zero, (pInfo, pArgs) =>
+                // Алгоритмы, известные CryptoAPI, по группам OID; читаются при первом найденном провайдере.
+                Dictionary<uint, List<CRYPT_OID_INFO>> oids = null;
+                Func<uint, List<CRYPT_OID_INFO>> group = g =>
                 {
-                    CRYPT_OID_INFO oidInfo = (CRYPT_OID_INFO)Marshal.PtrToStructure(pInfo, typeof(CRYPT_OID_INFO));
-                    if (!oids.ContainsKey(oidInfo.dwGroupId))
-                        oids[oidInfo.dwGroupId] = new List<CRYPT_OID_INFO>();
-                    oids[oidInfo.dwGroupId].Add(oidInfo);
-                    return true;
-                });
-                Func<uint, List<CRYPT_OID_INFO>> group = g => oids.ContainsKey(g) ? oids[g] : new List<CRYPT_OID_INFO>();
+                    if (oids == null)
+                    {
+                        oids = new Dictionary<uint, List<CRYPT_OID_INFO>>();
+                        NativeMethods.CryptEnumOIDInfo(0, 0, IntPtr.Zero, (pInfo, pArgs) =>
+                        {
+                            CRYPT_OID_INFO oidInfo = (CRYPT_OID_INFO)Marshal.PtrToStructure(pInfo, typeof(CRYPT_OID_INFO));
+                            if (!oids.ContainsKey(oidInfo.dwGroupId))
+                                oids[oidInfo.dwGroupId] = new List<CRYPT_OID_INFO>();
+                            oids[oidInfo.dwGroupId].Add(oidInfo);
+                            return true;
+                        });
+                    }
+                    return oids.ContainsKey(g) ? oids[g] : new List<CRYPT_OID_INFO>();
+                };
 
                 var providers = new Dictionary<uint, List<ProviderInfo>>();
                 using (MemoryManager mm = new MemoryManager())
