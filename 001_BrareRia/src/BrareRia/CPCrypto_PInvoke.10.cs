@@ -66,9 +66,9 @@ namespace BrareRia
                 if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_NAME, requestInfo.Subject.pbData, requestInfo.Subject.cbData, 0, pSubjectInfo, ref cbRequestInfo))
                     throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                 CERT_NAME_INFO certNameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(pSubjectInfo, typeof(CERT_NAME_INFO));
-                String o, c;
-                // o and c are required by the helper's signature but are not used here.
-                DN = ConvertCertNameInfoToString(certNameInfo, DateTime.Now, out o, out c);
+                String o;
+                // o is required by the helper's signature but is not used here.
+                DN = ConvertCertNameInfoToString(certNameInfo, DateTime.Now, out o, out DNTypeErrors);
 
                 // Attributes are walked as a native array: element i sits at rgAttribute plus i
                 // times the marshalled struct size. This only holds if CRYPT_ATTRIBUTE's managed
