@@ -174,7 +174,7 @@ namespace BrareRia
         }
 
         /// <summary>
-        /// Имя из структуры CERT_NAME_INFO строкой "CN=..., O=..." (в порядке X509Certificate2.Subject).
+        /// Имя из структуры CERT_NAME_INFO строкой "CN=..., O=..." в порядке RDN, как его читает _ConvertSubjectToBlob.
         /// dnOIDs - то же имя с OID вместо названий; DNTypeErrors - атрибуты, чей строковый тип
         /// не тот, что требуется для них (как их кодирует _ConvertSubjectToBlob).
         /// </summary>
@@ -198,8 +198,8 @@ namespace BrareRia
                         value = "\"" + value.Replace("\"", "\"\"") + "\"";
 
                     string name = dOIDConvert.FirstOrDefault(k => k.Value == attr.pszObjId).Key ?? ("OID." + attr.pszObjId);
-                    names.Insert(0, name + "=" + value);
-                    oids.Insert(0, attr.pszObjId + "=" + value);
+                    names.Add(name + "=" + value);
+                    oids.Add(attr.pszObjId + "=" + value);
 
                     uint required;
                     switch (attr.pszObjId)
