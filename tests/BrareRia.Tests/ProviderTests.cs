@@ -13,5 +13,13 @@ namespace BrareRia.Tests
             Assert.Empty(crypto.InstalledProviders);
             Assert.Contains("BrareRia v. ", crypto.Version);
         }
+
+        [Fact]
+        public void LowHashWithoutProviderEndsInLibraryError()
+        {
+            var crypto = new CPCrypto_PInvoke();
+            var e = Assert.Throws<CPCrypto_PInvoke.CryptoException>(() => crypto.LowHash(new byte[] { 1, 2, 3 }));
+            Assert.Equal("Не найден криптопровайдер!", e.Message);
+        }
     }
 }

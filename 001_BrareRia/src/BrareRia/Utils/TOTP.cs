@@ -254,7 +254,7 @@ namespace BrareRia.Utils
                         | ((crypted[offset + 1] & 0xff) << 16)
                         | ((crypted[offset + 2] & 0xff) << 8)
                         | (crypted[offset + 3] & 0xff);
-                int div=10;
+                long div=10;
                 for (int i = 1; i < digits; i++)
                 {
                     div *= 10;
