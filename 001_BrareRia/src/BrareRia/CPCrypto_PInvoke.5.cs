@@ -326,6 +326,13 @@ namespace BrareRia
         //Удаление CRL
         public void RemoveCRL(Stream sign, int CRLNumber)
         {
+            _RemoveFromSign(sign, CRLNumber, (uint)CryptMsgParam.CMSG_CRL_COUNT_PARAM, (uint)CryptMsgControlType.CMSG_CTRL_DEL_CRL,
+                "Неправильный номер сертификата", "Ошибка при удалении сертификата");
+        }
+
+        // Удаление элемента number (CRL, подписи, сертификата) и запись перекодированного сообщения в sign
+        void _RemoveFromSign(Stream sign, int number, uint countParam, uint delControl, string wrongNumberText, string deleteErrorText)
+        {
             using (MemoryManager mm = new MemoryManager())
             {
 
@@ -349,21 +356,20 @@ namespace BrareRia
 
 
                 pcbData = (UInt32)Marshal.SizeOf(typeof(Int32));
-                IntPtr pcrlcnt = mm.Alloc((int)pcbData);
-                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CRL_COUNT_PARAM, 0, pcrlcnt, ref pcbData))
+                IntPtr pcount = mm.Alloc((int)pcbData);
+                if (!NativeMethods.CryptMsgGetParam(hMsg, countParam, 0, pcount, ref pcbData))
                     throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                int ncrl = Marshal.ReadInt32(pcrlcnt);
-                // CRLNumber is a zero-based index into the container's CRL list, as returned by
-                // GetCRLs. Anything outside [0, count) is rejected before the container is
-                // touched.
-                if (CRLNumber < 0 || CRLNumber >= ncrl) throw new CryptoException("Неправильный номер сертификата");
+                int count = Marshal.ReadInt32(pcount);
+                // number is a zero-based index into the container's list (GetCRLs, GetCertificates,
+                // signers). Anything outside [0, count) is rejected before the container is touched.
+                if (number < 0 || number >= count) throw new CryptoException(wrongNumberText);
 
                 // The control call expects a pointer to the index value, not the index itself.
-                IntPtr ptr = mm.AllocData(CRLNumber);
-                if (!NativeMethods.CryptMsgControl(hMsg, 0, (uint)CryptMsgControlType.CMSG_CTRL_DEL_CRL, ptr))
-                    throw new CryptoException("Ошибка при удалении сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
+                IntPtr ptr = mm.AllocData(number);
+                if (!NativeMethods.CryptMsgControl(hMsg, 0, delControl, ptr))
+                    throw new CryptoException(deleteErrorText, new Win32Exception(Marshal.GetLastWin32Error()));
 
-                //формируем сообщение без CRL
+                //формируем сообщение без удаленного элемента
                 if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref pcbData))
                     throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                 IntPtr poutSign = mm.Alloc((int)pcbData);

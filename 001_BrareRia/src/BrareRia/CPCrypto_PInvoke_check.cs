@@ -436,100 +436,15 @@ namespace BrareRia
         //Удаление подписи
         public void RemoveSignature(Stream sign, int SignNumber)
         {
-            using (MemoryManager mm = new MemoryManager())
-            {
-
-                try { if (sign.CanSeek) sign.Seek(0, SeekOrigin.Begin); }
-                catch { }
-
-                UInt32 pcbData = 0;
-
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                byte[] b = new byte[sign.Length];
-                IntPtr sb = mm.Alloc(b.Length);
-                int sz = sign.Read(b, 0, b.Length);
-                Marshal.Copy(b, 0, sb, sz);
-
-                if (!NativeMethods.CryptMsgUpdate(hMsg, sb, (uint)sz, true))
-                    throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-
-                pcbData = (UInt32)Marshal.SizeOf(typeof(Int32));
-                IntPtr pnumSigners = mm.Alloc((int)pcbData);
-                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, 0, pnumSigners, ref pcbData))
-                    throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                int numSigners = Marshal.ReadInt32(pnumSigners);
-                if (SignNumber < 0 || SignNumber >= numSigners) throw new CryptoException("Неправильный номер подписи");
-
-                IntPtr ptr = mm.AllocData(SignNumber);
-                if (!NativeMethods.CryptMsgControl(hMsg, 0, CMSG_CTRL_DEL_SIGNER, ptr))
-                    throw new CryptoException("Ошибка при удалении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                //формируем сообщение без подписи
-                if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref pcbData))
-                    throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                IntPtr poutSign = mm.Alloc((int)pcbData);
-                if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, poutSign, ref pcbData))
-                    throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                sign.SetLength(0);
-                for (int i = 0; i < pcbData; i++) sign.WriteByte(Marshal.ReadByte(poutSign, i));
-
-                //закрываем объект
-                NativeMethods.CryptMsgClose(hMsg);
-            }
+            _RemoveFromSign(sign, SignNumber, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, CMSG_CTRL_DEL_SIGNER,
+                "Неправильный номер подписи", "Ошибка при удалении подписи");
         }
 
         //Удаление сертификата
         public void RemoveCertificate(Stream sign, int CertificateNumber)
         {
-            using (MemoryManager mm = new MemoryManager())
-            {
-
-                try { if (sign.CanSeek) sign.Seek(0, SeekOrigin.Begin); }
-                catch { }
-
-                UInt32 pcbData = 0;
-
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                byte[] b = new byte[sign.Length];
-                IntPtr sb = mm.Alloc(b.Length);
-                int sz = sign.Read(b, 0, b.Length);
-                Marshal.Copy(b, 0, sb, sz);
-
-                if (!NativeMethods.CryptMsgUpdate(hMsg, sb, (uint)sz, true))
-                    throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-
-                pcbData = (UInt32)Marshal.SizeOf(typeof(Int32));
-                IntPtr pnumcert = mm.Alloc((int)pcbData);
-                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CERT_COUNT_PARAM, 0, pnumcert, ref pcbData))
-                    throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                int numCerts = Marshal.ReadInt32(pnumcert);
-                // CertificateNumber is a zero-based index into the list GetCertificates returns.
-                if (CertificateNumber < 0 || CertificateNumber >= numCerts) throw new CryptoException("Неправильный номер сертификата");
-
-                IntPtr ptr = mm.AllocData(CertificateNumber);
-                if (!NativeMethods.CryptMsgControl(hMsg, 0, CMSG_CTRL_DEL_CERT, ptr))
-                    throw new CryptoException("Ошибка при удалении сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                //формируем сообщение без сертификата
-                if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref pcbData))
-                    throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                IntPtr poutSign = mm.Alloc((int)pcbData);
-                if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, poutSign, ref pcbData))
-                    throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                sign.SetLength(0);
-                for (int i = 0; i < pcbData; i++) sign.WriteByte(Marshal.ReadByte(poutSign, i));
-
-                //закрываем объект
-                NativeMethods.CryptMsgClose(hMsg);
-            }
+            _RemoveFromSign(sign, CertificateNumber, (uint)CryptMsgParam.CMSG_CERT_COUNT_PARAM, CMSG_CTRL_DEL_CERT,
+                "Неправильный номер сертификата", "Ошибка при удалении сертификата");
         }
     }
 }
