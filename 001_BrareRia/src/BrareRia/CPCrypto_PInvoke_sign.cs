@@ -108,22 +108,9 @@ namespace BrareRia
                             }
 
                             // The timestamp covers the signature value, so it is added to the
-                            // finished message, which is re-opened for that.
+                            // finished message.
                             if (!string.IsNullOrEmpty(timeStampURL))
-                            {
-                                IntPtr hTs = _SignOpenToDecode(mm, sign, !attached);
-                                try
-                                {
-                                    _SignAddTimeStamp(mm, hTs, 0, timeStampURL);
-                                    byte[] encoded = _SignEncodedMessage(mm, hTs);
-                                    sign.SetLength(0);
-                                    sign.Write(encoded, 0, encoded.Length);
-                                }
-                                finally
-                                {
-                                    NativeMethods.CryptMsgClose(hTs);
-                                }
-                            }
+                                AddTimeStamp(sign, 0, timeStampURL, SignTimeStampTimeout, null);
                         }
                         else
                         {
@@ -169,13 +156,13 @@ namespace BrareRia
                                 if (!NativeMethods.CryptMsgControl(hMsg, 0, CMSG_CTRL_ADD_SIGNER, pSigner))
                                     throw new CryptoException("Ошибка при добавлении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                                 _SignAddCerts(mm, hMsg, mode);
-                                // The new signer is the last one.
-                                if (!string.IsNullOrEmpty(timeStampURL))
-                                    _SignAddTimeStamp(mm, hMsg, signers, timeStampURL);
 
                                 byte[] encoded = _SignEncodedMessage(mm, hMsg);
                                 sign.SetLength(0);
                                 sign.Write(encoded, 0, encoded.Length);
+                                // The new signer is the last one.
+                                if (!string.IsNullOrEmpty(timeStampURL))
+                                    AddTimeStamp(sign, (int)signers, timeStampURL, SignTimeStampTimeout, null);
                             }
                             finally
                             {
@@ -287,9 +274,14 @@ namespace BrareRia
                             if (!NativeMethods.CryptMsgControl(hMsg, 0, CMSG_CTRL_ADD_CMS_SIGNER_INFO, mm.AllocData(signerInfo)))
                                 throw new CryptoException("Ошибка при добавлении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                             _SignAddCerts(mm, hMsg, mode);
-                            if (!string.IsNullOrEmpty(TimeStampURL))
-                                _SignAddTimeStamp(mm, hMsg, signers, TimeStampURL);
-                            return _SignEncodedMessage(mm, hMsg);
+                            byte[] encoded = _SignEncodedMessage(mm, hMsg);
+                            if (string.IsNullOrEmpty(TimeStampURL)) return encoded;
+                            using (MemoryStream ts = new MemoryStream())
+                            {
+                                ts.Write(encoded, 0, encoded.Length);
+                                AddTimeStamp(ts, (int)signers, TimeStampURL, SignTimeStampTimeout, null);
+                                return ts.ToArray();
+                            }
                         }
                         finally
                         {
@@ -590,40 +582,6 @@ namespace BrareRia
             byte[] res = new byte[cb];
             Marshal.Copy(p, res, 0, res.Length);
             return res;
-        }
-
-        /// <summary>
-        /// Requests a timestamp over the signature value of the signer and adds the token to that
-        /// signer as the unsigned attribute signatureTimeStampToken.
-        /// </summary>
-        void _SignAddTimeStamp(MemoryManager mm, IntPtr hMsg, uint signer, string url)
-        {
-            uint cb = 0;
-            if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCRYPTED_DIGEST, signer, IntPtr.Zero, ref cb))
-                throw new CryptoException("Ошибка при получении значения подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-            IntPtr p = mm.Alloc(cb);
-            if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCRYPTED_DIGEST, signer, p, ref cb))
-                throw new CryptoException("Ошибка при получении значения подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-            byte[] value = new byte[cb];
-            Marshal.Copy(p, value, 0, value.Length);
-
-            byte[] token = GetTimestampForData(url, SignTimeStampTimeout, value, true).TimeStamp.RawData;
-
-            var tokenBlob = new CRYPTOAPI_BLOB { cbData = (uint)token.Length, pbData = mm.AllocData(token) };
-            var attr = new CRYPT_ATTRIBUTE { pszObjId = "1.2.840.113549.1.9.16.2.14", cValue = 1, rgValue = mm.AllocData(tokenBlob) };
-            IntPtr pAttr = mm.AllocData(attr);
-            var para = new CMSG_CTRL_ADD_SIGNER_UNAUTH_ATTR_PARA
-            {
-                cbSize = (uint)Marshal.SizeOf(typeof(CMSG_CTRL_ADD_SIGNER_UNAUTH_ATTR_PARA)),
-                dwSignerIndex = signer,
-            };
-            if (!NativeMethods.CryptEncodeObject(NativeMethods.MY_ENCODING_TYPE, PKCS_ATTRIBUTE, pAttr, IntPtr.Zero, ref para.Blob.cbData))
-                throw new CryptoException("Ошибка при добавлении штампа времени", new Win32Exception(Marshal.GetLastWin32Error()));
-            para.Blob.pbData = mm.Alloc(para.Blob.cbData);
-            if (!NativeMethods.CryptEncodeObject(NativeMethods.MY_ENCODING_TYPE, PKCS_ATTRIBUTE, pAttr, para.Blob.pbData, ref para.Blob.cbData))
-                throw new CryptoException("Ошибка при добавлении штампа времени", new Win32Exception(Marshal.GetLastWin32Error()));
-            if (!NativeMethods.CryptMsgControl(hMsg, 0, CMSG_CTRL_ADD_SIGNER_UNAUTH_ATTR, mm.AllocData(para)))
-                throw new CryptoException("Ошибка при добавлении штампа времени", new Win32Exception(Marshal.GetLastWin32Error()));
         }
 
         static byte[] _SignBlobBytes(CRYPTOAPI_BLOB blob)
