@@ -88,18 +88,7 @@ namespace BrareRia
                             if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при создании подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                             try
                             {
-                                byte[] buf = new byte[BufferSize];
-                                IntPtr bufPtr = mm.Alloc(buf.Length);
-                                int read;
-                                // The last update passes zero bytes with fFinal set.
-                                do
-                                {
-                                    read = data.Read(buf, 0, buf.Length);
-                                    Marshal.Copy(buf, 0, bufPtr, read);
-                                    if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)read, read == 0))
-                                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                                }
-                                while (read > 0);
+                                _SignUpdate(mm, hMsg, data);
                             }
                             finally
                             {
@@ -121,19 +110,7 @@ namespace BrareRia
                                 // The detached content is fed after the signature, so the new
                                 // signer's digest can be computed.
                                 if (detached)
-                                {
-                                    byte[] buf = new byte[BufferSize];
-                                    IntPtr bufPtr = mm.Alloc(buf.Length);
-                                    int read;
-                                    do
-                                    {
-                                        read = data.Read(buf, 0, buf.Length);
-                                        Marshal.Copy(buf, 0, bufPtr, read);
-                                        if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)read, read == 0))
-                                            throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                                    }
-                                    while (read > 0);
-                                }
+                                    _SignUpdate(mm, hMsg, data);
 
                                 uint signers = _SignSignerCount(mm, hMsg);
                                 if (!allowDuplicate)
@@ -560,6 +537,25 @@ namespace BrareRia
                 throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(err));
             }
             return hMsg;
+        }
+
+        /// <summary>
+        /// Feeds data into the message in BufferSize chunks; the last update passes zero bytes
+        /// with fFinal set.
+        /// </summary>
+        void _SignUpdate(MemoryManager mm, IntPtr hMsg, Stream data)
+        {
+            byte[] buf = new byte[BufferSize];
+            IntPtr bufPtr = mm.Alloc(buf.Length);
+            int read;
+            do
+            {
+                read = data.Read(buf, 0, buf.Length);
+                Marshal.Copy(buf, 0, bufPtr, read);
+                if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)read, read == 0))
+                    throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+            }
+            while (read > 0);
         }
 
         uint _SignSignerCount(MemoryManager mm, IntPtr hMsg)
