@@ -17,8 +17,8 @@ namespace BrareRia
 
         /// <summary>
         /// Signs data with the selected certificate into a CMS SignedData in sign. A new message is
-        /// streamed into sign through WriteStream; with append the message already in sign is
-        /// decoded, the signer is added to it and the whole message is written back.
+        /// streamed into sign through WriteStream; with append and a non-empty sign the message in
+        /// it is decoded, the signer is added to it and the whole message is written back.
         /// </summary>
         void _Sign(Stream data, Stream sign, string requiredEKU, SignCertIncludeMode mode, bool attached, bool append, string timeStampURL, string contentOID, Dictionary<string, object> signedAttrs, Dictionary<string, object> unsignedAttrs, bool allowDuplicate)
         {
@@ -53,7 +53,7 @@ namespace BrareRia
                             foreach (var kv in signedAttrs) authAttrs[kv.Key] = kv.Value;
                         IntPtr pSigner = _SignerEncodeInfo(mm, hProv, keySpec, _SignAttributes(mm, authAttrs), _SignAttributes(mm, unsignedAttrs));
 
-                        if (!append)
+                        if (!append || sign.Length == 0)
                         {
                             sign.SetLength(0);
 
