@@ -177,30 +177,15 @@ namespace BrareRia
                                 throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                             //сертификаты, которых еще нет в пакете
-                            pcbData = (UInt32)Marshal.SizeOf(typeof(Int32));
-                            IntPtr pnumcert = mm.Alloc((int)pcbData);
-                            if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CERT_COUNT_PARAM, 0, pnumcert, ref pcbData))
-                                throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                            int numCerts = Marshal.ReadInt32(pnumcert);
-
-                            for (int i = 0; i < numCerts; i++)
+                            foreach (byte[] bcert in GetCertificates(sign))
                             {
-                                pcbData = 0;
-                                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CERT_PARAM, (uint)i, IntPtr.Zero, ref pcbData))
-                                    throw new CryptoException("Ошибка при разборе подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                                IntPtr pcert = mm.Alloc((int)pcbData);
-                                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CERT_PARAM, (uint)i, pcert, ref pcbData))
-                                    throw new CryptoException("Ошибка при разборе подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                                byte[] bcert = new byte[(int)pcbData];
-                                Marshal.Copy(pcert, bcert, 0, bcert.Length);
-
                                 string thumbprint = new X509Certificate2(bcert).Thumbprint;
                                 if (certs.Contains(thumbprint)) continue;
                                 if (k > 0)
                                 {
                                     CRYPTOAPI_BLOB blb = new CRYPTOAPI_BLOB();
-                                    blb.cbData = pcbData;
-                                    blb.pbData = pcert;
+                                    blb.cbData = (uint)bcert.Length;
+                                    blb.pbData = mm.AllocData(bcert);
                                     if (!NativeMethods.CryptMsgControl(hOut, 0, (uint)CryptMsgControlType.CMSG_CTRL_ADD_CERT, mm.AllocData(blb)))
                                         throw new CryptoException("Ошибка при добавлении сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
                                 }
@@ -208,23 +193,8 @@ namespace BrareRia
                             }
 
                             //CRL, которых еще нет в пакете
-                            pcbData = (UInt32)Marshal.SizeOf(typeof(Int32));
-                            IntPtr pcrlcnt = mm.Alloc((int)pcbData);
-                            if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CRL_COUNT_PARAM, 0, pcrlcnt, ref pcbData))
-                                throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                            int ncrl = Marshal.ReadInt32(pcrlcnt);
-
-                            for (int i = 0; i < ncrl; i++)
+                            foreach (byte[] bcrl in GetCRLs(sign))
                             {
-                                pcbData = 0;
-                                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CRL_PARAM, (uint)i, IntPtr.Zero, ref pcbData))
-                                    throw new CryptoException("Ошибка при разборе подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                                IntPtr pcrl = mm.Alloc((int)pcbData);
-                                if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CRL_PARAM, (uint)i, pcrl, ref pcbData))
-                                    throw new CryptoException("Ошибка при разборе подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                                byte[] bcrl = new byte[(int)pcbData];
-                                Marshal.Copy(pcrl, bcrl, 0, bcrl.Length);
-
                                 string hashstr = "";
                                 using (var alg = new System.Security.Cryptography.SHA256Managed())
                                     foreach (var bt in alg.ComputeHash(bcrl)) hashstr += bt.ToString("x2");
@@ -232,8 +202,8 @@ namespace BrareRia
                                 if (k > 0)
                                 {
                                     CRYPTOAPI_BLOB blb = new CRYPTOAPI_BLOB();
-                                    blb.cbData = pcbData;
-                                    blb.pbData = pcrl;
+                                    blb.cbData = (uint)bcrl.Length;
+                                    blb.pbData = mm.AllocData(bcrl);
                                     if (!NativeMethods.CryptMsgControl(hOut, 0, (uint)CryptMsgControlType.CMSG_CTRL_ADD_CRL, mm.AllocData(blb)))
                                         throw new CryptoException("Ошибка при добавлении CRL", new Win32Exception(Marshal.GetLastWin32Error()));
                                 }
