@@ -159,23 +159,11 @@ namespace BrareRia
                     for (int k = 0; k < input.Length; k++)
                     {
                         Stream sign = input[k];
-                        try { if (sign.CanSeek) sign.Seek(0, SeekOrigin.Begin); }
-                        catch { }
-
-                        IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                        if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+                        IntPtr hMsg = _OpenSignToDecode(mm, sign, !IsAttachedSign(sign));
                         if (k == 0) hOut = hMsg;
 
                         try
                         {
-                            byte[] b = new byte[sign.Length];
-                            IntPtr sb = mm.Alloc(b.Length);
-                            int sz = sign.Read(b, 0, b.Length);
-                            Marshal.Copy(b, 0, sb, sz);
-
-                            if (!NativeMethods.CryptMsgUpdate(hMsg, sb, (uint)sz, true))
-                                throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
                             //сертификаты, которых еще нет в пакете
                             foreach (byte[] bcert in GetCertificates(sign))
                             {
@@ -346,25 +334,11 @@ namespace BrareRia
         {
             using (MemoryManager mm = new MemoryManager())
             {
-
-                try { if (input.CanSeek) input.Seek(0, SeekOrigin.Begin); }
-                catch { }
-
                 UInt32 pcbData = 0;
-
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(input) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+                IntPtr hMsg = _OpenSignToDecode(mm, input, !IsAttachedSign(input));
 
                 try
                 {
-                    byte[] b = new byte[input.Length];
-                    IntPtr sb = mm.Alloc(b.Length);
-                    int sz = input.Read(b, 0, b.Length);
-                    Marshal.Copy(b, 0, sb, sz);
-
-                    if (!NativeMethods.CryptMsgUpdate(hMsg, sb, (uint)sz, true))
-                        throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
                     pcbData = (UInt32)(Marshal.SizeOf(typeof(Int32)));
                     IntPtr pnumSigners = mm.Alloc((int)pcbData);
                     if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, 0, pnumSigners, ref pcbData))

@@ -104,7 +104,7 @@ namespace BrareRia
                         else
                         {
                             bool detached = !IsAttachedSign(sign);
-                            IntPtr hMsg = _SignOpenToDecode(mm, sign, detached);
+                            IntPtr hMsg = _OpenSignToDecode(mm, sign, detached);
                             try
                             {
                                 // The detached content is fed after the signature, so the new
@@ -244,7 +244,7 @@ namespace BrareRia
 
                     using (MemoryStream ms = new MemoryStream(message))
                     {
-                        IntPtr hMsg = _SignOpenToDecode(mm, ms, !IsAttachedSign(ms));
+                        IntPtr hMsg = _OpenSignToDecode(mm, ms, !IsAttachedSign(ms));
                         try
                         {
                             uint signers = _SignSignerCount(mm, hMsg);
@@ -339,7 +339,7 @@ namespace BrareRia
                     IntPtr hProv = _SignAcquireKey(mm, out keySpec, out callerFree);
                     try
                     {
-                        IntPtr hMsg = _SignOpenToDecode(mm, sign, !IsAttachedSign(sign));
+                        IntPtr hMsg = _OpenSignToDecode(mm, sign, !IsAttachedSign(sign));
                         try
                         {
                             int numSigners = (int)_SignSignerCount(mm, hMsg);
@@ -519,7 +519,7 @@ namespace BrareRia
         /// Reads the whole signature stream from its start and decodes it; the handle is to be
         /// closed with CryptMsgClose.
         /// </summary>
-        IntPtr _SignOpenToDecode(MemoryManager mm, Stream sign, bool detached)
+        IntPtr _OpenSignToDecode(MemoryManager mm, Stream sign, bool detached)
         {
             try { if (sign.CanSeek) sign.Seek(0, SeekOrigin.Begin); }
             catch { }

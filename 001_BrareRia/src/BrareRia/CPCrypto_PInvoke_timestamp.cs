@@ -443,20 +443,9 @@ namespace BrareRia
             {
                 using (MemoryManager mm = new MemoryManager())
                 {
-                    try { if (sign.CanSeek) sign.Seek(0, SeekOrigin.Begin); }
-                    catch { }
-
-                    IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                    if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+                    IntPtr hMsg = _OpenSignToDecode(mm, sign, !IsAttachedSign(sign));
                     try
                     {
-                        byte[] b = new byte[sign.Length];
-                        IntPtr sb = mm.Alloc(b.Length);
-                        int sz = sign.Read(b, 0, b.Length);
-                        Marshal.Copy(b, 0, sb, sz);
-                        if (!NativeMethods.CryptMsgUpdate(hMsg, sb, (uint)sz, true))
-                            throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
                         uint pcbData = (uint)Marshal.SizeOf(typeof(Int32));
                         IntPtr pnumSigners = mm.Alloc((int)pcbData);
                         if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, 0, pnumSigners, ref pcbData))
