@@ -310,14 +310,9 @@ namespace BrareRia
                     }
 
                     //формируем пакет
-                    if (!NativeMethods.CryptMsgGetParam(hOut, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref pcbData))
-                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                    IntPtr poutSign = mm.Alloc((int)pcbData);
-                    if (!NativeMethods.CryptMsgGetParam(hOut, CMSG_ENCODED_MESSAGE, 0, poutSign, ref pcbData))
-                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
+                    byte[] encoded = _SignEncodedMessage(mm, hOut);
                     output.SetLength(0);
-                    for (int i = 0; i < pcbData; i++) output.WriteByte(Marshal.ReadByte(poutSign, i));
+                    output.Write(encoded, 0, encoded.Length);
                 }
                 finally
                 {
@@ -358,14 +353,9 @@ namespace BrareRia
                     }
 
                     //формируем сообщение с одной подписью
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref pcbData))
-                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                    IntPtr poutSign = mm.Alloc((int)pcbData);
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, poutSign, ref pcbData))
-                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
+                    byte[] encoded = _SignEncodedMessage(mm, hMsg);
                     output.SetLength(0);
-                    for (int i = 0; i < pcbData; i++) output.WriteByte(Marshal.ReadByte(poutSign, i));
+                    output.Write(encoded, 0, encoded.Length);
                 }
                 finally
                 {

@@ -498,15 +498,9 @@ namespace BrareRia
                         CRYPT_ATTRIBUTES unauthAttrs = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(pAttrs, typeof(CRYPT_ATTRIBUTES));
                         int result = (int)unauthAttrs.cAttr - 1;
 
-                        pcbData = 0;
-                        if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref pcbData))
-                            throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                        IntPtr poutSign = mm.Alloc(pcbData, false);
-                        if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, poutSign, ref pcbData))
-                            throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
+                        byte[] outSign = _SignEncodedMessage(mm, hMsg);
                         sign.SetLength(0);
-                        for (int i = 0; i < pcbData; i++) sign.WriteByte(Marshal.ReadByte(poutSign, i));
+                        sign.Write(outSign, 0, outSign.Length);
                         return result;
                     }
                     finally
