@@ -443,6 +443,76 @@ namespace BrareRia
         }
 
         /// <summary>
+        /// Key that wraps the exported keys of a CPCX container, derived from ExchangePassword
+        /// (ImportContainer and ExportContainer must derive the same one).
+        /// </summary>
+        IntPtr _DeriveExchangeKey(MemoryManager mem, IntPtr hProv, string ExchangePassword)
+        {
+            IntPtr pHash = IntPtr.Zero;
+            var IDHash = HashAlgID;
+            // ViPNet providers always hash the exchange password with CALG_GR3411
+            // rather than HashAlgID. The exporter must have used the same algorithm,
+            // or the derived key cannot unwrap the keys.
+            if (CryptoProviderType == PROV_VipNetCSP2012_256 || CryptoProviderType == PROV_VipNetCSP2012_512) IDHash = CALG_GR3411;
+            if (!NativeMethods.CryptCreateHash(hProv, IDHash, IntPtr.Zero, 0, out pHash))
+            {
+                throw new CryptoException("Не удалось создать хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
+            }
+            // The exchange password is hashed as UTF-8 bytes with no terminator, and
+            // the key-encryption key is derived from that hash. A different encoding
+            // on the exporting side gives a different key, and the key import fails.
+            var pwdbytes = Encoding.UTF8.GetBytes(ExchangePassword);
+            IntPtr pwd = mem.AllocData(pwdbytes);
+            if (!NativeMethods.CryptHashData(pHash, pwd, (uint)pwdbytes.Length, 0))
+            {
+                throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
+            }
+            // Only the managed copy of the password bytes is zeroed here.
+            for (int i = 0; i < pwdbytes.Length; i++) pwdbytes[i] = 0;
+
+            IntPtr hKex = IntPtr.Zero;
+            if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, pHash, 0x00000001, ref hKex))
+            {
+                throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
+            }
+            NativeMethods.CryptDestroyHash(pHash);
+
+            if (CryptoProviderType == PROV_GOST_2001_DH)
+            {
+                IntPtr pAlg = mem.AllocData(CALG_PRO_EXPORT);
+                if (!NativeMethods.CryptSetKeyParam(hKex, NativeMethods.KP_ALGID, pAlg, 0))
+                {
+                    throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+            }
+            else if (CryptoProviderType == 2)
+            {
+                IntPtr pAlg = mem.AllocData(CALG_PRO_EXPORT);
+                if (!NativeMethods.CryptSetKeyParam(hKex, 108, pAlg, 0))
+                {
+                    throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+            }
+            else if (CryptoProviderType == PROV_GOST_2012 || CryptoProviderType == PROV_GOST_2012_Strong)
+            {
+                IntPtr pAlg = mem.AllocData(CALG_PRO12_EXPORT);
+                if (!NativeMethods.CryptSetKeyParam(hKex, NativeMethods.KP_ALGID, pAlg, 0))
+                {
+                    throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+            }
+            else if (CryptoProviderType == PROV_VipNetCSP2012_256 || CryptoProviderType == PROV_VipNetCSP2012_512)
+            {
+                IntPtr pAlg = mem.AllocData(CALG_PRO12_EXPORT);
+                if (!NativeMethods.CryptSetKeyParam(hKex, 108, pAlg, 0))
+                {
+                    throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+            }
+            return hKex;
+        }
+
+        /// <summary>
         /// Imports either a PFX blob or a CPCX exchange container and returns the imported
         /// certificate. For PFX input, ContainerName and ContainerPassword are not used: the key
         /// goes to whatever container the PFX names, and the result is null when no certificate in
@@ -537,66 +607,7 @@ namespace BrareRia
                     }
                     try
                     {
-                        IntPtr pHash = IntPtr.Zero;
-                        var IDHash = HashAlgID;
-                        // ViPNet providers always hash the exchange password with CALG_GR3411
-                        // rather than HashAlgID. The exporter must have used the same algorithm,
-                        // or the derived key cannot unwrap the keys.
-                        if (CryptoProviderType == PROV_VipNetCSP2012_256 || CryptoProviderType == PROV_VipNetCSP2012_512) IDHash = CALG_GR3411;
-                        if (!NativeMethods.CryptCreateHash(hProv, IDHash, IntPtr.Zero, 0, out pHash))
-                        {
-                            throw new CryptoException("Не удалось создать хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-                        }
-                        // The exchange password is hashed as UTF-8 bytes with no terminator, and
-                        // the key-encryption key is derived from that hash. A different encoding
-                        // on the exporting side gives a different key, and the key import fails.
-                        var pwdbytes = Encoding.UTF8.GetBytes(ExchangePassword);
-                        IntPtr pwd = mem.AllocData(pwdbytes);
-                        if (!NativeMethods.CryptHashData(pHash, pwd, (uint)pwdbytes.Length, 0))
-                        {
-                            throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-                        }
-                        // Only the managed copy of the password bytes is zeroed here.
-                        for (int i = 0; i < pwdbytes.Length; i++) pwdbytes[i] = 0;
-
-                        IntPtr hKex = IntPtr.Zero;
-                        if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, pHash, 0x00000001, ref hKex))
-                        {
-                            throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
-                        }
-
-                        if (CryptoProviderType == PROV_GOST_2001_DH)
-                        {
-                            IntPtr pAlg = mem.AllocData(CALG_PRO_EXPORT);
-                            if (!NativeMethods.CryptSetKeyParam(hKex, NativeMethods.KP_ALGID, pAlg, 0))
-                            {
-                                throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
-                            }
-                        }
-                        else if (CryptoProviderType == 2)
-                        {
-                            IntPtr pAlg = mem.AllocData(CALG_PRO_EXPORT);
-                            if (!NativeMethods.CryptSetKeyParam(hKex, 108, pAlg, 0))
-                            {
-                                throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
-                            }
-                        }
-                        else if (CryptoProviderType == PROV_GOST_2012 || CryptoProviderType == PROV_GOST_2012_Strong)
-                        {
-                            IntPtr pAlg = mem.AllocData(CALG_PRO12_EXPORT);
-                            if (!NativeMethods.CryptSetKeyParam(hKex, NativeMethods.KP_ALGID, pAlg, 0))
-                            {
-                                throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
-                            }
-                        }
-                        else if (CryptoProviderType == PROV_VipNetCSP2012_256 || CryptoProviderType == PROV_VipNetCSP2012_512)
-                        {
-                            IntPtr pAlg = mem.AllocData(CALG_PRO12_EXPORT);
-                            if (!NativeMethods.CryptSetKeyParam(hKex, 108, pAlg, 0))
-                            {
-                                throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
-                            }
-                        }
+                        IntPtr hKex = _DeriveExchangeKey(mem, hProv, ExchangePassword);
 
                         using (var s = new MemoryStream(data))
                         {
@@ -681,7 +692,6 @@ namespace BrareRia
                             }
                         }
 
-                        NativeMethods.CryptDestroyHash(pHash);
                     }
                     catch
                     { 

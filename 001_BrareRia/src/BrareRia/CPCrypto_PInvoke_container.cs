@@ -209,53 +209,7 @@ namespace BrareRia
                         }
                     }
 
-                    // Ключ для шифрования ключей выводится из ExchangePassword так же, как в ImportContainer.
-                    IntPtr pHash = IntPtr.Zero;
-                    var IDHash = HashAlgID;
-                    if (CryptoProviderType == PROV_VipNetCSP2012_256 || CryptoProviderType == PROV_VipNetCSP2012_512) IDHash = CALG_GR3411;
-                    if (!NativeMethods.CryptCreateHash(hProv, IDHash, IntPtr.Zero, 0, out pHash))
-                    {
-                        throw new CryptoException("Не удалось создать хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-                    }
-                    var pwdbytes = Encoding.UTF8.GetBytes(ExchangePassword);
-                    IntPtr pwd = mem.AllocData(pwdbytes);
-                    if (!NativeMethods.CryptHashData(pHash, pwd, (uint)pwdbytes.Length, 0))
-                    {
-                        throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-                    }
-                    for (int i = 0; i < pwdbytes.Length; i++) pwdbytes[i] = 0;
-
-                    IntPtr hKex = IntPtr.Zero;
-                    if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, pHash, NativeMethods.CRYPT_EXPORTABLE, ref hKex))
-                    {
-                        throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
-                    }
-                    NativeMethods.CryptDestroyHash(pHash);
-
-                    uint ExportAlg = 0, AlgParam = NativeMethods.KP_ALGID;
-                    switch (CryptoProviderType)
-                    {
-                        case PROV_GOST_2001_DH:
-                            ExportAlg = CALG_PRO_EXPORT;
-                            break;
-                        case PROV_VipNetCSP:
-                            ExportAlg = CALG_PRO_EXPORT;
-                            AlgParam = 108;
-                            break;
-                        case PROV_GOST_2012:
-                        case PROV_GOST_2012_Strong:
-                            ExportAlg = CALG_PRO12_EXPORT;
-                            break;
-                        case PROV_VipNetCSP2012_256:
-                        case PROV_VipNetCSP2012_512:
-                            ExportAlg = CALG_PRO12_EXPORT;
-                            AlgParam = 108;
-                            break;
-                    }
-                    if (ExportAlg != 0 && !NativeMethods.CryptSetKeyParam(hKex, AlgParam, mem.AllocData(ExportAlg), 0))
-                    {
-                        throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
-                    }
+                    IntPtr hKex = _DeriveExchangeKey(mem, hProv, ExchangePassword);
 
                     using (var s = new MemoryStream())
                     {
