@@ -24,5 +24,13 @@ namespace BrareRia.Tests
             var ex = Assert.Throws<CPCrypto_PInvoke.CryptoException>(() => crypto.LowCheck(new byte[32], new byte[64], null));
             Assert.Equal("Не найден криптопровайдер!", ex.Message);
         }
+
+        [Fact]
+        public void SignerIsDescribedAsVerifiedOnlyWhenChecked()
+        {
+            Assert.Equal("Подпись верна.", new SignInfo { Valid = true }.ToString());
+            Assert.Equal("", new SignInfo { Valid = false }.ToString());
+            Assert.StartsWith("Ошибка 0x80091007", new SignInfo { SignErrorCode = unchecked((int)0x80091007) }.ToString());
+        }
     }
 }

@@ -133,13 +133,13 @@ namespace BrareRia
                                         for (int e = 0; e < altInfo.cAltEntry; e++)
                                         {
                                             CERT_ALT_NAME_ENTRY entry = (CERT_ALT_NAME_ENTRY)Marshal.PtrToStructure(new IntPtr(altInfo.rgAltEntry.ToInt64() + e * Marshal.SizeOf(typeof(CERT_ALT_NAME_ENTRY))), typeof(CERT_ALT_NAME_ENTRY));
+                                            // Only rfc822Name, dNSName and URL store a wide-string
+                                            // pointer in the union; the other choices are skipped.
+                                            if (entry.dwAltNameChoice != CERT_ALT_NAME_RFC822_NAME && entry.dwAltNameChoice != CERT_ALT_NAME_DNS_NAME && entry.dwAltNameChoice != CERT_ALT_NAME_URL)
+                                                continue;
                                             if (!string.IsNullOrEmpty(AltName))
                                                 AltName = AltName + ", ";
-                                            // Every entry is read through the pwszRfc822Name
-                                            // member of the union, whatever its dwAltNameChoice.
-                                            // The text is only meaningful for choices that store a
-                                            // wide-string pointer in that slot.
-                                            AltName = AltName + entry.Value.pwszRfc822Name.ToString();
+                                            AltName = AltName + Marshal.PtrToStringUni(entry.Value.pwszRfc822Name);
                                         }
                                         break;
                                     // The certificate template extension. Template becomes

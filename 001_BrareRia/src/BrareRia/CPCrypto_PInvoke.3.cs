@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -25,8 +26,9 @@ namespace BrareRia
             var prevProvider = CurrentProvider;
             try
             {
-                // The switch must happen before CryptAcquireContext, because the provider name,
-                // type and HashAlgID read below come from the current provider.
+                // The switch must happen before CryptAcquireContext, because the provider name and
+                // type read below come from the current provider; the hash is made with hashOID's
+                // algorithm of that provider, or with HashAlgID when no OID is given.
                 if (hashOID != null) SwitchProvider(hashOID, SwitchProviderAlg.Hash);
 
                 using (var memory = new MemoryManager())
@@ -47,7 +49,8 @@ namespace BrareRia
                     try
                     {
                         IntPtr hash = IntPtr.Zero;
-                        if (!NativeMethods.CryptCreateHash(prov, HashAlgID, IntPtr.Zero, 0, out hash))
+                        uint algId = hashOID == null ? HashAlgID : CurrentProvider.HashAlgs.First(a => a.pszOID == hashOID).Algid;
+                        if (!NativeMethods.CryptCreateHash(prov, algId, IntPtr.Zero, 0, out hash))
                             throw new CryptoException("Не удалось создать хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
 
                         try

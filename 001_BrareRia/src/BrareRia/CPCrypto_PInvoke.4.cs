@@ -49,6 +49,7 @@ namespace BrareRia
                         sign.SetLength(0);
                     //-----Открываем сообщение и загружаем в него данные------
                     IntPtr handle;
+                    bool noContent = false;
                     if (Attached)
                     {
                         CMSG_STREAM_INFO sti = new CMSG_STREAM_INFO();
@@ -124,6 +125,7 @@ namespace BrareRia
                         }
 
                         byte[] data = GetContentHash(handle);
+                        noContent = file == null && data == null;
                         if (file != null)
                         {
                             if (data != null)
@@ -343,7 +345,8 @@ namespace BrareRia
                         else info.cert = new X509Certificate(NativeMethods.CertDuplicateCertificateContext(ptrCert));
 
 
-                        if (certLoaded)
+                        // Отсоединённая подпись без данных не проверяется: подписант только описывается
+                        if (certLoaded && !noContent)
                         {
                             //- здесь начинается специфичное для создания boolean - проверки
                             var vpa = new CMSG_CTRL_VERIFY_SIGNATURE_EX_PARA()

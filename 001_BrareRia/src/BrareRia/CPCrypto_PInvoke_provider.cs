@@ -118,6 +118,26 @@ namespace BrareRia
                                 SignAlgs = group(CRYPT_SIGN_ALG_OID_GROUP_ID).Where(a => algs.Contains(a.Algid) &&
                                     a.ExtraInfo.cbData >= 4 && algs.Contains((uint)Marshal.ReadInt32(a.ExtraInfo.pbData))).ToList()
                             };
+                            // Первыми идут алгоритмы самого типа провайдера, их берут HashAlgID, HashAlgOID,
+                            // SignAlgOID и KeyAlgs.First(): его хэш, подпись с этим хэшем и ключ этой подписи.
+                            // Прочие типы сохраняют порядок CryptEnumOIDInfo.
+                            uint ownHash = 0;
+                            switch (provType)
+                            {
+                                case PROV_GOST_2012: case PROV_VipNetCSP2012_256: ownHash = CALG_GR3411_2012_256; break;
+                                case PROV_GOST_2012_Strong: case PROV_VipNetCSP2012_512: ownHash = CALG_GR3411_2012_512; break;
+                                case PROV_GOST_2001_DH: case PROV_VipNetCSP: ownHash = CALG_GR3411; break;
+                            }
+                            if (ownHash != 0)
+                            {
+                                info.HashAlgs = info.HashAlgs.OrderBy(a => a.Algid != ownHash).ToList();
+                                info.SignAlgs = info.SignAlgs.OrderBy(a => a.Algid != ownHash).ToList();
+                                if (info.SignAlgs.Any(a => a.Algid == ownHash))
+                                {
+                                    uint ownKey = (uint)Marshal.ReadInt32(info.SignAlgs[0].ExtraInfo.pbData);
+                                    info.KeyAlgs = info.KeyAlgs.OrderBy(a => a.Algid != ownKey).ToList();
+                                }
+                            }
                             if (!providers.ContainsKey(provType))
                                 providers[provType] = new List<ProviderInfo>();
                             providers[provType].Add(info);

@@ -137,10 +137,10 @@ namespace BrareRia
         {
             string s = "";
             // Any nonzero SignErrorCode replaces the whole description with the error code and
-            // text.
+            // text; a signature that was not verified is described without "Подпись верна.".
             if(SignErrorCode==0)
             {
-                s =IsCounter==false? "Подпись верна.":"";
+                s =IsCounter==false && Valid? "Подпись верна.":"";
                 if(cert!=null)
                 {
                     var cp = new CPCrypto_PInvoke();
