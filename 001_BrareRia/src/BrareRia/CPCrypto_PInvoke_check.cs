@@ -35,18 +35,7 @@ namespace BrareRia
                         if (!NativeMethods.CryptMsgUpdate(hMsg, memory.AllocData(b, 0, sz), (uint)sz, true))
                             throw new CryptoException("Ошибка при проверке хэша", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                        var buf = new byte[1024 * 1024];
-                        var bufPtr = memory.Alloc(buf.Length, false);
-                        int toRead;
-                        do
-                        {
-                            toRead = file.Read(buf, 0, buf.Length);
-                            Marshal.Copy(buf, 0, bufPtr, toRead);
-
-                            if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)toRead, toRead == 0))
-                                throw new CryptoException("Ошибка при вычислении хэша", new Win32Exception(Marshal.GetLastWin32Error()));
-                        }
-                        while (toRead > 0);
+                        _MsgUpdate(memory, hMsg, file, "Ошибка при вычислении хэша");
 
                         return NativeMethods.CryptMsgControl(hMsg, 0, CMSG_CTRL_VERIFY_HASH, IntPtr.Zero);
                     }

@@ -69,18 +69,8 @@ namespace BrareRia
                         if (hMsg == IntPtr.Zero)
                             throw new CryptoException("Ошибка при шифровании", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                        byte[] buffer = new byte[BufferSize];
-                        IntPtr pBuffer = mm.Alloc(buffer.Length, false);
-                        int readed;
                         // The last update passes no data with fFinal set, which closes the message.
-                        do
-                        {
-                            readed = plain.Read(buffer, 0, buffer.Length);
-                            Marshal.Copy(buffer, 0, pBuffer, readed);
-                            if (!NativeMethods.CryptMsgUpdate(hMsg, pBuffer, (uint)readed, readed == 0))
-                                throw new CryptoException("Ошибка при шифровании", new Win32Exception(Marshal.GetLastWin32Error()));
-                        }
-                        while (readed > 0);
+                        _MsgUpdate(mm, hMsg, plain, "Ошибка при шифровании");
 
                         GC.KeepAlive(streamInfo);
                     }

@@ -88,7 +88,7 @@ namespace BrareRia
                             if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при создании подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                             try
                             {
-                                _SignUpdate(mm, hMsg, data);
+                                _MsgUpdate(mm, hMsg, data, "Ошибка при вычислении подписи");
                             }
                             finally
                             {
@@ -110,7 +110,7 @@ namespace BrareRia
                                 // The detached content is fed after the signature, so the new
                                 // signer's digest can be computed.
                                 if (detached)
-                                    _SignUpdate(mm, hMsg, data);
+                                    _MsgUpdate(mm, hMsg, data, "Ошибка при вычислении подписи");
 
                                 uint signers = _SignSignerCount(mm, hMsg);
                                 if (!allowDuplicate)
@@ -541,9 +541,9 @@ namespace BrareRia
 
         /// <summary>
         /// Feeds data into the message in BufferSize chunks; the last update passes zero bytes
-        /// with fFinal set.
+        /// with fFinal set. A failed update throws with the caller's error text.
         /// </summary>
-        void _SignUpdate(MemoryManager mm, IntPtr hMsg, Stream data)
+        void _MsgUpdate(MemoryManager mm, IntPtr hMsg, Stream data, string error)
         {
             byte[] buf = new byte[BufferSize];
             IntPtr bufPtr = mm.Alloc(buf.Length);
@@ -553,7 +553,7 @@ namespace BrareRia
                 read = data.Read(buf, 0, buf.Length);
                 Marshal.Copy(buf, 0, bufPtr, read);
                 if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)read, read == 0))
-                    throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+                    throw new CryptoException(error, new Win32Exception(Marshal.GetLastWin32Error()));
             }
             while (read > 0);
         }
