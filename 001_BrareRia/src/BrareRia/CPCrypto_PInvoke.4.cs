@@ -27,6 +27,8 @@ namespace BrareRia
 
             var list = new System.Collections.Generic.List<SignInfo>();
             Trace.CorrelationManager.StartLogicalOperation("Проверка подписи");
+            IntPtr handle = IntPtr.Zero;
+            IntPtr hCertStore = IntPtr.Zero;
             try
             {
                 SignInfo info;
@@ -48,7 +50,6 @@ namespace BrareRia
                     if (Attached && sign != null) 
                         sign.SetLength(0);
                     //-----Открываем сообщение и загружаем в него данные------
-                    IntPtr handle;
                     bool noContent = false;
                     if (Attached)
                     {
@@ -241,7 +242,7 @@ namespace BrareRia
                         certs[i] = new X509Certificate(arrCrl);
                     }
 
-                    IntPtr hCertStore = NativeMethods.CertOpenStore(CERT_STORE_PROV_MSG, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, IntPtr.Zero, 0, handle);
+                    hCertStore = NativeMethods.CertOpenStore(CERT_STORE_PROV_MSG, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, IntPtr.Zero, 0, handle);
 
                     iL = 4;
                     if (!NativeMethods.CryptMsgGetParam(handle, 5, 0, ptr3, ref iL))
@@ -342,7 +343,12 @@ namespace BrareRia
                                 certLoaded = false;
                             }
                         }
-                        else info.cert = new X509Certificate(NativeMethods.CertDuplicateCertificateContext(ptrCert));
+                        else
+                        {
+                            // the constructor duplicates the context; the found one is freed
+                            info.cert = new X509Certificate(ptrCert);
+                            NativeMethods.CertFreeCertificateContext(ptrCert);
+                        }
 
 
                         // Отсоединённая подпись без данных не проверяется: подписант только описывается
@@ -411,14 +417,14 @@ namespace BrareRia
 
                         list.Add(info);
                     }
-                    //close handles
-                    NativeMethods.CertCloseStore(hCertStore, 0);
-                    NativeMethods.CryptMsgClose(handle);
                     return list;
                 }
             }
             finally
             {
+                //close handles
+                if (hCertStore != IntPtr.Zero) NativeMethods.CertCloseStore(hCertStore, 0);
+                if (handle != IntPtr.Zero) NativeMethods.CryptMsgClose(handle);
                 Trace.CorrelationManager.StopLogicalOperation();
             }
         }
@@ -608,6 +614,13 @@ namespace BrareRia
                                         throw new NotSupportedException("Неизвестный метод: " + att);
                                 }
                             }
+                            // node-set result without a canonicalization transform is canonicalized by C14N
+                            if (obj2 is XmlDocument)
+                            {
+                                transform = new System.Security.Cryptography.Xml.XmlDsigC14NTransform();
+                                transform.LoadInput(obj2);
+                                obj2 = transform.GetOutput();
+                            }
 
                             InnerXMLMessage = System.Text.Encoding.UTF8.GetString((obj2 as System.IO.MemoryStream).ToArray());
 
@@ -657,6 +670,7 @@ namespace BrareRia
                 {
                     if (info == null)
                         info = new SignInfo(false);
+                    info.Valid = false;
                     info.Error = ex.Message;
                 }
 
