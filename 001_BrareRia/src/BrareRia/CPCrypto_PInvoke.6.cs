@@ -23,6 +23,7 @@ namespace BrareRia
 		public byte[] GetRecipientsData(Stream encrypted)
 		{
 			Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
+			IntPtr hMsg = IntPtr.Zero;
 			try
 			{
 				using ( var mem = new MemoryManager() )
@@ -35,7 +36,7 @@ namespace BrareRia
 					var decode_info = new CMSG_STREAM_INFO() { cbContent = CMSG_INDEFINITE_LENGTH };
 
 					var pDecodeInfo = mem.AllocData(decode_info);
-					var hMsg = NativeMethods.CryptMsgOpenToDecode(
+					hMsg = NativeMethods.CryptMsgOpenToDecode(
 						(uint)(EncodingType.X509_ASN_ENCODING | EncodingType.PKCS_7_ASN_ENCODING), 0, 0,
 						IntPtr.Zero, IntPtr.Zero, pDecodeInfo
 						);
@@ -85,13 +86,12 @@ namespace BrareRia
 
 					if ( Marshal.ReadInt32(buffer) == 0 ) throw new CryptoException("Сообщение зашифровано без получателей!");
 
-					NativeMethods.CryptMsgClose(hMsg);
-
 					return inputContent.ToArray();
 				}
 			}
 			finally
 			{
+				if ( hMsg != IntPtr.Zero ) NativeMethods.CryptMsgClose(hMsg);
 				this.writeStream = null;
 				Trace.CorrelationManager.StopLogicalOperation();
 			}
@@ -109,6 +109,9 @@ namespace BrareRia
 
 			Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
 			IntPtr hMsg = IntPtr.Zero;
+			X509Store store = null, store2 = null;
+			IntPtr pCert = IntPtr.Zero, hKey = IntPtr.Zero, ephemPubKeyDescr = IntPtr.Zero, sessionKeyDescr = IntPtr.Zero, hash = IntPtr.Zero, DecryptedKey = IntPtr.Zero;
+			bool bDestroyKey = false;
 			try
 			{
 				using ( var mem = new MemoryManager() )
@@ -157,12 +160,11 @@ namespace BrareRia
 					if ( nType == 0 ) throw new CryptoException("Сообщение зашифровано без получателей!");
 
 					// поиск сертификата
-					var store = new X509Store(StoreName.My, this.storeLocation);
+					store = new X509Store(StoreName.My, this.storeLocation);
 					store.Open(OpenFlags.ReadOnly);
 
 					// For a current-user location, the machine store is searched second, so a
 					// certificate found in both resolves to the user copy.
-					X509Store store2 = null;
 					if ( storeLocation == StoreLocation.CurrentUser )
 					{
 						store2 = new X509Store(StoreName.My, StoreLocation.LocalMachine);
@@ -219,8 +221,8 @@ namespace BrareRia
 						foreach ( var b in SerialNumberBlob ) recipientSerialNumber = b.ToString("X2") + recipientSerialNumber;
 						SerialNumberBlob = null;
 
-						IntPtr pCert = IntPtr.Zero;
-						bool bDestroyKey = false;
+						pCert = IntPtr.Zero;
+						bDestroyKey = false;
 						// When the preset certificate matches by serial number, its handle is used
 						// directly and only then is the container password applied below.
 						if ( cert != null && string.Compare(cert.SerialNumber, recipientSerialNumber, true) == 0 )
@@ -267,6 +269,8 @@ namespace BrareRia
 						{
 							var err = new Win32Exception(Marshal.GetLastWin32Error());
 							strErrors += string.Format("Не удалось получить закрытый ключ сертификата {0}: {1}\n", recipientSerialNumber, err.Message);
+							if ( !bDestroyKey ) NativeMethods.CertFreeCertificateContext(pCert);
+							pCert = IntPtr.Zero;
 							continue;
 						}
 
@@ -289,7 +293,6 @@ namespace BrareRia
 							}
 						}
 
-						IntPtr hKey;
 						if ( !NativeMethods.CryptGetUserKey(hProv, keySpec, out hKey) )
 							throw new CryptoException("Не удалось!", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -327,7 +330,6 @@ namespace BrareRia
 							pubBlob.AddRange(swap.ToArray());
 
 							// получение ключа с публичным ключом
-							IntPtr ephemPubKeyDescr;
 							if ( !NativeMethods.CryptImportKey(hProv, mem.AllocData(pubBlob.ToArray()), (uint)pubBlob.Count, hKey, 0, out ephemPubKeyDescr) )
 							{
 								throw new CryptoException("Не удалось получить контекст ключа согласования!", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -359,7 +361,6 @@ namespace BrareRia
 							simpleBlob.Add(0x09);
 							simpleBlob.AddRange(encryptedKeyAlg);
 
-							IntPtr sessionKeyDescr;
 							// The key is imported as exportable because it is exported again below
 							// under the password-derived key.
 							if ( !NativeMethods.CryptImportKey(hProv, mem.AllocData(simpleBlob.ToArray()), (uint)simpleBlob.Count, ephemPubKeyDescr, (uint)ImportFlags.CRYPT_EXPORTABLE, out sessionKeyDescr) )
@@ -368,7 +369,6 @@ namespace BrareRia
 							}
 
 							// создание хэша
-							IntPtr hash = IntPtr.Zero;
 							if ( !NativeMethods.CryptCreateHash(hProv, this.HashAlgID, IntPtr.Zero, 0, out hash) )
 							{
 								throw new CryptoException("Не удалось создать хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -386,7 +386,6 @@ namespace BrareRia
 							for ( int cp = 0; cp < passwordArray.Length; cp++ ) passwordArray[cp] = 0;
 
 							// создание ключа из вычисленного хэша
-							IntPtr DecryptedKey = IntPtr.Zero;
 							if ( !NativeMethods.CryptDeriveKey(hProv, this.EncryptAlgID, hash, 1, ref DecryptedKey) )
 							{
 								throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -438,7 +437,17 @@ namespace BrareRia
 			}
 			finally
 			{
-				// The message handle is closed on every path, including when the loop throws.
+				// The keys, the hash, the certificate found in a store (which owns the cached
+				// provider), the stores and the message are released on every path, including
+				// when the loop throws.
+				if ( DecryptedKey != IntPtr.Zero ) NativeMethods.CryptDestroyKey(DecryptedKey);
+				if ( hash != IntPtr.Zero ) NativeMethods.CryptDestroyHash(hash);
+				if ( sessionKeyDescr != IntPtr.Zero ) NativeMethods.CryptDestroyKey(sessionKeyDescr);
+				if ( ephemPubKeyDescr != IntPtr.Zero ) NativeMethods.CryptDestroyKey(ephemPubKeyDescr);
+				if ( hKey != IntPtr.Zero ) NativeMethods.CryptDestroyKey(hKey);
+				if ( pCert != IntPtr.Zero && !bDestroyKey ) NativeMethods.CertFreeCertificateContext(pCert);
+				if ( store2 != null ) store2.Close();
+				if ( store != null ) store.Close();
 				NativeMethods.CryptMsgClose(hMsg);
 				this.writeStream = null;
 				Trace.CorrelationManager.StopLogicalOperation();

@@ -24,6 +24,7 @@ namespace BrareRia
         public IObjectHandle DecryptKey(ISession session, Stream encrypted)
         {
             System.Diagnostics.Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
+            IntPtr hMsg = IntPtr.Zero;
             try
             {
                 using (MemoryManager mm = new MemoryManager())
@@ -44,7 +45,7 @@ namespace BrareRia
                     streamInfo.cbContent = CMSG_INDEFINITE_LENGTH;
                     IntPtr pvArg = mm.AllocData(streamInfo);
 
-                    IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
+                    hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
                     if (hMsg == IntPtr.Zero)
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -195,13 +196,14 @@ namespace BrareRia
                             errors += string.Format("Не удалось расшифровать ключ получателя #{0}\n", i);
                         }
                     }
-                    NativeMethods.CryptMsgClose(hMsg);
                     // Reached only when no recipient could be unwrapped by any token key. The
                     // message lists every recipient and key failure gathered above.
                     throw new CryptoException(errors, new Win32Exception(Marshal.GetLastWin32Error()));
                 }
             } finally
             {
+                // The message is closed on every path, also when a key is returned.
+                if (hMsg != IntPtr.Zero) NativeMethods.CryptMsgClose(hMsg);
                 // Clears the callback target in every case, so a later call never writes into a
                 // stale stream.
                 writeStream = null;
@@ -216,6 +218,7 @@ namespace BrareRia
         public void DecryptWithKey(Stream encrypted, Stream plain, byte[] key, string ExchangePassword)
         {
             System.Diagnostics.Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
+            IntPtr hMsg = IntPtr.Zero, hProv = IntPtr.Zero, hHash = IntPtr.Zero, hSessionKey = IntPtr.Zero, hNotProtectedKey = IntPtr.Zero;
             try
             {
                 using (MemoryManager mm = new MemoryManager())
@@ -233,14 +236,14 @@ namespace BrareRia
                     }
                     catch { }
                     // Output is truncated first, so plain ends up holding only this decryption.
-                    plain.SetLength(0);
+                    if (plain.CanSeek) plain.SetLength(0);
 
                     CMSG_STREAM_INFO streamInfo = new CMSG_STREAM_INFO();
                     streamInfo.pfnStreamOutput = null;
                     streamInfo.cbContent = CMSG_INDEFINITE_LENGTH;
                     IntPtr pvArg = mm.AllocData(streamInfo);
 
-                    IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
+                    hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
                     if (hMsg == IntPtr.Zero)
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -298,11 +301,9 @@ namespace BrareRia
                     if (Marshal.ReadInt32(intData) == 0)
                         throw new CryptoException("Сообщение зашифровано без получателей!");
 
-                    IntPtr hProv = IntPtr.Zero;
                     if (!NativeMethods.CryptAcquireContext(out hProv, null, CryptoProviderName, CryptoProviderType, CRYPT_VERIFYCONTEXT))
                         throw new CryptoException("Не удалось получить контекст криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                    IntPtr hHash = IntPtr.Zero;
                     if (!NativeMethods.CryptCreateHash(hProv, HashAlgID, IntPtr.Zero, 0, out hHash))
                         throw new CryptoException("Не удалось создать хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -318,7 +319,6 @@ namespace BrareRia
                         pbin[i] = 0;
                     }
 
-                    IntPtr hSessionKey = IntPtr.Zero;
                     if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, hHash, 1, ref hSessionKey))
                         throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -337,7 +337,6 @@ namespace BrareRia
                             throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
 
-                    IntPtr hNotProtectedKey = IntPtr.Zero;
                     // The content key blob in key is unwrapped with the password-derived session
                     // key.
                     if (!NativeMethods.CryptImportKey(hProv, mm.AllocData(key), (uint)key.Length, hSessionKey, 0, out hNotProtectedKey))
@@ -404,6 +403,12 @@ namespace BrareRia
                 }
             } finally
             {
+                // Keys and hash go before the provider context they were made in.
+                if (hNotProtectedKey != IntPtr.Zero) NativeMethods.CryptDestroyKey(hNotProtectedKey);
+                if (hSessionKey != IntPtr.Zero) NativeMethods.CryptDestroyKey(hSessionKey);
+                if (hHash != IntPtr.Zero) NativeMethods.CryptDestroyHash(hHash);
+                if (hProv != IntPtr.Zero) NativeMethods.CryptReleaseContext(hProv, 0);
+                if (hMsg != IntPtr.Zero) NativeMethods.CryptMsgClose(hMsg);
                 writeStream = null;
                 System.Diagnostics.Trace.CorrelationManager.StopLogicalOperation();
             }
@@ -416,6 +421,7 @@ namespace BrareRia
         public void DecryptWithKey(ISession session, Stream encrypted, Stream plain, IObjectHandle sessionKey)
         {
             System.Diagnostics.Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
+            IntPtr hMsg = IntPtr.Zero;
             try
             {
                 using (MemoryManager mm = new MemoryManager())
@@ -432,13 +438,13 @@ namespace BrareRia
                             encrypted.Seek(0, SeekOrigin.Begin);
                     }
                     catch { }
-                    plain.SetLength(0);
+                    if (plain.CanSeek) plain.SetLength(0);
                     CMSG_STREAM_INFO streamInfo = new CMSG_STREAM_INFO();
                     streamInfo.pfnStreamOutput = null;
                     streamInfo.cbContent = CMSG_INDEFINITE_LENGTH;
                     IntPtr pvArg = mm.AllocData(streamInfo);
 
-                    IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
+                    hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
                     if (hMsg == IntPtr.Zero)
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -547,6 +553,7 @@ namespace BrareRia
                 }
             } finally
             {
+                if (hMsg != IntPtr.Zero) NativeMethods.CryptMsgClose(hMsg);
                 writeStream = null;
                 System.Diagnostics.Trace.CorrelationManager.StopLogicalOperation();
             }

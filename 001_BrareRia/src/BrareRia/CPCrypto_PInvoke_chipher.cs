@@ -13,6 +13,7 @@ namespace BrareRia
         public void DecryptWithPassword(System.IO.Stream encrypted, System.IO.Stream plain, byte[] key, byte[] IV, string ExchangePassword)
         {
             System.Diagnostics.Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
+            IntPtr hCryptProv = IntPtr.Zero, hHash = IntPtr.Zero, hKeyData = IntPtr.Zero, hKeyEncrypt = IntPtr.Zero;
             try
             {
                 using (MemoryManager mm = new MemoryManager())
@@ -22,18 +23,16 @@ namespace BrareRia
                     try { if (encrypted.CanSeek) encrypted.Seek(0, System.IO.SeekOrigin.Begin); }
                     catch { }
 
-                    // Truncating leaves no bytes from an earlier, longer output in plain. A stream
-                    // that cannot change its length throws here.
-                    plain.SetLength(0);
+                    // Truncating leaves no bytes from an earlier, longer output in plain. A seekable
+                    // stream that cannot change its length throws here.
+                    if (plain.CanSeek) plain.SetLength(0);
 
-                    IntPtr hCryptProv = IntPtr.Zero;
                     // CRYPT_VERIFYCONTEXT opens the provider with no key container, which is
                     // enough here since every key is derived or imported in memory.
                     if (!NativeMethods.CryptAcquireContext(out hCryptProv, null, CryptoProviderName, CryptoProviderType, CRYPT_VERIFYCONTEXT))
                         throw new CryptoException("Не удалось получить контекст криптопровайдера!",
                             new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
 
-                    IntPtr hHash = IntPtr.Zero;
                     if (!NativeMethods.CryptCreateHash(hCryptProv, HashAlgID, IntPtr.Zero, 0, out hHash))
                         throw new CryptoException("Не удалось создать хэш!",
                             new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
@@ -50,7 +49,6 @@ namespace BrareRia
                     // The managed copy of the password is zeroed once it has been hashed.
                     for (int i = 0; i < aPass.Length; i++) aPass[i] = 0;
 
-                    IntPtr hKeyData = IntPtr.Zero;
                     if (!NativeMethods.CryptDeriveKey(hCryptProv, EncryptAlgID, hHash, /*CRYPT_EXPORTABLE*/ 1, ref hKeyData))
                         throw new CryptoException("Не удалось создать сессионный ключ!",
                             new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
@@ -75,7 +73,6 @@ namespace BrareRia
                                 new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
                     }
 
-                    IntPtr hKeyEncrypt = IntPtr.Zero;
                     if (!NativeMethods.CryptImportKey(hCryptProv, mm.AllocData(key,0,-1), (uint)key.Length, hKeyData, 0, out hKeyEncrypt))
                         throw new CryptoException("Не удалось импортировать сессионный ключ!",
                             new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
@@ -118,6 +115,11 @@ namespace BrareRia
             }
             finally
             {
+                // Keys and hash go before the provider context they were made in.
+                if (hKeyEncrypt != IntPtr.Zero) NativeMethods.CryptDestroyKey(hKeyEncrypt);
+                if (hKeyData != IntPtr.Zero) NativeMethods.CryptDestroyKey(hKeyData);
+                if (hHash != IntPtr.Zero) NativeMethods.CryptDestroyHash(hHash);
+                if (hCryptProv != IntPtr.Zero) NativeMethods.CryptReleaseContext(hCryptProv, 0);
                 writeStream = null;
                 System.Diagnostics.Trace.CorrelationManager.StopLogicalOperation();
             }
