@@ -23,6 +23,10 @@ namespace BrareRia.Tests
             Assert.Equal(server.SessionKeyBytes, client.SessionKeyBytes);
             byte[] message = Encoding.UTF8.GetBytes("сообщение");
             Assert.Equal(message, server.Decrypt(client.Encrypt(message)));
+            // The same message encrypted twice gives different bytes, and both decrypt.
+            byte[] again = client.Encrypt(message);
+            Assert.NotEqual(client.Encrypt(message), again);
+            Assert.Equal(message, server.Decrypt(again));
             Assert.True(Server.VerifyCreds("user", "пароль", salt, verifier));
         }
 
@@ -40,6 +44,22 @@ namespace BrareRia.Tests
             Assert.NotEqual(server.SessionKeyBytes, client.SessionKeyBytes);
             Assert.Throws<ArgumentException>(() => server.Verify("user", salt, client.ProofBytes));
             Assert.False(Server.VerifyCreds("user", "другой", salt, verifier));
+        }
+
+        private class ModulusServer : Server
+        {
+            public byte[] TimesN(int k) { return BigIntegerToBytes(Modulus * k); }
+        }
+
+        [Fact]
+        public void ServerRefusesClientKeyThatIsAMultipleOfN()
+        {
+            var server = new ModulusServer();
+            byte[] salt = null;
+            byte[] verifier = server.CreatePasswordVerifier("user", "пароль", ref salt);
+
+            Assert.Throws<ArgumentException>(() => server.Login(server.TimesN(1), verifier));
+            Assert.Throws<ArgumentException>(() => server.Login(server.TimesN(2), verifier));
         }
     }
 }

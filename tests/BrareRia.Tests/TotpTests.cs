@@ -34,6 +34,8 @@ namespace BrareRia.Tests
             Assert.Equal(6, code.Length);
             Assert.True(TOTP.ValidateT(SecretBase32, code));
             Assert.True(TOTP.ValidateT(Secret, TOTP.GenerateT(SecretBase32, 30, 8)));
+            // An unpadded Base32 secret (16 bytes, 26 characters) decodes like its padded form.
+            Assert.True(TOTP.ValidateT("GEZDGNBVGY3TQOJQGEZDGNBVGY", TOTP.GenerateT(Encoding.ASCII.GetBytes("1234567890123456"))));
             string wrong = ((int.Parse(code) + 1) % 1000000).ToString("D6");
             Assert.False(TOTP.ValidateT(Secret, wrong));
             Assert.False(TOTP.ValidateT(Secret, "12345"));

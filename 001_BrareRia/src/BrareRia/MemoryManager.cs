@@ -18,6 +18,11 @@ namespace BrareRia
         /// </summary>
         private List<IntPtr> lToFree = new List<IntPtr>();
 
+        /// <summary>
+        /// Tracked buffers that hold a secure string's plaintext; they are zeroed when freed.
+        /// </summary>
+        private List<IntPtr> lToZero = new List<IntPtr>();
+
         #region Allocation of memory
 
         /// <summary>
@@ -45,9 +50,10 @@ namespace BrareRia
         public IntPtr AllocData(System.Security.SecureString s)
         {
             // The unencrypted copy of the secure string lives in this tracked buffer until it is
-            // freed.
+            // freed, and is zeroed then.
             IntPtr ip = Marshal.SecureStringToGlobalAllocAnsi(s);
             lToFree.Add(ip);
+            lToZero.Add(ip);
             return ip;
         }
 
@@ -138,7 +144,10 @@ namespace BrareRia
             if (lToFree.Contains(ip))
             {
                 lToFree.Remove(ip);
-                Marshal.FreeHGlobal(ip);
+                if (lToZero.Remove(ip))
+                    Marshal.ZeroFreeGlobalAllocAnsi(ip);
+                else
+                    Marshal.FreeHGlobal(ip);
             }
         }
         
@@ -151,7 +160,12 @@ namespace BrareRia
             // After Dispose the list is null, so any further Alloc, AllocData or Free call throws
             // NullReferenceException, and a second Dispose does too.
             foreach (IntPtr ip in lToFree)
-                Marshal.FreeHGlobal(ip);
+            {
+                if (lToZero.Contains(ip))
+                    Marshal.ZeroFreeGlobalAllocAnsi(ip);
+                else
+                    Marshal.FreeHGlobal(ip);
+            }
             lToFree = null;
         }
 

@@ -26,7 +26,7 @@ namespace BrareRia.SRP6
             //Получаем ключ сервера
             PartnerPublicKey = BigIntegerFromBytes(ServerPublicKeyBytes);
 
-            if (PartnerPublicKey == 0) throw new ArgumentException("B == 0", "B");
+            if (PartnerPublicKey % Modulus == 0) throw new ArgumentException("B % N == 0", "B");
 
             BigInteger u = GetByHash(PublicKey, PartnerPublicKey);
 
@@ -112,7 +112,7 @@ namespace BrareRia.SRP6
             //Получаем ключ Клиента
             PartnerPublicKey = BigIntegerFromBytes(ClientPublicKeyBytes);
 
-            if (PartnerPublicKey == 0) throw new ArgumentException("A == 0", "A");
+            if (PartnerPublicKey % Modulus == 0) throw new ArgumentException("A % N == 0", "A");
 
             BigInteger v = BigIntegerFromBytes(VerifierBytes);
 

@@ -23,7 +23,7 @@ namespace BrareRia.Utils
             if (string.IsNullOrEmpty(OTP)) { return false; }
             if (OTP.Length<MinDigits || OTP.Length>MaxDigits) { return false; }
             Int64 T=(UInt32)((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds) / PeriodSeconds;
-            for(int i=deltaMinus;i<deltaPlus;i++)
+            for(int i=deltaMinus;i<=deltaPlus;i++)
             {
                 if(String.Compare(_Generate(secret,T+i,(byte)OTP.Length),OTP,true)==0)
                 {
@@ -142,6 +142,8 @@ namespace BrareRia.Utils
         private static Byte[] Base32Decode(string data)
         {
             List<Byte> Out = new List<Byte>();
+            // An unpadded secret is padded to whole 8-character groups, as the tail below expects.
+            data = data.PadRight((data.Length + 7) / 8 * 8, padding);
             int length = data.Length;
 
             int groups = length-8;
