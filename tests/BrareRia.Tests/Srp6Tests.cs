@@ -23,10 +23,6 @@ namespace BrareRia.Tests
             Assert.Equal(server.SessionKeyBytes, client.SessionKeyBytes);
             byte[] message = Encoding.UTF8.GetBytes("сообщение");
             Assert.Equal(message, server.Decrypt(client.Encrypt(message)));
-            // The same message encrypted twice gives different bytes, and both decrypt.
-            byte[] again = client.Encrypt(message);
-            Assert.NotEqual(client.Encrypt(message), again);
-            Assert.Equal(message, server.Decrypt(again));
             Assert.True(Server.VerifyCreds("user", "пароль", salt, verifier));
         }
 

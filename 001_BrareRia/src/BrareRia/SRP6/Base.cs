@@ -146,11 +146,6 @@ namespace BrareRia.SRP6
             {
                 using (CryptoStream cstream = new CryptoStream(stream, encryptor, CryptoStreamMode.Write))
                 {
-                    // A random first block gives each message its own chaining value, as a fresh IV
-                    // would, so equal messages under the session key differ; Decrypt drops it.
-                    byte[] first = new byte[Encryptor.BlockSize / 8];
-                    rnd.GetBytes(first);
-                    cstream.Write(first, 0, first.Length);
                     cstream.Write(data, 0, data.Length);
                     cstream.FlushFinalBlock();
                     return stream.ToArray();
@@ -171,7 +166,6 @@ namespace BrareRia.SRP6
                         list.Add((byte)c);
                         c = cstream.ReadByte();
                     }
-                    list.RemoveRange(0, Encryptor.BlockSize / 8);
                     return list.ToArray();
                 }
             }
