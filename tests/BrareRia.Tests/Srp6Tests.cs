@@ -41,5 +41,21 @@ namespace BrareRia.Tests
             Assert.Throws<ArgumentException>(() => server.Verify("user", salt, client.ProofBytes));
             Assert.False(Server.VerifyCreds("user", "другой", salt, verifier));
         }
+
+        private class ModulusServer : Server
+        {
+            public byte[] TimesN(int k) { return BigIntegerToBytes(Modulus * k); }
+        }
+
+        [Fact]
+        public void ServerRefusesClientKeyThatIsAMultipleOfN()
+        {
+            var server = new ModulusServer();
+            byte[] salt = null;
+            byte[] verifier = server.CreatePasswordVerifier("user", "пароль", ref salt);
+
+            Assert.Throws<ArgumentException>(() => server.Login(server.TimesN(1), verifier));
+            Assert.Throws<ArgumentException>(() => server.Login(server.TimesN(2), verifier));
+        }
     }
 }
