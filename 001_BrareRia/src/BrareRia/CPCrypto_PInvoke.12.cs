@@ -30,12 +30,21 @@ namespace BrareRia
                 storeMy.Open(OpenFlags.ReadWrite);
                 // The container name is attached to the certificate before Add so that the copy
                 // placed in the store carries the link to its private key container. Any failure
-                // in this method is not reported to the caller.
-                SetCertContainerName(hCryptProv, cert, Container);
-                storeMy.Add(cert);
-                storeMy.Close();
+                // in this method is thrown to the caller as a CryptoException.
+                try
+                {
+                    SetCertContainerName(hCryptProv, cert, Container);
+                    storeMy.Add(cert);
+                }
+                finally
+                {
+                    storeMy.Close();
+                }
             }
-            catch {}
+            catch (Exception ex)
+            {
+                throw new CryptoException("Не удалось добавить сертификат в хранилище!", ex);
+            }
         }
 
         /// <summary>
@@ -135,6 +144,7 @@ namespace BrareRia
                                 throw new CryptoException("Не удалось установить сертификат в контейнер!",
                                     new Win32Exception(Marshal.GetLastWin32Error()));
                             }
+                            NativeMethods.CryptDestroyKey(hKey);
                         }
                         // The exchange key and then the signature key each get the same
                         // certificate bytes, so a container with both pairs has the certificate on
@@ -147,6 +157,7 @@ namespace BrareRia
                                 throw new CryptoException("Не удалось установить сертификат в контейнер!",
                                     new Win32Exception(Marshal.GetLastWin32Error()));
                             }
+                            NativeMethods.CryptDestroyKey(hKey);
                         }
                     }
                 }
@@ -262,39 +273,46 @@ namespace BrareRia
                     new Win32Exception(err));
             }
             byte[] fp = null;
-            using (MemoryManager mm = new MemoryManager())
+            try
             {
-                // CERT_INFO is read through the certificate's native handle. The certificate
-                // object must stay alive while ci and the pointers inside it are in use.
-                CERT_INFO ci = (CERT_INFO)Marshal.PtrToStructure(
-                    ((CERT_CONTEXT)Marshal.PtrToStructure(cert.Handle, typeof(CERT_CONTEXT))).pCertInfo,
-                    typeof(CERT_INFO));
-                IntPtr hLPubKey;
-                if (!NativeMethods.CryptImportPublicKeyInfo(hProv, PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, 
-                    mm.AllocData(ci.SubjectPublicKeyInfo), out hLPubKey))
+                using (MemoryManager mm = new MemoryManager())
                 {
-                    throw new CryptoException("Не удалось получить открытый ключ!",
-                        new Win32Exception(Marshal.GetLastWin32Error()));
-                }
-                uint dwDataLen = 0;
-                // A fingerprint is produced only if the size query succeeds. Otherwise the method
-                // returns null rather than throwing, so callers must handle a null result.
-                if (NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0))
-                {
-                    IntPtr dataPtr = mm.Alloc(dwDataLen);
-                    //может не получиться, если на ключе отсутствует UserProtectedKey
-                    if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                    // CERT_INFO is read through the certificate's native handle. The certificate
+                    // object must stay alive while ci and the pointers inside it are in use.
+                    CERT_INFO ci = (CERT_INFO)Marshal.PtrToStructure(
+                        ((CERT_CONTEXT)Marshal.PtrToStructure(cert.Handle, typeof(CERT_CONTEXT))).pCertInfo,
+                        typeof(CERT_INFO));
+                    IntPtr hLPubKey;
+                    if (!NativeMethods.CryptImportPublicKeyInfo(hProv, PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, 
+                        mm.AllocData(ci.SubjectPublicKeyInfo), out hLPubKey))
                     {
-                        throw new CryptoException("Не удалось получить FP открытого ключа!",
+                        throw new CryptoException("Не удалось получить открытый ключ!",
                             new Win32Exception(Marshal.GetLastWin32Error()));
                     }
-                    fp = new byte[dwDataLen];
-                    Marshal.Copy(dataPtr, (Byte[])fp, 0, (int)dwDataLen);
+                    uint dwDataLen = 0;
+                    // A fingerprint is produced only if the size query succeeds. Otherwise the method
+                    // returns null rather than throwing, so callers must handle a null result.
+                    if (NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0))
+                    {
+                        IntPtr dataPtr = mm.Alloc(dwDataLen);
+                        //может не получиться, если на ключе отсутствует UserProtectedKey
+                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                        {
+                            throw new CryptoException("Не удалось получить FP открытого ключа!",
+                                new Win32Exception(Marshal.GetLastWin32Error()));
+                        }
+                        fp = new byte[dwDataLen];
+                        Marshal.Copy(dataPtr, (Byte[])fp, 0, (int)dwDataLen);
+                    }
+                    NativeMethods.CryptDestroyKey(hLPubKey);
                 }
             }
-            if (hProv != IntPtr.Zero)
+            finally
             {
-                NativeMethods.CryptReleaseContext(hProv, 0);
+                if (hProv != IntPtr.Zero)
+                {
+                    NativeMethods.CryptReleaseContext(hProv, 0);
+                }
             }
             return fp;
         }
@@ -321,44 +339,51 @@ namespace BrareRia
                     new Win32Exception(err));
             }
             byte[] fp = null;
-            using (MemoryManager mm = new MemoryManager())
+            try
             {
-                // The public key info is built by hand from the caller's algorithm OID, parameters
-                // and key bytes. The key is treated as whole bytes, with no unused bits. A null
-                // algParams or pubKey throws before any native call.
-                CERT_PUBLIC_KEY_INFO ci = new CERT_PUBLIC_KEY_INFO();
-                ci.Algorithm.pszObjId = algId;
-                ci.Algorithm.Parameters.cbData = (uint)algParams.Length;
-                ci.Algorithm.Parameters.pbData = mm.AllocData(algParams, 0);
-                ci.PublicKey.cbData = (uint)pubKey.Length;
-                ci.PublicKey.pbData = mm.AllocData(pubKey, 0);
-                ci.PublicKey.cUnusedBits = 0;
-                IntPtr hLPubKey;
-                if (!NativeMethods.CryptImportPublicKeyInfo(hProv, PKCS_7_ASN_ENCODING | X509_ASN_ENCODING,
-                    mm.AllocData(ci), out hLPubKey))
+                using (MemoryManager mm = new MemoryManager())
                 {
-                    throw new CryptoException("Не удалось получить открытый ключ!",
-                        new Win32Exception(Marshal.GetLastWin32Error()));
-                }
-                uint dwDataLen = 0;
-                // This overload also requires a non-zero length. A zero length returns null
-                // instead of an empty array.
-                if ((NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0)) && (dwDataLen > 0))
-                {
-                    IntPtr dataPtr = mm.Alloc(dwDataLen);
-                    //может не получиться, если на ключе отсутствует UserProtectedKey
-                    if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                    // The public key info is built by hand from the caller's algorithm OID, parameters
+                    // and key bytes. The key is treated as whole bytes, with no unused bits. A null
+                    // algParams or pubKey throws before any native call.
+                    CERT_PUBLIC_KEY_INFO ci = new CERT_PUBLIC_KEY_INFO();
+                    ci.Algorithm.pszObjId = algId;
+                    ci.Algorithm.Parameters.cbData = (uint)algParams.Length;
+                    ci.Algorithm.Parameters.pbData = mm.AllocData(algParams, 0);
+                    ci.PublicKey.cbData = (uint)pubKey.Length;
+                    ci.PublicKey.pbData = mm.AllocData(pubKey, 0);
+                    ci.PublicKey.cUnusedBits = 0;
+                    IntPtr hLPubKey;
+                    if (!NativeMethods.CryptImportPublicKeyInfo(hProv, PKCS_7_ASN_ENCODING | X509_ASN_ENCODING,
+                        mm.AllocData(ci), out hLPubKey))
                     {
-                        throw new CryptoException("Не удалось получить FP открытого ключа!",
+                        throw new CryptoException("Не удалось получить открытый ключ!",
                             new Win32Exception(Marshal.GetLastWin32Error()));
                     }
-                    fp = new byte[dwDataLen];
-                    Marshal.Copy(dataPtr, (Byte[])fp, 0, (int)dwDataLen);
+                    uint dwDataLen = 0;
+                    // This overload also requires a non-zero length. A zero length returns null
+                    // instead of an empty array.
+                    if ((NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0)) && (dwDataLen > 0))
+                    {
+                        IntPtr dataPtr = mm.Alloc(dwDataLen);
+                        //может не получиться, если на ключе отсутствует UserProtectedKey
+                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                        {
+                            throw new CryptoException("Не удалось получить FP открытого ключа!",
+                                new Win32Exception(Marshal.GetLastWin32Error()));
+                        }
+                        fp = new byte[dwDataLen];
+                        Marshal.Copy(dataPtr, (Byte[])fp, 0, (int)dwDataLen);
+                    }
+                    NativeMethods.CryptDestroyKey(hLPubKey);
                 }
             }
-            if (hProv != IntPtr.Zero)
+            finally
             {
-                NativeMethods.CryptReleaseContext(hProv, 0);
+                if (hProv != IntPtr.Zero)
+                {
+                    NativeMethods.CryptReleaseContext(hProv, 0);
+                }
             }
             return fp;
         }
@@ -432,149 +457,157 @@ namespace BrareRia
                 throw new CryptoException("Не удалось получить контекст криптопровайдера!",
                     new Win32Exception(err));
             }
-            using (MemoryManager mm = new MemoryManager())
+            try
             {
-                uint dwNameLen = 0;
-                // Flag 1 restarts the enumeration from the first container. Every query that
-                // restarts must use it.
-                uint dwFlag = 1;
-                if (!NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, IntPtr.Zero, ref dwNameLen, dwFlag))
+                using (MemoryManager mm = new MemoryManager())
                 {
-                    int err = Marshal.GetLastWin32Error();
-                    if (err == Win32Error.ERROR_NO_MORE_ITEMS)
+                    uint dwNameLen = 0;
+                    // Flag 1 restarts the enumeration from the first container. Every query that
+                    // restarts must use it.
+                    uint dwFlag = 1;
+                    if (!NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, IntPtr.Zero, ref dwNameLen, dwFlag))
                     {
-                        // No containers at all gives null, the same result as "no match".
-                        return null;
-                    }
-                    throw new CryptoException("Ошибка при получении имен контейнеров!",
-                        new Win32Exception(err));
-                }
-                // One buffer, sized by the length the first enumeration call reported, is reused
-                // for every container name. dwNameLen is passed by reference and rewritten on each
-                // call.
-                IntPtr pName = mm.Alloc(dwNameLen);
-                // The loop ends when the provider stops returning names. A container that was
-                // found but does not match never ends the search early.
-                while (NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, pName, ref dwNameLen, dwFlag))
-                {
-                    // The size query and the first loop call both pass flag 1, so the first call
-                    // inside the loop fetches the first name again. Switching to 2 only after that
-                    // first fetch makes each later call return the next name; moving this line
-                    // above the call would skip the first container.
-                    dwFlag = 2;
-                    string sName = Marshal.PtrToStringAnsi(pName);
-                    Trace.TraceInformation("Found Container: {0}", sName);
-
-                    IntPtr hProv1 = IntPtr.Zero;
-                    uint dwFlags1 = (uint)(CRYPT_FLAGS.CRYPT_SILENT);
-                    if (storeLocation == StoreLocation.LocalMachine)
-                    {
-                        dwFlags1 |= (uint)CRYPT_FLAGS.CRYPT_MACHINE_KEYSET;
-                    }
-                    // Containers that cannot be opened silently are skipped and the search moves
-                    // to the next name. The context is opened without CRYPT_VERIFYCONTEXT because
-                    // the container's own keys and parameters are read.
-                    if (NativeMethods.CryptAcquireContext(out hProv1, sName, CryptoProviderName, CryptoProviderType, dwFlags1))
-                    {
-                        try
+                        int err = Marshal.GetLastWin32Error();
+                        if (err == Win32Error.ERROR_NO_MORE_ITEMS)
                         {
-                            // An input of exactly 8 bytes is taken as a fingerprint and compared
-                            // with the values of provider parameters 211 and 212. Any other length
-                            // is compared with the raw exported public key bytes. A public key
-                            // that happened to be 8 bytes long would therefore be matched against
-                            // fingerprints, not keys.
-                            if (PublicKeyOrFP.Length == 8)
+                            // No containers at all gives null, the same result as "no match".
+                            return null;
+                        }
+                        throw new CryptoException("Ошибка при получении имен контейнеров!",
+                            new Win32Exception(err));
+                    }
+                    // One buffer, sized by the length the first enumeration call reported, is reused
+                    // for every container name. dwNameLen is passed by reference and rewritten on each
+                    // call, so it is reset to the buffer size before the next one.
+                    IntPtr pName = mm.Alloc(dwNameLen);
+                    uint dwBufLen = dwNameLen;
+                    // The loop ends when the provider stops returning names. A container that was
+                    // found but does not match never ends the search early.
+                    while (NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, pName, ref dwNameLen, dwFlag))
+                    {
+                        // The size query and the first loop call both pass flag 1, so the first call
+                        // inside the loop fetches the first name again. Switching to 2 only after that
+                        // first fetch makes each later call return the next name; moving this line
+                        // above the call would skip the first container.
+                        dwFlag = 2;
+                        dwNameLen = dwBufLen;
+                        string sName = Marshal.PtrToStringAnsi(pName);
+                        Trace.TraceInformation("Found Container: {0}", sName);
+
+                        IntPtr hProv1 = IntPtr.Zero;
+                        uint dwFlags1 = (uint)(CRYPT_FLAGS.CRYPT_SILENT);
+                        if (storeLocation == StoreLocation.LocalMachine)
+                        {
+                            dwFlags1 |= (uint)CRYPT_FLAGS.CRYPT_MACHINE_KEYSET;
+                        }
+                        // Containers that cannot be opened silently are skipped and the search moves
+                        // to the next name. The context is opened without CRYPT_VERIFYCONTEXT because
+                        // the container's own keys and parameters are read.
+                        if (NativeMethods.CryptAcquireContext(out hProv1, sName, CryptoProviderName, CryptoProviderType, dwFlags1))
+                        {
+                            try
                             {
-                                //если защищенный ключ -- должен быть отпечаток EXOPID
-                                foreach (uint Type in new uint[] { 211, 212 })
+                                // An input of exactly 8 bytes is taken as a fingerprint and compared
+                                // with the values of provider parameters 211 and 212. Any other length
+                                // is compared with the raw exported public key bytes. A public key
+                                // that happened to be 8 bytes long would therefore be matched against
+                                // fingerprints, not keys.
+                                if (PublicKeyOrFP.Length == 8)
                                 {
-                                    uint dwDataLen = 0;
-                                    if (NativeMethods.CryptGetProvParam(hProv1, Type, IntPtr.Zero, ref dwDataLen, 0))
+                                    //если защищенный ключ -- должен быть отпечаток EXOPID
+                                    foreach (uint Type in new uint[] { 211, 212 })
                                     {
-                                        IntPtr pData = mm.Alloc(dwDataLen);
-                                        if (NativeMethods.CryptGetProvParam(hProv1, Type, pData, ref dwDataLen, 0))
+                                        uint dwDataLen = 0;
+                                        if (NativeMethods.CryptGetProvParam(hProv1, Type, IntPtr.Zero, ref dwDataLen, 0))
                                         {
-                                            Byte[] bKey = new Byte[dwDataLen];
-                                            Marshal.Copy(pData, bKey, 0, (int)dwDataLen);
-
-                                            string id = "";
-                                            // The hex string exists only for the trace output. For
-                                            // example, bytes 0x0A and 0xFF give "0AFF".
-                                            foreach (byte b1 in bKey)
+                                            IntPtr pData = mm.Alloc(dwDataLen);
+                                            if (NativeMethods.CryptGetProvParam(hProv1, Type, pData, ref dwDataLen, 0))
                                             {
-                                                id += b1.ToString("X2");
-                                            }
-                                            Trace.TraceInformation("Type: {0}, PubKeyFP: {1}", Type, id);
+                                                Byte[] bKey = new Byte[dwDataLen];
+                                                Marshal.Copy(pData, bKey, 0, (int)dwDataLen);
 
-                                            if (CompareArrays(PublicKeyOrFP, bKey))
-                                            {
-                                                return sName;
+                                                string id = "";
+                                                // The hex string exists only for the trace output. For
+                                                // example, bytes 0x0A and 0xFF give "0AFF".
+                                                foreach (byte b1 in bKey)
+                                                {
+                                                    id += b1.ToString("X2");
+                                                }
+                                                Trace.TraceInformation("Type: {0}, PubKeyFP: {1}", Type, id);
+
+                                                if (CompareArrays(PublicKeyOrFP, bKey))
+                                                {
+                                                    return sName;
+                                                }
                                             }
                                         }
                                     }
                                 }
-                            }
-                            else
-                            {
-                                //если с USB -- должен быть ключ
-                                foreach (uint Type in new uint[] { AT_KEYEXCHANGE, AT_SIGNATURE })
+                                else
                                 {
-                                    uint dwDataLen = 0;
+                                    //если с USB -- должен быть ключ
+                                    foreach (uint Type in new uint[] { AT_KEYEXCHANGE, AT_SIGNATURE })
+                                    {
+                                        uint dwDataLen = 0;
                                         
-                                    // A key type missing from the container only produces a trace
-                                    // line and the next type is tried.
-                                    if (!NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
-                                        PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, IntPtr.Zero, ref dwDataLen))
-                                    {
-                                        int err = Marshal.GetLastWin32Error();
-                                        Trace.TraceInformation("Type: {0}, Error: {1}", Type,
-                                            new Win32Exception(err).Message);
-                                    }
-                                    else
-                                    {
-                                        IntPtr pPubKeyInfo = mm.Alloc(dwDataLen);
-                                        if (NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
-                                            PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, pPubKeyInfo, ref dwDataLen))
+                                        // A key type missing from the container only produces a trace
+                                        // line and the next type is tried.
+                                        if (!NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
+                                            PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, IntPtr.Zero, ref dwDataLen))
                                         {
-                                            // The exported structure points into the same mm
-                                            // buffer. pbData is valid only while that buffer is
-                                            // alive.
-                                            var PubKey = (CERT_PUBLIC_KEY_INFO)Marshal.PtrToStructure(pPubKeyInfo, typeof(CERT_PUBLIC_KEY_INFO));
-                                            Byte[] bKey = new Byte[PubKey.PublicKey.cbData];
-                                            Marshal.Copy(PubKey.PublicKey.pbData, bKey, 0, (int)PubKey.PublicKey.cbData);
-
-                                            string id = "";
-                                            foreach (byte b1 in bKey)
+                                            int err = Marshal.GetLastWin32Error();
+                                            Trace.TraceInformation("Type: {0}, Error: {1}", Type,
+                                                new Win32Exception(err).Message);
+                                        }
+                                        else
+                                        {
+                                            IntPtr pPubKeyInfo = mm.Alloc(dwDataLen);
+                                            if (NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
+                                                PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, pPubKeyInfo, ref dwDataLen))
                                             {
-                                                id += b1.ToString("X2");
-                                            }
-                                            Trace.TraceInformation("Type: {0}, PubKey: {1}", Type, id);
+                                                // The exported structure points into the same mm
+                                                // buffer. pbData is valid only while that buffer is
+                                                // alive.
+                                                var PubKey = (CERT_PUBLIC_KEY_INFO)Marshal.PtrToStructure(pPubKeyInfo, typeof(CERT_PUBLIC_KEY_INFO));
+                                                Byte[] bKey = new Byte[PubKey.PublicKey.cbData];
+                                                Marshal.Copy(PubKey.PublicKey.pbData, bKey, 0, (int)PubKey.PublicKey.cbData);
 
-                                            // CompareArrays decides the match; the first container
-                                            // whose exchange or signature key matches is returned.
-                                            if (CompareArrays(PublicKeyOrFP, bKey))
-                                            {
-                                                return sName;
+                                                string id = "";
+                                                foreach (byte b1 in bKey)
+                                                {
+                                                    id += b1.ToString("X2");
+                                                }
+                                                Trace.TraceInformation("Type: {0}, PubKey: {1}", Type, id);
+
+                                                // CompareArrays decides the match; the first container
+                                                // whose exchange or signature key matches is returned.
+                                                if (CompareArrays(PublicKeyOrFP, bKey))
+                                                {
+                                                    return sName;
+                                                }
                                             }
                                         }
                                     }
                                 }
                             }
-                        }
-                        catch { }
-                        finally
-                        {
-                            if (hProv1 != IntPtr.Zero)
+                            catch { }
+                            finally
                             {
-                                NativeMethods.CryptReleaseContext(hProv1, 0);
+                                if (hProv1 != IntPtr.Zero)
+                                {
+                                    NativeMethods.CryptReleaseContext(hProv1, 0);
+                                }
                             }
-                        }
-                    } // CryptAcquireContext(out hProv)
-                } // while
+                        } // CryptAcquireContext(out hProv)
+                    } // while
+                }
             }
-            if (hProv != IntPtr.Zero)
+            finally
             {
-                NativeMethods.CryptReleaseContext(hProv, 0);
+                if (hProv != IntPtr.Zero)
+                {
+                    NativeMethods.CryptReleaseContext(hProv, 0);
+                }
             }
             return null;
         }
@@ -598,144 +631,154 @@ namespace BrareRia
                 throw new CryptoException("Не удалось получить контекст криптопровайдера!",
                     new Win32Exception(err));
             }
-            using (MemoryManager mm = new MemoryManager())
+            try
             {
-                CERT_INFO ci = (CERT_INFO)Marshal.PtrToStructure(
-                    ((CERT_CONTEXT)Marshal.PtrToStructure(cert.Handle, typeof(CERT_CONTEXT))).pCertInfo,
-                    typeof(CERT_INFO));
-                IntPtr hLPubKey;
-                if (!NativeMethods.CryptImportPublicKeyInfo(hProv, PKCS_7_ASN_ENCODING | X509_ASN_ENCODING,
-                    mm.AllocData(ci.SubjectPublicKeyInfo), out hLPubKey))
+                using (MemoryManager mm = new MemoryManager())
                 {
-                    throw new CryptoException("Не удалось получить открытый ключ!",
-                        new Win32Exception(Marshal.GetLastWin32Error()));
-                }
-                uint dwDataLen = 0;
-
-                //если защищенный ключ -- должен быть отпечаток EXOPID
-                byte[] fp;
-                // mode stays false when the certificate key yields a fingerprint; then containers
-                // are matched on parameters 211 and 212. If no fingerprint can be read, mode is
-                // true and containers are matched on the raw public key bytes instead.
-                bool mode = false;
-                if (NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0))
-                {
-                    //может не получиться, если на ключе отсутствует UserProtectedKey
-                    IntPtr dataPtr = mm.Alloc(dwDataLen);
-                    // The size query succeeded, so a failure here is treated as an error rather
-                    // than as "no fingerprint".
-                    if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                    CERT_INFO ci = (CERT_INFO)Marshal.PtrToStructure(
+                        ((CERT_CONTEXT)Marshal.PtrToStructure(cert.Handle, typeof(CERT_CONTEXT))).pCertInfo,
+                        typeof(CERT_INFO));
+                    IntPtr hLPubKey;
+                    if (!NativeMethods.CryptImportPublicKeyInfo(hProv, PKCS_7_ASN_ENCODING | X509_ASN_ENCODING,
+                        mm.AllocData(ci.SubjectPublicKeyInfo), out hLPubKey))
                     {
-                        throw new CryptoException("Не удалось получить FP открытого ключа!",
+                        throw new CryptoException("Не удалось получить открытый ключ!",
                             new Win32Exception(Marshal.GetLastWin32Error()));
                     }
-                    fp = new byte[dwDataLen];
-                    Marshal.Copy(dataPtr, fp, 0, (int)dwDataLen);
-                }
-                else
-                {
-                    mode = true;
-                    // Raw public key bytes are copied straight out of the certificate's
-                    // SubjectPublicKeyInfo to serve as the value to match.
-                    fp = new byte[ci.SubjectPublicKeyInfo.PublicKey.cbData];
-                    Marshal.Copy(ci.SubjectPublicKeyInfo.PublicKey.pbData, fp, 0, (int)ci.SubjectPublicKeyInfo.PublicKey.cbData);
-                }
+                    uint dwDataLen = 0;
 
-                uint dwNameLen = 0;
-                uint dwFlag = 1;
-                if (!NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, 
-                    IntPtr.Zero, ref dwNameLen, dwFlag))
-                {
-                    int err = Marshal.GetLastWin32Error();
-                    if (err == Win32Error.ERROR_NO_MORE_ITEMS)
+                    //если защищенный ключ -- должен быть отпечаток EXOPID
+                    byte[] fp;
+                    // mode stays false when the certificate key yields a fingerprint; then containers
+                    // are matched on parameters 211 and 212. If no fingerprint can be read, mode is
+                    // true and containers are matched on the raw public key bytes instead.
+                    bool mode = false;
+                    if (NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0))
                     {
-                        return null;
-                    }
-                    throw new CryptoException("Ошибка при получении имен контейнеров!",
-                        new Win32Exception(err));
-                }
-
-                IntPtr pName = mm.Alloc(dwNameLen);
-                while (NativeMethods.CryptGetProvParam(hProv, 
-                    PP.PP_ENUMCONTAINERS, pName, ref dwNameLen, dwFlag))
-                {
-                    dwFlag = 2;
-                    string sName = Marshal.PtrToStringAnsi(pName);
-
-                    IntPtr hProv1 = IntPtr.Zero;
-                    dwFlags = (uint)(CRYPT_FLAGS.CRYPT_SILENT);
-                    if (storeLocation == StoreLocation.LocalMachine)
-                    {
-                        dwFlags |= (uint)CRYPT_FLAGS.CRYPT_MACHINE_KEYSET;
-                    }
-                    if (NativeMethods.CryptAcquireContext(out hProv1, sName, CryptoProviderName,
-                        CryptoProviderType, dwFlags))
-                    {
-                        try
+                        //может не получиться, если на ключе отсутствует UserProtectedKey
+                        IntPtr dataPtr = mm.Alloc(dwDataLen);
+                        // The size query succeeded, so a failure here is treated as an error rather
+                        // than as "no fingerprint".
+                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
                         {
-                            if (mode)
+                            throw new CryptoException("Не удалось получить FP открытого ключа!",
+                                new Win32Exception(Marshal.GetLastWin32Error()));
+                        }
+                        fp = new byte[dwDataLen];
+                        Marshal.Copy(dataPtr, fp, 0, (int)dwDataLen);
+                    }
+                    else
+                    {
+                        mode = true;
+                        // Raw public key bytes are copied straight out of the certificate's
+                        // SubjectPublicKeyInfo to serve as the value to match.
+                        fp = new byte[ci.SubjectPublicKeyInfo.PublicKey.cbData];
+                        Marshal.Copy(ci.SubjectPublicKeyInfo.PublicKey.pbData, fp, 0, (int)ci.SubjectPublicKeyInfo.PublicKey.cbData);
+                    }
+                    NativeMethods.CryptDestroyKey(hLPubKey);
+
+                    uint dwNameLen = 0;
+                    uint dwFlag = 1;
+                    if (!NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, 
+                        IntPtr.Zero, ref dwNameLen, dwFlag))
+                    {
+                        int err = Marshal.GetLastWin32Error();
+                        if (err == Win32Error.ERROR_NO_MORE_ITEMS)
+                        {
+                            return null;
+                        }
+                        throw new CryptoException("Ошибка при получении имен контейнеров!",
+                            new Win32Exception(err));
+                    }
+
+                    IntPtr pName = mm.Alloc(dwNameLen);
+                    uint dwBufLen = dwNameLen;
+                    while (NativeMethods.CryptGetProvParam(hProv, 
+                        PP.PP_ENUMCONTAINERS, pName, ref dwNameLen, dwFlag))
+                    {
+                        dwFlag = 2;
+                        // dwNameLen came back as this name's length; the next call needs the buffer size.
+                        dwNameLen = dwBufLen;
+                        string sName = Marshal.PtrToStringAnsi(pName);
+
+                        IntPtr hProv1 = IntPtr.Zero;
+                        dwFlags = (uint)(CRYPT_FLAGS.CRYPT_SILENT);
+                        if (storeLocation == StoreLocation.LocalMachine)
+                        {
+                            dwFlags |= (uint)CRYPT_FLAGS.CRYPT_MACHINE_KEYSET;
+                        }
+                        if (NativeMethods.CryptAcquireContext(out hProv1, sName, CryptoProviderName,
+                            CryptoProviderType, dwFlags))
+                        {
+                            try
                             {
-                                // The exchange key is tried before the signature key. A container
-                                // matches if either one equals the certificate key.
-                                foreach (uint Type in new uint[] { AT_KEYEXCHANGE, AT_SIGNATURE })
+                                if (mode)
                                 {
-                                    uint dwInfoLen = 0;
-                                    if (NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
-                                        PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, IntPtr.Zero, ref dwInfoLen))
+                                    // The exchange key is tried before the signature key. A container
+                                    // matches if either one equals the certificate key.
+                                    foreach (uint Type in new uint[] { AT_KEYEXCHANGE, AT_SIGNATURE })
                                     {
-                                        IntPtr pPubKeyInfo = mm.Alloc(dwInfoLen);
+                                        uint dwInfoLen = 0;
                                         if (NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
-                                            PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, pPubKeyInfo, ref dwInfoLen))
+                                            PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, IntPtr.Zero, ref dwInfoLen))
                                         {
-                                            var PubKey = (CERT_PUBLIC_KEY_INFO)Marshal.PtrToStructure(pPubKeyInfo, typeof(CERT_PUBLIC_KEY_INFO));
-                                            Byte[] bKey = new Byte[PubKey.PublicKey.cbData];
-                                            Marshal.Copy(PubKey.PublicKey.pbData, bKey, 0, (int)PubKey.PublicKey.cbData);
-                                            // The first container found wins. If more containers
-                                            // hold the same key, later ones are never checked.
-                                            if (CompareArrays(fp, bKey))
+                                            IntPtr pPubKeyInfo = mm.Alloc(dwInfoLen);
+                                            if (NativeMethods.CryptExportPublicKeyInfo(hProv1, Type,
+                                                PKCS_7_ASN_ENCODING | X509_ASN_ENCODING, pPubKeyInfo, ref dwInfoLen))
                                             {
-                                                return sName;
+                                                var PubKey = (CERT_PUBLIC_KEY_INFO)Marshal.PtrToStructure(pPubKeyInfo, typeof(CERT_PUBLIC_KEY_INFO));
+                                                Byte[] bKey = new Byte[PubKey.PublicKey.cbData];
+                                                Marshal.Copy(PubKey.PublicKey.pbData, bKey, 0, (int)PubKey.PublicKey.cbData);
+                                                // The first container found wins. If more containers
+                                                // hold the same key, later ones are never checked.
+                                                if (CompareArrays(fp, bKey))
+                                                {
+                                                    return sName;
+                                                }
                                             }
                                         }
                                     }
                                 }
-                            }
-                            else
-                            {
-                                // Both parameter types are read, and a match on either one
-                                // identifies the container.
-                                foreach (uint Type in new uint[] { 211, 212 })
+                                else
                                 {
-                                    dwDataLen = 0;
-                                    if (NativeMethods.CryptGetProvParam(hProv1, Type, IntPtr.Zero, ref dwDataLen, 0))
+                                    // Both parameter types are read, and a match on either one
+                                    // identifies the container.
+                                    foreach (uint Type in new uint[] { 211, 212 })
                                     {
-                                        IntPtr dataPtr1 = mm.Alloc(dwDataLen);
-                                        if (NativeMethods.CryptGetProvParam(hProv1, Type, dataPtr1, ref dwDataLen, 0))
+                                        dwDataLen = 0;
+                                        if (NativeMethods.CryptGetProvParam(hProv1, Type, IntPtr.Zero, ref dwDataLen, 0))
                                         {
-                                            byte[] fp1 = new byte[dwDataLen];
-                                            Marshal.Copy(dataPtr1, fp1, 0, (int)dwDataLen);
-                                            if (CompareArrays(fp, fp1))
+                                            IntPtr dataPtr1 = mm.Alloc(dwDataLen);
+                                            if (NativeMethods.CryptGetProvParam(hProv1, Type, dataPtr1, ref dwDataLen, 0))
                                             {
-                                                return sName;
+                                                byte[] fp1 = new byte[dwDataLen];
+                                                Marshal.Copy(dataPtr1, fp1, 0, (int)dwDataLen);
+                                                if (CompareArrays(fp, fp1))
+                                                {
+                                                    return sName;
+                                                }
                                             }
                                         }
                                     }
                                 }
                             }
-                        }
-                        finally
-                        {
-                            if (hProv1 != IntPtr.Zero)
+                            finally
                             {
-                                NativeMethods.CryptReleaseContext(hProv1, 0);
+                                if (hProv1 != IntPtr.Zero)
+                                {
+                                    NativeMethods.CryptReleaseContext(hProv1, 0);
+                                }
                             }
-                        }
-                    } // CryptAcquireContext(out hProv)
-                } // while
+                        } // CryptAcquireContext(out hProv)
+                    } // while
+                }
             }
-            if (hProv != IntPtr.Zero)
+            finally
             {
-                NativeMethods.CryptReleaseContext(hProv, 0);
+                if (hProv != IntPtr.Zero)
+                {
+                    NativeMethods.CryptReleaseContext(hProv, 0);
+                }
             }
             return null;
         }

@@ -50,11 +50,14 @@ namespace BrareRia
                         else throw new CryptoException("Ошибка при получении имен контейнеров!", new Win32Exception(LastWin32Error));
                     }
                     IntPtr ptrData = mem.Alloc(dataLen);
+                    UInt32 bufLen = dataLen;
                     while (NativeMethods.CryptGetProvParam(hProv, NativeMethods.PP_ENUMCONTAINERS, ptrData, ref dataLen, flags))
                     {
                         // After the first successful read, enumeration must continue with
                         // CRYPT_NEXT; keeping CRYPT_FIRST would return the first name forever.
                         flags = NativeMethods.CRYPT_NEXT;
+                        // dataLen came back as this name's length; the next call needs the buffer size.
+                        dataLen = bufLen;
                         var ContainerName = Marshal.PtrToStringAnsi(ptrData);
                         if (GetNames != ContainerNameType.Local)
                         {
@@ -317,29 +320,36 @@ namespace BrareRia
                     throw new CryptoException("Не удалось получить контекст криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
 
-                uint dataSize = 0;
-                IntPtr data = IntPtr.Zero;
-                // This is a two-call pattern: the first call gets the size and the second fills
-                // the buffer. The same flag value must be used in both calls, or the size may not
-                // match.
-                if (!NativeMethods.CryptGetProvParam(hProv, NativeMethods.PP_KEYSET_SEC_DESCR, data, ref dataSize, 0x07))
+                try
                 {
-                    throw new CryptoException("Не удалось получить security descriptor!", new Win32Exception(Marshal.GetLastWin32Error()));
+                    uint dataSize = 0;
+                    IntPtr data = IntPtr.Zero;
+                    // This is a two-call pattern: the first call gets the size and the second fills
+                    // the buffer. The same flag value must be used in both calls, or the size may not
+                    // match.
+                    if (!NativeMethods.CryptGetProvParam(hProv, NativeMethods.PP_KEYSET_SEC_DESCR, data, ref dataSize, 0x07))
+                    {
+                        throw new CryptoException("Не удалось получить security descriptor!", new Win32Exception(Marshal.GetLastWin32Error()));
+                    }
+                    data = mem.Alloc(dataSize);
+                    if (!NativeMethods.CryptGetProvParam(hProv, NativeMethods.PP_KEYSET_SEC_DESCR, data, ref dataSize, 0x07))
+                    {
+                        throw new CryptoException("Не удалось получить security descriptor!", new Win32Exception(Marshal.GetLastWin32Error()));
+                    }
+
+                    byte[] rawData = new byte[dataSize];
+                    Marshal.Copy(data, rawData, 0, rawData.Length);
+
+                    var security = new CryptoKeySecurity();
+                    // Only the access list, owner and group sections are applied from the descriptor.
+                    security.SetSecurityDescriptorBinaryForm(rawData, AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group);
+
+                    return security;
                 }
-                data = mem.Alloc(dataSize);
-                if (!NativeMethods.CryptGetProvParam(hProv, NativeMethods.PP_KEYSET_SEC_DESCR, data, ref dataSize, 0x07))
+                finally
                 {
-                    throw new CryptoException("Не удалось получить security descriptor!", new Win32Exception(Marshal.GetLastWin32Error()));
+                    if (hProv != IntPtr.Zero) NativeMethods.CryptReleaseContext(hProv, 0);
                 }
-
-                byte[] rawData = new byte[dataSize];
-                Marshal.Copy(data, rawData, 0, rawData.Length);
-
-                var security = new CryptoKeySecurity();
-                // Only the access list, owner and group sections are applied from the descriptor.
-                security.SetSecurityDescriptorBinaryForm(rawData, AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group);
-
-                return security;
             }
         }
 
@@ -353,14 +363,21 @@ namespace BrareRia
                     throw new CryptoException("Не удалось получить контекст криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
 
-                // The descriptor is sent in binary form with the same flag value that
-                // GetContainerSecurity reads with.
-                byte[] data = security.GetSecurityDescriptorBinaryForm();
-                IntPtr rawData = mem.AllocData(data);
-
-                if (!NativeMethods.CryptSetProvParam(hProv, NativeMethods.PP_KEYSET_SEC_DESCR, rawData, 0x07))
+                try
                 {
-                    throw new CryptoException("Не удалось установить security descriptor!", new Win32Exception(Marshal.GetLastWin32Error()));
+                    // The descriptor is sent in binary form with the same flag value that
+                    // GetContainerSecurity reads with.
+                    byte[] data = security.GetSecurityDescriptorBinaryForm();
+                    IntPtr rawData = mem.AllocData(data);
+
+                    if (!NativeMethods.CryptSetProvParam(hProv, NativeMethods.PP_KEYSET_SEC_DESCR, rawData, 0x07))
+                    {
+                        throw new CryptoException("Не удалось установить security descriptor!", new Win32Exception(Marshal.GetLastWin32Error()));
+                    }
+                }
+                finally
+                {
+                    if (hProv != IntPtr.Zero) NativeMethods.CryptReleaseContext(hProv, 0);
                 }
             }
         }
@@ -465,7 +482,9 @@ namespace BrareRia
             IntPtr pwd = mem.AllocData(pwdbytes);
             if (!NativeMethods.CryptHashData(pHash, pwd, (uint)pwdbytes.Length, 0))
             {
-                throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
+                int err = Marshal.GetLastWin32Error();
+                NativeMethods.CryptDestroyHash(pHash);
+                throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(err));
             }
             // Only the managed copy of the password bytes is zeroed here.
             for (int i = 0; i < pwdbytes.Length; i++) pwdbytes[i] = 0;
@@ -473,7 +492,9 @@ namespace BrareRia
             IntPtr hKex = IntPtr.Zero;
             if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, pHash, 0x00000001, ref hKex))
             {
-                throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
+                int err = Marshal.GetLastWin32Error();
+                NativeMethods.CryptDestroyHash(pHash);
+                throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(err));
             }
             NativeMethods.CryptDestroyHash(pHash);
 
@@ -562,7 +583,10 @@ namespace BrareRia
                             }
                             var certinfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pv, typeof(CRYPT_KEY_PROV_INFO));
 
-                            cert = new X509Certificate2(NativeMethods.CertDuplicateCertificateContext(cert2));
+                            // The X509Certificate2 constructor keeps its own duplicate of the context,
+                            // so the context the search returned is freed here.
+                            cert = new X509Certificate2(cert2);
+                            NativeMethods.CertFreeCertificateContext(cert2);
                             // The certificate is installed against the container the PFX import
                             // created, taken from the key provider info, not against
                             // ContainerName.
@@ -660,6 +684,7 @@ namespace BrareRia
                                             throw new CryptoException("Не удалось установить сертификат в контейнер!", new Win32Exception(Marshal.GetLastWin32Error()));
                                         }
                                     }
+                                    NativeMethods.CryptDestroyKey(hkeyExc);
                                 }
                                 
                                 //ключ подписи
@@ -686,11 +711,13 @@ namespace BrareRia
                                             throw new CryptoException("Не удалось установить сертификат в контейнер!", new Win32Exception(Marshal.GetLastWin32Error()));
                                         }
                                     }
+                                    NativeMethods.CryptDestroyKey(hkeySign);
                                 }
                                 
 
                             }
                         }
+                        NativeMethods.CryptDestroyKey(hKex);
 
                     }
                     catch
@@ -698,7 +725,9 @@ namespace BrareRia
                         // On any failure the half-built container is deleted, so a retry with the
                         // same name can pass CRYPT_NEWKEYSET. The original exception is rethrown
                         // unchanged.
-                        NativeMethods.CryptAcquireContext(out hProv, ContainerName, CryptoProviderName, CryptoProviderType, NativeMethods.CRYPT_DELETEKEYSET);
+                        NativeMethods.CryptReleaseContext(hProv, 0);
+                        NativeMethods.CryptAcquireContext(out hProv, ContainerName, CryptoProviderName, CryptoProviderType, (Flag & NativeMethods.CRYPT_MACHINE_KEYSET) | NativeMethods.CRYPT_DELETEKEYSET);
+                        hProv = IntPtr.Zero;
                         throw;
                     }
                     finally
