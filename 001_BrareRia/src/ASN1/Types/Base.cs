@@ -148,6 +148,10 @@ namespace ASN1.Types
                 else
                 {
                     iSize = iTemp;
+
+                    // Размер не может превышать остаток данных в потоке
+                    if (iSize > pFile.Length - pFile.Position)
+                        return false;
                 }
             }
             catch
@@ -186,7 +190,7 @@ namespace ASN1.Types
             else
             {
                 int iAdditionalSize = 1;
-                for (int i = 0xFF; i < iSize; i *= 0xFF)
+                for (long i = 0xFF; i < iSize; i = (i << 8) | 0xFF)
                     ++iAdditionalSize;
                 byte iTemp = (byte)(0x80 | iAdditionalSize);
                 aHeader.Add(iTemp);

@@ -65,7 +65,7 @@ namespace ASN1.Types
                 int iUnusedBits = m_aByteValue[0];
                 int iUsedBits   = (m_aByteValue.Count-1)*8 - iUnusedBits;
                 byte[] aBitMask = { 128, 64, 32, 16, 8, 4, 2, 1 };
-                for (byte i = 0; i < iUsedBits; i++ )
+                for (int i = 0; i < iUsedBits; i++ )
                 {
                     if ((m_aByteValue[1+i/8] & aBitMask[i%8]) == 0)
                         sTemp = "0" + sTemp;
@@ -84,7 +84,7 @@ namespace ASN1.Types
                 int iUsedBits = (m_aByteValue.Count - 1) * 8 - iUnusedBits;
                 byte[] aBitMask = { 128, 64, 32, 16, 8, 4, 2, 1 };
                 int iMaxValue = 0, iFoundOne = 0;
-                for (byte i = 0; i < iUsedBits; i++)
+                for (int i = 0; i < iUsedBits; i++)
                 {
                     if ((m_aByteValue[1 + i / 8] & aBitMask[i % 8]) == 0)
                     {

@@ -19,11 +19,6 @@ namespace ASN1.Types
             List<byte> aHeader;
             int iValueSize = m_aByteValue.Count;
 
-            if (m_iTag == 0)
-            {
-                iValueSize = 0x80;
-            }
-
             this.BuildTypeAndSize(m_iType, iValueSize, out aHeader);
 
             m_aRaw.Clear();

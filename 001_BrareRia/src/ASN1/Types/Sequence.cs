@@ -133,13 +133,20 @@ namespace ASN1.Types
                     ++itTagIndex;
 
                     // Вычитываем объект последовательности
-                    iTempLength = pChild.Load(pFile, bAutoConstruct);
+                    iTempLength = pChild.Load(pFile, bAutoConstruct, MaxLevel, MaxSize);
                     if (iTempLength < 0)
                         return iTempLength;
                     iActualSize += iTempLength;
 
                     m_aRaw.AddRange(pChild.m_aRaw);
                 }
+            }
+            // Глубже MaxLevel содержимое не разбираем, но вычитываем целиком
+            else
+            {
+                aTempBuffer = new byte[iSize];
+                pFile.Read(aTempBuffer, 0, aTempBuffer.Length);
+                m_aRaw.AddRange(aTempBuffer);
             }
 
             return iSize + iHeaderLength;

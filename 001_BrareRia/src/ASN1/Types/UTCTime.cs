@@ -18,7 +18,7 @@ namespace ASN1.Types
         public override void OnChangeValue()
         {
             m_aByteValue.Clear();
-            m_aByteValue.AddRange(System.Text.Encoding.ASCII.GetBytes(dtValue.ToUniversalTime().ToString("yyMMddHHmmssZ")));
+            m_aByteValue.AddRange(System.Text.Encoding.ASCII.GetBytes(dtValue.ToUniversalTime().ToString("yyMMddHHmmssZ", System.Globalization.CultureInfo.InvariantCulture)));
 
             System.Collections.Generic.List<byte> aHeader;
             this.BuildTypeAndSize(m_iType, m_aByteValue.Count, out aHeader);
@@ -60,7 +60,10 @@ namespace ASN1.Types
             m_aByteValue.AddRange(aTempBuffer);
 
             string sTemp = System.Text.Encoding.ASCII.GetString(aTempBuffer);
-            dtValue = DateTime.ParseExact(sTemp, "yyMMddHHmmssZ", null).ToLocalTime();
+            // Год из двух цифр: 50..99 -> 19xx, 00..49 -> 20xx (RFC 5280)
+            System.Globalization.CultureInfo pCulture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            pCulture.DateTimeFormat.Calendar.TwoDigitYearMax = 2049;
+            dtValue = DateTime.ParseExact(sTemp, "yyMMddHHmmssZ", pCulture).ToLocalTime();
 
             return iSize + iHeaderLength;
         }
@@ -85,7 +88,7 @@ namespace ASN1.Types
         public override void OnChangeValue()
         {
             m_aByteValue.Clear();
-            m_aByteValue.AddRange(System.Text.Encoding.ASCII.GetBytes(dtValue.ToUniversalTime().ToString("yyyyMMddHHmmssZ")));
+            m_aByteValue.AddRange(System.Text.Encoding.ASCII.GetBytes(dtValue.ToUniversalTime().ToString("yyyyMMddHHmmssZ", System.Globalization.CultureInfo.InvariantCulture)));
 
             System.Collections.Generic.List<byte> aHeader;
             this.BuildTypeAndSize(m_iType, m_aByteValue.Count, out aHeader);
@@ -123,7 +126,7 @@ namespace ASN1.Types
                     m_aByteValue.Add(iTemp);
                 }
             }
-            dtValue = DateTime.ParseExact(sTemp, "yyyyMMddHHmmss.FFFFFFZ", null, System.Globalization.DateTimeStyles.AssumeUniversal);
+            dtValue = DateTime.ParseExact(sTemp, "yyyyMMddHHmmss.FFFFFFZ", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal);
 
             return iSize + iHeaderLength;
         }
