@@ -203,8 +203,10 @@ namespace WindowsFormsApplication1
                         }
                         catch (Exception ex)
                         {
+                            MessageBox.Show((ex.InnerException ?? ex).Message);
                             File.AppendAllText(log, System.DateTime.Now.ToString() + " Ошибка оздания папки " + MaybeDir + " \r\n", Encoding.Default);
                             File.AppendAllText(log, System.DateTime.Now.ToString() + " " + (ex.InnerException ?? ex).Message + "\r\n", Encoding.Default);
+                            ret = true;
                             break;
                         }
 
@@ -225,8 +227,10 @@ namespace WindowsFormsApplication1
                         }
                         catch (Exception ex)
                         {
+                            MessageBox.Show((ex.InnerException ?? ex).Message);
                             File.AppendAllText(log, System.DateTime.Now.ToString() + " Ошибка загрузки файла " + MaybeDir + "\\" + st + " \r\n", Encoding.Default);
                             File.AppendAllText(log, System.DateTime.Now.ToString() + " " + (ex.InnerException ?? ex).Message + "\r\n", Encoding.Default);
+                            ret = true;
                             break;
                         }
                     }
@@ -241,8 +245,10 @@ namespace WindowsFormsApplication1
                         }
                         catch (Exception ex)
                         {
+                            MessageBox.Show((ex.InnerException ?? ex).Message);
                             File.AppendAllText(log, System.DateTime.Now.ToString() + " Ошибка загрузки файла " + MaybeDir + "\\" + st + " \r\n", Encoding.Default);
                             File.AppendAllText(log, System.DateTime.Now.ToString() + " " + (ex.InnerException ?? ex).Message + "\r\n", Encoding.Default);
+                            ret = true;
                             break;
                         }
 
@@ -312,7 +318,7 @@ namespace WindowsFormsApplication1
                         vervs = Convert.ToInt32(stvervs[0].Replace(",", null)); //Проверка являются ли данные в файле числом.
                         File.AppendAllText(log, System.DateTime.Now.ToString() + " Версия получена " + vervs.ToString() + "\r\n", Encoding.Default);
                     }
-                    catch (Exception ex) { MessageBox.Show(Double.Parse(stVersion[0]).ToString(), ex.Message); File.AppendAllText(log, System.DateTime.Now.ToString() + ex.Message + " \r\n", Encoding.Default); }
+                    catch (Exception ex) { MessageBox.Show(stvervs.Length > 0 ? stvervs[0] : "", ex.Message); File.AppendAllText(log, System.DateTime.Now.ToString() + ex.Message + " \r\n", Encoding.Default); }
                 }
 
 
@@ -344,6 +350,11 @@ namespace WindowsFormsApplication1
 
                     //3Загружаем с сервера файлы журнала
                     LoadPo();
+                    if (ret)
+                    {
+                        File.Delete(PathSet + "\\ver.txt");//Без ver.txt следующий запуск установит программу заново
+                        return;//Не все файлы загружены, установка не завершена
+                    }
 
                     button2.Invoke(new MethodInvoker(() => { button2.Enabled = false; }));//Кнопка устанвоки не активна
 
@@ -395,6 +406,7 @@ namespace WindowsFormsApplication1
                         InstKey.SetValue("UninstallString", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\Uninstаll.exe");//Удалить
                         InstKey.SetValue("URLInfoAbout", "http://www.vendor.example/");//Ссылка
                         InstKey.SetValue("Size", "");
+                        InstKey.Close();
                     }
                     catch (Exception ex) { MessageBox.Show(ex.Message); File.AppendAllText(log, System.DateTime.Now.ToString() + " Ошибка добавления в реестр " + " \r\n", Encoding.Default); File.AppendAllText(log, System.DateTime.Now.ToString() + " " + ex.Message + " \r\n", Encoding.Default); }//Ошибка установки
 
@@ -478,6 +490,11 @@ namespace WindowsFormsApplication1
 
                 //Качаем файлы программы
                 LoadPo();
+                if (ret)
+                {
+                    File.Delete(PathPoM + "\\ver.txt");//Без ver.txt следующий запуск установит программу заново
+                    return;//Не все файлы загружены, установка не завершена
+                }
 
 
                 button2.Invoke(new MethodInvoker(() => { button2.Enabled = false; }));//Кнопку устанвоки делаем не активной
@@ -529,6 +546,7 @@ namespace WindowsFormsApplication1
                     InstKey.SetValue("UninstallString", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\Uninstаll.exe");//Что должен делать деинсталятор при запуске
                     InstKey.SetValue("URLInfoAbout", "http://www.vendor.example/");//Ввернутся на сайт компании разработчика
                     InstKey.SetValue("Size", "");
+                    InstKey.Close();
                 }
                 catch (Exception ex) { 
                     MessageBox.Show(ex.Message);

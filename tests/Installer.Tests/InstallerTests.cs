@@ -116,6 +116,29 @@ namespace Installer.Tests
             Assert.False(Directory.Exists(Path.Combine(AppData, "ObnoNia")));
         }
 
+        [Theory]
+        [InlineData("Journal/Journal.txt", false)]
+        [InlineData("TExpress_Podderjka.exe", true)]
+        public void FileMissingOnServer_ShowsErrorNotSuccess_LeavesNoLinkRegistryOrVersion(string missing, bool update)
+        {
+            if (update)
+            {
+                Directory.CreateDirectory(Dir);
+                File.WriteAllText(Path.Combine(Dir, "ver.txt"), "1,0,1\r\nver.txt\r\n");
+            }
+            string file = Path.Combine(Served, missing);
+            File.Move(file, file + ".hidden");
+            try
+            {
+                Assert.True(Run(f => Click(f, "button2"), DialogResult.OK, () => messages.Count > 0 && ReadLog().Contains(" Ошибка загрузки файла ")));
+            }
+            finally { File.Move(file + ".hidden", file); }
+            Assert.NotEqual(Question, Assert.Single(messages));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
+            Assert.False(File.Exists(Link));
+            Assert.False(File.Exists(Path.Combine(Dir, "ver.txt")));//Следующий запуск установит заново
+        }
+
         [Fact]
         public void Cancel_ClosesWindow()
         {
