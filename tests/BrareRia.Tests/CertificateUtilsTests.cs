@@ -134,7 +134,9 @@ namespace BrareRia.Tests
                 .Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
 
             RSAParameters priv = CPCrypto_Base.DecodeRSAPrivateKey(keys.Read("key.der"));
-            Assert.Equal(ints.Skip(1), new[] { priv.Modulus, priv.Exponent, priv.D, priv.P, priv.Q, priv.DP, priv.DQ, priv.InverseQ }.Select(Hex));
+            // RSA-1024: D as long as the modulus (128 bytes), the CRT values 64 bytes.
+            Assert.Equal(ints.Skip(1).Select((h, i) => i == 1 ? h : h.PadLeft(i == 0 || i == 2 ? 256 : 128, '0')),
+                new[] { priv.Modulus, priv.Exponent, priv.D, priv.P, priv.Q, priv.DP, priv.DQ, priv.InverseQ }.Select(Hex));
 
             RSAParameters pub = CPCrypto_Base.DecodeRSAPublicKey(keys.Read("pub.der"));
             Assert.Equal(ints[1], Hex(pub.Modulus));
@@ -142,6 +144,26 @@ namespace BrareRia.Tests
 
             Assert.Throws<Exception>(() => CPCrypto_Base.DecodeRSAPrivateKey(keys.Read("pub.der")));
         }
+
+        [Fact]
+        public void DecodeRSAPrivateKeyPadsValuesToTheModulusSizes()
+        {
+            // openssl genrsa 512: D has a zero top byte, so its DER value is 63 bytes long.
+            byte[] key = Enumerable.Range(0, ShortDKey.Length / 2).Select(i => Convert.ToByte(ShortDKey.Substring(i * 2, 2), 16)).ToArray();
+
+            RSAParameters priv = CPCrypto_Base.DecodeRSAPrivateKey(key);
+
+            Assert.Equal(64, priv.Modulus.Length);
+            Assert.Equal("00CF83874047CE72", Hex(priv.D).Substring(0, 16));
+            Assert.Equal(new[] { 64, 32, 32, 32, 32, 32 }, new[] { priv.D, priv.P, priv.Q, priv.DP, priv.DQ, priv.InverseQ }.Select(b => b.Length));
+        }
+
+        private const string ShortDKey =
+            "3082013b020100024100ac7b4b70e14b692726c5a1810c281d7964b7b2211660879291f4eda781b4f9abe579631a0a0ed3684ecf115db2994474be8b7d41c699be01ee5276f7a7d0404f" +
+            "0203010001024000cf83874047ce72b4a7f11e5e24421f33edf91456ba956886ef13bed9c933f32ce251644ccea00ef5da69dbe4583d20465b0512dfdfad2346d80e9583e5d001" +
+            "022100df82f59f065a425e0df5427eaa260677a0572676545ec099db332f23bf33ce4f022100c58d789a6efcfd6fbab8ccf4796165753cb679caa8a136cbd481d57b6781ee01" +
+            "022040603bd67dc1e973a5998a79691062b479de2019dcdb1da632d85f2f7096bf49022100a3efb76268b216da4e182734c53976c9683d812a14efdb9a205a31bf3b710e01" +
+            "02210097fd5bdb45384df44933b6e99ee09ad2cd5b43c2eb0633230ddb4aa954f719fe";
 
         [Fact]
         public void GetOIDsFromEncodedStringListsTheSequenceOids()

@@ -1023,9 +1023,10 @@ namespace BrareRia
             I = Seq.m_aChilds[1] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 1!");
-            // Integer bytes are copied as they are stored in the node, with no trimming or padding
-            // to a common length.
+            // The node holds the integer without leading zero bytes. RSAParameters needs D as long
+            // as the modulus and the five CRT values half as long, so those are padded back.
             myRSAParams.Modulus = I.m_aByteValue.ToArray();
+            int n = myRSAParams.Modulus.Length, h = (n + 1) / 2;
             I = Seq.m_aChilds[2] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 2!");
@@ -1033,29 +1034,38 @@ namespace BrareRia
             I = Seq.m_aChilds[3] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 3!");
-            myRSAParams.D = I.m_aByteValue.ToArray();
+            myRSAParams.D = PadRSAValue(I, n);
             I = Seq.m_aChilds[4] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 4!");
-            myRSAParams.P = I.m_aByteValue.ToArray();
+            myRSAParams.P = PadRSAValue(I, h);
             I = Seq.m_aChilds[5] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 5!");
-            myRSAParams.Q = I.m_aByteValue.ToArray();
+            myRSAParams.Q = PadRSAValue(I, h);
             I = Seq.m_aChilds[6] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 6!");
-            myRSAParams.DP = I.m_aByteValue.ToArray();
+            myRSAParams.DP = PadRSAValue(I, h);
             I = Seq.m_aChilds[7] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 7!");
-            myRSAParams.DQ = I.m_aByteValue.ToArray();
+            myRSAParams.DQ = PadRSAValue(I, h);
             I = Seq.m_aChilds[8] as ASN1.Types.Integer;
             if (I == null)
                 throw new Exception("Неверный тип элемента 8!");
-            myRSAParams.InverseQ = I.m_aByteValue.ToArray();
+            myRSAParams.InverseQ = PadRSAValue(I, h);
 
             return myRSAParams;
+        }
+        /// <summary>
+        /// The integer's bytes with zero bytes in front up to length.
+        /// </summary>
+        static byte[] PadRSAValue(ASN1.Types.Integer I, int length)
+        {
+            byte[] res = new byte[Math.Max(length, I.m_aByteValue.Count)];
+            I.m_aByteValue.CopyTo(res, res.Length - I.m_aByteValue.Count);
+            return res;
         }
         /// <summary>
         /// Декодировать массив байт открытого ключа SubjectPublicKeyInfo.SubjectPublicKey

@@ -60,8 +60,8 @@ namespace BrareRia
 
             /// <summary>
             /// Type 1 values are parsed as ASN.1, and a parse error leaves null. Types 12 and 13
-            /// are decoded as UTF-16 and UTF-8 text. Any other type is shown as spaced hex bytes,
-            /// for example "0A 1B ".
+            /// are read as UTF-16 text, which is what CryptDecodeObject gives for both. Any other
+            /// type is shown as spaced hex bytes, for example "0A 1B ".
             /// </summary>
             public override string ToString()
             {
@@ -91,7 +91,7 @@ namespace BrareRia
                     case 13:
                         b = new byte[Value.cbData];
                         Marshal.Copy(Value.pbData, b, 0, (int)Value.cbData);
-                        value = Encoding.UTF8.GetString(b);
+                        value = Encoding.Unicode.GetString(b);
                         break;
                     default:
                         b = new byte[Value.cbData];

@@ -118,10 +118,10 @@ namespace BrareRia
                                     Value = Encoding.Unicode.GetString(bytes);
                                     Data = Value;
                                     break;
-                                case 13: // CERT_RDN_UTF8_STRING
+                                case 13: // CERT_RDN_UTF8_STRING, decoded to UTF-16 like type 12
                                     bytes = new byte[nameValue.Value.cbData];
                                     Marshal.Copy(nameValue.Value.pbData, bytes, 0, (int)nameValue.Value.cbData);
-                                    Value = Encoding.UTF8.GetString(bytes);
+                                    Value = Encoding.Unicode.GetString(bytes);
                                     Data = Value;
                                     break;
                             }
@@ -296,14 +296,17 @@ namespace BrareRia
                         {
                             ASN = ASN.m_aChilds[0];
                         }
-                        var hashAlg = ASN.m_aChilds[0].m_aChilds[0].GetPrintableValue();
-                        var hashVal = ASN.m_aChilds[1].GetPrintableValue().Replace("&#x", "").Replace(";", " ").Trim();
+                        // hashAlgorithm DEFAULT id-sha256 is left out of the DER, so the hash is
+                        // then the first element.
+                        int h = ASN.m_aChilds[0] is ASN1.Types.Sequence ? 1 : 0;
+                        var hashAlg = h == 1 ? ASN.m_aChilds[0].m_aChilds[0].GetPrintableValue() : "2.16.840.1.101.3.4.2.1";
+                        var hashVal = ASN.m_aChilds[h].GetPrintableValue().Replace("&#x", "").Replace(";", " ").Trim();
 
-                        // The issuer and serial form an optional third element. Without it, Value
-                        // stays empty even though the hash was parsed.
-                        if (ASN.m_aChilds.Count > 2)
+                        // The issuer and serial form an optional element after the hash. Without
+                        // it, Value stays empty even though the hash was parsed.
+                        if (ASN.m_aChilds.Count > h + 1)
                         {
-                            var issuerAndSN = ASN.m_aChilds[2].m_aChilds[0];
+                            var issuerAndSN = ASN.m_aChilds[h + 1].m_aChilds[0];
                             while (issuerAndSN.m_aChilds.Count == 1)
                             {
                                 issuerAndSN = issuerAndSN.m_aChilds[0];
@@ -318,7 +321,7 @@ namespace BrareRia
                                 sIssuer += rdn.m_aChilds[0].m_aChilds[0].GetPrintableValue() + "=";
                                 sIssuer += Encoding.UTF8.GetString(rdn.m_aChilds[0].m_aChilds[1].m_aByteValue.ToArray());
                             }
-                            string numSN = ASN.m_aChilds[2].m_aChilds[1].GetPrintableValue().ToUpper();
+                            string numSN = ASN.m_aChilds[h + 1].m_aChilds[1].GetPrintableValue().ToUpper();
                             Value = string.Format("Сертификат № {0}, выданный {1}, значение хеш {2} по алгоритму {3}", numSN, sIssuer, hashVal, hashAlg);
                         }
                     }

@@ -405,11 +405,17 @@ namespace BrareRia
 
       protected override void HashCore(byte[] array, int ibStart, int cbSize)
       {
-        // Only the cbSize bytes from ibStart are copied to native memory; mm frees them when the
-        // instance is disposed.
+        // Only the cbSize bytes from ibStart are copied to native memory, and freed once hashed.
         IntPtr hData = mm.AllocData(array, ibStart, cbSize);
-        if (!NativeMethods.CryptHashData(hHash, hData, (uint)cbSize, 0))
-          throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
+        try
+        {
+          if (!NativeMethods.CryptHashData(hHash, hData, (uint)cbSize, 0))
+            throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
+        }
+        finally
+        {
+          mm.Free(hData);
+        }
       }
 
       protected override byte[] HashFinal()
@@ -420,11 +426,18 @@ namespace BrareRia
         if (!NativeMethods.CryptGetHashParam(hHash, HP_HASHVAL, IntPtr.Zero, ref cbHash, 0))
           throw new CryptoException("Не удалось получить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
         var hHsh = mm.Alloc(cbHash, false);
-        if (!NativeMethods.CryptGetHashParam(hHash, HP_HASHVAL, hHsh, ref cbHash, 0))
-          throw new CryptoException("Не удалось получить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-        byte[] hsh = new byte[cbHash];
-        Marshal.Copy(hHsh, hsh, 0, hsh.Length);
-        return hsh;
+        try
+        {
+          if (!NativeMethods.CryptGetHashParam(hHash, HP_HASHVAL, hHsh, ref cbHash, 0))
+            throw new CryptoException("Не удалось получить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
+          byte[] hsh = new byte[cbHash];
+          Marshal.Copy(hHsh, hsh, 0, hsh.Length);
+          return hsh;
+        }
+        finally
+        {
+          mm.Free(hHsh);
+        }
       }
     }
 #endregion

@@ -331,10 +331,11 @@ namespace BrareRia
             public uint Algid;
             public CRYPTOAPI_BLOB ExtraInfo;
             /// <summary>
-            /// These two carry no MarshalAs attribute, so they use the default string marshaling
-            /// instead of the explicit wide form of pwszName.
+            /// Wide strings, like pwszName.
             /// </summary>
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string pwszCNGAlgid;
+            [MarshalAs(UnmanagedType.LPWStr)]
             public string pwszCNGExtraAlgid;
         }
 

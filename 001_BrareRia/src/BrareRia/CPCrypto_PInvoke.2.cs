@@ -338,7 +338,7 @@ namespace BrareRia {
                             case "U":
                                 encobj = Encoding.Unicode; encType = X509_UNICODE_ANY_STRING; valType = CERT_RDN_UNICODE_STRING; break;
                             case "UTF8":
-                                encobj = Encoding.UTF8; encType = X509_UNICODE_ANY_STRING; valType = CERT_RDN_UTF8_STRING; break;
+                                encobj = Encoding.Unicode; encType = X509_UNICODE_ANY_STRING; valType = CERT_RDN_UTF8_STRING; break;
                         }
                     }
                     byte[] vala = encobj.GetBytes(val);

@@ -154,34 +154,41 @@ namespace BrareRia
                     var hMsg = NativeMethods.CryptMsgOpenToEncode(NativeMethods.MY_ENCODING_TYPE, 4u, NativeMethods.CMSG_HASHED, hashInfoPtr, null, IntPtr.Zero);
                     if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при создании подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                    //scan file
-                    int toRead;
-                    // The loop always makes one last CryptMsgUpdate with zero bytes and fFinal
-                    // true. That call closes the message, and an empty file produces only this
-                    // final call.
-                    do
+                    try
                     {
-                        toRead = file.Read(buf, 0, buf.Length);
-                        Marshal.Copy(buf, 0, bufPtr, toRead);
+                        //scan file
+                        int toRead;
+                        // The loop always makes one last CryptMsgUpdate with zero bytes and fFinal
+                        // true. That call closes the message, and an empty file produces only this
+                        // final call.
+                        do
+                        {
+                            toRead = file.Read(buf, 0, buf.Length);
+                            Marshal.Copy(buf, 0, bufPtr, toRead);
 
-                        if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)toRead, toRead == 0))
+                            if (!NativeMethods.CryptMsgUpdate(hMsg, bufPtr, (uint)toRead, toRead == 0))
+                                throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+                        }
+                        while (toRead > 0);
+
+                        uint datasize = 0;
+                        if (!NativeMethods.CryptMsgGetParam(hMsg, NativeMethods.CMSG_CONTENT_PARAM, 0, IntPtr.Zero, ref datasize))
                             throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+                        var dataptr = memory.Alloc(datasize, false);
+                        if (!NativeMethods.CryptMsgGetParam(hMsg, NativeMethods.CMSG_CONTENT_PARAM, 0, dataptr, ref datasize))
+                            throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
+
+                        // This truncates again and drops anything the streaming callback wrote, so the
+                        // stream holds only the content bytes.
+                        hash.SetLength(0);
+                        for (var i = 0; i < datasize; i++)
+                        {
+                            hash.WriteByte(Marshal.ReadByte(dataptr, i));
+                        }
                     }
-                    while (toRead > 0);
-
-                    uint datasize = 0;
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, NativeMethods.CMSG_CONTENT_PARAM, 0, IntPtr.Zero, ref datasize))
-                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                    var dataptr = memory.Alloc(datasize, false);
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, NativeMethods.CMSG_CONTENT_PARAM, 0, dataptr, ref datasize))
-                        throw new CryptoException("Ошибка при вычислении подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-
-                    // This truncates again and drops anything the streaming callback wrote, so the
-                    // stream holds only the content bytes.
-                    hash.SetLength(0);
-                    for (var i = 0; i < datasize; i++)
+                    finally
                     {
-                        hash.WriteByte(Marshal.ReadByte(dataptr, i));
+                        NativeMethods.CryptMsgClose(hMsg);
                     }
                 }
             }

@@ -39,6 +39,7 @@ namespace BrareRia
 
 				IntPtr hProv = IntPtr.Zero;
 				bool CallerFreeProv = true;
+				uint KeySpec = 0;
 				if (!string.IsNullOrEmpty(SelfContainerName))
 				{
 					uint Flags = 0;
@@ -51,7 +52,6 @@ namespace BrareRia
 				}
 				else if (cert != null)
 				{
-					uint KeySpec = 0;
 					uint Flags = 5; // CRYPT_ACQUIRE_CACHE_FLAG | CRYPT_ACQUIRE_COMPARE_KEY_FLAG
 					if (Silent)
 						Flags |= 0x40; // CRYPT_ACQUIRE_SILENT_FLAG
@@ -369,6 +369,11 @@ namespace BrareRia
 						if (Ext.pszObjId == _OID.szOID_SUBJECT_KEY_IDENTIFIER)
 						{
 							CAKI2.KeyId = Ext.Value;
+							if (Ext.Value.cbData > 2)
+							{
+								CAKI2.KeyId.cbData = Ext.Value.cbData - 2;
+								CAKI2.KeyId.pbData = new IntPtr(Ext.Value.pbData.ToInt64() + 2);
+							}
 						}
 					}
 				}
@@ -428,15 +433,15 @@ namespace BrareRia
 					IntPtr SignatureAlgP = mgr.AllocData(SignatureAlg);
 					uint SignedCertSize = 0;
 					SignedCertSize = 0;
-					// AT_KEYEXCHANGE
-					if (!NativeMethods.CryptSignAndEncodeCertificate(hProv, 1u, _DefaultEncodingType,
+					// AT_KEYEXCHANGE or AT_SIGNATURE, as CryptAcquireCertificatePrivateKey gave it
+					if (!NativeMethods.CryptSignAndEncodeCertificate(hProv, KeySpec, _DefaultEncodingType,
 						X509_CERT_TO_BE_SIGNED, INFO_TEXT, SignatureAlgP, IntPtr.Zero, IntPtr.Zero, ref SignedCertSize))
 					{
 						throw new CryptoException("Ошибка при создании сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
 					}
 
 					IntPtr SignedCertificate = mgr.Alloc(SignedCertSize);
-					if (!NativeMethods.CryptSignAndEncodeCertificate(hProv, 1u, _DefaultEncodingType, 
+					if (!NativeMethods.CryptSignAndEncodeCertificate(hProv, KeySpec, _DefaultEncodingType, 
 						X509_CERT_TO_BE_SIGNED, INFO_TEXT, SignatureAlgP, IntPtr.Zero, SignedCertificate, ref SignedCertSize))
 					{
 						throw new CryptoException("Ошибка при создании сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
