@@ -137,6 +137,8 @@ namespace BrareRia
                     CACertificate = certificate;
                 }
             }
+            // The chain's native context is released; CACertificate keeps its own copy.
+            chain.Reset();
 
             CRLUpdateResult result = new CRLUpdateResult
             {

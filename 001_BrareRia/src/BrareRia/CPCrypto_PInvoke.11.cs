@@ -591,6 +591,7 @@ namespace BrareRia
                 {
                     keyProvInfo.dwKeySpec = 0;
                 }
+                if (keyhandle != IntPtr.Zero) NativeMethods.CryptDestroyKey(keyhandle);
 
                 return keyProvInfo;
 			}

@@ -284,6 +284,8 @@ namespace BrareRia
           // itself, then in the current user's and then the local machine's AddressBook store. The
           // first match wins.
           var pCertContext = NativeMethods.CertFindCertificateInStore(store, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, 0x100000u, pData, IntPtr.Zero);
+          // A found context stays valid after its store is closed.
+          NativeMethods.CertCloseStore(store, 0);
           if (pCertContext == IntPtr.Zero)
           {
             var hAddrBook = new X509Store(StoreName.AddressBook, StoreLocation.CurrentUser);
@@ -313,6 +315,8 @@ namespace BrareRia
           // using the signer certificate's CERT_INFO. A failure does not throw; it is recorded in
           // signInfo with the Win32 error code and message.
           bool bError = !NativeMethods.CryptMsgVerifyCountersignatureEncoded(IntPtr.Zero, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, caBlobSign.pbData, caBlobSign.cbData, caBlob.pbData, caBlob.cbData, certContext.pCertInfo);
+          // signInfo.cert holds its own copy of the context; the found one is freed.
+          NativeMethods.CertFreeCertificateContext(pCertContext);
           if (bError)
           {
             signInfo.Valid = false;

@@ -426,6 +426,8 @@ namespace BrareRia
 					{
 						CertRaw[i] = Marshal.ReadByte(CertContext.pbCertEncoded, i);
 					}
+					NativeMethods.CertFreeCertificateContext(Certr);
+					NativeMethods.CryptReleaseContext(hProv, 0);
 					return CertRaw;
 				}
 				else
