@@ -353,11 +353,6 @@ namespace BrareRia
 						if (b.pszObjId == _OID.szOID_SUBJECT_KEY_IDENTIFIER)
 						{
 							CAKI2.KeyId = b.Value;
-							if (b.Value.cbData > 2)
-							{
-								CAKI2.KeyId.cbData = b.Value.cbData - 2;
-								CAKI2.KeyId.pbData = new IntPtr(b.Value.pbData.ToInt64() + 2);
-							}
 						}
 					}
 				}
@@ -369,13 +364,14 @@ namespace BrareRia
 						if (Ext.pszObjId == _OID.szOID_SUBJECT_KEY_IDENTIFIER)
 						{
 							CAKI2.KeyId = Ext.Value;
-							if (Ext.Value.cbData > 2)
-							{
-								CAKI2.KeyId.cbData = Ext.Value.cbData - 2;
-								CAKI2.KeyId.pbData = new IntPtr(Ext.Value.pbData.ToInt64() + 2);
-							}
 						}
 					}
+				}
+				// The extension value is a DER OCTET STRING; its 2-byte header is dropped.
+				if (CAKI2.KeyId.cbData > 2)
+				{
+					CAKI2.KeyId.cbData -= 2;
+					CAKI2.KeyId.pbData = new IntPtr(CAKI2.KeyId.pbData.ToInt64() + 2);
 				}
 				IntPtr AKII2 = mgr.AllocData(CAKI2);
 				var Ext1 = new CERT_EXTENSION() { pszObjId = _OID.szOID_AUTHORITY_KEY_IDENTIFIER2 };
