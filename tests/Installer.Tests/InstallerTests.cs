@@ -1,4 +1,4 @@
-// Тесты установщика (002_WindowsFormsApplication1): окно запускается как в программе (Program.Main),
+// Тесты установщика (WindowsFormsApplication1): окно запускается как в программе (Program.Main),
 // сервер обновлений - заглушка из stubs/update-server на 127.0.0.1, установщик идет к ней через http_proxy.
 // Запускать под Xvfb, с HOME во временной папке и MONO_IOMAP=all:
 //   xvfb-run -a dotnet test tests/Installer.Tests/Installer.Tests.csproj -e HOME="$(mktemp -d)" -e MONO_IOMAP=all
