@@ -68,14 +68,14 @@ namespace WindowsFormsApplication1
 
                         file.CopyTo(temppath, false);//Делаем копию в папку
 
-                        progressBar1.Invoke(new MethodInvoker(() => { progressBar1.Value = progressBar1.Value + 6; }));//Шкала прогресса
+                        progressBar.Invoke(new MethodInvoker(() => { progressBar.Value = progressBar.Value + 6; }));//Шкала прогресса
                     }
                     else
                     {
                         File.Delete(temppath);//Если файл уже есть удаляем его
                         file.CopyTo(temppath, false);//Делаем копию в папку
 
-                        progressBar1.Invoke(new MethodInvoker(() => { progressBar1.Value = progressBar1.Value + 6; }));//Шкала прогресса
+                        progressBar.Invoke(new MethodInvoker(() => { progressBar.Value = progressBar.Value + 6; }));//Шкала прогресса
                     }
                 }
 
@@ -101,7 +101,7 @@ namespace WindowsFormsApplication1
                 }
         }
 
-        private void button1_Click_1(object sender, EventArgs e)//Кнопка отмены
+        private void buttonCancel_Click(object sender, EventArgs e)//Кнопка отмены
         {
             Close();
         }
@@ -119,7 +119,7 @@ namespace WindowsFormsApplication1
                 File.AppendAllText(log, System.DateTime.Now.ToString() + " Скачивание файла установки " + " \r\n", Encoding.Default);
                 WebClient webClient = new WebClient();// Определени метода вэб загрузки
 
-                Uri yandex = new Uri("http://www.vendor.example/upload/pomoshnik/Resources/ver.txt"); //Определение страницы куда коннектиться
+                Uri uri = new Uri("http://www.vendor.example/upload/pomoshnik/Resources/ver.txt"); //Определение страницы куда коннектиться
                 IWebProxy proxy = WebRequest.GetSystemWebProxy(); //Определение системного прокси.
                 webClient.Proxy = proxy;// Указание что будет использован системный прокси.
 
@@ -131,7 +131,7 @@ namespace WindowsFormsApplication1
 
                 webClient.UseDefaultCredentials = true;
 
-                webClient.DownloadFile(yandex, TempPath + "/ver.txt");//Загрузка файла
+                webClient.DownloadFile(uri, TempPath + "/ver.txt");//Загрузка файла
 
                 File.AppendAllText(log, System.DateTime.Now.ToString() + " Файла установки успешно загружен " + " \r\n", Encoding.Default);
 
@@ -157,8 +157,6 @@ namespace WindowsFormsApplication1
             int perv = 0;
             //Создание метода вэб нагрузки
             WebClient webClient = new WebClient();
-            //Задание адреса для загрузки
-            Uri yandex = new Uri("http://www.vendor.example/upload/pomoshnik/Resources/");//Создание адреса для скачивания
 
             //Указание авторизации в вэб прокси сервере
 
@@ -171,7 +169,7 @@ namespace WindowsFormsApplication1
             string MaybeDir = "";
 
             string FromPath = "http://www.vendor.example/upload/pomoshnik/Resources/";
-            string ToPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\"; ;
+            string ToPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\";
             string BasePath = Path.GetFullPath(ToPath);//Папка установки, за пределы которой файлы не пишутся
 
 
@@ -219,7 +217,7 @@ namespace WindowsFormsApplication1
                         File.AppendAllText(log, System.DateTime.Now.ToString() + " Скачивание файла: " + MaybeDir + "\\" + st + " \r\n", Encoding.Default);
 
                         //Перед каждой загрузкой файла информирование в окошке результата установки
-                        label2.Invoke(new MethodInvoker(() => { label2.Text = "Загрузка файла: " + MaybeDir + "\\" + st; label2.Refresh(); }));
+                        labelStatus.Invoke(new MethodInvoker(() => { labelStatus.Text = "Загрузка файла: " + MaybeDir + "\\" + st; labelStatus.Refresh(); }));
                         try
                         {
                             webClient.DownloadFile(FromPath + st, ToPath + reg);//Заглузка файла Settings_IE.reg
@@ -237,7 +235,7 @@ namespace WindowsFormsApplication1
                     else
                     {//Перед каждой загрузкой файла информирование в окошке результата установки
                         File.AppendAllText(log, System.DateTime.Now.ToString() + " Скачивание файла: " + MaybeDir + "\\" + st + " \r\n", Encoding.Default);
-                        label2.Invoke(new MethodInvoker(() => { label2.Text = "Загрузка файла: " + MaybeDir + "\\" + st; label2.Refresh(); }));
+                        labelStatus.Invoke(new MethodInvoker(() => { labelStatus.Text = "Загрузка файла: " + MaybeDir + "\\" + st; labelStatus.Refresh(); }));
                         try
                         {
                             InsidePath(BasePath, ToPath + st);//Файл должен находиться внутри папки установки
@@ -254,7 +252,7 @@ namespace WindowsFormsApplication1
 
                     }
                     //Регулировка шкалы загрузки
-                    progressBar1.Invoke(new MethodInvoker(() => { progressBar1.Value = progressBar1.Value + 100 / stVersion.Length; }));//Шкала загрузки файлов
+                    progressBar.Invoke(new MethodInvoker(() => { progressBar.Value = progressBar.Value + 100 / stVersion.Length; }));//Шкала загрузки файлов
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Файлы успешно загружены " + " \r\n", Encoding.Default);
                 }
             }
@@ -270,19 +268,19 @@ namespace WindowsFormsApplication1
             return full;
         }
 
-        private void button2_Click_1(object sender, EventArgs e)
+        private void buttonInstall_Click(object sender, EventArgs e)
         {
-            button2.Enabled = false;
+            buttonInstall.Enabled = false;
             new System.Threading.Thread(() => //Все действия перенесены в поток
             {
-              mycode();
+              Install();
 
             }).Start();
 
         }
 
 
-        void mycode() //Мой код
+        void Install() //Установка или обновление помощника
         {
             //Сброс отказа установки
             ret = false;
@@ -303,27 +301,27 @@ namespace WindowsFormsApplication1
                 File.AppendAllText(log, System.DateTime.Now.ToString() + " Найден каталог ObnoNia-Экспресс " + " \r\n", Encoding.Default);
 
 
-                int vervs = 0;
-                string[] stvervs = null;
+                int localVers = 0;
+                string[] stLocalVersion = null;
                 //Получаем данные из файла в папке по умолчанию
                 if (File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\ver.txt"))
                 {
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Найден файл vet.txt " + " \r\n", Encoding.Default);
 
-                    stvervs = File.ReadAllLines(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\ver.txt", Encoding.Default);
+                    stLocalVersion = File.ReadAllLines(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник\\ver.txt", Encoding.Default);
 
                     //Проверяем не является ли полученные данные версией
                     try
                     {
-                        vervs = Convert.ToInt32(stvervs[0].Replace(",", null)); //Проверка являются ли данные в файле числом.
-                        File.AppendAllText(log, System.DateTime.Now.ToString() + " Версия получена " + vervs.ToString() + "\r\n", Encoding.Default);
+                        localVers = Convert.ToInt32(stLocalVersion[0].Replace(",", null)); //Проверка являются ли данные в файле числом.
+                        File.AppendAllText(log, System.DateTime.Now.ToString() + " Версия получена " + localVers.ToString() + "\r\n", Encoding.Default);
                     }
-                    catch (Exception ex) { MessageBox.Show(stvervs.Length > 0 ? stvervs[0] : "", ex.Message); File.AppendAllText(log, System.DateTime.Now.ToString() + ex.Message + " \r\n", Encoding.Default); }
+                    catch (Exception ex) { MessageBox.Show(stLocalVersion.Length > 0 ? stLocalVersion[0] : "", ex.Message); File.AppendAllText(log, System.DateTime.Now.ToString() + ex.Message + " \r\n", Encoding.Default); }
                 }
 
 
 
-                if (Vers > vervs || stvervs == null)//Если версия в папке меньше обновления
+                if (Vers > localVers || stLocalVersion == null)//Если версия в папке меньше обновления
                 {
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Получено согласие на установку или обновление " + " \r\n", Encoding.Default);
 
@@ -356,7 +354,7 @@ namespace WindowsFormsApplication1
                         return;//Не все файлы загружены, установка не завершена
                     }
 
-                    button2.Invoke(new MethodInvoker(() => { button2.Enabled = false; }));//Кнопка устанвоки не активна
+                    buttonInstall.Invoke(new MethodInvoker(() => { buttonInstall.Enabled = false; }));//Кнопка устанвоки не активна
 
                     string PathIconM;//Папка с ярлыками в Пуске
 
@@ -364,24 +362,24 @@ namespace WindowsFormsApplication1
                     if (osInfo.Version.Major > 5)
                     {
                         File.AppendAllText(log, System.DateTime.Now.ToString() + " Добавление ярлыков в Пуск " + " \r\n", Encoding.Default);
-                        string PathIconMik = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Programs\\ObnoNia";
+                        string PathIconDir = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Programs\\ObnoNia";
 
                         //Создание папки с ярлыом в меню Пуск
-                        if (!Directory.Exists(PathIconMik))
+                        if (!Directory.Exists(PathIconDir))
                         {
-                            Directory.CreateDirectory(PathIconMik);
+                            Directory.CreateDirectory(PathIconDir);
                         }
                         PathIconM = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Programs\\ObnoNia\\ObnoNia-Помощник.lnk";
                     }
                     else
                     {//Для более старых версий Windows
                         File.AppendAllText(log, System.DateTime.Now.ToString() + " Добавление ярлыков в Пуск " + " \r\n", Encoding.Default);
-                        string PathIconMik = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Программы\\ObnoNia";
+                        string PathIconDir = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Программы\\ObnoNia";
 
                         //Создание папки с ярлыом в меню Пуск
-                        if (!Directory.Exists(PathIconMik))
+                        if (!Directory.Exists(PathIconDir))
                         {
-                            Directory.CreateDirectory(PathIconMik);
+                            Directory.CreateDirectory(PathIconDir);
                         }
                         PathIconM = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Программы\\ObnoNia\\ObnoNia-Помощник.lnk";
                     }
@@ -410,9 +408,9 @@ namespace WindowsFormsApplication1
                     }
                     catch (Exception ex) { MessageBox.Show(ex.Message); File.AppendAllText(log, System.DateTime.Now.ToString() + " Ошибка добавления в реестр " + " \r\n", Encoding.Default); File.AppendAllText(log, System.DateTime.Now.ToString() + " " + ex.Message + " \r\n", Encoding.Default); }//Ошибка установки
 
-                    progressBar1.Invoke(new MethodInvoker(() => { progressBar1.Value = 100; }));
+                    progressBar.Invoke(new MethodInvoker(() => { progressBar.Value = 100; }));
 
-                    button2.Invoke(new MethodInvoker(() => { button2.Enabled = true; }));//Делаем кнопку устанвоки активной
+                    buttonInstall.Invoke(new MethodInvoker(() => { buttonInstall.Enabled = true; }));//Делаем кнопку устанвоки активной
 
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Программа успешно установлена " + " \r\n", Encoding.Default);
                     //Сообщение об успешной устновке
@@ -484,7 +482,6 @@ namespace WindowsFormsApplication1
                 }
 
 
-                PathPoM = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ObnoNia\\ObnoNia-Помощник";
 
 
 
@@ -497,7 +494,7 @@ namespace WindowsFormsApplication1
                 }
 
 
-                button2.Invoke(new MethodInvoker(() => { button2.Enabled = false; }));//Кнопку устанвоки делаем не активной
+                buttonInstall.Invoke(new MethodInvoker(() => { buttonInstall.Enabled = false; }));//Кнопку устанвоки делаем не активной
 
                 string PathIcon;//Папка ярлыка в Пуске
 
@@ -505,24 +502,24 @@ namespace WindowsFormsApplication1
                 if (osInfo.Version.Major > 5)
                 {
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Добавление ярлыков в Пуск " + " \r\n", Encoding.Default);
-                    string PathIconMik = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Programs\\ObnoNia";
+                    string PathIconDir = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Programs\\ObnoNia";
 
                     //Создание папки с ярлыом в меню Пуск
-                    if (!Directory.Exists(PathIconMik))
+                    if (!Directory.Exists(PathIconDir))
                     {
-                        Directory.CreateDirectory(PathIconMik);
+                        Directory.CreateDirectory(PathIconDir);
                     }
                     PathIcon = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Programs\\ObnoNia\\ObnoNia-Помощник.lnk";
                 }
                 else
                 {
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Добавление ярлыков в Пуск " + " \r\n", Encoding.Default);
-                    string PathIconMik = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Программы\\ObnoNia";
+                    string PathIconDir = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Программы\\ObnoNia";
 
                     //Создание папки с ярлыом в меню Пуск
-                    if (!Directory.Exists(PathIconMik))
+                    if (!Directory.Exists(PathIconDir))
                     {
-                        Directory.CreateDirectory(PathIconMik);
+                        Directory.CreateDirectory(PathIconDir);
                     }
                     PathIcon = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) + "\\Программы\\ObnoNia\\ObnoNia-Помощник.lnk";
                 }
@@ -554,9 +551,9 @@ namespace WindowsFormsApplication1
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " " + ex.Message + " \r\n", Encoding.Default); }//Файл лога
 
 
-                progressBar1.Invoke(new MethodInvoker(() => { progressBar1.Value = 100; }));//Запись значения в кнопку прогресса загрузки
+                progressBar.Invoke(new MethodInvoker(() => { progressBar.Value = 100; }));//Запись значения в кнопку прогресса загрузки
 
-                button2.Invoke(new MethodInvoker(() => { button2.Enabled = true; }));//изменяем свойство кнопку устанвоки, она становится доступной
+                buttonInstall.Invoke(new MethodInvoker(() => { buttonInstall.Enabled = true; }));//изменяем свойство кнопку устанвоки, она становится доступной
                 if (MessageBox.Show("Программа <ObnoNia-Помощник> успешно установлена. Запустить программу сейчас?", "ObnoNia-Помощник", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     File.AppendAllText(log, System.DateTime.Now.ToString() + " Получено разрешение на запуск ТП " + " \r\n", Encoding.Default);
@@ -630,7 +627,7 @@ namespace WindowsFormsApplication1
             {
                 //закрытие ТП
                 System.Diagnostics.Process[] localByName = System.Diagnostics.Process.GetProcessesByName("TExpress_Podderjka"); //Проверка запущен ли Помощник
-                foreach (var p in System.Diagnostics.Process.GetProcessesByName("TExpress_Podderjka")) //закрываем процессы TExpress_Podderjka.exe
+                foreach (var p in localByName) //закрываем процессы TExpress_Podderjka.exe
                 {
                     try
                     {

@@ -69,7 +69,7 @@ namespace Installer.Tests
         [Fact]
         public void Install_NoFolder_FetchesFilesWritesLinkAndRegistry()
         {
-            Assert.True(Run(f => Click(f, "button2"), DialogResult.No));
+            Assert.True(Run(f => Click(f, "buttonInstall"), DialogResult.No));
             Assert.Equal(new[] { Question }, messages);
             Assert.Equal(100, progressAtMessage);
             AssertInstalledAsServed();
@@ -88,7 +88,7 @@ namespace Installer.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "Journal"));
             File.WriteAllText(Path.Combine(Dir, "ver.txt"), "1,0,1\r\nver.txt\r\n");
             File.WriteAllText(Path.Combine(Dir, "old.txt"), "старая версия");
-            Assert.True(Run(f => Click(f, "button2"), DialogResult.No));
+            Assert.True(Run(f => Click(f, "buttonInstall"), DialogResult.No));
             Assert.Equal(new[] { Question }, messages);
             AssertInstalledAsServed();
         }
@@ -98,7 +98,7 @@ namespace Installer.Tests
         {
             Directory.CreateDirectory(Dir);
             File.Copy(Path.Combine(Served, "ver.txt"), Path.Combine(Dir, "ver.txt"));
-            Assert.True(Run(f => Click(f, "button2")));
+            Assert.True(Run(f => Click(f, "buttonInstall")));
             Assert.Equal(new[] { "Уже установлена актуальная версия!" }, messages);
             Assert.Equal(new[] { Path.Combine(Dir, "ver.txt") }, Directory.GetFileSystemEntries(Dir));
         }
@@ -110,7 +110,7 @@ namespace Installer.Tests
             closed.Start();
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port);
             closed.Stop();
-            Assert.True(Run(f => Click(f, "button2"), DialogResult.OK, () => ReadLog().Contains(" Не удалось ")));
+            Assert.True(Run(f => Click(f, "buttonInstall"), DialogResult.OK, () => ReadLog().Contains(" Не удалось ")));
             string error = Assert.Single(messages);
             Assert.Contains(" Не удалось " + error, ReadLog());
             Assert.False(Directory.Exists(Path.Combine(AppData, "ObnoNia")));
@@ -130,7 +130,7 @@ namespace Installer.Tests
             File.Move(file, file + ".hidden");
             try
             {
-                Assert.True(Run(f => Click(f, "button2"), DialogResult.OK, () => messages.Count > 0 && ReadLog().Contains(" Ошибка загрузки файла ")));
+                Assert.True(Run(f => Click(f, "buttonInstall"), DialogResult.OK, () => messages.Count > 0 && ReadLog().Contains(" Ошибка загрузки файла ")));
             }
             finally { File.Move(file + ".hidden", file); }
             Assert.NotEqual(Question, Assert.Single(messages));
@@ -142,7 +142,7 @@ namespace Installer.Tests
         [Fact]
         public void Cancel_ClosesWindow()
         {
-            Assert.True(Run(f => Click(f, "button1")));
+            Assert.True(Run(f => Click(f, "buttonCancel")));
             Assert.Empty(messages);
             Assert.DoesNotContain("Нажата кнопка Установить", File.ReadAllText(Log));
             Assert.False(Directory.Exists(Path.Combine(AppData, "ObnoNia")));
@@ -170,13 +170,13 @@ namespace Installer.Tests
                         continue;
                     }
                     messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
-                    progressAtMessage = ((ProgressBar)form.Controls["progressBar1"]).Value;
+                    progressAtMessage = ((ProgressBar)form.Controls["progressBar"]).Value;
                     f.BeginInvoke(new MethodInvoker(() => f.DialogResult = answer));
                 }
                 if (cancelWhen != null && cancelWhen())
                 {
                     cancelWhen = null;
-                    form.BeginInvoke(new MethodInvoker(() => Click(form, "button1")));
+                    form.BeginInvoke(new MethodInvoker(() => Click(form, "buttonCancel")));
                 }
             }
             return !ui.IsAlive;
