@@ -117,9 +117,9 @@ namespace BrareRia
                         _chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                         // A false result from Build does not stop the assignment. It only puts
                         // "не" into the log line.
-                        string chainIsValid = _chain.Build(_cert) ? "" : "не";
+                        string invalidPrefix = _chain.Build(_cert) ? "" : "не";
                         string logStr = string.Format("Установлен {2}действительный сертификат подписи #{0} ({1})",
-                            _cert.Thumbprint, _cert.Subject, chainIsValid);
+                            _cert.Thumbprint, _cert.Subject, invalidPrefix);
                         // Lines are appended to LastLog and never cleared here, so repeated
                         // assignments add up.
                         LastLog += logStr + "\n";
@@ -188,16 +188,16 @@ namespace BrareRia
         protected List<X509Certificate2> GetCerts(StoreName storeName, X509FindType findType, object findValue)
         {
             List<X509Certificate2> lRes = new List<X509Certificate2>();
-            X509Store my = new X509Store(storeName, storeLocation);
+            X509Store store = new X509Store(storeName, storeLocation);
             try
             {
-                my.Open(OpenFlags.ReadOnly);
+                store.Open(OpenFlags.ReadOnly);
 
-                X509Certificate2Collection ccerts = my.Certificates.Find(findType, findValue, false);
+                X509Certificate2Collection ccerts = store.Certificates.Find(findType, findValue, false);
                 // КриптоПро не умеет с-ф, созданные для других УЦ
                 if (ccerts.Count == 0 && findType == X509FindType.FindByThumbprint)
                 {
-                    foreach (X509Certificate2 cert in my.Certificates)
+                    foreach (X509Certificate2 cert in store.Certificates)
                     {
                         if (String.Compare(cert.Thumbprint, findValue as string, true) == 0)
                             ccerts.Add(cert);
@@ -217,7 +217,7 @@ namespace BrareRia
             finally
             {
                 // The store is closed even when Find or the validator throws.
-                my.Close();
+                store.Close();
             }
             return lRes;
         }
@@ -362,7 +362,7 @@ namespace BrareRia
         /// Добавить подпись
         /// </summary>
         /// <param name="file">Входной поток данных</param>
-        /// <param name="signatures">Выходной поток подписи</param>
+        /// <param name="sign">Выходной поток подписи</param>
         /// <param name="mode">Что писать в подпись</param>
         /// <param name="TimeStampURL">URL TSP сервера</param>
         /// <param name="FileName">Имя файла</param>
@@ -460,7 +460,7 @@ namespace BrareRia
         /// <summary>
         /// Контрподпись
         /// </summary>
-        /// <param name="signatures">Выходной поток подписи</param>
+        /// <param name="sign">Выходной поток подписи</param>
         /// <param name="mode">Что писать в подпись</param>
         /// <param name="Signer">Идентификатор подписи для которой выполняется счётная подпись</param>
         public abstract void CounterSign(Stream sign, SignCertIncludeMode mode, int Signer);
@@ -565,7 +565,7 @@ namespace BrareRia
         /// Проверить подпись
         /// </summary>
         /// <param name="file">Входной поток данных</param>
-        /// <param name="signatures">Входной поток подписи</param>
+        /// <param name="sign">Входной поток подписи</param>
         /// <param name="CheckMode">Варианты проверки подписи</param>
         /// <param name="load">Параметры загрузки сертификатов</param>
         /// <returns>Параметры всех подписей</returns>
@@ -866,7 +866,7 @@ namespace BrareRia
                     // Попытаемся декодировать base64
                     using (StreamReader sReader = new StreamReader(encryptedStream))
                     {
-                        using (FileStream tempSignStream = new FileStream(temp, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+                        using (FileStream tempEncryptedStream = new FileStream(temp, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
                             bool bDecodeRes = true;
                             try
@@ -877,7 +877,7 @@ namespace BrareRia
                                     if (string.IsNullOrEmpty(line) || line.StartsWith("--"))
                                         continue;
                                     byte[] data = Convert.FromBase64String(line);
-                                    tempSignStream.Write(data, 0, data.Length);
+                                    tempEncryptedStream.Write(data, 0, data.Length);
                                 }
                             }
                             catch
@@ -887,10 +887,10 @@ namespace BrareRia
                             // Rewind the source for the raw fallback, because the reader has
                             // already consumed it.
                             encryptedStream.Seek(0, SeekOrigin.Begin);
-                            tempSignStream.Seek(0, SeekOrigin.Begin);
+                            tempEncryptedStream.Seek(0, SeekOrigin.Begin);
                             // Decrypt takes the Base64-decoded copy only when every non-skipped
                             // line decoded. Otherwise it takes the original bytes.
-                            Decrypt(bDecodeRes ? tempSignStream : encryptedStream, plainStream);
+                            Decrypt(bDecodeRes ? tempEncryptedStream : encryptedStream, plainStream);
                         }
                     }
                 }
@@ -964,9 +964,9 @@ namespace BrareRia
                         // sEKU may list several OIDs separated by '|', and matching any one is
                         // enough. For example, "1.3.6.1.5.5.7.3.4|1.3.6.1.5.5.7.3.2" passes a
                         // certificate that has either usage.
-                        foreach (string mainEKU in sEKU.Split('|'))
+                        foreach (string allowedEKU in sEKU.Split('|'))
                         {
-                            bOidOK |= oid.Value == mainEKU;
+                            bOidOK |= oid.Value == allowedEKU;
                         }
                     }
                     if (!bOidOK)
@@ -975,7 +975,6 @@ namespace BrareRia
             }
             // Цепочка
             chain.Build(cert);
-            List<X509ChainStatusFlags> l = new List<X509ChainStatusFlags>();
             foreach (X509ChainElement el in chain.ChainElements)
             {
                 foreach (X509ChainStatus status in el.ChainElementStatus)
@@ -983,15 +982,11 @@ namespace BrareRia
                     // Element flags and chain flags are OR'd into one value. NoError is returned
                     // only when no check added a flag.
                     sRes |= status.Status;
-                    if (!l.Contains(status.Status))
-                        l.Add(status.Status);
                 }
             }
             foreach (X509ChainStatus status in chain.ChainStatus)
             {
                 sRes |= status.Status;
-                if (!l.Contains(status.Status))
-                    l.Add(status.Status);
             }
             return sRes;
         }
