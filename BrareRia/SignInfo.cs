@@ -145,13 +145,13 @@ namespace BrareRia
                 {
                     var cp = new CPCrypto_PInvoke();
                     var sub = cp.ParseSubject(cert.Subject);
-                    string f=null, sn=null, o=null, org=null;
+                    string f=null, sn=null, name=null, org=null;
                     foreach(var a in sub)
                     {
                         switch (a.Key)
                         {
                             case "2.5.4.4": sn = a.Value; break;
-                            case "2.5.4.3": o = a.Value; break;
+                            case "2.5.4.3": name = a.Value; break;
                             case "2.5.4.42": f = a.Value; break;
                             case "2.5.4.10": org = a.Value; break;
                         }
@@ -159,12 +159,12 @@ namespace BrareRia
                     // Surname and given name, when present, replace the common name; for example
                     // sn "Ivanov" and f "Ivan" give "Ivanov Ivan".
                     if (!string.IsNullOrEmpty(f) || !string.IsNullOrEmpty(sn))
-                        o = (sn + " " + f).Trim();
-                    s = s + " " + o;
+                        name = (sn + " " + f).Trim();
+                    s = s + " " + name;
                     // The organisation is added only when it is present and differs from the
                     // chosen name; a countersigner gets it after a comma, the main signer in
                     // brackets.
-                    if (o!=org && !string.IsNullOrEmpty(org))
+                    if (name!=org && !string.IsNullOrEmpty(org))
                     {
                         if(IsCounter)
                         {

@@ -99,22 +99,22 @@ namespace BrareRia
                 fio = "подтверждена ";
                 var cp = new CPCrypto_PInvoke();
                 var sub = cp.ParseSubject(signInfo.cert.Subject);
-                string f = null, sn = null, o = null, org = null;
+                string f = null, sn = null, name = null, org = null;
                 foreach (var a in sub)
                 {
                     switch (a.Key)
                     {
                         case "2.5.4.4": sn = a.Value; break;
-                        case "2.5.4.3": o = a.Value; break;
+                        case "2.5.4.3": name = a.Value; break;
                         case "2.5.4.42": f = a.Value; break;
                         case "2.5.4.10": org = a.Value; break;
                     }
                 }
                 if (!string.IsNullOrEmpty(f) || !string.IsNullOrEmpty(sn))
-                    o = (sn + " " + f).Trim();
-                fio += o;
+                    name = (sn + " " + f).Trim();
+                fio += name;
 
-                if (o != org && !string.IsNullOrEmpty(org))
+                if (name != org && !string.IsNullOrEmpty(org))
                     fio = fio + " (" + org + ")";
             }
 
