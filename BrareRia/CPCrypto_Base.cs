@@ -253,7 +253,7 @@ namespace BrareRia
             }
         }
         /// <summary>
-        /// Вычислить хэш GOST11-256 - ИД: 1.2.643.2.2.9
+        /// Вычислить хэш ГОСТ Р 34.11-94 - ИД: 1.2.643.2.2.9
         /// </summary>
         /// <param name="file">Данные</param>
         /// <param name="hashOID">Идентификатор алгоритма</param>
@@ -261,7 +261,7 @@ namespace BrareRia
         public abstract byte[] LowHash(Stream file, string hashOID = null); 
         
         /// <summary>
-        /// Вычислить хэш GOST11-256 - ИД: 1.2.643.2.2.9
+        /// Вычислить хэш ГОСТ Р 34.11-94 - ИД: 1.2.643.2.2.9
         /// </summary>
         /// <param name="data">Данные</param>
         /// <returns>Значение хэша</returns>
@@ -274,7 +274,7 @@ namespace BrareRia
         }
 
         /// <summary>
-        /// Вычислить хэш GOST11-256 - ИД: 1.2.643.2.2.9
+        /// Вычислить хэш ГОСТ Р 34.11-94 - ИД: 1.2.643.2.2.9
         /// </summary>
         /// <param name="file">Данные</param>
         /// <returns>Значение хэша</returns>
@@ -375,7 +375,7 @@ namespace BrareRia
         /// </summary>
         /// <param name="fileName">Файл с данными для подписи</param>
         /// <param name="signName">Файл с существующей подпись - к ней будет добавлена новая подпись</param>
-        /// <param name="Append">Дописать подпись в conversationSign или новую conversationSign</param>
+        /// <param name="Append">Дописать подпись в существующую подпись или создать новую</param>
         /// <param name="mode">Что писать в подпись</param>
         /// <param name="TimeStampURL">URL TSP сервера</param>
         /// <param name="FileName">Имя файла</param>
@@ -393,7 +393,7 @@ namespace BrareRia
         /// Добавить подпись
         /// </summary>
         /// <param name="data">Данные для подписи</param>
-        /// <param name="Append">Дописать подпись в conversationSign или новую conversationSign</param>
+        /// <param name="Append">Дописать подпись в существующую подпись или создать новую</param>
         /// <param name="mode">Что писать в подпись</param>
         /// <param name="TimeStampURL">URL TSP сервера</param>
         /// <param name="FileName">Имя файла</param>
@@ -414,7 +414,7 @@ namespace BrareRia
         /// </summary>
         /// <param name="file">Входной поток данных</param>
         /// <param name="sign">Выходной поток подписи</param>
-        /// <param name="Append">Дописать подпись в conversationSign или новую conversationSign</param>
+        /// <param name="Append">Дописать подпись в существующую подпись или создать новую</param>
         /// <param name="mode">Что писать в подпись</param>
         /// <param name="TimeStampURL">URL TSP сервера</param>
         /// <param name="FileName">Имя файла</param>
@@ -933,8 +933,8 @@ namespace BrareRia
             // A key algorithm outside these three sets NotValidForUsage but does not stop the
             // remaining checks, so the flags can add up.
             if (alg != "1.2.643.2.2.19" &&      // для подписи
-                alg != "1.2.643.7.1.1.1.1" &&   // GOST 12- 256-biert для подписи
-                alg != "1.2.643.7.1.1.1.2")     // GOST 12- 512-biert для подписи
+                alg != "1.2.643.7.1.1.1.1" &&   // GOST 12- 256-бит для подписи
+                alg != "1.2.643.7.1.1.1.2")     // GOST 12- 512-бит для подписи
                 sRes |= X509ChainStatusFlags.NotValidForUsage; // Не для использоваия с алг (а для обмена ключами)
             // Назначение сертификата
             if (!String.IsNullOrEmpty(sEKU))
