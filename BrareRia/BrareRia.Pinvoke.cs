@@ -11,12 +11,6 @@ namespace BrareRia
 
     public partial class CPCrypto_PInvoke : CPCrypto_Base, ICPCrypto
     {
-        /// <summary>
-        /// The usual CryptoAPI encoding mask, X509_ASN_ENCODING combined with PKCS_7_ASN_ENCODING,
-        /// is passed to every decode call.
-        /// </summary>
-        private const uint CertEncodingType = 0x00010001;
-
         #region CPCrypto internal implementaion
         public Dictionary<string, CRLInfo> GetCRLsForCert(X509Certificate2 cert)
         {
@@ -36,13 +30,13 @@ namespace BrareRia
                     CERT_EXTENSION extension = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(info.rgExtension.ToInt64() + (i * Marshal.SizeOf(typeof(CERT_EXTENSION)))), typeof(CERT_EXTENSION));
 
                     // Если это CRSDistPoints то разбираем на точки
-                    if (extension.pszObjId == "2.5.29.31")
+                    if (extension.pszObjId == _OID.szOID_CRL_DIST_POINTS)
                     {
                         uint Size = 0;
                         // This is the two-call pattern. With a null buffer, CryptDecodeObject only
                         // writes the required byte count into Size for the next call.
                         bool result = NativeMethods.CryptDecodeObject(
-                            CertEncodingType,
+                            _DefaultEncodingType,
                             extension.pszObjId,
                             extension.Value.pbData,
                             extension.Value.cbData,
@@ -61,15 +55,15 @@ namespace BrareRia
                         // The decoded structure and the arrays and strings it points to all live
                         // in this buffer. MemMgr owns it, so every read through pPoints must
                         // finish before MemMgr is disposed.
-                        IntPtr DdecodedCertificate = MemMgr.Alloc(Size, false);
+                        IntPtr pDecodedPoints = MemMgr.Alloc(Size, false);
 
                         result = NativeMethods.CryptDecodeObject(
-                            CertEncodingType,
+                            _DefaultEncodingType,
                             extension.pszObjId,
                             extension.Value.pbData,
                             extension.Value.cbData,
                             0,
-                            DdecodedCertificate,
+                            pDecodedPoints,
                             ref Size
                         );
 
@@ -78,13 +72,13 @@ namespace BrareRia
                             continue;
                         }
 
-                        CRL_DIST_POINTS_INFO pPoints = (CRL_DIST_POINTS_INFO)Marshal.PtrToStructure(DdecodedCertificate, typeof(CRL_DIST_POINTS_INFO));
+                        CRL_DIST_POINTS_INFO pPoints = (CRL_DIST_POINTS_INFO)Marshal.PtrToStructure(pDecodedPoints, typeof(CRL_DIST_POINTS_INFO));
                         for (var j = 0; j < pPoints.cDistPoint; j++)
                         {
                             CRL_DIST_POINT dPoint = (CRL_DIST_POINT)Marshal.PtrToStructure(new IntPtr(pPoints.rgDistPoint.ToInt64() + (j * Marshal.SizeOf(typeof(CRL_DIST_POINT)))), typeof(CRL_DIST_POINT));
                             // Choice 1 is CRL_DIST_POINT_FULL_NAME. Points named relative to the
                             // issuer are ignored.
-                            if (dPoint.DistPointName.dwDistPointNameChoice == 1U)
+                            if (dPoint.DistPointName.dwDistPointNameChoice == CRL_DIST_POINT_FULL_NAME)
                             {
                                 for (var k = 0; k < dPoint.DistPointName.FullName.cAltEntry; k++)
                                 {
@@ -92,7 +86,7 @@ namespace BrareRia
                                     CERT_ALT_NAME_ENTRY altEntry = (CERT_ALT_NAME_ENTRY)Marshal.PtrToStructure(new IntPtr(dPoint.DistPointName.FullName.rgAltEntry.ToInt64() + (k * Marshal.SizeOf(typeof(CERT_ALT_NAME_ENTRY)))), typeof(CERT_ALT_NAME_ENTRY));
                                     // Choice 7 is CERT_ALT_NAME_URL. Other name kinds, such as
                                     // directory names, yield no address.
-                                    if (altEntry.dwAltNameChoice == 7U)
+                                    if (altEntry.dwAltNameChoice == CERT_ALT_NAME_URL)
                                     {
                                         string crlUrl = Marshal.PtrToStringUni(altEntry.Value.pwszURL);
                                         // A URL that appears in several points or entries is kept
@@ -167,7 +161,7 @@ namespace BrareRia
                     {
                         CERT_EXTENSION extension = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(info.rgExtension.ToInt64() + (i * Marshal.SizeOf(typeof(CERT_EXTENSION)))), typeof(CERT_EXTENSION));
                         // Если это CRSDistPoints то разбираем на точки
-                        if (extension.pszObjId == "2.5.29.31")
+                        if (extension.pszObjId == _OID.szOID_CRL_DIST_POINTS)
                         {
                             // CRLPresent means only that the extension exists. It stays true even
                             // if decoding fails and no URL is found.
@@ -175,7 +169,7 @@ namespace BrareRia
                             result.CRLUpdateLog += string.Format("\nНайдено расширение {0}", extension.pszObjId);
                             uint Size = 0;
                             bool cresult = NativeMethods.CryptDecodeObject(
-                                CertEncodingType,
+                                _DefaultEncodingType,
                                 extension.pszObjId,
                                 extension.Value.pbData,
                                 extension.Value.cbData,
@@ -195,15 +189,15 @@ namespace BrareRia
 
                             // The decoded data lives in this buffer, owned by MemMgr. The URL
                             // strings are copied out before MemMgr is disposed.
-                            IntPtr DdecodedCertificate = MemMgr.Alloc(Size, false);
+                            IntPtr pDecodedPoints = MemMgr.Alloc(Size, false);
 
                             cresult = NativeMethods.CryptDecodeObject(
-                                CertEncodingType,
+                                _DefaultEncodingType,
                                 extension.pszObjId,
                                 extension.Value.pbData,
                                 extension.Value.cbData,
                                 0,
-                                DdecodedCertificate,
+                                pDecodedPoints,
                                 ref Size
                             );
 
@@ -214,13 +208,13 @@ namespace BrareRia
                                 continue;
                             }
 
-                            CRL_DIST_POINTS_INFO pPoints = (CRL_DIST_POINTS_INFO)Marshal.PtrToStructure(DdecodedCertificate, typeof(CRL_DIST_POINTS_INFO));
+                            CRL_DIST_POINTS_INFO pPoints = (CRL_DIST_POINTS_INFO)Marshal.PtrToStructure(pDecodedPoints, typeof(CRL_DIST_POINTS_INFO));
                             result.CRLUpdateLog += string.Format("\nТочек распространения CRL: {0}", pPoints.cDistPoint);
                             for (var j = 0; j < pPoints.cDistPoint; j++)
                             {
                                 CRL_DIST_POINT dPoint = (CRL_DIST_POINT)Marshal.PtrToStructure(new IntPtr(pPoints.rgDistPoint.ToInt64() + (j * Marshal.SizeOf(typeof(CRL_DIST_POINT)))), typeof(CRL_DIST_POINT));
                                 result.CRLUpdateLog += string.Format("\nТип точки {0}: {1}", j + 1, dPoint.DistPointName.dwDistPointNameChoice);
-                                if (dPoint.DistPointName.dwDistPointNameChoice == 1U)
+                                if (dPoint.DistPointName.dwDistPointNameChoice == CRL_DIST_POINT_FULL_NAME)
                                 {
                                     result.CRLUpdateLog += string.Format("\nЗаписей в точке {0}: {1}", j + 1, dPoint.DistPointName.FullName.cAltEntry);
                                     for (var k = 0; k < dPoint.DistPointName.FullName.cAltEntry; k++)
@@ -230,7 +224,7 @@ namespace BrareRia
                                         result.CRLUpdateLog += string.Format("\nТип записи {0}: {1}", k + 1, altEntry.dwAltNameChoice);
                                         // Only URL entries are turned into CRLInfo items. The log
                                         // still records every entry type for diagnosis.
-                                        if (altEntry.dwAltNameChoice == 7U)
+                                        if (altEntry.dwAltNameChoice == CERT_ALT_NAME_URL)
                                         {
                                             string crlUrl = Marshal.PtrToStringUni(altEntry.Value.pwszURL);
                                             result.CRLUpdateLog += string.Format("\nАдрес записи {0}: {1}", k + 1, crlUrl);
