@@ -103,7 +103,7 @@ namespace BrareRia
             string str = "";
             for (int i = 1; i < b.m_aByteValue.Count; i++)
             {
-                str = string.Format("{0}", b.m_aByteValue[i].ToString("x2")) + str;
+                str = b.m_aByteValue[i].ToString("x2") + str;
             }
 
             return str;
@@ -231,7 +231,7 @@ namespace BrareRia
                             }
                         }
                         break;
-                    case "2.5.29.35":
+                    case _OID.szOID_AUTHORITY_KEY_IDENTIFIER2:
                         sResult = ext.Format(false).Replace(", Поставщик сертификата", ",\nПоставщик сертификата").Replace(", Серийный номер сертификата", ",\nСерийный номер сертификата");
                         break;
                     default:

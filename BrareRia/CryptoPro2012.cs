@@ -88,9 +88,9 @@ namespace BrareRia
       // Computed before the default type is filled in. An Auto call with no name therefore never
       // throws: it leaves CurrentProvider null. An empty name counts as no name here, but below it
       // still goes down the name-matching branch.
-      bool mustCheck = (providerType != 0) || (!string.IsNullOrEmpty(providerName));
+      bool mustCheck = (providerType != KnownProviders.Auto) || (!string.IsNullOrEmpty(providerName));
        
-      if (providerType == 0)
+      if (providerType == KnownProviders.Auto)
       {
         // Default provider chosen by year
         if (DateTime.Now.Year < 2019)
@@ -176,22 +176,22 @@ namespace BrareRia
       {
         case SwitchProviderAlg.Key:
           {
-            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.KeyAlgs.Any(b => b.pszOID == AlgOID)).Select(a => a).FirstOrDefault();
+            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.KeyAlgs.Any(b => b.pszOID == AlgOID)).FirstOrDefault();
             break;
           }
         case SwitchProviderAlg.Hash:
           {
-            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.HashAlgs.Any(b => b.pszOID == AlgOID)).Select(a => a).FirstOrDefault();
+            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.HashAlgs.Any(b => b.pszOID == AlgOID)).FirstOrDefault();
             break;
           }
         case SwitchProviderAlg.Sign:
           {
-            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.SignAlgs.Any(b => b.pszOID == AlgOID)).Select(a => a).FirstOrDefault();
+            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.SignAlgs.Any(b => b.pszOID == AlgOID)).FirstOrDefault();
             break;
           }
         case SwitchProviderAlg.Encrypt:
           {
-            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.EncAlgs.Any(b => b.pszOID == AlgOID)).Select(a => a).FirstOrDefault();
+            suitableProvider = InstalledProviders.SelectMany(a => a.Value).Where(a => a.EncAlgs.Any(b => b.pszOID == AlgOID)).FirstOrDefault();
             break;
           }
       }
@@ -220,7 +220,7 @@ namespace BrareRia
 
        }
        // The result selector returns the inner ProviderInfo, not the dictionary entry.
-       var suitableProvider = InstalledProviders.Where(a=>a.Key==provType).SelectMany(a => a.Value, (_,__)=> __).FirstOrDefault();
+       var suitableProvider = InstalledProviders.Where(a=>a.Key==provType).SelectMany(a => a.Value, (entry, provider) => provider).FirstOrDefault();
 
  
  
@@ -256,7 +256,7 @@ namespace BrareRia
         System.Diagnostics.Trace.TraceInformation(l);
         if (!cert.HasPrivateKey)
         {
-          l = $"нет закрытого ключа!";
+          l = "нет закрытого ключа!";
           LastLog += l + "\n";
           System.Diagnostics.Trace.TraceWarning(l);
         }
