@@ -96,9 +96,6 @@ namespace BrareRia
         /// </summary>
         public override void Decrypt(Stream encrypted, Stream plain)
         {
-            const uint CMSG_KEY_TRANS_RECIPIENT = 1;
-            const uint CERT_ID_ISSUER_SERIAL_NUMBER = 1;
-
             Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
             try
             {
@@ -125,7 +122,7 @@ namespace BrareRia
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     X509Store store = null;
-                    X509Store store2 = null;
+                    X509Store machineStore = null;
                     var storeCerts = new List<IntPtr>();
                     try
                     {
@@ -162,8 +159,8 @@ namespace BrareRia
                         store.Open(OpenFlags.ReadOnly);
                         if (storeLocation == StoreLocation.CurrentUser)
                         {
-                            store2 = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                            store2.Open(OpenFlags.ReadOnly);
+                            machineStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                            machineStore.Open(OpenFlags.ReadOnly);
                         }
 
                         // The decrypt control may already output the buffered content.
@@ -224,8 +221,8 @@ namespace BrareRia
                                 IntPtr pCertInfo = mm.AllocData(certInfo);
 
                                 pCert = NativeMethods.CertGetSubjectCertificateFromStore(store.StoreHandle, NativeMethods.MY_ENCODING_TYPE, pCertInfo);
-                                if (pCert == IntPtr.Zero && store2 != null)
-                                    pCert = NativeMethods.CertGetSubjectCertificateFromStore(store2.StoreHandle, NativeMethods.MY_ENCODING_TYPE, pCertInfo);
+                                if (pCert == IntPtr.Zero && machineStore != null)
+                                    pCert = NativeMethods.CertGetSubjectCertificateFromStore(machineStore.StoreHandle, NativeMethods.MY_ENCODING_TYPE, pCertInfo);
                                 if (pCert == IntPtr.Zero)
                                 {
                                     var err = new Win32Exception(Marshal.GetLastWin32Error());
@@ -297,7 +294,7 @@ namespace BrareRia
                         NativeMethods.CryptMsgClose(hMsg);
                         foreach (IntPtr pStoreCert in storeCerts)
                             NativeMethods.CertFreeCertificateContext(pStoreCert);
-                        if (store2 != null) store2.Close();
+                        if (machineStore != null) machineStore.Close();
                         if (store != null) store.Close();
                     }
                 }
