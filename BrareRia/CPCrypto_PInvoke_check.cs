@@ -61,7 +61,7 @@ namespace BrareRia
                 {
                     if (CurrentProvider == null) throw new CryptoException("Не найден криптопровайдер!", new Win32Exception(Marshal.GetLastWin32Error()));
                     IntPtr prov = IntPtr.Zero;
-                    if (!NativeMethods.CryptAcquireContext(out prov, null, CryptoProviderName, (uint)CryptoProviderType, CRYPT_VERIFYCONTEXT))
+                    if (!NativeMethods.CryptAcquireContext(out prov, null, CryptoProviderName, CryptoProviderType, CRYPT_VERIFYCONTEXT))
                         throw new CryptoException("Не удалось получить контекст криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     try
@@ -189,7 +189,7 @@ namespace BrareRia
 
                             //подписанты
                             pcbData = (UInt32)(Marshal.SizeOf(typeof(Int32)));
-                            IntPtr pnumSigners = mm.Alloc((int)pcbData);
+                            IntPtr pnumSigners = mm.Alloc(pcbData);
                             if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, 0, pnumSigners, ref pcbData))
                                 throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                             int numSigners = Marshal.ReadInt32(pnumSigners);
@@ -204,7 +204,7 @@ namespace BrareRia
                                     pcbData = 0;
                                     if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_CMS_SIGNER_INFO_PARAM, (uint)i, IntPtr.Zero, ref pcbData))
                                         throw new CryptoException("Ошибка при получении информации о подписантах", new Win32Exception(Marshal.GetLastWin32Error()));
-                                    IntPtr psigner = mm.Alloc((int)pcbData);
+                                    IntPtr psigner = mm.Alloc(pcbData);
                                     if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_CMS_SIGNER_INFO_PARAM, (uint)i, psigner, ref pcbData))
                                         throw new CryptoException("Ошибка при получении информации о подписантах", new Win32Exception(Marshal.GetLastWin32Error()));
                                     signers.Add(psigner);
@@ -233,7 +233,7 @@ namespace BrareRia
                     string certId(CERT_ID id)
                     {
                         string s = id.dwIdChoice.ToString();
-                        CRYPTOAPI_BLOB[] blobs = id.dwIdChoice == 1 /*CERT_ID_ISSUER_SERIAL_NUMBER*/
+                        CRYPTOAPI_BLOB[] blobs = id.dwIdChoice == CERT_ID_ISSUER_SERIAL_NUMBER
                             ? new CRYPTOAPI_BLOB[] { id.Value.IssuerSerialNumber.Issuer, id.Value.IssuerSerialNumber.SerialNumber }
                             : new CRYPTOAPI_BLOB[] { id.Value.KeyId };
                         foreach (var blob in blobs)
@@ -256,11 +256,11 @@ namespace BrareRia
 
                             //заверяющие подписи с сертификатом, который уже есть в пакете, отбрасываются
                             List<CRYPT_ATTRIBUTE> attrs = new List<CRYPT_ATTRIBUTE>();
-                            int atrPtr = 0;
+                            int attrOffset = 0;
                             for (int j = 0; j < signer.UnauthAttrs.cAttr; j++)
                             {
-                                CRYPT_ATTRIBUTE attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(signer.UnauthAttrs.rgAttr.ToInt64() + atrPtr), typeof(CRYPT_ATTRIBUTE));
-                                atrPtr += Marshal.SizeOf(attr);
+                                CRYPT_ATTRIBUTE attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(signer.UnauthAttrs.rgAttr.ToInt64() + attrOffset), typeof(CRYPT_ATTRIBUTE));
+                                attrOffset += Marshal.SizeOf(attr);
                                 if (attr.pszObjId == szOID_RSA_counterSign)
                                 {
                                     List<CRYPTOAPI_BLOB> values = new List<CRYPTOAPI_BLOB>();
@@ -324,7 +324,7 @@ namespace BrareRia
                 try
                 {
                     pcbData = (UInt32)(Marshal.SizeOf(typeof(Int32)));
-                    IntPtr pnumSigners = mm.Alloc((int)pcbData);
+                    IntPtr pnumSigners = mm.Alloc(pcbData);
                     if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, 0, pnumSigners, ref pcbData))
                         throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                     int numSigners = Marshal.ReadInt32(pnumSigners);

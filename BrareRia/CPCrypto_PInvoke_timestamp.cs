@@ -447,7 +447,7 @@ namespace BrareRia
                     try
                     {
                         uint pcbData = (uint)Marshal.SizeOf(typeof(Int32));
-                        IntPtr pnumSigners = mm.Alloc((int)pcbData);
+                        IntPtr pnumSigners = mm.Alloc(pcbData);
                         if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_COUNT_PARAM, 0, pnumSigners, ref pcbData))
                             throw new CryptoException("Ошибка при проверке подписи", new Win32Exception(Marshal.GetLastWin32Error()));
                         if (Signer < 0 || Signer >= Marshal.ReadInt32(pnumSigners)) throw new CryptoException("Неверный номер подписи!");
