@@ -37,7 +37,6 @@ namespace BrareRia
         {
             return new Oid(oid, OidNames.GetOrAdd(oid, o => new Oid(o).FriendlyName));
         }
-        static readonly object _lockObject = new object();
 
         #region classes
         public class CryptOIDInfo
@@ -69,7 +68,7 @@ namespace BrareRia
                 string value = null;
                 switch (dwValueType)
                 {
-                    case 1://cert_rdn_any_type
+                    case CERT_RDN_ENCODED_BLOB:
                         b = new byte[Value.cbData];
                         Marshal.Copy(Value.pbData, b, 0, (int)Value.cbData);
                         using (MemoryStream stream = new MemoryStream(b))
@@ -83,12 +82,12 @@ namespace BrareRia
                             catch { }                                
                         }
                         break;
-                    case 12:
+                    case CERT_RDN_UNICODE_STRING:
                         b = new byte[Value.cbData];
                         Marshal.Copy(Value.pbData, b, 0, (int)Value.cbData);                        
                         value = Encoding.Unicode.GetString(b);
                         break;
-                    case 13:
+                    case CERT_RDN_UTF8_STRING:
                         b = new byte[Value.cbData];
                         Marshal.Copy(Value.pbData, b, 0, (int)Value.cbData);
                         value = Encoding.Unicode.GetString(b);
@@ -246,13 +245,13 @@ namespace BrareRia
                 result.CRLUpdateLog += String.Format("\nАнализ CRL {0}", CRLUrl);
                 // The cache file name is the lowercase hex SHA-256 of the URL, so each URL maps to
                 // one fixed file in the cache folder.
-                String crlHash = "";
+                String urlHash = "";
                 using (var sha256 = new SHA256Managed())
                 {
                     foreach (byte _byte in sha256.ComputeHash(Encoding.UTF8.GetBytes(CRLUrl)))
-                        crlHash += _byte.ToString("x2");
+                        urlHash += _byte.ToString("x2");
                 }
-                var cacheFile = Path.Combine(CRLCachePath, crlHash + ".crl");
+                var cacheFile = Path.Combine(CRLCachePath, urlHash + ".crl");
                 var file = new FileInfo(cacheFile);
                 if (file.Exists)
                 {
@@ -330,10 +329,10 @@ namespace BrareRia
                             webClient.CachePolicy = new RequestCachePolicy(RequestCacheLevel.BypassCache);
                             DateTime dtStart = DateTime.Now;
                             var fileData = webClient.DownloadData(CRLUrl);
-                            DateTime tmpD;
+                            DateTime failedAt;
                             // A successful download clears only the exact URL; a host prefix
                             // recorded after a timeout stays until its hour runs out.
-                            FailedUrls.TryRemove(CRLUrl, out tmpD);
+                            FailedUrls.TryRemove(CRLUrl, out failedAt);
                             // The cache file may be held open by another reader; up to three
                             // writes are tried three seconds apart. If all three fail, the old
                             // file is still loaded below.
@@ -517,23 +516,23 @@ namespace BrareRia
                     }
                     if (nonce != null)
                     {
-                        CERT_EXTENSION pReqCert = new CERT_EXTENSION();
-                        pReqCert.pszObjId = szOID_PKIX_OCSP_NONCE;
-                        pReqCert.Value.cbData = (uint)nonce.Length;
-                        pReqCert.Value.pbData = manager.AllocData(nonce);
+                        CERT_EXTENSION nonceExtension = new CERT_EXTENSION();
+                        nonceExtension.pszObjId = szOID_PKIX_OCSP_NONCE;
+                        nonceExtension.Value.cbData = (uint)nonce.Length;
+                        nonceExtension.Value.pbData = manager.AllocData(nonce);
 
                         asnBasicResp.cExtension = 1;
-                        asnBasicResp.rgExtension = manager.AllocData(pReqCert);
+                        asnBasicResp.rgExtension = manager.AllocData(nonceExtension);
                     }
 
-                    var x = manager.AllocData(asnBasicResp);
+                    var asnBasicRespPtr = manager.AllocData(asnBasicResp);
                     OCSP_BASIC_SIGNED_RESPONSE_INFO asnBasicSignedResp = new OCSP_BASIC_SIGNED_RESPONSE_INFO();
                     // Two-pass encoding: the first call gets the size, the second fills a buffer
                     // of that size.
-                    if (!NativeMethods.CryptEncodeObject(1, OCSP_BASIC_RESPONSE, x, IntPtr.Zero, ref asnBasicSignedResp.ToBeSigned.cbData))
+                    if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, OCSP_BASIC_RESPONSE, asnBasicRespPtr, IntPtr.Zero, ref asnBasicSignedResp.ToBeSigned.cbData))
                         throw new CryptoException("Ошибка NativeMethods.CryptEncodeObject!", new Win32Exception(Marshal.GetLastWin32Error()));
                     asnBasicSignedResp.ToBeSigned.pbData = manager.Alloc(asnBasicSignedResp.ToBeSigned.cbData, false);
-                    if (!NativeMethods.CryptEncodeObject(1, OCSP_BASIC_RESPONSE, x, asnBasicSignedResp.ToBeSigned.pbData, ref asnBasicSignedResp.ToBeSigned.cbData))
+                    if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, OCSP_BASIC_RESPONSE, asnBasicRespPtr, asnBasicSignedResp.ToBeSigned.pbData, ref asnBasicSignedResp.ToBeSigned.cbData))
                         throw new CryptoException("Ошибка NativeMethods.CryptEncodeObject!", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     byte[] ToBeSigned = new byte[asnBasicSignedResp.ToBeSigned.cbData];
@@ -553,22 +552,22 @@ namespace BrareRia
                     asnBasicSignedResp.SignatureInfo.cCertEncoded = 1;
                     asnBasicSignedResp.SignatureInfo.rgCertEncoded = manager.AllocData(blob);
                     var asnBasicSignedRespPtr = manager.AllocData(asnBasicSignedResp);
-                    if (!NativeMethods.CryptEncodeObject(1, OCSP_BASIC_SIGNED_RESPONSE, asnBasicSignedRespPtr, IntPtr.Zero, ref asnResponse.Value.cbData))
+                    if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, OCSP_BASIC_SIGNED_RESPONSE, asnBasicSignedRespPtr, IntPtr.Zero, ref asnResponse.Value.cbData))
                         throw new CryptoException("Ошибка NativeMethods.CryptEncodeObject!", new Win32Exception(Marshal.GetLastWin32Error()));
                     asnResponse.Value.pbData = manager.Alloc(asnResponse.Value.cbData, false);
-                    if (!NativeMethods.CryptEncodeObject(1, OCSP_BASIC_SIGNED_RESPONSE, asnBasicSignedRespPtr, asnResponse.Value.pbData, ref asnResponse.Value.cbData))
+                    if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, OCSP_BASIC_SIGNED_RESPONSE, asnBasicSignedRespPtr, asnResponse.Value.pbData, ref asnResponse.Value.cbData))
                         throw new CryptoException("Ошибка NativeMethods.CryptEncodeObject!", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
 
                 IntPtr responsePtr = manager.AllocData(asnResponse);
                 uint responseLen = 0;
-                if (!NativeMethods.CryptEncodeObject(1, OCSP_RESPONSE, responsePtr, IntPtr.Zero, ref responseLen))
+                if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, OCSP_RESPONSE, responsePtr, IntPtr.Zero, ref responseLen))
                     throw new CryptoException("Ошибка NativeMethods.CryptEncodeObject!", new Win32Exception(Marshal.GetLastWin32Error()));
-                IntPtr responsePtr2 = manager.Alloc(responseLen, false);
-                if (!NativeMethods.CryptEncodeObject(1, OCSP_RESPONSE, responsePtr, responsePtr2, ref responseLen))
+                IntPtr encodedResponsePtr = manager.Alloc(responseLen, false);
+                if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, OCSP_RESPONSE, responsePtr, encodedResponsePtr, ref responseLen))
                     throw new CryptoException("Ошибка NativeMethods.CryptEncodeObject!", new Win32Exception(Marshal.GetLastWin32Error()));
                 byte[] responseData = new byte[responseLen];
-                Marshal.Copy(responsePtr2, responseData, 0, responseData.Length);
+                Marshal.Copy(encodedResponsePtr, responseData, 0, responseData.Length);
 
                 return responseData;
             }
