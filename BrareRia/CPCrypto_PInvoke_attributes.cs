@@ -76,7 +76,7 @@ namespace BrareRia
                             byte[] bytes;
                             switch (nameValue.dwValueType)
                             {
-                                case 1: // CERT_RDN_ENCODED_BLOB
+                                case CERT_RDN_ENCODED_BLOB:
                                     bytes = new byte[nameValue.Value.cbData];
                                     Marshal.Copy(nameValue.Value.pbData, bytes, 0, (int)nameValue.Value.cbData);
                                     using (System.IO.MemoryStream ms = new System.IO.MemoryStream(bytes))
@@ -101,7 +101,7 @@ namespace BrareRia
                                         catch { }
                                     }
                                     break;
-                                case 2: // CERT_RDN_OCTET_STRING
+                                case CERT_RDN_OCTET_STRING:
                                     bytes = new byte[nameValue.Value.cbData];
                                     Marshal.Copy(nameValue.Value.pbData, bytes, 0, (int)nameValue.Value.cbData);
                                     foreach (byte b in bytes)
@@ -112,13 +112,13 @@ namespace BrareRia
                                     }
                                     Data = bytes;
                                     break;
-                                case 12: // CERT_RDN_UNICODE_STRING
+                                case CERT_RDN_UNICODE_STRING:
                                     bytes = new byte[nameValue.Value.cbData];
                                     Marshal.Copy(nameValue.Value.pbData, bytes, 0, (int)nameValue.Value.cbData);
                                     Value = Encoding.Unicode.GetString(bytes);
                                     Data = Value;
                                     break;
-                                case 13: // CERT_RDN_UTF8_STRING, decoded to UTF-16 like type 12
+                                case CERT_RDN_UTF8_STRING: // decoded to UTF-16 like CERT_RDN_UNICODE_STRING
                                     bytes = new byte[nameValue.Value.cbData];
                                     Marshal.Copy(nameValue.Value.pbData, bytes, 0, (int)nameValue.Value.cbData);
                                     Value = Encoding.Unicode.GetString(bytes);
@@ -186,8 +186,8 @@ namespace BrareRia
             public string HashAlg { get; private set; }
             public string HashValue { get; private set; }
 
-            internal SignMessageDigestAttribute(CPCrypto_PInvoke crypto, CMSG_SIGNER_INFO certId, CRYPTOAPI_BLOB caBlob)
-                : base(crypto, "1.2.840.113549.1.9.4")
+            internal SignMessageDigestAttribute(CPCrypto_PInvoke crypto, CMSG_SIGNER_INFO signerInfo, CRYPTOAPI_BLOB caBlob)
+                : base(crypto, szOID_RSA_messageDigest)
             {
                 RawData = new byte[caBlob.cbData];
                 Marshal.Copy(caBlob.pbData, RawData, 0, (int)caBlob.cbData);
@@ -208,7 +208,7 @@ namespace BrareRia
 
                             // The algorithm comes from the signer info rather than the attribute
                             // itself, because the attribute holds only the digest bytes.
-                            HashAlg = certId.HashAlgorithm.pszObjId;
+                            HashAlg = signerInfo.HashAlgorithm.pszObjId;
                             HashValue = string.Join("", digest.Select(b => b.ToString("x2")));
                             Value = "Хэш данных " + HashValue + " по алгоритму " + HashAlg;
 
@@ -247,7 +247,7 @@ namespace BrareRia
                         }
                         // The printable value carries the hash as XML-style hex entities.
                         // Stripping "&#x" and turning ";" into spaces leaves space-separated hex.
-                        string sHashAlg = ASN.m_aChilds[0].GetPrintableValue().Replace("&#x", "").Replace(";", " ").Trim();
+                        string sHashValue = ASN.m_aChilds[0].GetPrintableValue().Replace("&#x", "").Replace(";", " ").Trim();
                         // Value is set only when issuer and serial are present; otherwise the
                         // attribute text stays empty.
                         if (ASN.m_aChilds.Count > 1)
@@ -270,7 +270,7 @@ namespace BrareRia
                                 sIssuer += Encoding.UTF8.GetString(rdn.m_aChilds[0].m_aChilds[1].m_aByteValue.ToArray());
                             }
                             string numSN = ASN.m_aChilds[1].m_aChilds[1].GetPrintableValue().ToUpper();
-                            Value = "Сертификат № " + numSN + ", выданный " + sIssuer + ", значение хеш " + sHashAlg;
+                            Value = "Сертификат № " + numSN + ", выданный " + sIssuer + ", значение хеш " + sHashValue;
                         }
                     }
                     catch { }
@@ -444,10 +444,10 @@ namespace BrareRia
                             // CRL_CONTEXT is read only to reach pCrlInfo. Every pointer inside
                             // CRL_INFO belongs to pCrlContext, so none of it may be used after
                             // CertFreeCRLContext.
-                            var _CrlContext = (CRL_INFO)Marshal.PtrToStructure(((CRL_CONTEXT)Marshal.PtrToStructure(pCrlContext, typeof(CRL_CONTEXT))).pCrlInfo, typeof(CRL_INFO));
+                            var crlInfo = (CRL_INFO)Marshal.PtrToStructure(((CRL_CONTEXT)Marshal.PtrToStructure(pCrlContext, typeof(CRL_CONTEXT))).pCrlInfo, typeof(CRL_INFO));
 
-                            dtNextUpdate = FromFileTimeUtc(_CrlContext.NextUpdate);
-                            dtThisUpdate = FromFileTimeUtc(_CrlContext.ThisUpdate);
+                            dtNextUpdate = FromFileTimeUtc(crlInfo.NextUpdate);
+                            dtThisUpdate = FromFileTimeUtc(crlInfo.ThisUpdate);
 
                             // Издатель
                             try
@@ -457,7 +457,7 @@ namespace BrareRia
                                 // call, with a null buffer, only reports the needed size in
                                 // pcbName; the second fills a buffer of that size from mem.
                                 if (!NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, X509_NAME,
-                                    _CrlContext.Issuer.pbData, _CrlContext.Issuer.cbData,
+                                    crlInfo.Issuer.pbData, crlInfo.Issuer.cbData,
                                     0, IntPtr.Zero, ref pcbName))
                                 {
                                     throw new CryptoException("Ошибка при получении издателя CRL", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -465,7 +465,7 @@ namespace BrareRia
 
                                 var pIssuerName = mem.Alloc(pcbName);
                                 if (!NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, X509_NAME,
-                                    _CrlContext.Issuer.pbData, _CrlContext.Issuer.cbData,
+                                    crlInfo.Issuer.pbData, crlInfo.Issuer.cbData,
                                     0, pIssuerName, ref pcbName))
                                 {
                                     throw new CryptoException("Ошибка при получении издателя CRL", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -474,7 +474,7 @@ namespace BrareRia
                                 // The rgRDN pointers in this structure point into the mem
                                 // allocation. They stay usable only until mem is disposed at the
                                 // end of the using block.
-                                var _issuerName = (CERT_NAME_INFO)Marshal.PtrToStructure(pIssuerName, typeof(CERT_NAME_INFO));
+                                var issuerName = (CERT_NAME_INFO)Marshal.PtrToStructure(pIssuerName, typeof(CERT_NAME_INFO));
 
                                 // With no issuer certificate given, the Root stores are searched
                                 // first and then CA, each for the current user and then the local
@@ -490,12 +490,12 @@ namespace BrareRia
                                     foreach (var storeName in new[] { "Root", "CA" })
                                     {
                                         if (string.IsNullOrEmpty(issuerStatus)) break;
-                                        foreach (var StoreLocation in new[] { CERT_SYSTEM_STORE_CURRENT_USER, CERT_SYSTEM_STORE_LOCAL_MACHINE })
+                                        foreach (var storeLocationFlag in new[] { CERT_SYSTEM_STORE_CURRENT_USER, CERT_SYSTEM_STORE_LOCAL_MACHINE })
                                         {
                                             if (string.IsNullOrEmpty(issuerStatus)) break;
                                             IntPtr lastCert = IntPtr.Zero;
                                             var hStore = NativeMethods.CertOpenStore(CERT_STORE_PROV_SYSTEM_A, X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IntPtr.Zero,
-                                                StoreLocation | CERT_STORE_READONLY_FLAG, storeName);
+                                                storeLocationFlag | CERT_STORE_READONLY_FLAG, storeName);
                                             if (hStore == IntPtr.Zero)
                                             {
                                                 // A store that fails to open overwrites the status
@@ -514,7 +514,7 @@ namespace BrareRia
                                                 // context itself, so only the match that ends the
                                                 // loop is freed explicitly below.
                                                 lastCert = NativeMethods.CertFindCertificateInStore(hStore, X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, 0, CERT_FIND_SUBJECT_ATTR,
-                                                    _issuerName.rgRDN, lastCert);
+                                                    issuerName.rgRDN, lastCert);
                                                 if (lastCert == IntPtr.Zero) break;
 
                                                 if (!NativeMethods.CryptVerifyCertificateSignatureEx(IntPtr.Zero, X509_ASN_ENCODING,
@@ -564,8 +564,8 @@ namespace BrareRia
                                 }
                                 else
                                 {
-                                    string msreg, issdate;
-                                    Issuer = ConvertCertNameInfoToString(_issuerName, DateTime.Now, out msreg, out issdate);
+                                    string dnOIDs, dnTypeErrors;
+                                    Issuer = ConvertCertNameInfoToString(issuerName, DateTime.Now, out dnOIDs, out dnTypeErrors);
                                 }
                             }
                             catch (Exception ex)
@@ -579,27 +579,27 @@ namespace BrareRia
                             }
 
                             // Расширения CRL
-                            for (int i = 0; i < _CrlContext.cExtension; i++)
+                            for (int i = 0; i < crlInfo.cExtension; i++)
                             {
                                 // Each array element is reached by hand-computed pointer
                                 // arithmetic: base + i * SizeOf(element). For example, with a
                                 // 24-byte CERT_EXTENSION, i = 2 reads at base + 48.
-                                var _CrlExtensions = (CERT_EXTENSION)Marshal.PtrToStructure(
-                                    new IntPtr(_CrlContext.rgExtension.ToInt64() + i * Marshal.SizeOf(typeof(CERT_EXTENSION))),
+                                var crlExtension = (CERT_EXTENSION)Marshal.PtrToStructure(
+                                    new IntPtr(crlInfo.rgExtension.ToInt64() + i * Marshal.SizeOf(typeof(CERT_EXTENSION))),
                                     typeof(CERT_EXTENSION));
 
                                 // Дата следующей публикации CRL
-                                if (_CrlExtensions.pszObjId == "1.3.6.1.4.1.311.21.4")
+                                if (crlExtension.pszObjId == "1.3.6.1.4.1.311.21.4")
                                 {
                                     uint pcbStructInfo = 0;
                                     // The next-publish extension is decoded with the signing-time
                                     // struct type because both hold a single ASN.1 time that
                                     // decodes to a FILETIME.
-                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_RSA_signingTime, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_RSA_signingTime, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                         0, IntPtr.Zero, ref pcbStructInfo))
                                     {
                                         IntPtr pvStructInfo = mem.Alloc(pcbStructInfo);
-                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_RSA_signingTime, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_RSA_signingTime, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                             0, pvStructInfo, ref pcbStructInfo))
                                         {
                                             long lFiletime = Marshal.ReadInt64(pvStructInfo);
@@ -608,14 +608,14 @@ namespace BrareRia
                                     }
                                 }
                                 // номер CRL
-                                else if (_CrlExtensions.pszObjId == szOID_CRL_NUMBER)
+                                else if (crlExtension.pszObjId == szOID_CRL_NUMBER)
                                 {
                                     uint pcbStructInfo = 0;
-                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_CRL_NUMBER, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_CRL_NUMBER, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                         0, IntPtr.Zero, ref pcbStructInfo))
                                     {
                                         IntPtr pvStructInfo = mem.Alloc(pcbStructInfo);
-                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_CRL_NUMBER, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_CRL_NUMBER, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                             0, pvStructInfo, ref pcbStructInfo))
                                         {
                                             // The CRL number is read as 32 bits from the decoded
@@ -626,14 +626,14 @@ namespace BrareRia
                                     }
                                 }
                                 // номер базового CRL
-                                else if (_CrlExtensions.pszObjId == "2.5.29.27" && BaseCRL != null)
+                                else if (crlExtension.pszObjId == "2.5.29.27" && BaseCRL != null)
                                 {
                                     uint pcbStructInfo = 0;
-                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, _CrlExtensions.pszObjId, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, crlExtension.pszObjId, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                         0, IntPtr.Zero, ref pcbStructInfo))
                                     {
                                         IntPtr pvStructInfo = mem.Alloc(pcbStructInfo);
-                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, _CrlExtensions.pszObjId, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, crlExtension.pszObjId, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                             0, pvStructInfo, ref pcbStructInfo))
                                         {
                                             MinBaseNumber = (uint)Marshal.ReadInt32(pvStructInfo);
@@ -641,34 +641,34 @@ namespace BrareRia
                                     }
                                 }
                                 // так или иначе является базовым CRL
-                                else if (_CrlExtensions.pszObjId == szOID_FRESHEST_CRL && BaseCRL == null)
+                                else if (crlExtension.pszObjId == szOID_FRESHEST_CRL && BaseCRL == null)
                                 {
                                     uint pcbStructInfo = 0;
-                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, _CrlExtensions.pszObjId, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, crlExtension.pszObjId, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                         0, IntPtr.Zero, ref pcbStructInfo))
                                     {
                                         IntPtr pvStructInfo = mem.Alloc(pcbStructInfo);
-                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, _CrlExtensions.pszObjId, _CrlExtensions.Value.pbData, _CrlExtensions.Value.cbData,
+                                        if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, crlExtension.pszObjId, crlExtension.Value.pbData, crlExtension.Value.cbData,
                                             0, pvStructInfo, ref pcbStructInfo))
                                         {
                                             // The dictionary is created only when the extension
                                             // decodes. Without it FreshestCRLs stays null, not
                                             // empty.
                                             FreshestCRLs = new Dictionary<string, CRLInfo>();
-                                            var infs = (CRL_DIST_POINTS_INFO)Marshal.PtrToStructure(pvStructInfo, typeof(CRL_DIST_POINTS_INFO));
-                                            for (int di = 0; di < infs.cDistPoint; di++)
+                                            var distPointsInfo = (CRL_DIST_POINTS_INFO)Marshal.PtrToStructure(pvStructInfo, typeof(CRL_DIST_POINTS_INFO));
+                                            for (int di = 0; di < distPointsInfo.cDistPoint; di++)
                                             {
-                                                var info = (CRL_DIST_POINT)Marshal.PtrToStructure(
-                                                    new IntPtr(infs.rgDistPoint.ToInt64() + di * Marshal.SizeOf(typeof(CRL_DIST_POINT))),
+                                                var distPoint = (CRL_DIST_POINT)Marshal.PtrToStructure(
+                                                    new IntPtr(distPointsInfo.rgDistPoint.ToInt64() + di * Marshal.SizeOf(typeof(CRL_DIST_POINT))),
                                                     typeof(CRL_DIST_POINT));
 
                                                 // разбираем расположение CRL
-                                                if (info.DistPointName.dwDistPointNameChoice == CRL_DIST_POINT_FULL_NAME)
+                                                if (distPoint.DistPointName.dwDistPointNameChoice == CRL_DIST_POINT_FULL_NAME)
                                                 {
-                                                    for (int ni = 0; ni < info.DistPointName.FullName.cAltEntry; ni++)
+                                                    for (int ni = 0; ni < distPoint.DistPointName.FullName.cAltEntry; ni++)
                                                     {
                                                         var nameEntry = (CERT_ALT_NAME_ENTRY)Marshal.PtrToStructure(
-                                                            new IntPtr(info.DistPointName.FullName.rgAltEntry.ToInt64() + ni * Marshal.SizeOf(typeof(CERT_ALT_NAME_ENTRY))),
+                                                            new IntPtr(distPoint.DistPointName.FullName.rgAltEntry.ToInt64() + ni * Marshal.SizeOf(typeof(CERT_ALT_NAME_ENTRY))),
                                                             typeof(CERT_ALT_NAME_ENTRY));
 
                                                         // только URL-адреса
@@ -687,31 +687,31 @@ namespace BrareRia
 
                             // Заполняем информацию об отозваных сертификатах
                             RevokedSerials = new Dictionary<string, CertificateRevokeInfo>();
-                            for (int i = 0; i < _CrlContext.cCRLEntry; i++)
+                            for (int i = 0; i < crlInfo.cCRLEntry; i++)
                             {
-                                var _CrlEntry = (CRL_ENTRY)Marshal.PtrToStructure(
-                                    new IntPtr(_CrlContext.rgCRLEntry.ToInt64() + i * Marshal.SizeOf(typeof(CRL_ENTRY))),
+                                var crlEntry = (CRL_ENTRY)Marshal.PtrToStructure(
+                                    new IntPtr(crlInfo.rgCRLEntry.ToInt64() + i * Marshal.SizeOf(typeof(CRL_ENTRY))),
                                     typeof(CRL_ENTRY));
 
                                 string SerialNum = "";
                                 // Serial bytes are prepended while reading, which reverses
                                 // CryptoAPI's little-endian order into big-endian hex. For
                                 // example, bytes 01 02 0A become "0a0201". The hex is lowercase.
-                                for (int j = 0; j < _CrlEntry.SerialNumber.cbData; j++)
+                                for (int j = 0; j < crlEntry.SerialNumber.cbData; j++)
                                 {
-                                    SerialNum = Marshal.ReadByte(_CrlEntry.SerialNumber.pbData, j).ToString("x2") + SerialNum;
+                                    SerialNum = Marshal.ReadByte(crlEntry.SerialNumber.pbData, j).ToString("x2") + SerialNum;
                                 }
 
                                 var rev = new CertificateRevokeInfo()
                                 {
-                                    Date = FromFileTimeUtc(_CrlEntry.RevocationDate),
+                                    Date = FromFileTimeUtc(crlEntry.RevocationDate),
                                     Reason = CRLReason.unknown
                                 };
 
-                                for (int j = 0; j < _CrlEntry.cExtension; j++)
+                                for (int j = 0; j < crlEntry.cExtension; j++)
                                 {
                                     var ext = (CERT_EXTENSION)Marshal.PtrToStructure(
-                                    new IntPtr(_CrlEntry.rgExtension.ToInt64() + j * Marshal.SizeOf(typeof(CERT_EXTENSION))),
+                                    new IntPtr(crlEntry.rgExtension.ToInt64() + j * Marshal.SizeOf(typeof(CERT_EXTENSION))),
                                     typeof(CERT_EXTENSION));
 
                                     // Причина отзыва сертификата
