@@ -45,8 +45,6 @@ namespace BrareRia
               // and only the CRL list is rendered. Each tag is taken at most once, and a
               // CrlOcspRef holds one or two children.
               var crlids = id_aa_ets_crlOcspRef.m_aChilds.FirstOrDefault(a => a.m_iType == 0xA0);
-              var ocspids = id_aa_ets_crlOcspRef.m_aChilds.FirstOrDefault(a => a.m_iType == 0xA1);
-              var otherrevrefs = id_aa_ets_crlOcspRef.m_aChilds.FirstOrDefault(a => a.m_iType == 0xA2);
               if (crlids != null)
               {
                 foreach (var ids in crlids.m_aChilds)
@@ -270,7 +268,7 @@ namespace BrareRia
           throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
         using (MemoryManager mmCounterSigner = new MemoryManager())
         {
-          // The decoded CMSG_CMS_SIGNER_INFO holds pointers into this buffer, so csinfo, pData and
+          // The decoded CMSG_CMS_SIGNER_INFO holds pointers into this buffer, so csinfo, pSignerId and
           // the attribute reads below must all stay inside this using block.
           IntPtr pbCounterSigner = mmCounterSigner.Alloc(cbCounterSigner, false);
           if (!NativeMethods.CryptDecodeObject(CRYPT_ASN_ENCODING, CMS_SIGNER_INFO, caBlob.pbData, caBlob.cbData, 0, pbCounterSigner, ref cbCounterSigner))
@@ -279,25 +277,25 @@ namespace BrareRia
           // that exists but could not be verified.
           this.signInfo = new SignInfo(false) { Present = true };
           var csinfo = (CMSG_CMS_SIGNER_INFO)Marshal.PtrToStructure(pbCounterSigner, typeof(CMSG_CMS_SIGNER_INFO));
-          IntPtr pData = mmCounterSigner.AllocData(csinfo.SignerId);
+          IntPtr pSignerId = mmCounterSigner.AllocData(csinfo.SignerId);
           // The signer certificate is searched first among the certificates carried in the message
           // itself, then in the current user's and then the local machine's AddressBook store. The
           // first match wins.
-          var pCertContext = NativeMethods.CertFindCertificateInStore(store, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, 0x100000u, pData, IntPtr.Zero);
+          var pCertContext = NativeMethods.CertFindCertificateInStore(store, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, CERT_FIND_CERT_ID, pSignerId, IntPtr.Zero);
           // A found context stays valid after its store is closed.
           NativeMethods.CertCloseStore(store, 0);
           if (pCertContext == IntPtr.Zero)
           {
             var hAddrBook = new X509Store(StoreName.AddressBook, StoreLocation.CurrentUser);
             hAddrBook.Open(OpenFlags.ReadOnly);
-            pCertContext = NativeMethods.CertFindCertificateInStore(hAddrBook.StoreHandle, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, 0x100000u, pData, IntPtr.Zero);
+            pCertContext = NativeMethods.CertFindCertificateInStore(hAddrBook.StoreHandle, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, CERT_FIND_CERT_ID, pSignerId, IntPtr.Zero);
             hAddrBook.Close();
           }
           if (pCertContext == IntPtr.Zero)
           {
             var hAddrBook = new X509Store(StoreName.AddressBook, StoreLocation.LocalMachine);
             hAddrBook.Open(OpenFlags.ReadOnly);
-            pCertContext = NativeMethods.CertFindCertificateInStore(hAddrBook.StoreHandle, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, 0x100000u, pData, IntPtr.Zero);
+            pCertContext = NativeMethods.CertFindCertificateInStore(hAddrBook.StoreHandle, PKCS_7_ASN_ENCODING | CRYPT_ASN_ENCODING, 0u, CERT_FIND_CERT_ID, pSignerId, IntPtr.Zero);
             hAddrBook.Close();
           }
           // A signer certificate that cannot be found leaves the attribute marked invalid, with an
@@ -410,15 +408,15 @@ namespace BrareRia
       protected override void HashCore(byte[] array, int ibStart, int cbSize)
       {
         // Only the cbSize bytes from ibStart are copied to native memory, and freed once hashed.
-        IntPtr hData = mm.AllocData(array, ibStart, cbSize);
+        IntPtr pbData = mm.AllocData(array, ibStart, cbSize);
         try
         {
-          if (!NativeMethods.CryptHashData(hHash, hData, (uint)cbSize, 0))
+          if (!NativeMethods.CryptHashData(hHash, pbData, (uint)cbSize, 0))
             throw new CryptoException("Не удалось вычислить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
         }
         finally
         {
-          mm.Free(hData);
+          mm.Free(pbData);
         }
       }
 
@@ -429,18 +427,18 @@ namespace BrareRia
         // of that length.
         if (!NativeMethods.CryptGetHashParam(hHash, HP_HASHVAL, IntPtr.Zero, ref cbHash, 0))
           throw new CryptoException("Не удалось получить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-        var hHsh = mm.Alloc(cbHash, false);
+        var pbHash = mm.Alloc(cbHash, false);
         try
         {
-          if (!NativeMethods.CryptGetHashParam(hHash, HP_HASHVAL, hHsh, ref cbHash, 0))
+          if (!NativeMethods.CryptGetHashParam(hHash, HP_HASHVAL, pbHash, ref cbHash, 0))
             throw new CryptoException("Не удалось получить хэш!", new Win32Exception(Marshal.GetLastWin32Error()));
-          byte[] hsh = new byte[cbHash];
-          Marshal.Copy(hHsh, hsh, 0, hsh.Length);
-          return hsh;
+          byte[] hash = new byte[cbHash];
+          Marshal.Copy(pbHash, hash, 0, hash.Length);
+          return hash;
         }
         finally
         {
-          mm.Free(hHsh);
+          mm.Free(pbHash);
         }
       }
     }
