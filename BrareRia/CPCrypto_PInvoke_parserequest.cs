@@ -21,14 +21,13 @@ namespace BrareRia
         {
             // X509_ASN_ENCODING combined with PKCS_7_ASN_ENCODING, the usual pair CryptoAPI takes
             // for certificate structures.
-            const UInt32 ENCODING_TYPE = 0x00010001;
+            const UInt32 ENCODING_TYPE = X509_ASN_ENCODING | PKCS_7_ASN_ENCODING;
             CertRequestUserInfo rv = null;
             KeyUsage = 0;
-            String z = null;
             AltName = null;
-            EKU = z = z;
-            DN = z= z;
-            PubKeyAlg = z;
+            EKU = null;
+            DN = null;
+            PubKeyAlg = null;
             Template = null;
             policy = null;
             enrollment = null;
@@ -66,9 +65,9 @@ namespace BrareRia
                 if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_NAME, requestInfo.Subject.pbData, requestInfo.Subject.cbData, 0, pSubjectInfo, ref cbRequestInfo))
                     throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                 CERT_NAME_INFO certNameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(pSubjectInfo, typeof(CERT_NAME_INFO));
-                String o;
-                // o is required by the helper's signature but is not used here.
-                DN = ConvertCertNameInfoToString(certNameInfo, DateTime.Now, out o, out DNTypeErrors);
+                String dnOIDs;
+                // dnOIDs is required by the helper's signature but is not used here.
+                DN = ConvertCertNameInfoToString(certNameInfo, DateTime.Now, out dnOIDs, out DNTypeErrors);
 
                 // Attributes are walked as a native array: element i sits at rgAttribute plus i
                 // times the marshalled struct size. This only holds if CRYPT_ATTRIBUTE's managed
@@ -76,14 +75,13 @@ namespace BrareRia
                 for (int i = 0; i < requestInfo.cAttribute; i++)
                 {
                     CRYPT_ATTRIBUTE attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(requestInfo.rgAttribute.ToInt64() + i * Marshal.SizeOf(typeof(CRYPT_ATTRIBUTE))), typeof(CRYPT_ATTRIBUTE));
-                    z = attr.pszObjId;
-                    switch (z)
+                    switch (attr.pszObjId)
                     {
                         // The PKCS#9 extension-request attribute and the Microsoft equivalent both
                         // carry a CERT_EXTENSIONS value, so they share one path. Only the first
                         // value of the attribute is read.
-                        case "1.2.840.113549.1.9.14":
-                        case "1.3.6.1.4.1.311.2.1.14":
+                        case _OID.szOID_RSA_certExtensions:
+                        case _OID.szOID_CERT_EXTENSIONS:
                             CRYPTOAPI_BLOB extBlob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(attr.rgValue, typeof(CRYPTOAPI_BLOB));
                             cbRequestInfo = 0;
                             if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, attr.pszObjId, extBlob.pbData, extBlob.cbData, 0, IntPtr.Zero, ref cbRequestInfo))
@@ -226,19 +224,19 @@ namespace BrareRia
                                enrollment = new Dictionary<string, string>();
                             for (int q = 0; q < attr.cValue; q++)
                             {
-                                CRYPTOAPI_BLOB DblBlob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(attr.rgValue.ToInt64() + q * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
+                                CRYPTOAPI_BLOB pairBlob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(attr.rgValue.ToInt64() + q * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
 
                                 cbRequestInfo = 0;
-                                if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, szOID_ENROLLMENT_NAME_VALUE_PAIR, DblBlob.pbData, DblBlob.cbData, 0, IntPtr.Zero, ref cbRequestInfo))
+                                if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, szOID_ENROLLMENT_NAME_VALUE_PAIR, pairBlob.pbData, pairBlob.cbData, 0, IntPtr.Zero, ref cbRequestInfo))
                                     throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                                 var pName = mmgr.Alloc(cbRequestInfo);
-                                if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, szOID_ENROLLMENT_NAME_VALUE_PAIR, DblBlob.pbData, DblBlob.cbData, 0, pName, ref cbRequestInfo))
+                                if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, szOID_ENROLLMENT_NAME_VALUE_PAIR, pairBlob.pbData, pairBlob.cbData, 0, pName, ref cbRequestInfo))
                                     throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
-                                CRYPT_ENROLLMENT_NAME_VALUE_PAIR EnrBlob = (CRYPT_ENROLLMENT_NAME_VALUE_PAIR)Marshal.PtrToStructure(pName, typeof(CRYPT_ENROLLMENT_NAME_VALUE_PAIR));
+                                CRYPT_ENROLLMENT_NAME_VALUE_PAIR pair = (CRYPT_ENROLLMENT_NAME_VALUE_PAIR)Marshal.PtrToStructure(pName, typeof(CRYPT_ENROLLMENT_NAME_VALUE_PAIR));
                                 // The wide strings are copied to managed strings while pName is
                                 // still alive.
-                                String key = Marshal.PtrToStringUni(EnrBlob.pwszName);
-                                String value = Marshal.PtrToStringUni(EnrBlob.pwszValue);
+                                String key = Marshal.PtrToStringUni(pair.pwszName);
+                                String value = Marshal.PtrToStringUni(pair.pwszValue);
                                 enrollment[key] = value;
                             }
                             break;
@@ -263,30 +261,30 @@ namespace BrareRia
                                 rv = new CertRequestUserInfo();
                                 for (int u = 0; u < 4; u++)
                                 {
-                                    CRYPTOAPI_BLOB szoidBlob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(attrs.rgAttr.ToInt64() + u * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
-                                    CRYPTOAPI_BLOB blobOfBlobUnicode = new CRYPTOAPI_BLOB();
+                                    CRYPTOAPI_BLOB elementBlob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(attrs.rgAttr.ToInt64() + u * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
+                                    CRYPTOAPI_BLOB decoded = new CRYPTOAPI_BLOB();
                                     if (u == 0)
                                     {
-                                        // The size goes straight into blobOfBlobUnicode.cbData,
+                                        // The size goes straight into decoded.cbData,
                                         // which is zero when the blob is new, so each element's
                                         // size query starts from zero.
-                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_INTEGER, szoidBlob.pbData, szoidBlob.cbData, 0, IntPtr.Zero, ref blobOfBlobUnicode.cbData))
+                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_INTEGER, elementBlob.pbData, elementBlob.cbData, 0, IntPtr.Zero, ref decoded.cbData))
                                             throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
-                                        blobOfBlobUnicode.pbData = mmgr.Alloc(blobOfBlobUnicode.cbData);
-                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_INTEGER, szoidBlob.pbData, szoidBlob.cbData, 0, blobOfBlobUnicode.pbData, ref blobOfBlobUnicode.cbData))
+                                        decoded.pbData = mmgr.Alloc(decoded.cbData);
+                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_INTEGER, elementBlob.pbData, elementBlob.cbData, 0, decoded.pbData, ref decoded.cbData))
                                             throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                                         // X509_INTEGER decodes to a 32-bit int at the start of the
                                         // buffer. Larger encoded integers make the decode fail.
-                                        rv.ClientId = Marshal.ReadInt32(blobOfBlobUnicode.pbData);
+                                        rv.ClientId = Marshal.ReadInt32(decoded.pbData);
                                     }
                                     else
                                     {
-                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_UNICODE_ANY_STRING, szoidBlob.pbData, szoidBlob.cbData, 0, IntPtr.Zero, ref blobOfBlobUnicode.cbData))
+                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_UNICODE_ANY_STRING, elementBlob.pbData, elementBlob.cbData, 0, IntPtr.Zero, ref decoded.cbData))
                                             throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
-                                        blobOfBlobUnicode.pbData = mmgr.Alloc(blobOfBlobUnicode.cbData);
-                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_UNICODE_ANY_STRING, szoidBlob.pbData, szoidBlob.cbData, 0, blobOfBlobUnicode.pbData, ref blobOfBlobUnicode.cbData))
+                                        decoded.pbData = mmgr.Alloc(decoded.cbData);
+                                        if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(ENCODING_TYPE, X509_UNICODE_ANY_STRING, elementBlob.pbData, elementBlob.cbData, 0, decoded.pbData, ref decoded.cbData))
                                             throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
-                                        CERT_NAME_VALUE nv = (CERT_NAME_VALUE)Marshal.PtrToStructure(blobOfBlobUnicode.pbData, typeof(CERT_NAME_VALUE));
+                                        CERT_NAME_VALUE nv = (CERT_NAME_VALUE)Marshal.PtrToStructure(decoded.pbData, typeof(CERT_NAME_VALUE));
                                         // Value bytes are treated as UTF-16, which matches the
                                         // decoded output of X509_UNICODE_ANY_STRING. For example,
                                         // bytes 41 00 42 00 give "AB".
@@ -343,15 +341,15 @@ namespace BrareRia
                 // null, unlike the second call, which throws.
                 if (CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(CRYPT_ASN_ENCODING, X509_SEQUENCE_OF_ANY, DataBlob.pbData, DataBlob.cbData, 0, IntPtr.Zero, ref cb))
                 {
-                    var pPbs = mmgr.Alloc(cb);
-                    if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(CRYPT_ASN_ENCODING, X509_SEQUENCE_OF_ANY, DataBlob.pbData, DataBlob.cbData, 0, pPbs, ref cb))
+                    var pSeq = mmgr.Alloc(cb);
+                    if (!CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(CRYPT_ASN_ENCODING, X509_SEQUENCE_OF_ANY, DataBlob.pbData, DataBlob.cbData, 0, pSeq, ref cb))
                         throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 
-                    CRYPT_SEQUENCE_OF_ANY pbs = (CRYPT_SEQUENCE_OF_ANY)Marshal.PtrToStructure(pPbs, typeof(CRYPT_SEQUENCE_OF_ANY));
-                    Params = new Oid[pbs.cValue];
-                    for (int i = 0; i < pbs.cValue; i++)
+                    CRYPT_SEQUENCE_OF_ANY seq = (CRYPT_SEQUENCE_OF_ANY)Marshal.PtrToStructure(pSeq, typeof(CRYPT_SEQUENCE_OF_ANY));
+                    Params = new Oid[seq.cValue];
+                    for (int i = 0; i < seq.cValue; i++)
                     {
-                        CRYPTOAPI_BLOB pb = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(pbs.rgValue.ToInt64() + i * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
+                        CRYPTOAPI_BLOB pb = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(seq.rgValue.ToInt64() + i * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
                         cb = 0;
                         if (CPCrypto_PInvoke.NativeMethods.CryptDecodeObject(CRYPT_ASN_ENCODING, X509_OBJECT_IDENTIFIER, pb.pbData, pb.cbData, 0, IntPtr.Zero, ref cb))
                         {
