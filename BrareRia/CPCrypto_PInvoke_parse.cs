@@ -43,13 +43,13 @@ namespace BrareRia
 				// Decoded structures hold pointers into this buffer and into ipRequest, so both
 				// must stay allocated until the last field is copied out; the MemoryManager frees
 				// them only when the using block ends.
-				IntPtr CertInfo = m.Alloc(DecodedDataLen, false);
-				if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_CERT, ipRequest, (UInt32)pkcs7Raw.Length, 0, CertInfo, ref DecodedDataLen))
+				IntPtr ipDecoded = m.Alloc(DecodedDataLen, false);
+				if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_CERT, ipRequest, (UInt32)pkcs7Raw.Length, 0, ipDecoded, ref DecodedDataLen))
 				{
 					throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 				}
 
-				CERT_SIGNED_CONTENT_INFO CertSignedContent = (CERT_SIGNED_CONTENT_INFO)Marshal.PtrToStructure(CertInfo, typeof(CERT_SIGNED_CONTENT_INFO));
+				CERT_SIGNED_CONTENT_INFO CertSignedContent = (CERT_SIGNED_CONTENT_INFO)Marshal.PtrToStructure(ipDecoded, typeof(CERT_SIGNED_CONTENT_INFO));
 
 				//читаем ToBeSigned. Открываем разобранную в Asn.1 в виде последовательности структуру
 				DecodedDataLen = 0;
@@ -61,22 +61,22 @@ namespace BrareRia
 					throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 				}
 
-				// CertInfo is reassigned rather than freed, so CertSignedContent keeps pointing
+				// ipDecoded is reassigned rather than freed, so CertSignedContent keeps pointing
 				// into the first buffer, which is still owned by m.
-				CertInfo = m.Alloc(DecodedDataLen, false);
-				if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_CERT_REQUEST_TO_BE_SIGNED, CertSignedContent.ToBeSigned.pbData, CertSignedContent.ToBeSigned.cbData, 0, CertInfo, ref DecodedDataLen))
+				ipDecoded = m.Alloc(DecodedDataLen, false);
+				if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_CERT_REQUEST_TO_BE_SIGNED, CertSignedContent.ToBeSigned.pbData, CertSignedContent.ToBeSigned.cbData, 0, ipDecoded, ref DecodedDataLen))
 				{
 					throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 				}
 
-				CERT_REQUEST_INFO CertRequestInfo = (CERT_REQUEST_INFO)Marshal.PtrToStructure(CertInfo, typeof(CERT_REQUEST_INFO));
+				CERT_REQUEST_INFO CertRequestInfo = (CERT_REQUEST_INFO)Marshal.PtrToStructure(ipDecoded, typeof(CERT_REQUEST_INFO));
 
 				// dwVersion is the zero-based ASN.1 value, so an encoded 0 is reported as version
 				// 1.
 				res.Version = CertRequestInfo.dwVersion + 1;
 
 				//Открыли запрос, собираем структуру
-				res.PubKeyAlg = GetOid(CertRequestInfo.SubjectPublicKeyInfo.Algorithm.pszObjId); ;
+				res.PubKeyAlg = GetOid(CertRequestInfo.SubjectPublicKeyInfo.Algorithm.pszObjId);
 
 				//чтение параметров алгоритма
 				if (CertRequestInfo.SubjectPublicKeyInfo.Algorithm.Parameters.cbData > 0)
@@ -106,10 +106,10 @@ namespace BrareRia
 
 				CERT_NAME_INFO NameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(ipSubject, typeof(CERT_NAME_INFO));
 
-				string s1, s2;
+				string dnOIDs, dnTypeErrors;
 				// A request has no validity period, so the current time is passed where
 				// ParseCertificate passes the certificate's NotBefore.
-				res.Subject = ConvertCertNameInfoToString(NameInfo, DateTime.Now, out s1, out s2);
+				res.Subject = ConvertCertNameInfoToString(NameInfo, DateTime.Now, out dnOIDs, out dnTypeErrors);
 
 				//получаем атрибуты
 				List<CertRequestAttribute> attributes = new List<CertRequestAttribute>();
@@ -117,7 +117,7 @@ namespace BrareRia
 				// Attributes are laid out as a contiguous native array; each element is read by
 				// offsetting rgAttribute by i times the managed size of CRYPT_ATTRIBUTE, which
 				// must match the native layout on both 32- and 64-bit.
-				for (int i = 0; i < (long)CertRequestInfo.cAttribute; i++)
+				for (int i = 0; i < CertRequestInfo.cAttribute; i++)
 				{
 					CRYPT_ATTRIBUTE attribute = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(CertRequestInfo.rgAttribute.ToInt64() + i * Marshal.SizeOf(typeof(CRYPT_ATTRIBUTE))), typeof(CRYPT_ATTRIBUTE));
 
@@ -129,8 +129,8 @@ namespace BrareRia
 						// attribute's own OID as the structure type. Only the first value of the
 						// attribute is read. They are not added to RequestAttributes, and if both
 						// appear the later one replaces CertificateExtensions.
-						case "1.2.840.113549.1.9.14":
-						case "1.3.6.1.4.1.311.2.1.14":
+						case _OID.szOID_RSA_certExtensions:
+						case _OID.szOID_CERT_EXTENSIONS:
 							CRYPTOAPI_BLOB Extensions = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(attribute.rgValue, typeof(CRYPTOAPI_BLOB));
 
 							DecodedDataLen = 0;
@@ -149,7 +149,7 @@ namespace BrareRia
 							// null means the request carried no extensions attribute at all.
 							res.CertificateExtensions = new X509Extension[(int)CertExtensions.cExtension];
 
-							for (int x = 0; x < (long)CertExtensions.cExtension; x++)
+							for (int x = 0; x < CertExtensions.cExtension; x++)
 							{
 								CERT_EXTENSION CertExtension = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(CertExtensions.rgExtension.ToInt64() + x * Marshal.SizeOf(typeof(CERT_EXTENSION))), typeof(CERT_EXTENSION));
 
@@ -214,18 +214,18 @@ namespace BrareRia
 										throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 									}
 
-									IntPtr ipVer = m.Alloc(DecodedDataLen, false);
-									if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_SEQUENCE_OF_ANY, CurAttributeBlob.pbData, CurAttributeBlob.cbData, 0, ipVer, ref DecodedDataLen))
+									IntPtr ipCsp = m.Alloc(DecodedDataLen, false);
+									if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_SEQUENCE_OF_ANY, CurAttributeBlob.pbData, CurAttributeBlob.cbData, 0, ipCsp, ref DecodedDataLen))
 									{
 										throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 									}
 
-									CRYPT_ATTRIBUTES Ver = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(ipVer, typeof(CRYPT_ATTRIBUTES));
+									CRYPT_ATTRIBUTES csp = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(ipCsp, typeof(CRYPT_ATTRIBUTES));
 
 									// The value is a sequence of exactly three items. Any other
 									// count leaves PrintableValue unset and the attribute keeps
 									// only its raw bytes.
-									if (Ver.cAttr != 3)
+									if (csp.cAttr != 3)
 									{
 										break;
 									}
@@ -233,15 +233,14 @@ namespace BrareRia
 									// Only items 0 and 1 are read: item 0 as an integer, shown as
 									// the key spec, and item 1 as a string, shown as the provider
 									// name. Item 2 is skipped.
-									for (int j = 0; j < (long)(Ver.cAttr); j++)
+									for (int j = 0; j < csp.cAttr; j++)
 									{
-										CRYPTOAPI_BLOB val = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(Ver.rgAttr.ToInt64() + j * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
+										CRYPTOAPI_BLOB val = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(csp.rgAttr.ToInt64() + j * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
 										CRYPTOAPI_BLOB val_decoded = new CRYPTOAPI_BLOB();
 
 										switch (j)
 										{
 											case 0:
-												DecodedDataLen = 0;
 												// Here the size goes straight into
 												// val_decoded.cbData, and the same field is then
 												// used as the buffer length for the second call;
@@ -263,7 +262,6 @@ namespace BrareRia
 												CurAttribute.PrintableValue = string.Format("KeySpec = {0}", Marshal.ReadInt32(val_decoded.pbData));
 												break;
 											case 1:
-												DecodedDataLen = 0;
 												if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_UNICODE_ANY_STRING, val.pbData, val.cbData, 0, (IntPtr)0, ref val_decoded.cbData))
 												{
 													throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
@@ -293,15 +291,15 @@ namespace BrareRia
 										throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 									}
 
-									IntPtr ipEA = m.Alloc(DecodedDataLen, false);
-									if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_UNICODE_ANY_STRING, CurAttributeBlob.pbData, CurAttributeBlob.cbData, 0, ipEA, ref DecodedDataLen))
+									IntPtr ipOsVersion = m.Alloc(DecodedDataLen, false);
+									if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_UNICODE_ANY_STRING, CurAttributeBlob.pbData, CurAttributeBlob.cbData, 0, ipOsVersion, ref DecodedDataLen))
 									{
 										throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 									}
 
-									CERT_NAME_VALUE EA2 = (CERT_NAME_VALUE)Marshal.PtrToStructure(ipEA, typeof(CERT_NAME_VALUE));
+									CERT_NAME_VALUE osVersion = (CERT_NAME_VALUE)Marshal.PtrToStructure(ipOsVersion, typeof(CERT_NAME_VALUE));
 
-									CurAttribute.PrintableValue = EA2.ToString();
+									CurAttribute.PrintableValue = osVersion.ToString();
 
 									break;
 
@@ -339,7 +337,6 @@ namespace BrareRia
 
 										if (j == 0)
 										{
-											DecodedDataLen = 0;
 											if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_INTEGER, CIDItem.pbData, CIDItem.cbData, 0, (IntPtr)0, ref ItemVal.cbData))
 											{
 												throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
@@ -357,7 +354,6 @@ namespace BrareRia
 										}
 										else
 										{
-											DecodedDataLen = 0;
 											if (!NativeMethods.CryptDecodeObject(NativeMethods.MY_ENCODING_TYPE, X509_UNICODE_ANY_STRING, CIDItem.pbData, CIDItem.cbData, 0, (IntPtr)0, ref ItemVal.cbData))
 											{
 												throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
@@ -369,13 +365,13 @@ namespace BrareRia
 												throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 											}
 
-											CERT_NAME_VALUE CIDS = (CERT_NAME_VALUE)Marshal.PtrToStructure(ItemVal.pbData, typeof(CERT_NAME_VALUE));
+											CERT_NAME_VALUE nameValue = (CERT_NAME_VALUE)Marshal.PtrToStructure(ItemVal.pbData, typeof(CERT_NAME_VALUE));
 
-											byte[] buf = new byte[CIDS.Value.cbData];
+											byte[] buf = new byte[nameValue.Value.cbData];
 											// The string is taken from the decoded CERT_NAME_VALUE
 											// bytes as UTF-16, so its length is cbData / 2
 											// characters, for example 20 bytes give 10 characters.
-											Marshal.Copy(CIDS.Value.pbData, buf, 0, (int)CIDS.Value.cbData);
+											Marshal.Copy(nameValue.Value.pbData, buf, 0, (int)nameValue.Value.cbData);
 
 											switch (j)
 											{
@@ -402,7 +398,7 @@ namespace BrareRia
 									CurAttribute.PrintableValue += "\nПроцесс: " + res.UserInfo.Process;
 									break;
 
-								case "1.3.6.1.4.1.311.13.2.1":
+								case NativeMethods.szOID_ENROLLMENT_NAME_VALUE_PAIR:
 									if (res.Enrollment == null)
 									{
 										res.Enrollment = new Dictionary<string, string>();
@@ -411,7 +407,7 @@ namespace BrareRia
 									// is walked, each being one name/value pair. Later pairs with
 									// the same name overwrite earlier ones, and the dictionary is
 									// shared across repeated attributes.
-									for (int j = 0; j < (long)(attribute.cValue); j++)
+									for (int j = 0; j < attribute.cValue; j++)
 									{
 										CurAttributeBlob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(new IntPtr(attribute.rgValue.ToInt64() + j * Marshal.SizeOf(typeof(CRYPTOAPI_BLOB))), typeof(CRYPTOAPI_BLOB));
 
@@ -427,10 +423,10 @@ namespace BrareRia
 											throw new CryptoException("Ошибка при открытии запроса на сертификат", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 										}
 
-										CRYPT_ENROLLMENT_NAME_VALUE_PAIR request_attribute_cont = (CRYPT_ENROLLMENT_NAME_VALUE_PAIR)Marshal.PtrToStructure(ipCertEnr, typeof(CRYPT_ENROLLMENT_NAME_VALUE_PAIR));
+										CRYPT_ENROLLMENT_NAME_VALUE_PAIR pair = (CRYPT_ENROLLMENT_NAME_VALUE_PAIR)Marshal.PtrToStructure(ipCertEnr, typeof(CRYPT_ENROLLMENT_NAME_VALUE_PAIR));
 
-										string key = Marshal.PtrToStringUni(request_attribute_cont.pwszName);
-										string value = Marshal.PtrToStringUni(request_attribute_cont.pwszValue);
+										string key = Marshal.PtrToStringUni(pair.pwszName);
+										string value = Marshal.PtrToStringUni(pair.pwszValue);
 										res.Enrollment[key] = value;
 									}
 									break;
@@ -516,11 +512,11 @@ namespace BrareRia
 
 				CERT_NAME_INFO NameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(ipSubject, typeof(CERT_NAME_INFO));
 
-				string s1;
+				string dnOIDs;
 				// The certificate's NotBefore is passed so the subject name is judged by the rules
 				// in force when the certificate was issued. Errors found in the name's string
 				// types come back in DNTypeErrors, which starts as "" rather than null.
-				DN = ConvertCertNameInfoToString(NameInfo, FromFileTimeUtc(CertInfo.NotBefore), out s1, out DNTypeErrors);
+				DN = ConvertCertNameInfoToString(NameInfo, FromFileTimeUtc(CertInfo.NotBefore), out dnOIDs, out DNTypeErrors);
 			}
 		}
 
@@ -552,11 +548,11 @@ namespace BrareRia
 			try
 			{
 				//Обработка имени
-				UInt32 rdLen = 0;
+				UInt32 dwFlags = 0;
 				UInt32 pcbDataLen = 0;
 				// Like CryptDecodeObject, the first call with a null buffer only returns the
 				// length of the provider name.
-				if (!NativeMethods.CryptGetProvParam(hCryptProv, NativeMethods.PP_NAME, IntPtr.Zero, ref pcbDataLen, rdLen))  //определение длины провайдера
+				if (!NativeMethods.CryptGetProvParam(hCryptProv, NativeMethods.PP_NAME, IntPtr.Zero, ref pcbDataLen, dwFlags))  //определение длины провайдера
 				{
 					throw new CryptoException("Ошибка при получении имени криптопровайдера", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 				}
@@ -565,7 +561,7 @@ namespace BrareRia
 				{
 
 					IntPtr Name = m.Alloc(pcbDataLen);
-					if (!NativeMethods.CryptGetProvParam(hCryptProv, NativeMethods.PP_NAME, Name, ref pcbDataLen, rdLen)) //Перехват имени провайдера
+					if (!NativeMethods.CryptGetProvParam(hCryptProv, NativeMethods.PP_NAME, Name, ref pcbDataLen, dwFlags)) //Перехват имени провайдера
 					{
 						throw new CryptoException("Ошибка при получении имени криптопровайдера", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
 					}
