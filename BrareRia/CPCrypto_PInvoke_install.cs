@@ -118,13 +118,13 @@ namespace BrareRia
                             // The password is set through two provider parameters in this order,
                             // both from one buffer. If either call fails, the method throws before
                             // any certificate is written to the container.
-                            if (!NativeMethods.CryptSetProvParam(hProv, 32, 
+                            if (!NativeMethods.CryptSetProvParam(hProv, PP_KEYEXCHANGE_PIN, 
                                 pContainerPassword, 0))
                             {
                                 throw new CryptoException("Не удалось установить пароль криптопровайдера!", 
                                     new Win32Exception(Marshal.GetLastWin32Error()));
                             }
-                            if (!NativeMethods.CryptSetProvParam(hProv, 33,
+                            if (!NativeMethods.CryptSetProvParam(hProv, PP_SIGNATURE_PIN,
                                 pContainerPassword, 0))
                             {
                                 throw new CryptoException("Не удалось установить пароль криптопровайдера!",
@@ -138,7 +138,7 @@ namespace BrareRia
                             // type; a missing pair is skipped without error. A failed
                             // CryptSetKeyParam is ignored when the provider type is 1 and throws
                             // for any other type.
-                            if (!NativeMethods.CryptSetKeyParam(hKey, CMSG_ENCRYPT_PARAM, pCert, 0)
+                            if (!NativeMethods.CryptSetKeyParam(hKey, KP_CERTIFICATE, pCert, 0)
                                 && CryptoProviderType != 1)
                             {
                                 throw new CryptoException("Не удалось установить сертификат в контейнер!",
@@ -151,7 +151,7 @@ namespace BrareRia
                         // both.
                         if (NativeMethods.CryptGetUserKey(hProv, AT_SIGNATURE, out hKey))
                         {
-                            if (!NativeMethods.CryptSetKeyParam(hKey, CMSG_ENCRYPT_PARAM, pCert, 0)
+                            if (!NativeMethods.CryptSetKeyParam(hKey, KP_CERTIFICATE, pCert, 0)
                                 && CryptoProviderType != 1)
                             {
                                 throw new CryptoException("Не удалось установить сертификат в контейнер!",
@@ -203,13 +203,13 @@ namespace BrareRia
                     if (!String.IsNullOrEmpty(OldContainerPassword))
                     {
                         IntPtr pOldContainerPassword = mm.AllocData(OldContainerPassword);
-                        if (!NativeMethods.CryptSetProvParam(hProv, 32, 
+                        if (!NativeMethods.CryptSetProvParam(hProv, PP_KEYEXCHANGE_PIN, 
                             pOldContainerPassword, 0))
                         {
                             throw new CryptoException("Не удалось установить пароль криптопровайдера!",
                                 new Win32Exception(Marshal.GetLastWin32Error()));
                         }
-                        if (!NativeMethods.CryptSetProvParam(hProv, 33,
+                        if (!NativeMethods.CryptSetProvParam(hProv, PP_SIGNATURE_PIN,
                             pOldContainerPassword, 0))
                         {
                             throw new CryptoException("Не удалось установить пароль криптопровайдера!",
@@ -228,14 +228,14 @@ namespace BrareRia
                     {
                         pin.type = CRYPT_PIN_TYPE.EXPLICIT;
                         // The new password buffer belongs to mm. It must stay allocated until the
-                        // parameter 108 call below, which is why it is not freed inside this
+                        // PP_CHANGE_PIN call below, which is why it is not freed inside this
                         // branch.
                         pin.dest.passwd = mm.AllocData(NewContainerPassword);
                     }
                     // The PIN structure is marshalled only after both of its fields are set, so
                     // the unmanaged copy holds the final type and pointer.
                     IntPtr pPin = mm.AllocData(pin);
-                    if (!NativeMethods.CryptSetProvParam(hProv, 108,
+                    if (!NativeMethods.CryptSetProvParam(hProv, PP_CHANGE_PIN,
                         pPin, 0))
                     {
                         throw new CryptoException("Не удалось изменить пароль криптопровайдера!",
@@ -292,17 +292,17 @@ namespace BrareRia
                     uint dwDataLen = 0;
                     // A fingerprint is produced only if the size query succeeds. Otherwise the method
                     // returns null rather than throwing, so callers must handle a null result.
-                    if (NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0))
+                    if (NativeMethods.CryptGetKeyParam(hLPubKey, KP_FP, IntPtr.Zero, ref dwDataLen, 0))
                     {
                         IntPtr dataPtr = mm.Alloc(dwDataLen);
                         //может не получиться, если на ключе отсутствует UserProtectedKey
-                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, KP_FP, dataPtr, ref dwDataLen, 0))
                         {
                             throw new CryptoException("Не удалось получить FP открытого ключа!",
                                 new Win32Exception(Marshal.GetLastWin32Error()));
                         }
                         fp = new byte[dwDataLen];
-                        Marshal.Copy(dataPtr, (Byte[])fp, 0, (int)dwDataLen);
+                        Marshal.Copy(dataPtr, fp, 0, (int)dwDataLen);
                     }
                     NativeMethods.CryptDestroyKey(hLPubKey);
                 }
@@ -363,17 +363,17 @@ namespace BrareRia
                     uint dwDataLen = 0;
                     // This overload also requires a non-zero length. A zero length returns null
                     // instead of an empty array.
-                    if ((NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0)) && (dwDataLen > 0))
+                    if ((NativeMethods.CryptGetKeyParam(hLPubKey, KP_FP, IntPtr.Zero, ref dwDataLen, 0)) && (dwDataLen > 0))
                     {
                         IntPtr dataPtr = mm.Alloc(dwDataLen);
                         //может не получиться, если на ключе отсутствует UserProtectedKey
-                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, KP_FP, dataPtr, ref dwDataLen, 0))
                         {
                             throw new CryptoException("Не удалось получить FP открытого ключа!",
                                 new Win32Exception(Marshal.GetLastWin32Error()));
                         }
                         fp = new byte[dwDataLen];
-                        Marshal.Copy(dataPtr, (Byte[])fp, 0, (int)dwDataLen);
+                        Marshal.Copy(dataPtr, fp, 0, (int)dwDataLen);
                     }
                     NativeMethods.CryptDestroyKey(hLPubKey);
                 }
@@ -422,7 +422,7 @@ namespace BrareRia
                         //портим его
                         for (int i = 1; i < publicKeyBitString.m_aByteValue.Count; i++)
                         {
-                            publicKeyBitString.m_aByteValue[i] = (byte)0x58;
+                            publicKeyBitString.m_aByteValue[i] = 0x58;
                         }
                         //сохраняем дерево в маскированный сертификат
                         certGOST.Save(msOut);
@@ -462,9 +462,9 @@ namespace BrareRia
                 using (MemoryManager mm = new MemoryManager())
                 {
                     uint dwNameLen = 0;
-                    // Flag 1 restarts the enumeration from the first container. Every query that
+                    // CRYPT_FIRST restarts the enumeration from the first container. Every query that
                     // restarts must use it.
-                    uint dwFlag = 1;
+                    uint dwFlag = CRYPT_FIRST;
                     if (!NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, IntPtr.Zero, ref dwNameLen, dwFlag))
                     {
                         int err = Marshal.GetLastWin32Error();
@@ -485,11 +485,11 @@ namespace BrareRia
                     // found but does not match never ends the search early.
                     while (NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, pName, ref dwNameLen, dwFlag))
                     {
-                        // The size query and the first loop call both pass flag 1, so the first call
-                        // inside the loop fetches the first name again. Switching to 2 only after that
-                        // first fetch makes each later call return the next name; moving this line
-                        // above the call would skip the first container.
-                        dwFlag = 2;
+                        // The size query and the first loop call both pass CRYPT_FIRST, so the first
+                        // call inside the loop fetches the first name again. Switching to CRYPT_NEXT
+                        // only after that first fetch makes each later call return the next name;
+                        // moving this line above the call would skip the first container.
+                        dwFlag = CRYPT_NEXT;
                         dwNameLen = dwBufLen;
                         string sName = Marshal.PtrToStringAnsi(pName);
                         Trace.TraceInformation("Found Container: {0}", sName);
@@ -508,14 +508,14 @@ namespace BrareRia
                             try
                             {
                                 // An input of exactly 8 bytes is taken as a fingerprint and compared
-                                // with the values of provider parameters 211 and 212. Any other length
-                                // is compared with the raw exported public key bytes. A public key
+                                // with the values of PP_SIGNATURE_KEY_FP and PP_EXCHANGE_KEY_FP. Any other
+                                // length is compared with the raw exported public key bytes. A public key
                                 // that happened to be 8 bytes long would therefore be matched against
                                 // fingerprints, not keys.
                                 if (PublicKeyOrFP.Length == 8)
                                 {
                                     //если защищенный ключ -- должен быть отпечаток EXOPID
-                                    foreach (uint Type in new uint[] { 211, 212 })
+                                    foreach (uint Type in new uint[] { PP_SIGNATURE_KEY_FP, PP_EXCHANGE_KEY_FP })
                                     {
                                         uint dwDataLen = 0;
                                         if (NativeMethods.CryptGetProvParam(hProv1, Type, IntPtr.Zero, ref dwDataLen, 0))
@@ -649,17 +649,18 @@ namespace BrareRia
 
                     //если защищенный ключ -- должен быть отпечаток EXOPID
                     byte[] fp;
-                    // mode stays false when the certificate key yields a fingerprint; then containers
-                    // are matched on parameters 211 and 212. If no fingerprint can be read, mode is
-                    // true and containers are matched on the raw public key bytes instead.
-                    bool mode = false;
-                    if (NativeMethods.CryptGetKeyParam(hLPubKey, 107, IntPtr.Zero, ref dwDataLen, 0))
+                    // matchPublicKey stays false when the certificate key yields a fingerprint; then
+                    // containers are matched on PP_SIGNATURE_KEY_FP and PP_EXCHANGE_KEY_FP. If no
+                    // fingerprint can be read, matchPublicKey is true and containers are matched on
+                    // the raw public key bytes instead.
+                    bool matchPublicKey = false;
+                    if (NativeMethods.CryptGetKeyParam(hLPubKey, KP_FP, IntPtr.Zero, ref dwDataLen, 0))
                     {
                         //может не получиться, если на ключе отсутствует UserProtectedKey
                         IntPtr dataPtr = mm.Alloc(dwDataLen);
                         // The size query succeeded, so a failure here is treated as an error rather
                         // than as "no fingerprint".
-                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, 107, dataPtr, ref dwDataLen, 0))
+                        if (!NativeMethods.CryptGetKeyParam(hLPubKey, KP_FP, dataPtr, ref dwDataLen, 0))
                         {
                             throw new CryptoException("Не удалось получить FP открытого ключа!",
                                 new Win32Exception(Marshal.GetLastWin32Error()));
@@ -669,7 +670,7 @@ namespace BrareRia
                     }
                     else
                     {
-                        mode = true;
+                        matchPublicKey = true;
                         // Raw public key bytes are copied straight out of the certificate's
                         // SubjectPublicKeyInfo to serve as the value to match.
                         fp = new byte[ci.SubjectPublicKeyInfo.PublicKey.cbData];
@@ -678,7 +679,7 @@ namespace BrareRia
                     NativeMethods.CryptDestroyKey(hLPubKey);
 
                     uint dwNameLen = 0;
-                    uint dwFlag = 1;
+                    uint dwFlag = CRYPT_FIRST;
                     if (!NativeMethods.CryptGetProvParam(hProv, PP.PP_ENUMCONTAINERS, 
                         IntPtr.Zero, ref dwNameLen, dwFlag))
                     {
@@ -696,7 +697,7 @@ namespace BrareRia
                     while (NativeMethods.CryptGetProvParam(hProv, 
                         PP.PP_ENUMCONTAINERS, pName, ref dwNameLen, dwFlag))
                     {
-                        dwFlag = 2;
+                        dwFlag = CRYPT_NEXT;
                         // dwNameLen came back as this name's length; the next call needs the buffer size.
                         dwNameLen = dwBufLen;
                         string sName = Marshal.PtrToStringAnsi(pName);
@@ -712,7 +713,7 @@ namespace BrareRia
                         {
                             try
                             {
-                                if (mode)
+                                if (matchPublicKey)
                                 {
                                     // The exchange key is tried before the signature key. A container
                                     // matches if either one equals the certificate key.
@@ -743,7 +744,7 @@ namespace BrareRia
                                 {
                                     // Both parameter types are read, and a match on either one
                                     // identifies the container.
-                                    foreach (uint Type in new uint[] { 211, 212 })
+                                    foreach (uint Type in new uint[] { PP_SIGNATURE_KEY_FP, PP_EXCHANGE_KEY_FP })
                                     {
                                         dwDataLen = 0;
                                         if (NativeMethods.CryptGetProvParam(hProv1, Type, IntPtr.Zero, ref dwDataLen, 0))
