@@ -88,12 +88,12 @@ namespace BrareRia
                                     }
                                     cont_names.Unique = Marshal.PtrToStringAnsi(data);
                                     dataSize = 0;
-                                    if (!NativeMethods.CryptGetProvParam(hMeta, 111, IntPtr.Zero, ref dataSize, 0))
+                                    if (!NativeMethods.CryptGetProvParam(hMeta, PP_FQCN, IntPtr.Zero, ref dataSize, 0))
                                     {
                                         throw new CryptoException("Ошибка при получении имени контейнера", new Win32Exception(Marshal.GetLastWin32Error()));
                                     }
                                     data = mem.Alloc(dataSize);
-                                    if (!NativeMethods.CryptGetProvParam(hMeta, 111, data, ref dataSize, 0))
+                                    if (!NativeMethods.CryptGetProvParam(hMeta, PP_FQCN, data, ref dataSize, 0))
                                     {
                                         throw new CryptoException("Ошибка при получении имени контейнера", new Win32Exception(Marshal.GetLastWin32Error()));
                                     }
@@ -134,9 +134,8 @@ namespace BrareRia
         /// </summary>
         public bool GetContainerNames(string ContainerName, out string Name, out string Unique, out string FQCN)
         {
-            string ret = null;
             // All out values are null before any return path.
-            Name = FQCN = Unique = ret;
+            Name = FQCN = Unique = null;
             using (MemoryManager mem = new MemoryManager())
             {
                 IntPtr hProv = IntPtr.Zero;
@@ -167,10 +166,10 @@ namespace BrareRia
                     Unique = Marshal.PtrToStringAnsi(data);
                 }
                 dataSize = 0;
-                if (NativeMethods.CryptGetProvParam(hProv, 111, IntPtr.Zero, ref dataSize, 0))
+                if (NativeMethods.CryptGetProvParam(hProv, PP_FQCN, IntPtr.Zero, ref dataSize, 0))
                 {
                     IntPtr data = mem.Alloc(dataSize);
-                    if (!NativeMethods.CryptGetProvParam(hProv, 111, data, ref dataSize, 0))
+                    if (!NativeMethods.CryptGetProvParam(hProv, PP_FQCN, data, ref dataSize, 0))
                     {
                         throw new CryptoException("Ошибка при получении имени контейнера", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
@@ -490,7 +489,7 @@ namespace BrareRia
             for (int i = 0; i < pwdbytes.Length; i++) pwdbytes[i] = 0;
 
             IntPtr hKex = IntPtr.Zero;
-            if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, pHash, 0x00000001, ref hKex))
+            if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, pHash, NativeMethods.CRYPT_EXPORTABLE, ref hKex))
             {
                 int err = Marshal.GetLastWin32Error();
                 NativeMethods.CryptDestroyHash(pHash);
@@ -506,7 +505,7 @@ namespace BrareRia
                     throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
             }
-            else if (CryptoProviderType == 2)
+            else if (CryptoProviderType == PROV_VipNetCSP)
             {
                 IntPtr pAlg = mem.AllocData(CALG_PRO_EXPORT);
                 if (!NativeMethods.CryptSetKeyParam(hKex, 108, pAlg, 0))
@@ -546,7 +545,7 @@ namespace BrareRia
             {
                 uint len = 0;
                 
-                IntPtr hkey = IntPtr.Zero;
+                IntPtr pKeyBlob = IntPtr.Zero;
                 CRYPTOAPI_BLOB blob = new CRYPTOAPI_BLOB() { cbData = (uint)data.Length, pbData = mem.AllocData(data) };
                 if (NativeMethods.PFXIsPFXBlob(ref blob))
                 {
@@ -565,37 +564,37 @@ namespace BrareRia
                         throw new CryptoException("Не удалось импортировать PFX!", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
                     X509Certificate2 cert = null;
-                    IntPtr cert2 = IntPtr.Zero;
+                    IntPtr pCertContext = IntPtr.Zero;
                     do
                     {
-                        // Each call continues after the previous context cert2; the loop stops at
+                        // Each call continues after the previous pCertContext; the loop stops at
                         // the first certificate that has key provider info.
-                        cert2 = NativeMethods.CertFindCertificateInStore(storeHandle, NativeMethods.X509_ASN_ENCODING | NativeMethods.PKCS_7_ASN_ENCODING, 0, NativeMethods.CERT_FIND_ANY, IntPtr.Zero, cert2);
-                        if (cert2 == IntPtr.Zero) break;
+                        pCertContext = NativeMethods.CertFindCertificateInStore(storeHandle, NativeMethods.X509_ASN_ENCODING | NativeMethods.PKCS_7_ASN_ENCODING, 0, NativeMethods.CERT_FIND_ANY, IntPtr.Zero, pCertContext);
+                        if (pCertContext == IntPtr.Zero) break;
 
-                        uint pvData = 0;
-                        if (NativeMethods.CertGetCertificateContextProperty(cert2, NativeMethods.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref pvData))
+                        uint cbProvInfo = 0;
+                        if (NativeMethods.CertGetCertificateContextProperty(pCertContext, NativeMethods.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref cbProvInfo))
                         {
-                            IntPtr pv = mem.Alloc(pvData);
-                            if (!NativeMethods.CertGetCertificateContextProperty(cert2, NativeMethods.CERT_KEY_PROV_INFO_PROP_ID, pv, ref pvData))
+                            IntPtr pProvInfo = mem.Alloc(cbProvInfo);
+                            if (!NativeMethods.CertGetCertificateContextProperty(pCertContext, NativeMethods.CERT_KEY_PROV_INFO_PROP_ID, pProvInfo, ref cbProvInfo))
                             {
                                 throw new CryptoException("Ошибка при получении информации о сертификате", new Win32Exception(Marshal.GetLastWin32Error()));
                             }
-                            var certinfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pv, typeof(CRYPT_KEY_PROV_INFO));
+                            var provInfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pProvInfo, typeof(CRYPT_KEY_PROV_INFO));
 
                             // The X509Certificate2 constructor keeps its own duplicate of the context,
                             // so the context the search returned is freed here.
-                            cert = new X509Certificate2(cert2);
-                            NativeMethods.CertFreeCertificateContext(cert2);
+                            cert = new X509Certificate2(pCertContext);
+                            NativeMethods.CertFreeCertificateContext(pCertContext);
                             // The certificate is installed against the container the PFX import
                             // created, taken from the key provider info, not against
                             // ContainerName.
-                            InstallCertificate(certinfo.pwszContainerName, null, cert.RawData, true, true);
+                            InstallCertificate(provInfo.pwszContainerName, null, cert.RawData, true, true);
                             break;
                         }
 
                         
-                    } while (cert2 != IntPtr.Zero);
+                    } while (pCertContext != IntPtr.Zero);
                     // The store is closed only on this success path; the throws above leave it
                     // open.
                     NativeMethods.CertCloseStore(storeHandle, 0);
@@ -656,11 +655,11 @@ namespace BrareRia
                                 {
                                     IntPtr hkeyExc = IntPtr.Zero;
                                     var buff = r.ReadBytes((Int32)len);
-                                    hkey = mem.AllocData(buff);
-                                    // Flag 1 is passed only when Exportable is set, so keys
+                                    pKeyBlob = mem.AllocData(buff);
+                                    // CRYPT_EXPORTABLE is passed only when Exportable is set, so keys
                                     // imported with Exportable false cannot later be exported from
                                     // this container.
-                                    if (!NativeMethods.CryptImportKey(hProv, hkey, len, hKex, (uint)(Exportable ? 0x00000001 : 0), out hkeyExc))
+                                    if (!NativeMethods.CryptImportKey(hProv, pKeyBlob, len, hKex, Exportable ? NativeMethods.CRYPT_EXPORTABLE : 0, out hkeyExc))
                                     {
                                         throw new CryptoException("Не удалось импортировать ключ обмена!", new CryptographicException(Marshal.GetLastWin32Error()));
                                     }
@@ -679,7 +678,7 @@ namespace BrareRia
                                         // after the store install still deletes the container in
                                         // the catch below.
                                         _InstallCertificateToStore(hProv, ContainerName, buff);
-                                        if (!NativeMethods.CryptSetKeyParam(hkeyExc, CMSG_ENCRYPT_PARAM, cert, 0))
+                                        if (!NativeMethods.CryptSetKeyParam(hkeyExc, KP_CERTIFICATE, cert, 0))
                                         {
                                             throw new CryptoException("Не удалось установить сертификат в контейнер!", new Win32Exception(Marshal.GetLastWin32Error()));
                                         }
@@ -693,8 +692,8 @@ namespace BrareRia
                                 {
                                     IntPtr hkeySign = IntPtr.Zero;
                                     var buff = r.ReadBytes((Int32)len);
-                                    hkey = mem.AllocData(buff);
-                                    if (!NativeMethods.CryptImportKey(hProv, hkey, len, hKex, (uint)(Exportable ? 0x00000001 : 0), out hkeySign))
+                                    pKeyBlob = mem.AllocData(buff);
+                                    if (!NativeMethods.CryptImportKey(hProv, pKeyBlob, len, hKex, Exportable ? NativeMethods.CRYPT_EXPORTABLE : 0, out hkeySign))
                                     {
                                         throw new CryptoException("Не удалось импортировать ключ подписи!", new Win32Exception(Marshal.GetLastWin32Error()));
                                     }
@@ -706,7 +705,7 @@ namespace BrareRia
                                         IntPtr cert = mem.AllocData(buff);
                                         Certificate = new X509Certificate2(buff);
                                         _InstallCertificateToStore(hProv, ContainerName, buff);
-                                        if (!NativeMethods.CryptSetKeyParam(hkeySign, CMSG_ENCRYPT_PARAM, cert, 0))
+                                        if (!NativeMethods.CryptSetKeyParam(hkeySign, KP_CERTIFICATE, cert, 0))
                                         {
                                             throw new CryptoException("Не удалось установить сертификат в контейнер!", new Win32Exception(Marshal.GetLastWin32Error()));
                                         }
