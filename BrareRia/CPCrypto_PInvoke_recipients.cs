@@ -43,7 +43,7 @@ namespace BrareRia
 					if ( hMsg == IntPtr.Zero ) throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
 					// decode
-					var inputBuffer = new Byte[ALG_TYPE_RSA];
+					var inputBuffer = new Byte[1024];
 					var pInput = mem.Alloc(inputBuffer.Length, false);
 
 					List<byte> inputContent = new List<byte>();
@@ -110,8 +110,8 @@ namespace BrareRia
 			Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
 			IntPtr hMsg = IntPtr.Zero;
 			X509Store store = null, store2 = null;
-			IntPtr pCert = IntPtr.Zero, hKey = IntPtr.Zero, ephemPubKeyDescr = IntPtr.Zero, sessionKeyDescr = IntPtr.Zero, hash = IntPtr.Zero, DecryptedKey = IntPtr.Zero;
-			bool bDestroyKey = false;
+			IntPtr pCert = IntPtr.Zero, hKey = IntPtr.Zero, ephemPubKeyDescr = IntPtr.Zero, sessionKeyDescr = IntPtr.Zero, hash = IntPtr.Zero, hPasswordKey = IntPtr.Zero;
+			bool bPresetCert = false;
 			try
 			{
 				using ( var mem = new MemoryManager() )
@@ -137,11 +137,9 @@ namespace BrareRia
 					if ( !NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParamType.CMSG_ENVELOPE_ALGORITHM_PARAM, 0, IntPtr.Zero, ref buffSize) )
 						throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
-					var pbMsgDecrypted = mem.Alloc(buffSize, false);
-					if ( !NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParamType.CMSG_ENVELOPE_ALGORITHM_PARAM, 0, pbMsgDecrypted, ref buffSize) )
+					var pEnvelopeAlgorithm = mem.Alloc(buffSize, false);
+					if ( !NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParamType.CMSG_ENVELOPE_ALGORITHM_PARAM, 0, pEnvelopeAlgorithm, ref buffSize) )
 						throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
-
-					var pEnvelopedStructure = (CRYPT_ALGORITHM_IDENTIFIER)Marshal.PtrToStructure(pbMsgDecrypted, typeof(CRYPT_ALGORITHM_IDENTIFIER));
 
 					// чтение списка получателей
 					buffSize = 4;
@@ -156,8 +154,8 @@ namespace BrareRia
 					if ( !NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParamType.CMSG_RECIPIENT_COUNT_PARAM, 0, buffer, ref buffSize) )
 						throw new CryptoException("Не удалось получить информацию о получателях", new Win32Exception(Marshal.GetLastWin32Error()));
 
-					nType = Marshal.ReadInt32(buffer);
-					if ( nType == 0 ) throw new CryptoException("Сообщение зашифровано без получателей!");
+					int recipientCount = Marshal.ReadInt32(buffer);
+					if ( recipientCount == 0 ) throw new CryptoException("Сообщение зашифровано без получателей!");
 
 					// поиск сертификата
 					store = new X509Store(StoreName.My, this.storeLocation);
@@ -175,7 +173,7 @@ namespace BrareRia
 					// Every recipient that fails adds a line to strErrors and the loop moves on;
 					// the first usable recipient returns, and only when all of them fail is the
 					// collected text thrown.
-					for ( int nRecipientIndex = 0; nRecipientIndex < nType; nRecipientIndex++ )
+					for ( int nRecipientIndex = 0; nRecipientIndex < recipientCount; nRecipientIndex++ )
 					{
 						// получение размера битовой последовательности с информацией о получателе
 						buffSize = 0;
@@ -219,16 +217,15 @@ namespace BrareRia
 						// 01 02 the result is "0201", which matches the format of
 						// X509Certificate.SerialNumber. The comparison ignores case.
 						foreach ( var b in SerialNumberBlob ) recipientSerialNumber = b.ToString("X2") + recipientSerialNumber;
-						SerialNumberBlob = null;
 
 						pCert = IntPtr.Zero;
-						bDestroyKey = false;
+						bPresetCert = false;
 						// When the preset certificate matches by serial number, its handle is used
 						// directly and only then is the container password applied below.
 						if ( cert != null && string.Compare(cert.SerialNumber, recipientSerialNumber, true) == 0 )
 						{
 							pCert = cert.Handle;
-							bDestroyKey = true;
+							bPresetCert = true;
 						}
 
 						var certInfo = new CERT_INFO()
@@ -263,20 +260,20 @@ namespace BrareRia
 						// certificate's public key.
 						uint flags = (uint)AcquireCertPrivateKeyFlags.CRYPT_ACQUIRE_CACHE_FLAG |
 							(uint)AcquireCertPrivateKeyFlags.CRYPT_ACQUIRE_COMPARE_KEY_FLAG;
-						if ( Silent ) flags |= 64;
+						if ( Silent ) flags |= CRYPT_ACQUIRE_SILENT_FLAG;
 
 						if ( !NativeMethods.CryptAcquireCertificatePrivateKey(pCert, flags, IntPtr.Zero, ref hProv, ref keySpec, ref bShouldDestroy) )
 						{
 							var err = new Win32Exception(Marshal.GetLastWin32Error());
 							strErrors += string.Format("Не удалось получить закрытый ключ сертификата {0}: {1}\n", recipientSerialNumber, err.Message);
-							if ( !bDestroyKey ) NativeMethods.CertFreeCertificateContext(pCert);
+							if ( !bPresetCert ) NativeMethods.CertFreeCertificateContext(pCert);
 							pCert = IntPtr.Zero;
 							continue;
 						}
 
 						// Both exchange and signature PINs are set, so the key opens whichever
 						// spec the container reports.
-						if ( bDestroyKey && this._ContPass != null )
+						if ( bPresetCert && this._ContPass != null )
 						{
 							var passwd = mem.AllocData(_ContPass);
 							try
@@ -297,24 +294,24 @@ namespace BrareRia
 							throw new CryptoException("Не удалось!", new Win32Exception(Marshal.GetLastWin32Error()));
 
 						// получение ключа обмена
-						var EncryptedKey = new byte[recip.EncryptedKey.cbData];
-						Marshal.Copy(recip.EncryptedKey.pbData, EncryptedKey, 0, EncryptedKey.Length);
+						var keyTransportBlob = new byte[recip.EncryptedKey.cbData];
+						Marshal.Copy(recip.EncryptedKey.pbData, keyTransportBlob, 0, keyTransportBlob.Length);
 
-						using ( var dbgmem = new MemoryStream(EncryptedKey) )
+						using ( var keyTransportStream = new MemoryStream(keyTransportBlob) )
 						{
-							var inp = Base.NewClass(null, EncryptedKey[0]);
-							inp.Load(dbgmem, true, int.MaxValue, int.MaxValue);
+							var inp = Base.NewClass(null, keyTransportBlob[0]);
+							inp.Load(keyTransportStream, true, int.MaxValue, int.MaxValue);
 
 							// The transport blob is walked by fixed child positions, so any other
 							// layout of the recipient's encrypted key throws here. The first three
 							// bytes of the public key value are dropped before it is appended to
 							// the PUBLICKEYBLOB, so only the bare key bytes follow the parameter
 							// OID.
-							var swap = inp.m_aChilds[1].m_aChilds[1].m_aChilds[1].m_aByteValue; swap.RemoveRange(0, 3);
+							var ephemPubKey = inp.m_aChilds[1].m_aChilds[1].m_aChilds[1].m_aByteValue; ephemPubKey.RemoveRange(0, 3);
 							var paramsObjId = inp.m_aChilds[1].m_aChilds[1].m_aChilds[0].m_aChilds[1].m_aRaw.ToArray();
-							var ephemPubKey = inp.m_aChilds[0].m_aChilds[0].m_aByteValue.ToArray();
+							var sessionEncryptedKey = inp.m_aChilds[0].m_aChilds[0].m_aByteValue.ToArray();
 							var ukm = inp.m_aChilds[1].m_aChilds[2].m_aByteValue.ToArray();
-							var encryptedKey = inp.m_aChilds[0].m_aChilds[1].m_aByteValue.ToArray();
+							var macKey = inp.m_aChilds[0].m_aChilds[1].m_aByteValue.ToArray();
 							var encryptedKeyAlg = inp.m_aChilds[1].m_aChilds[0].m_aRaw.ToArray();
 
 							// The header comes first, then the raw parameter OID, then the key
@@ -327,7 +324,7 @@ namespace BrareRia
 						0x00, 0x02, 0x00, 0x00,					// длина ключа в битах
 					};
 							pubBlob.AddRange(paramsObjId);
-							pubBlob.AddRange(swap.ToArray());
+							pubBlob.AddRange(ephemPubKey.ToArray());
 
 							// получение ключа с публичным ключом
 							if ( !NativeMethods.CryptImportKey(hProv, mem.AllocData(pubBlob.ToArray()), (uint)pubBlob.Count, hKey, 0, out ephemPubKeyDescr) )
@@ -341,8 +338,8 @@ namespace BrareRia
 								throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
 							}
 
-							// The SIMPLEBLOB is built as header, then UKM, ephemeral public key,
-							// encrypted key, and finally a SEQUENCE with a hard-coded length of 9
+							// The SIMPLEBLOB is built as header, then UKM, encrypted session key,
+							// MAC key, and finally a SEQUENCE with a hard-coded length of 9
 							// wrapping the key algorithm; the provider reads these fields in this
 							// order, so they cannot be reordered.
 							var simpleBlob = new List<byte>() {
@@ -352,9 +349,9 @@ namespace BrareRia
 						0x1e, 0x66, 0x00, 0x00          //алгоритм шифрования ключа
 					};
 							simpleBlob.AddRange(ukm);				//UKM
-							simpleBlob.AddRange(ephemPubKey);
+							simpleBlob.AddRange(sessionEncryptedKey);
 
-							simpleBlob.AddRange(encryptedKey);
+							simpleBlob.AddRange(macKey);
 							// The length byte 0x09 is fixed, so the import is built for an
 							// encryptedKeyAlg of exactly nine bytes.
 							simpleBlob.Add(0x30);					//ASN.1: SEQUENCE, S=9
@@ -386,7 +383,7 @@ namespace BrareRia
 							for ( int cp = 0; cp < passwordArray.Length; cp++ ) passwordArray[cp] = 0;
 
 							// создание ключа из вычисленного хэша
-							if ( !NativeMethods.CryptDeriveKey(hProv, this.EncryptAlgID, hash, 1, ref DecryptedKey) )
+							if ( !NativeMethods.CryptDeriveKey(hProv, this.EncryptAlgID, hash, CRYPT_EXPORTABLE, ref hPasswordKey) )
 							{
 								throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
 							}
@@ -396,8 +393,8 @@ namespace BrareRia
 							if ( this.CryptoProviderType == PROV_GOST_2001_DH )
 							{
 								// указываем тип ключа выравнивания при экспорте
-								var pdwParam = mem.AllocData((uint)CALG_PRO_EXPORT);
-								if ( !NativeMethods.CryptSetKeyParam(DecryptedKey, (uint)KeyParamId.KP_ALGID, pdwParam, 0) )
+								var pdwParam = mem.AllocData(CALG_PRO_EXPORT);
+								if ( !NativeMethods.CryptSetKeyParam(hPasswordKey, (uint)KeyParamId.KP_ALGID, pdwParam, 0) )
 								{
 									throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
 								}
@@ -406,7 +403,7 @@ namespace BrareRia
 							{
 								// указываем тип ключа выравнивания при экспорте
 								var pdwParam = mem.AllocData(CALG_PRO12_EXPORT);
-								if ( !NativeMethods.CryptSetKeyParam(DecryptedKey, (uint)KeyParamId.KP_ALGID, pdwParam, 0) )
+								if ( !NativeMethods.CryptSetKeyParam(hPasswordKey, (uint)KeyParamId.KP_ALGID, pdwParam, 0) )
 								{
 									throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
 								}
@@ -416,13 +413,13 @@ namespace BrareRia
 							var dwBlobLength = default(uint);
 							// The first call only asks for the blob size, and the second call
 							// fills the buffer of that size.
-							if ( !NativeMethods.CryptExportKey(sessionKeyDescr, DecryptedKey, (uint)SessionKeyType.SIMPLEBLOB, 0, IntPtr.Zero, ref dwBlobLength) )
+							if ( !NativeMethods.CryptExportKey(sessionKeyDescr, hPasswordKey, (uint)SessionKeyType.SIMPLEBLOB, 0, IntPtr.Zero, ref dwBlobLength) )
 							{
 								throw new CryptoException("Не удалось экспортировать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
 							}
 
 							var pbKeyBlob = mem.Alloc(dwBlobLength, false);
-							if ( !NativeMethods.CryptExportKey(sessionKeyDescr, DecryptedKey, (uint)SessionKeyType.SIMPLEBLOB, 0, pbKeyBlob, ref dwBlobLength) )
+							if ( !NativeMethods.CryptExportKey(sessionKeyDescr, hPasswordKey, (uint)SessionKeyType.SIMPLEBLOB, 0, pbKeyBlob, ref dwBlobLength) )
 							{
 								throw new CryptoException("Не удалось экспортировать ключ обмена!", new Win32Exception(Marshal.GetLastWin32Error()));
 							}
@@ -440,12 +437,12 @@ namespace BrareRia
 				// The keys, the hash, the certificate found in a store (which owns the cached
 				// provider), the stores and the message are released on every path, including
 				// when the loop throws.
-				if ( DecryptedKey != IntPtr.Zero ) NativeMethods.CryptDestroyKey(DecryptedKey);
+				if ( hPasswordKey != IntPtr.Zero ) NativeMethods.CryptDestroyKey(hPasswordKey);
 				if ( hash != IntPtr.Zero ) NativeMethods.CryptDestroyHash(hash);
 				if ( sessionKeyDescr != IntPtr.Zero ) NativeMethods.CryptDestroyKey(sessionKeyDescr);
 				if ( ephemPubKeyDescr != IntPtr.Zero ) NativeMethods.CryptDestroyKey(ephemPubKeyDescr);
 				if ( hKey != IntPtr.Zero ) NativeMethods.CryptDestroyKey(hKey);
-				if ( pCert != IntPtr.Zero && !bDestroyKey ) NativeMethods.CertFreeCertificateContext(pCert);
+				if ( pCert != IntPtr.Zero && !bPresetCert ) NativeMethods.CertFreeCertificateContext(pCert);
 				if ( store2 != null ) store2.Close();
 				if ( store != null ) store.Close();
 				NativeMethods.CryptMsgClose(hMsg);
