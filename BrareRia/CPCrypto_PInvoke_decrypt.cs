@@ -45,7 +45,7 @@ namespace BrareRia
                     streamInfo.cbContent = CMSG_INDEFINITE_LENGTH;
                     IntPtr pvArg = mm.AllocData(streamInfo);
 
-                    hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
+                    hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
                     if (hMsg == IntPtr.Zero)
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -63,11 +63,11 @@ namespace BrareRia
                             throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
                         uint pcbData2 = 0;
-                        // Stops as soon as the parameter fetched by id 15 is available, because by
+                        // Stops as soon as CMSG_ENVELOPE_ALGORITHM_PARAM is available, because by
                         // then the header has been decoded. It also stops at end of input, so an
                         // empty or truncated stream leaves the loop and the later checks report
                         // the failure.
-                        if (NativeMethods.CryptMsgGetParam(hMsg, 15, 0, IntPtr.Zero, ref pcbData2) || readed == 0)
+                        if (NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENVELOPE_ALGORITHM_PARAM, 0, IntPtr.Zero, ref pcbData2) || readed == 0)
                             break;
 
                     } while (true);
@@ -75,17 +75,17 @@ namespace BrareRia
                     uint pcbData = (uint)Marshal.SizeOf(typeof(uint));
                     IntPtr data = mm.Alloc(pcbData);
 
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, 1, 0, data, ref pcbData))
+                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_TYPE_PARAM, 0, data, ref pcbData))
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     int messageType = Marshal.ReadInt32(data);
                     // Only enveloped messages are accepted.
-                    if (messageType != 3)
+                    if (messageType != CMSG_ENVELOPED)
                         throw new CryptoException("Файл не зашифрован");
 
                     // Получение информации о получателях
                     pcbData = (uint)Marshal.SizeOf(typeof(uint));
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, 17, 0, data, ref pcbData))
+                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_RECIPIENT_COUNT_PARAM, 0, data, ref pcbData))
                         throw new CryptoException("Не удалось получить информацию о получателях", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     int recipientCount = Marshal.ReadInt32(data);
@@ -106,14 +106,14 @@ namespace BrareRia
                     for (int i = 0; i < recipientCount; i++)
                     {
                         pcbData = 0;
-                        if (!NativeMethods.CryptMsgGetParam(hMsg, 36, (uint)i, IntPtr.Zero, ref pcbData))
+                        if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_CMS_RECIPIENT_INFO_PARAM, (uint)i, IntPtr.Zero, ref pcbData))
                         {
                             Win32Exception exception = new Win32Exception(Marshal.GetLastWin32Error());
                             errors += string.Format("Не удалось получить информацию о получателе #{0}: {1}\n", i, exception.Message);
                             continue;
                         }
                         IntPtr pRecipient = mm.Alloc(pcbData, true);
-                        if (!NativeMethods.CryptMsgGetParam(hMsg, 36, (uint)i, pRecipient, ref pcbData))
+                        if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_CMS_RECIPIENT_INFO_PARAM, (uint)i, pRecipient, ref pcbData))
                         {
                             Win32Exception exception = new Win32Exception(Marshal.GetLastWin32Error());
                             errors += string.Format("Не удалось получить информацию о получателе #{0}: {1}\n", i, exception.Message);
@@ -243,7 +243,7 @@ namespace BrareRia
                     streamInfo.cbContent = CMSG_INDEFINITE_LENGTH;
                     IntPtr pvArg = mm.AllocData(streamInfo);
 
-                    hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
+                    hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
                     if (hMsg == IntPtr.Zero)
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -267,13 +267,13 @@ namespace BrareRia
                         // The first successful size query means the algorithm identifier has been
                         // decoded. Its parameters are parsed, and their first child, which is used
                         // later as the IV key parameter, is kept.
-                        if (NativeMethods.CryptMsgGetParam(hMsg, 15, 0, IntPtr.Zero, ref pcbData))
+                        if (NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENVELOPE_ALGORITHM_PARAM, 0, IntPtr.Zero, ref pcbData))
                         {
-                            IntPtr pRecipient = mm.Alloc(pcbData, true);
-                            if (!NativeMethods.CryptMsgGetParam(hMsg, 15, 0, pRecipient, ref pcbData))
+                            IntPtr pEnvelopeAlgorithm = mm.Alloc(pcbData, true);
+                            if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENVELOPE_ALGORITHM_PARAM, 0, pEnvelopeAlgorithm, ref pcbData))
                                 throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                            CRYPT_ALGORITHM_IDENTIFIER envelopeAlgorithm = (CRYPT_ALGORITHM_IDENTIFIER)Marshal.PtrToStructure(pRecipient, typeof(CRYPT_ALGORITHM_IDENTIFIER));
+                            CRYPT_ALGORITHM_IDENTIFIER envelopeAlgorithm = (CRYPT_ALGORITHM_IDENTIFIER)Marshal.PtrToStructure(pEnvelopeAlgorithm, typeof(CRYPT_ALGORITHM_IDENTIFIER));
                             byte[] encryptedParam = new byte[envelopeAlgorithm.Parameters.cbData];
                             Marshal.Copy(envelopeAlgorithm.Parameters.pbData, encryptedParam, 0, encryptedParam.Length);
                             using (MemoryStream memEncrypted = new MemoryStream(encryptedParam))
@@ -288,14 +288,14 @@ namespace BrareRia
 
                     uint inputLength = (uint)Marshal.SizeOf(typeof(uint));
                     IntPtr intData = mm.Alloc(inputLength);
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, 1, 0, intData, ref inputLength))
+                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_TYPE_PARAM, 0, intData, ref inputLength))
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                    if (Marshal.ReadInt32(intData) != 3)
+                    if (Marshal.ReadInt32(intData) != CMSG_ENVELOPED)
                         throw new CryptoException("Файл не зашифрован");
 
                     inputLength = (uint)Marshal.SizeOf(typeof(uint));
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, 17, 0, intData, ref inputLength))
+                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_RECIPIENT_COUNT_PARAM, 0, intData, ref inputLength))
                         throw new CryptoException("Не удалось получить информацию о получателях", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     if (Marshal.ReadInt32(intData) == 0)
@@ -319,7 +319,7 @@ namespace BrareRia
                         pbin[i] = 0;
                     }
 
-                    if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, hHash, 1, ref hSessionKey))
+                    if (!NativeMethods.CryptDeriveKey(hProv, EncryptAlgID, hHash, CRYPT_EXPORTABLE, ref hSessionKey))
                         throw new CryptoException("Не удалось создать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     // The export algorithm of the derived key has to match the provider type so
@@ -328,12 +328,12 @@ namespace BrareRia
                     if (CryptoProviderType == PROV_GOST_2001_DH)
                     {
                         IntPtr pbdata = mm.AllocData(CALG_PRO_EXPORT);
-                        if (!NativeMethods.CryptSetKeyParam(hSessionKey, 7, pbdata, 0))
+                        if (!NativeMethods.CryptSetKeyParam(hSessionKey, KP_ALGID, pbdata, 0))
                             throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
                     } else if (CryptoProviderType == PROV_GOST_2012 || CryptoProviderType == PROV_GOST_2012_Strong)
                     {
                         IntPtr pbdata = mm.AllocData(CALG_PRO12_EXPORT);
-                        if (!NativeMethods.CryptSetKeyParam(hSessionKey, 7, pbdata, 0))
+                        if (!NativeMethods.CryptSetKeyParam(hSessionKey, KP_ALGID, pbdata, 0))
                             throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
 
@@ -342,9 +342,9 @@ namespace BrareRia
                     if (!NativeMethods.CryptImportKey(hProv, mm.AllocData(key), (uint)key.Length, hSessionKey, 0, out hNotProtectedKey))
                         throw new CryptoException("Не удалось импортировать сессионный ключ!", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                    // Key parameter 1 is set to the IV taken from the envelope algorithm
+                    // KP_IV is set to the IV taken from the envelope algorithm
                     // parameters. Without it, decryption would start from the wrong state.
-                    if (!NativeMethods.CryptSetKeyParam(hNotProtectedKey, 1, mm.AllocData(encryptedKeyAlgorithmParam), 0))
+                    if (!NativeMethods.CryptSetKeyParam(hNotProtectedKey, KP_IV, mm.AllocData(encryptedKeyAlgorithmParam), 0))
                         throw new CryptoException("Не удалось установить тип сессионного ключа!", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     byte[] encryptedContentBuffer = new byte[1024 * 1024];
@@ -364,7 +364,6 @@ namespace BrareRia
                     ASN1.Types.Base.ParseTypeAndSize(encrypted, out test, out totalLen, out pos);
                     encrypted.Seek(pos, SeekOrigin.Current);
 
-                    long dataLen = 0;
                     do
                     {
                         // With an indefinite length, reads fill the whole buffer. Otherwise reads
@@ -379,7 +378,6 @@ namespace BrareRia
                             readed = encrypted.Read(encryptedContentBuffer, 0, Math.Min(totalLen, encryptedContentBuffer.Length));
                             totalLen -= readed;
                         }
-                        dataLen += readed;
                         Marshal.Copy(encryptedContentBuffer, 0, pData, readed);
                         uint cur = (uint)readed;
                         // A zero-byte read marks the last block. The buffer is decrypted in place,
@@ -444,7 +442,7 @@ namespace BrareRia
                     streamInfo.cbContent = CMSG_INDEFINITE_LENGTH;
                     IntPtr pvArg = mm.AllocData(streamInfo);
 
-                    hMsg = NativeMethods.CryptMsgOpenToDecode(0x00010001, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
+                    hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, 0, 0, IntPtr.Zero, IntPtr.Zero, pvArg);
                     if (hMsg == IntPtr.Zero)
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -462,13 +460,13 @@ namespace BrareRia
                             throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
                         uint pcbData = 0;
-                        if (NativeMethods.CryptMsgGetParam(hMsg, 15, 0, IntPtr.Zero, ref pcbData))
+                        if (NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENVELOPE_ALGORITHM_PARAM, 0, IntPtr.Zero, ref pcbData))
                         {
-                            IntPtr pRecipient = mm.Alloc(pcbData, true);
-                            if (!NativeMethods.CryptMsgGetParam(hMsg, 15, 0, pRecipient, ref pcbData))
+                            IntPtr pEnvelopeAlgorithm = mm.Alloc(pcbData, true);
+                            if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENVELOPE_ALGORITHM_PARAM, 0, pEnvelopeAlgorithm, ref pcbData))
                                 throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                            CRYPT_ALGORITHM_IDENTIFIER envelopeAlgorithm = (CRYPT_ALGORITHM_IDENTIFIER)Marshal.PtrToStructure(pRecipient, typeof(CRYPT_ALGORITHM_IDENTIFIER));
+                            CRYPT_ALGORITHM_IDENTIFIER envelopeAlgorithm = (CRYPT_ALGORITHM_IDENTIFIER)Marshal.PtrToStructure(pEnvelopeAlgorithm, typeof(CRYPT_ALGORITHM_IDENTIFIER));
                             byte[] encryptedParam = new byte[envelopeAlgorithm.Parameters.cbData];
                             Marshal.Copy(envelopeAlgorithm.Parameters.pbData, encryptedParam, 0, encryptedParam.Length);
                             using (MemoryStream memEncrypted = new MemoryStream(encryptedParam))
@@ -484,14 +482,14 @@ namespace BrareRia
 
                     uint inputLength = (uint)Marshal.SizeOf(typeof(uint));
                     IntPtr intData = mm.Alloc(inputLength);
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, 1, 0, intData, ref inputLength))
+                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_TYPE_PARAM, 0, intData, ref inputLength))
                         throw new CryptoException("Ошибка при расшифровке", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                    if (Marshal.ReadInt32(intData) != 3)
+                    if (Marshal.ReadInt32(intData) != CMSG_ENVELOPED)
                         throw new CryptoException("Файл не зашифрован");
 
                     inputLength = (uint)Marshal.SizeOf(typeof(uint));
-                    if (!NativeMethods.CryptMsgGetParam(hMsg, 17, 0, intData, ref inputLength))
+                    if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_RECIPIENT_COUNT_PARAM, 0, intData, ref inputLength))
                         throw new CryptoException("Не удалось получить информацию о получателях", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     if (Marshal.ReadInt32(intData) == 0)
@@ -511,7 +509,6 @@ namespace BrareRia
                         ASN1.Types.Base.ParseTypeAndSize(encrypted, out test, out totalLen, out pos);
                         encrypted.Seek(pos, SeekOrigin.Current);
 
-                        long dataLen = 0;
                         do
                         {
                             if (totalLen < 0)
@@ -523,7 +520,6 @@ namespace BrareRia
                                 readed = encrypted.Read(encryptedContentBuffer, 0, Math.Min(totalLen, encryptedContentBuffer.Length));
                                 totalLen -= readed;
                             }
-                            dataLen += readed;
                             // The segment header skipping matches the password-based overload, but
                             // here the bytes are stored as they are and are not decrypted.
                             content.Write(encryptedContentBuffer, 0, readed);
