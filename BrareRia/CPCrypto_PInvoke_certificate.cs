@@ -44,7 +44,7 @@ namespace BrareRia
 				{
 					uint Flags = 0;
 					if (storeLocation == StoreLocation.LocalMachine)
-						Flags |= 0x20; // CRYPT_MACHINE_KEYSET
+						Flags |= CRYPT_MACHINE_KEYSET;
 					if (!NativeMethods.CryptAcquireContext(out hProv, SelfContainerName, CryptoProviderName, CryptoProviderType, Flags))
 					{
 						throw new CryptoException("Не удалось получить контекст криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -52,9 +52,9 @@ namespace BrareRia
 				}
 				else if (cert != null)
 				{
-					uint Flags = 5; // CRYPT_ACQUIRE_CACHE_FLAG | CRYPT_ACQUIRE_COMPARE_KEY_FLAG
+					uint Flags = CRYPT_ACQUIRE_CACHE_FLAG | CRYPT_ACQUIRE_COMPARE_KEY_FLAG;
 					if (Silent)
-						Flags |= 0x40; // CRYPT_ACQUIRE_SILENT_FLAG
+						Flags |= CRYPT_ACQUIRE_SILENT_FLAG;
 					if (!NativeMethods.CryptAcquireCertificatePrivateKey(cert.Handle, Flags, IntPtr.Zero, ref hProv, ref KeySpec, ref CallerFreeProv))
 					{
 						throw new CryptoException("Не удалось получить закрытый ключ сертификата подписи!", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -64,13 +64,11 @@ namespace BrareRia
 						IntPtr Pass = mgr.AllocData(_ContPass);
 						try
 						{
-							// PP_KEYEXCHANGE_PIN
-							if (!NativeMethods.CryptSetProvParam(hProv, 32, Pass, 0))
+							if (!NativeMethods.CryptSetProvParam(hProv, PP_KEYEXCHANGE_PIN, Pass, 0))
 							{
 								throw new CryptoException("Не удалось установить пароль криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
 							}
-							// PP_SIGNATURE_PIN
-							if (!NativeMethods.CryptSetProvParam(hProv, 33, Pass, 0))
+							if (!NativeMethods.CryptSetProvParam(hProv, PP_SIGNATURE_PIN, Pass, 0))
 							{
 								throw new CryptoException("Не удалось установить пароль криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
 							}
@@ -267,35 +265,34 @@ namespace BrareRia
 								foreach (var kQ in kP.Value)
 								{
 									i++;
-									var tmp = new CERT_POLICY_QUALIFIER_INFO() {pszPolicyQualifierId = kQ.Key};
+									var PQI = new CERT_POLICY_QUALIFIER_INFO() {pszPolicyQualifierId = kQ.Key};
 
 									byte[] PQIQRaw = Encoding.Unicode.GetBytes(kQ.Value);
 								
-									var tmp2 = new CERT_NAME_VALUE()
+									var PQIQValue = new CERT_NAME_VALUE()
 									{
 										dwValueType = (uint)CERT_RDN_TYPE.CERT_RDN_UNICODE_STRING
 									};
-									tmp2.Value.cbData = (uint)PQIQRaw.Length;
-									tmp2.Value.pbData = mgr.AllocData(PQIQRaw);
+									PQIQValue.Value.cbData = (uint)PQIQRaw.Length;
+									PQIQValue.Value.pbData = mgr.AllocData(PQIQRaw);
 
-									var PQIQ = mgr.AllocData(tmp2);
+									var PQIQ = mgr.AllocData(PQIQValue);
 
 									uint cbqdata = 0;
-									// X509_ASN_ENCODING
-									if (!NativeMethods.CryptEncodeObject(1u, X509_UNICODE_ANY_STRING, PQIQ, IntPtr.Zero, ref cbqdata))
+									if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_UNICODE_ANY_STRING, PQIQ, IntPtr.Zero, ref cbqdata))
 									{
 										throw new CryptoException("Ошибка при преобразовании расширения", new Win32Exception(Marshal.GetLastWin32Error()));
 									}
 									var qdata = mgr.Alloc(cbqdata);
-									if (!NativeMethods.CryptEncodeObject(1u, X509_UNICODE_ANY_STRING, PQIQ, qdata, ref cbqdata))
+									if (!NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_UNICODE_ANY_STRING, PQIQ, qdata, ref cbqdata))
 									{
 										throw new CryptoException("Ошибка при преобразовании расширения", new Win32Exception(Marshal.GetLastWin32Error()));
 									}
 
-									tmp.Qualifier.cbData = cbqdata;
-									tmp.Qualifier.pbData = qdata;
+									PQI.Qualifier.cbData = cbqdata;
+									PQI.Qualifier.pbData = qdata;
 
-									Marshal.StructureToPtr(tmp, new IntPtr(PI.rgPolicyQualifier.ToInt64() + i * Marshal.SizeOf(typeof(CERT_POLICY_QUALIFIER_INFO))), false);
+									Marshal.StructureToPtr(PQI, new IntPtr(PI.rgPolicyQualifier.ToInt64() + i * Marshal.SizeOf(typeof(CERT_POLICY_QUALIFIER_INFO))), false);
 								}
 								Marshal.StructureToPtr(PI, new IntPtr(CPI.rgPolicyInfo.ToInt64() + j * Marshal.SizeOf(typeof(CERT_POLICY_INFO))), false);
 							}
@@ -347,12 +344,11 @@ namespace BrareRia
 
 				if (!string.IsNullOrEmpty(SelfContainerName))
 				{
-					foreach (var a in Exts)
+					foreach (var Ext in Exts)
 					{
-						CERT_EXTENSION b = a;
-						if (b.pszObjId == _OID.szOID_SUBJECT_KEY_IDENTIFIER)
+						if (Ext.pszObjId == _OID.szOID_SUBJECT_KEY_IDENTIFIER)
 						{
-							CAKI2.KeyId = b.Value;
+							CAKI2.KeyId = Ext.Value;
 						}
 					}
 				}
@@ -393,7 +389,7 @@ namespace BrareRia
 					Marshal.StructureToPtr(Exts[i], new IntPtr(CertInfo.rgExtension.ToInt64() + i * Marshal.SizeOf(typeof(CERT_EXTENSION))), false);
 				}
 
-				IntPtr INFO_TEXT = mgr.AllocData(CertInfo);
+				IntPtr CertInfoP = mgr.AllocData(CertInfo);
 
 				/////Sub Signature Algorithm Identifier Structure///
 				var SignatureAlg = new CRYPT_ALGORITHM_IDENTIFIER()
@@ -430,27 +426,26 @@ namespace BrareRia
 				{
 					IntPtr SignatureAlgP = mgr.AllocData(SignatureAlg);
 					uint SignedCertSize = 0;
-					SignedCertSize = 0;
 					// AT_KEYEXCHANGE or AT_SIGNATURE, as CryptAcquireCertificatePrivateKey gave it
 					if (!NativeMethods.CryptSignAndEncodeCertificate(hProv, KeySpec, _DefaultEncodingType,
-						X509_CERT_TO_BE_SIGNED, INFO_TEXT, SignatureAlgP, IntPtr.Zero, IntPtr.Zero, ref SignedCertSize))
+						X509_CERT_TO_BE_SIGNED, CertInfoP, SignatureAlgP, IntPtr.Zero, IntPtr.Zero, ref SignedCertSize))
 					{
 						throw new CryptoException("Ошибка при создании сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
 					}
 
 					IntPtr SignedCertificate = mgr.Alloc(SignedCertSize);
 					if (!NativeMethods.CryptSignAndEncodeCertificate(hProv, KeySpec, _DefaultEncodingType, 
-						X509_CERT_TO_BE_SIGNED, INFO_TEXT, SignatureAlgP, IntPtr.Zero, SignedCertificate, ref SignedCertSize))
+						X509_CERT_TO_BE_SIGNED, CertInfoP, SignatureAlgP, IntPtr.Zero, SignedCertificate, ref SignedCertSize))
 					{
 						throw new CryptoException("Ошибка при создании сертификата", new Win32Exception(Marshal.GetLastWin32Error()));
 					}
 
-					var PingOut = new byte[SignedCertSize];
+					var CertRaw = new byte[SignedCertSize];
 					for (int i = 0; i < SignedCertSize; i++)
 					{
-						PingOut[i] = Marshal.ReadByte(SignedCertificate, i);
+						CertRaw[i] = Marshal.ReadByte(SignedCertificate, i);
 					}
-					return PingOut;//Certificat
+					return CertRaw;//Certificat
 				} }
 		}
 
