@@ -40,7 +40,7 @@ namespace BrareRia
             {
                 try
                 {
-                    CPCrypto_PInvoke.CRYPTOAPI_BLOB cryptoapiBlob;
+                    CPCrypto_PInvoke.CRYPTOAPI_BLOB subjectBlobHash;
                     // The tree is built top-down, and children must be added in DER field order:
                     // version, subject, public key info, then attributes. The order of Add calls
                     // is the order of the output.
@@ -68,7 +68,7 @@ namespace BrareRia
                         ASN1.Types.Sequence subject = new ASN1.Types.Sequence(certificationRequestInfo);
                         // int.MaxValue for both limits lets Load read the whole buffer without a
                         // size cap.
-                        subject.Load(memoryStream1, true, 2147483647, 2147483647);
+                        subject.Load(memoryStream1, true, int.MaxValue, int.MaxValue);
                         certificationRequestInfo.m_aChilds.Add(subject);
                     }
                     ASN1.Types.Sequence subjectPublicKeyInfo = new ASN1.Types.Sequence(certificationRequestInfo);
@@ -106,14 +106,13 @@ namespace BrareRia
                     {
                         subjectPublicKeyInfo.OnChangeValue();
                         byte[] hash = sHA1Managed.ComputeHash(subjectPublicKeyInfo.m_aRaw.ToArray());
-                        CPCrypto_PInvoke.CRYPTOAPI_BLOB subjectBlobHash = new CPCrypto_PInvoke.CRYPTOAPI_BLOB()
+                        subjectBlobHash = new CPCrypto_PInvoke.CRYPTOAPI_BLOB()
                         {
                             cbData = (uint)hash.Length,
                             pbData = memoryManager.AllocData(hash, 0, -1)
                         };
-                        cryptoapiBlob = subjectBlobHash;
                     }
-                    IntPtr ptrHash = memoryManager.AllocData(cryptoapiBlob);
+                    IntPtr ptrHash = memoryManager.AllocData(subjectBlobHash);
                     CPCrypto_PInvoke.CRYPT_ATTRIBUTE attrEKU;
                     CPCrypto_PInvoke.CRYPTOAPI_BLOB extensionsBlob;
                     _CreateCertRequestAttributes(memoryManager, ContainerName, ptrHash, EKU, KeySpec, KeyUsage, CALength, AltName, Template, policy, enrollment, extraExtensions, out attrEKU, out extensionsBlob);
@@ -136,7 +135,7 @@ namespace BrareRia
                     ASN1.Types.Sequence extensionsSequence = new ASN1.Types.Sequence(extensionRequestValues);
                     using (MemoryStream memoryStream2 = new MemoryStream(raw))
                     {
-                        extensionsSequence.Load(memoryStream2, true, 2147483647, 2147483647);
+                        extensionsSequence.Load(memoryStream2, true, int.MaxValue, int.MaxValue);
                     }
                     extensionRequestValues.m_aChilds.Add(extensionsSequence);
                     ASN1.Types.Sequence signatureAlgorithm = new ASN1.Types.Sequence(top);
@@ -144,7 +143,7 @@ namespace BrareRia
                     ASN1.Types.ObjectIdentifier signatureAlgorithmOID = new ASN1.Types.ObjectIdentifier(signatureAlgorithm);
                     signatureAlgorithm.m_aChilds.Add(signatureAlgorithmOID);
                     // FirstOrDefault on an empty provider list returns a default struct whose OID
-                    // is null. The same holds at lines 89 and 97.
+                    // is null. The same holds for the key and hash algorithm OIDs above.
                     signatureAlgorithmOID.sValue = CPCrypto_PInvoke.CurrentProvider.SignAlgs.FirstOrDefault<CPCrypto_PInvoke.CRYPT_OID_INFO>().pszOID;
                     // An explicit NULL parameter follows the signature algorithm OID.
                     signatureAlgorithm.m_aChilds.Add(new ASN1.Types.NULL(signatureAlgorithm));
@@ -211,10 +210,10 @@ namespace BrareRia
             };
             List<CPCrypto_PInvoke.CERT_EXTENSION> extensions = new List<CPCrypto_PInvoke.CERT_EXTENSION>();
             // When bit 4 is set in KeyUsage, a CA basic-constraints extension is added and
-            // the wrapper attribute switches to the other OID. Line 679 reads
+            // the wrapper attribute switches to the other OID. CreateCertRequest reads
             // attrEKU.pszObjId back, so the request tree uses whichever OID was chosen
             // here.
-            if ((KeyUsage & 4) != 0)
+            if ((KeyUsage & CERT_KEY_CERT_SIGN_KEY_USAGE) != 0)
             {
                 attrEKU = new CPCrypto_PInvoke.CRYPT_ATTRIBUTE()
                 {
@@ -247,12 +246,12 @@ namespace BrareRia
                 // with a null buffer returns the required size in cbData, and the second
                 // call fills a buffer of that size. The second call may also shrink
                 // cbData, which is then the length used.
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_BASIC_CONSTRAINTS2, ptrBasicConstraints, IntPtr.Zero, ref extCPInfo.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_BASIC_CONSTRAINTS2, ptrBasicConstraints, IntPtr.Zero, ref extCPInfo.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
                 extCPInfo.Value.pbData = memoryManager.Alloc(extCPInfo.Value.cbData, false);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_BASIC_CONSTRAINTS2, ptrBasicConstraints, extCPInfo.Value.pbData, ref extCPInfo.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_BASIC_CONSTRAINTS2, ptrBasicConstraints, extCPInfo.Value.pbData, ref extCPInfo.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
@@ -272,12 +271,12 @@ namespace BrareRia
             // CryptEncodeObject then encodes it as the key-usage bits.
             Marshal.WriteInt32(keyUsage.pbData, KeyUsage);
             IntPtr ptrKeyUsage = memoryManager.AllocData(keyUsage);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_KEY_USAGE, ptrKeyUsage, IntPtr.Zero, ref extInfo.Value.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_KEY_USAGE, ptrKeyUsage, IntPtr.Zero, ref extInfo.Value.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             extInfo.Value.pbData = memoryManager.Alloc(extInfo.Value.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_KEY_USAGE, ptrKeyUsage, extInfo.Value.pbData, ref extInfo.Value.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_KEY_USAGE, ptrKeyUsage, extInfo.Value.pbData, ref extInfo.Value.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -318,12 +317,12 @@ namespace BrareRia
                     Marshal.WriteIntPtr(usages.rgpszUsageIdentifier, i * Marshal.SizeOf(typeof(IntPtr)), ptrRole);
                 }
                 IntPtr ptrUsages = memoryManager.AllocData(usages);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_ENHANCED_KEY_USAGE, ptrUsages, IntPtr.Zero, ref extEKU.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_ENHANCED_KEY_USAGE, ptrUsages, IntPtr.Zero, ref extEKU.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
                 extEKU.Value.pbData = memoryManager.Alloc(extEKU.Value.cbData, false);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_ENHANCED_KEY_USAGE, ptrUsages, extEKU.Value.pbData, ref extEKU.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_ENHANCED_KEY_USAGE, ptrUsages, extEKU.Value.pbData, ref extEKU.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
@@ -335,12 +334,12 @@ namespace BrareRia
                 pszObjId = "2.5.29.14"
             };
             CPCrypto_PInvoke.CERT_EXTENSION extHash = extInfo;
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "2.5.29.14", ptrHash, IntPtr.Zero, ref extHash.Value.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "2.5.29.14", ptrHash, IntPtr.Zero, ref extHash.Value.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             extHash.Value.pbData = memoryManager.Alloc(extHash.Value.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "2.5.29.14", ptrHash, extHash.Value.pbData, ref extHash.Value.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "2.5.29.14", ptrHash, extHash.Value.pbData, ref extHash.Value.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -355,7 +354,7 @@ namespace BrareRia
                 CPCrypto_PInvoke.CERT_EXTENSION extAlt = extInfo;
                 CPCrypto_PInvoke.CERT_ALT_NAME_ENTRY nameEntry = new CPCrypto_PInvoke.CERT_ALT_NAME_ENTRY()
                 {
-                    dwAltNameChoice = (uint)3
+                    dwAltNameChoice = CERT_ALT_NAME_DNS_NAME
                 };
                 // The alternative name is stored as a single DNS entry in UTF-16, and only
                 // one entry is ever produced.
@@ -366,12 +365,12 @@ namespace BrareRia
                     rgAltEntry = memoryManager.AllocData(nameEntry)
                 };
                 IntPtr ptrAlt = memoryManager.AllocData(altName);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "2.5.29.17", ptrAlt, IntPtr.Zero, ref extAlt.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "2.5.29.17", ptrAlt, IntPtr.Zero, ref extAlt.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
                 extAlt.Value.pbData = memoryManager.Alloc(extAlt.Value.cbData, false);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "2.5.29.17", ptrAlt, extAlt.Value.pbData, ref extAlt.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "2.5.29.17", ptrAlt, extAlt.Value.pbData, ref extAlt.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
@@ -411,12 +410,12 @@ namespace BrareRia
                 IntPtr ptrTemplate = memoryManager.AllocData(template);
                 // The template structure is encoded by its extension OID string, so this
                 // OID must match the CERT_TEMPLATE_EXT layout.
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, extCertificateTemplate.pszObjId, ptrTemplate, IntPtr.Zero, ref extCertificateTemplate.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, extCertificateTemplate.pszObjId, ptrTemplate, IntPtr.Zero, ref extCertificateTemplate.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
                 extCertificateTemplate.Value.pbData = memoryManager.Alloc(extCertificateTemplate.Value.cbData, false);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, extCertificateTemplate.pszObjId, ptrTemplate, extCertificateTemplate.Value.pbData, ref extCertificateTemplate.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, extCertificateTemplate.pszObjId, ptrTemplate, extCertificateTemplate.Value.pbData, ref extCertificateTemplate.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
@@ -462,18 +461,18 @@ namespace BrareRia
                             byte[] policyRawString = Encoding.Unicode.GetBytes(l2.Value);
                             CPCrypto_PInvoke.CERT_NAME_VALUE policyStringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
                             {
-                                dwValueType = (uint)12
+                                dwValueType = CERT_RDN_UNICODE_STRING
                             };
                             policyStringValue.Value.cbData = (uint)policyRawString.Length;
                             policyStringValue.Value.pbData = memoryManager.AllocData(policyRawString, 0, -1);
                             IntPtr ptrStringValue = memoryManager.AllocData(policyStringValue);
                             uint cbEncoded = 0;
-                            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(1u, X509_UNICODE_ANY_STRING, ptrStringValue, IntPtr.Zero, ref cbEncoded))
+                            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_UNICODE_ANY_STRING, ptrStringValue, IntPtr.Zero, ref cbEncoded))
                             {
                                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при преобразовании расширения", new Win32Exception(Marshal.GetLastWin32Error()));
                             }
                             IntPtr pbEncoded = memoryManager.Alloc(cbEncoded, false);
-                            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(1u, X509_UNICODE_ANY_STRING, ptrStringValue, pbEncoded, ref cbEncoded))
+                            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_UNICODE_ANY_STRING, ptrStringValue, pbEncoded, ref cbEncoded))
                             {
                                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при преобразовании расширения", new Win32Exception(Marshal.GetLastWin32Error()));
                             }
@@ -489,12 +488,12 @@ namespace BrareRia
                     Marshal.StructureToPtr(policy1, new IntPtr(policies.rgPolicyInfo.ToInt64() + i * Marshal.SizeOf(typeof(CPCrypto_PInvoke.CERT_POLICY_INFO))), false);
                 }
                 IntPtr ptrPolicies = memoryManager.AllocData(policies);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "2.5.29.32", ptrPolicies, IntPtr.Zero, ref extPolicies.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "2.5.29.32", ptrPolicies, IntPtr.Zero, ref extPolicies.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при преобразовании расширения", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
                 extPolicies.Value.pbData = memoryManager.Alloc(extPolicies.Value.cbData, false);
-                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "2.5.29.32", ptrPolicies, extPolicies.Value.pbData, ref extPolicies.Value.cbData))
+                if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "2.5.29.32", ptrPolicies, extPolicies.Value.pbData, ref extPolicies.Value.cbData))
                 {
                     throw new CPCrypto_PInvoke.CryptoException("Ошибка при преобразовании расширения", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
@@ -549,16 +548,16 @@ namespace BrareRia
             }
             IntPtr extBlobPtr = memoryManager.AllocData(exts);
             extensionsBlob = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "1.3.6.1.4.1.311.2.1.14", extBlobPtr, IntPtr.Zero, ref extensionsBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "1.3.6.1.4.1.311.2.1.14", extBlobPtr, IntPtr.Zero, ref extensionsBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             extensionsBlob.pbData = memoryManager.Alloc(extensionsBlob.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "1.3.6.1.4.1.311.2.1.14", extBlobPtr, extensionsBlob.pbData, ref extensionsBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "1.3.6.1.4.1.311.2.1.14", extBlobPtr, extensionsBlob.pbData, ref extensionsBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
-            // extensionsBlob is read again at line 680, so it must remain allocated until
+            // extensionsBlob is read again in CreateCertRequest, so it must remain allocated until
             // the tree is saved.
             attrEKU.rgValue = memoryManager.AllocData(extensionsBlob);
             attributes.Add(attrEKU);
@@ -576,12 +575,12 @@ namespace BrareRia
             // number written.
             IntPtr intPtr = memoryManager.AllocData(0);
             cryptoapiBlob = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_INTEGER, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_INTEGER, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             cryptoapiBlob.pbData = memoryManager.Alloc(cryptoapiBlob.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_INTEGER, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_INTEGER, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -606,18 +605,18 @@ namespace BrareRia
             byte[] rawString = Encoding.Unicode.GetBytes(compName);
             CPCrypto_PInvoke.CERT_NAME_VALUE stringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
             {
-                dwValueType = (uint)13
+                dwValueType = CERT_RDN_UTF8_STRING
             };
             stringValue.Value.cbData = (uint)rawString.Length;
             stringValue.Value.pbData = memoryManager.AllocData(rawString, 0, -1);
             intPtr = memoryManager.AllocData(stringValue);
             cryptoapiBlob = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             cryptoapiBlob.pbData = memoryManager.Alloc(cryptoapiBlob.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -630,18 +629,18 @@ namespace BrareRia
             rawString = Encoding.Unicode.GetBytes(compUser);
             stringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
             {
-                dwValueType = (uint)13
+                dwValueType = CERT_RDN_UTF8_STRING
             };
             stringValue.Value.cbData = (uint)rawString.Length;
             stringValue.Value.pbData = memoryManager.AllocData(rawString, 0, -1);
             intPtr = memoryManager.AllocData(stringValue);
             cryptoapiBlob = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             cryptoapiBlob.pbData = memoryManager.Alloc(cryptoapiBlob.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -652,30 +651,30 @@ namespace BrareRia
             rawString = Encoding.Unicode.GetBytes(GenInfo);
             stringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
             {
-                dwValueType = (uint)13
+                dwValueType = CERT_RDN_UTF8_STRING
             };
             stringValue.Value.cbData = (uint)rawString.Length;
             stringValue.Value.pbData = memoryManager.AllocData(rawString, 0, -1);
             intPtr = memoryManager.AllocData(stringValue);
             cryptoapiBlob = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             cryptoapiBlob.pbData = memoryManager.Alloc(cryptoapiBlob.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             Marshal.StructureToPtr(cryptoapiBlob, new IntPtr(attrs1.rgAttr.ToInt64() + (int)(3 * Marshal.SizeOf(typeof(CPCrypto_PInvoke.CRYPTOAPI_BLOB)))), false);
             intPtr = memoryManager.AllocData(attrs1);
             cryptoapiBlob = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_SEQUENCE_OF_ANY, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_SEQUENCE_OF_ANY, intPtr, IntPtr.Zero, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             cryptoapiBlob.pbData = memoryManager.Alloc(cryptoapiBlob.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_SEQUENCE_OF_ANY, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_SEQUENCE_OF_ANY, intPtr, cryptoapiBlob.pbData, ref cryptoapiBlob.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -703,12 +702,12 @@ namespace BrareRia
                     };
                     IntPtr ptrPair = memoryManager.AllocData(pair);
                     CPCrypto_PInvoke.CRYPTOAPI_BLOB blobPair = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-                    if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "1.3.6.1.4.1.311.13.2.1", ptrPair, IntPtr.Zero, ref blobPair.cbData))
+                    if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "1.3.6.1.4.1.311.13.2.1", ptrPair, IntPtr.Zero, ref blobPair.cbData))
                     {
                         throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
                     blobPair.pbData = memoryManager.Alloc(blobPair.cbData, false);
-                    if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, "1.3.6.1.4.1.311.13.2.1", ptrPair, blobPair.pbData, ref blobPair.cbData))
+                    if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, "1.3.6.1.4.1.311.13.2.1", ptrPair, blobPair.pbData, ref blobPair.cbData))
                     {
                         throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
                     }
@@ -732,12 +731,12 @@ namespace BrareRia
             // third.
             IntPtr ptrValue = memoryManager.AllocData(KeySpec);
             CPCrypto_PInvoke.CRYPTOAPI_BLOB blobValue = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_INTEGER, ptrValue, IntPtr.Zero, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_INTEGER, ptrValue, IntPtr.Zero, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             blobValue.pbData = memoryManager.Alloc(blobValue.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_INTEGER, ptrValue, blobValue.pbData, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_INTEGER, ptrValue, blobValue.pbData, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -746,18 +745,18 @@ namespace BrareRia
             rawString = Encoding.Unicode.GetBytes(ptrValueString);
             stringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
             {
-                dwValueType = (uint)12
+                dwValueType = CERT_RDN_UNICODE_STRING
             };
             stringValue.Value.cbData = (uint)rawString.Length;
             stringValue.Value.pbData = memoryManager.AllocData(rawString, 0, -1);
             ptrValue = memoryManager.AllocData(stringValue);
             blobValue = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, ptrValue, IntPtr.Zero, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, ptrValue, IntPtr.Zero, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             blobValue.pbData = memoryManager.Alloc(blobValue.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, ptrValue, blobValue.pbData, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, ptrValue, blobValue.pbData, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -771,24 +770,24 @@ namespace BrareRia
             };
             ptrValue = memoryManager.AllocData(blobBits);
             blobValue = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_BITS, ptrValue, IntPtr.Zero, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_BITS, ptrValue, IntPtr.Zero, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             blobValue.pbData = memoryManager.Alloc(blobValue.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_BITS, ptrValue, blobValue.pbData, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_BITS, ptrValue, blobValue.pbData, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             Marshal.StructureToPtr(blobValue, new IntPtr(attrs2.rgAttr.ToInt64() + (int)(2 * Marshal.SizeOf(typeof(CPCrypto_PInvoke.CRYPTOAPI_BLOB)))), false);
             ptrValue = memoryManager.AllocData(attrs2);
             blobValue = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_SEQUENCE_OF_ANY, ptrValue, IntPtr.Zero, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_SEQUENCE_OF_ANY, ptrValue, IntPtr.Zero, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             blobValue.pbData = memoryManager.Alloc(blobValue.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_SEQUENCE_OF_ANY, ptrValue, blobValue.pbData, ref blobValue.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_SEQUENCE_OF_ANY, ptrValue, blobValue.pbData, ref blobValue.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
@@ -805,18 +804,18 @@ namespace BrareRia
             rawString = Encoding.Unicode.GetBytes(OSVersion);
             stringValue = new CPCrypto_PInvoke.CERT_NAME_VALUE()
             {
-                dwValueType = (uint)12
+                dwValueType = CERT_RDN_UNICODE_STRING
             };
             stringValue.Value.cbData = (uint)rawString.Length;
             stringValue.Value.pbData = memoryManager.AllocData(rawString, 0, -1);
             IntPtr ptrOSVersion = memoryManager.AllocData(stringValue);
             CPCrypto_PInvoke.CRYPTOAPI_BLOB blobOSVersion = new CPCrypto_PInvoke.CRYPTOAPI_BLOB();
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, ptrOSVersion, IntPtr.Zero, ref blobOSVersion.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, ptrOSVersion, IntPtr.Zero, ref blobOSVersion.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             blobOSVersion.pbData = memoryManager.Alloc(blobOSVersion.cbData, false);
-            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(65537u, X509_UNICODE_ANY_STRING, ptrOSVersion, blobOSVersion.pbData, ref blobOSVersion.cbData))
+            if (!CPCrypto_PInvoke.NativeMethods.CryptEncodeObject(_DefaultEncodingType, X509_UNICODE_ANY_STRING, ptrOSVersion, blobOSVersion.pbData, ref blobOSVersion.cbData))
             {
                 throw new CPCrypto_PInvoke.CryptoException("Ошибка при создании запроса на сертификат", new Win32Exception(Marshal.GetLastWin32Error()));
             }
