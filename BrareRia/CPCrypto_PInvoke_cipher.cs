@@ -49,7 +49,7 @@ namespace BrareRia
                     // The managed copy of the password is zeroed once it has been hashed.
                     for (int i = 0; i < aPass.Length; i++) aPass[i] = 0;
 
-                    if (!NativeMethods.CryptDeriveKey(hCryptProv, EncryptAlgID, hHash, /*CRYPT_EXPORTABLE*/ 1, ref hKeyData))
+                    if (!NativeMethods.CryptDeriveKey(hCryptProv, EncryptAlgID, hHash, CRYPT_EXPORTABLE, ref hKeyData))
                         throw new CryptoException("Не удалось создать сессионный ключ!",
                             new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
 
@@ -60,7 +60,7 @@ namespace BrareRia
                     {
                         IntPtr alg = mm.AllocData(CALG_PRO_EXPORT);
 
-                        if (!NativeMethods.CryptSetKeyParam(hKeyData, /*KP_ALGID*/ 7, alg, 0))
+                        if (!NativeMethods.CryptSetKeyParam(hKeyData, KP_ALGID, alg, 0))
                             throw new CryptoException("Не удалось установить тип сессионного ключа!",
                                 new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
                     }
@@ -68,7 +68,7 @@ namespace BrareRia
                     {
                         IntPtr alg = mm.AllocData(CALG_PRO12_EXPORT);
 
-                        if (!NativeMethods.CryptSetKeyParam(hKeyData, /*KP_ALGID*/ 7, alg, 0))
+                        if (!NativeMethods.CryptSetKeyParam(hKeyData, KP_ALGID, alg, 0))
                             throw new CryptoException("Не удалось установить тип сессионного ключа!",
                                 new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
                     }
@@ -79,7 +79,7 @@ namespace BrareRia
 
                     // This sets KP_IV on the imported session key, although the error text speaks
                     // of the key type.
-                    if (!NativeMethods.CryptSetKeyParam(hKeyEncrypt, /*KP_IV*/ 1, mm.AllocData(IV,0,-1), 0))
+                    if (!NativeMethods.CryptSetKeyParam(hKeyEncrypt, KP_IV, mm.AllocData(IV,0,-1), 0))
                         throw new CryptoException("Не удалось установить тип сессионного ключа!",
                             new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
 
@@ -89,28 +89,26 @@ namespace BrareRia
                     byte[] aBuff = new byte[1024*1024];
                     IntPtr ptrBuff = mm.Alloc(aBuff.Length, false);
                     
-                    long hh = 0;
-                    int lenx;
+                    int cbRead;
                     do
                     {
                         // The loop ends after a read that returns 0 bytes. That final empty call
                         // passes Final=true to CryptDecrypt, so the provider closes the stream
                         // cipher state.
-                        lenx = encrypted.Read(aBuff, 0, aBuff.Length);
-                        hh += lenx;
-                        System.Runtime.InteropServices.Marshal.Copy(aBuff, 0, ptrBuff, lenx);
+                        cbRead = encrypted.Read(aBuff, 0, aBuff.Length);
+                        System.Runtime.InteropServices.Marshal.Copy(aBuff, 0, ptrBuff, cbRead);
 
-                        uint len = (uint)lenx;
-                        if (!NativeMethods.CryptDecrypt(hKeyEncrypt, IntPtr.Zero, (lenx == 0), 0, ptrBuff, ref len))
+                        uint len = (uint)cbRead;
+                        if (!NativeMethods.CryptDecrypt(hKeyEncrypt, IntPtr.Zero, (cbRead == 0), 0, ptrBuff, ref len))
                             throw new CryptoException("Ошибка при расшифровке", new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));
 
-                        // Only lenx bytes are copied back, not the len returned by CryptDecrypt.
+                        // Only cbRead bytes are copied back, not the len returned by CryptDecrypt.
                         // The output length is therefore taken to equal the input length for every
                         // chunk.
-                        System.Runtime.InteropServices.Marshal.Copy(ptrBuff, aBuff, 0, lenx);
+                        System.Runtime.InteropServices.Marshal.Copy(ptrBuff, aBuff, 0, cbRead);
 
-                        plain.Write(aBuff, 0, lenx);
-                    } while (lenx > 0);
+                        plain.Write(aBuff, 0, cbRead);
+                    } while (cbRead > 0);
                 }
             }
             finally
