@@ -52,26 +52,26 @@ namespace ASN1.Types
             switch (iType)
             {
             // Classes
-            case 0x01: return new Boolean(pParent); 
-            case 0x02: return new Integer(pParent); 
-            case 0x03: return new BitString(pParent); 
-            case 0x04: 
-            case 0x0C: 
-            case 0x12: 
-            case 0x13: 
-            case 0x16: 
-            case 0x1E: 
+            case (byte)ASNType.Boolean: return new Boolean(pParent); 
+            case (byte)ASNType.Integer: return new Integer(pParent); 
+            case (byte)ASNType.BitString: return new BitString(pParent); 
+            case (byte)ASNType.OctetString: 
+            case (byte)ASNType.UTF8String: 
+            case (byte)ASNType.NumericString: 
+            case (byte)ASNType.PrintableString: 
+            case (byte)ASNType.IA5String: 
+            case (byte)ASNType.BMPString: 
                 return new OctetString(pParent) { m_iType = iType }; 
-            case 0x05: return new NULL(pParent); 
-            case 0x17: return new UTCTime(pParent); 
-            case 0x18: return new GeneralizedTime(pParent); 
+            case (byte)ASNType.NULL: return new NULL(pParent); 
+            case (byte)ASNType.UTCTime: return new UTCTime(pParent); 
+            case (byte)ASNType.GeneralizedTime: return new GeneralizedTime(pParent); 
             
             // Complexes
-            case 0x30: return new Sequence(pParent); 
-            case 0x31: return new Set(pParent); 
+            case (byte)ASNType.Sequence: return new Sequence(pParent); 
+            case (byte)ASNType.Set: return new Set(pParent); 
 
             // OID
-            case 0x06: return new ObjectIdentifier(pParent);
+            case (byte)ASNType.ObjectIdentifier: return new ObjectIdentifier(pParent);
 
             // Custom
             default: 

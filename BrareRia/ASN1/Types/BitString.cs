@@ -9,7 +9,7 @@ namespace ASN1.Types
         public BitString(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x03;
+            m_iType = (byte)ASNType.BitString;
             m_pParent = pParent;
         }
 

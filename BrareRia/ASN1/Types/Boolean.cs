@@ -8,7 +8,7 @@ namespace ASN1.Types
         public Boolean(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x01;
+            m_iType = (byte)ASNType.Boolean;
             m_pParent = pParent;
         }
 

@@ -9,7 +9,7 @@ namespace ASN1.Types
         public Integer(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x02;
+            m_iType = (byte)ASNType.Integer;
             m_pParent = pParent;
         }
 
@@ -27,7 +27,7 @@ namespace ASN1.Types
             m_aRaw.Clear();
             m_aRaw.AddRange(aHeader);
             if (bZeroByte)
-                m_aRaw.Add((byte)0);
+                m_aRaw.Add(0);
             m_aRaw.AddRange(m_aByteValue);
         }
 

@@ -24,7 +24,7 @@ namespace ASN1.Types
 		{
 			// Tag 6 matches ASNType.ObjectIdentifier; OnChangeValue and Load both compare against
 			// m_iType.
-			m_iType = 6;
+			m_iType = (byte)ASNType.ObjectIdentifier;
 			m_pParent = pParent;
 		}
 		/// <summary>
@@ -117,17 +117,17 @@ namespace ASN1.Types
 
 			//Читаем данные про элемент ASN1
 			byte bType;
-			int iLength, iOriginalLength;
+			int iLength, iHeaderLength;
 			// Returns -1 if the header cannot be parsed and -2 on a tag other than 6. A bad first
 			// content byte gives -3 further on.
-			if(!ParseTypeAndSize(pFile, out bType, out iLength, out iOriginalLength))
+			if(!ParseTypeAndSize(pFile, out bType, out iLength, out iHeaderLength))
 				return -1;
 			if(bType != m_iType)
 				return -2;
 
 			//Читаем данные элемента
-			byte[] data = new byte[iOriginalLength];
-			// These iOriginalLength bytes go into m_aRaw ahead of the content, so m_aRaw holds
+			byte[] data = new byte[iHeaderLength];
+			// These iHeaderLength bytes go into m_aRaw ahead of the content, so m_aRaw holds
 			// header plus content.
 			pFile.Read(data, 0, data.Length);
 			m_aRaw.AddRange(data);
@@ -174,7 +174,7 @@ namespace ASN1.Types
 			}
 
 			// Total bytes consumed: content length plus the header byte count.
-			return iLength + iOriginalLength;
+			return iLength + iHeaderLength;
 		}
 		/// <summary>
 		/// Gets printable value.

@@ -10,16 +10,15 @@ namespace ASN1.Types
         public OctetString(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x04;
+            m_iType = (byte)ASNType.OctetString;
             m_pParent = pParent;
         }
 
         public override void OnChangeValue()
         {
             List<byte> aHeader;
-            int iValueSize = m_aByteValue.Count;
 
-            this.BuildTypeAndSize(m_iType, iValueSize, out aHeader);
+            this.BuildTypeAndSize(m_iType, m_aByteValue.Count, out aHeader);
 
             m_aRaw.Clear();
             m_aRaw.AddRange(aHeader);
@@ -68,17 +67,17 @@ namespace ASN1.Types
 
             switch (m_iType)
             {
-            case 0x12:
-            case 0x13:
-            case 0x16:
+            case (byte)ASNType.NumericString:
+            case (byte)ASNType.PrintableString:
+            case (byte)ASNType.IA5String:
                 {
                     sResult = Encoding.ASCII.GetString(m_aByteValue.ToArray());
                 } break;
-            case 0x1E:
+            case (byte)ASNType.BMPString:
                 {
                     sResult = Encoding.BigEndianUnicode.GetString(m_aByteValue.ToArray());
                 } break;
-            case 0x0C:
+            case (byte)ASNType.UTF8String:
                 {
                     sResult = Encoding.UTF8.GetString(m_aByteValue.ToArray());
                 } break;
@@ -127,7 +126,7 @@ namespace ASN1.Types
     {
         public NULL(Base pParent) : base(pParent)
         {
-            m_iType = 0x05;
+            m_iType = (byte)ASNType.NULL;
             m_pParent = pParent;
         }
     }

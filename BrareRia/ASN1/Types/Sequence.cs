@@ -11,7 +11,7 @@ namespace ASN1.Types
         public Sequence(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x30;
+            m_iType = (byte)ASNType.Sequence;
             m_pParent = pParent;
         }
 
@@ -33,7 +33,7 @@ namespace ASN1.Types
             {
                 aHeader = new List<byte>();
                 aHeader.Add(m_iType);
-                aHeader.Add((byte)0x80);
+                aHeader.Add(0x80);
             }
             else
             {
@@ -85,7 +85,7 @@ namespace ASN1.Types
 
             int iActualSize = 0;
             Base pChild;
-            int itTagIndex = 0;
+            int iChildIndex = 0;
 
             if (m_iLevel < MaxLevel)
             {
@@ -120,17 +120,17 @@ namespace ASN1.Types
                     }
                     else
                     {
-                        if (m_aChilds.Count <= itTagIndex)
+                        if (m_aChilds.Count <= iChildIndex)
                             return -5;
 
                         // Берем следующий объект последовательности, константу идентификации
-                        pChild = m_aChilds[itTagIndex];
+                        pChild = m_aChilds[iChildIndex];
                     }
                     if (pChild == null)
                         return -6;
 
                     pChild.m_iLevel = m_iLevel + 1;
-                    ++itTagIndex;
+                    ++iChildIndex;
 
                     // Вычитываем объект последовательности
                     iTempLength = pChild.Load(pFile, bAutoConstruct, MaxLevel, MaxSize);
@@ -201,7 +201,7 @@ namespace ASN1.Types
         public Set(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x31;
+            m_iType = (byte)ASNType.Set;
             m_pParent = pParent;
         }
     }

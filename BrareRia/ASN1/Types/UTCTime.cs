@@ -11,7 +11,7 @@ namespace ASN1.Types
         public UTCTime(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x17;
+            m_iType = (byte)ASNType.UTCTime;
             m_pParent = pParent;
         }
 
@@ -81,7 +81,7 @@ namespace ASN1.Types
         public GeneralizedTime(Base pParent)
             : base(pParent)
         {
-            m_iType = 0x18;
+            m_iType = (byte)ASNType.GeneralizedTime;
             m_pParent = pParent;
         }
 
