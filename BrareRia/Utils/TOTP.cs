@@ -250,19 +250,19 @@ namespace BrareRia.Utils
 
             using (HashAlgorithm hash = new HMACSHA1(secret))
             {
-                var crypted = hash.ComputeHash(data);
-                int offset = crypted[crypted.Length - 1] & 0xf;
-                int bin_code = ((crypted[offset] & 0x7f) << 24)
-                        | ((crypted[offset + 1] & 0xff) << 16)
-                        | ((crypted[offset + 2] & 0xff) << 8)
-                        | (crypted[offset + 3] & 0xff);
+                var digest = hash.ComputeHash(data);
+                int offset = digest[digest.Length - 1] & 0xf;
+                int bin_code = ((digest[offset] & 0x7f) << 24)
+                        | ((digest[offset + 1] & 0xff) << 16)
+                        | ((digest[offset + 2] & 0xff) << 8)
+                        | (digest[offset + 3] & 0xff);
                 long div=10;
                 for (int i = 1; i < digits; i++)
                 {
                     div *= 10;
                 }
                 var val = bin_code % div;
-                return val.ToString().PadLeft((int)digits, '0');
+                return val.ToString().PadLeft(digits, '0');
             }
         }
     }
