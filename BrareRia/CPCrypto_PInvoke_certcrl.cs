@@ -32,7 +32,7 @@ namespace BrareRia
 
                 // Opening the handle before the data is fed in lets CryptMsgUpdate decode the
                 // whole container in a single final call.
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IsAttachedSign(sign) ? 0u : CMSG_DETACHED_FLAG, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                 try
@@ -139,7 +139,7 @@ namespace BrareRia
 
                 UInt32 pcbData = 0;
 
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IsAttachedSign(sign) ? 0u : CMSG_DETACHED_FLAG, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                 try
@@ -291,7 +291,7 @@ namespace BrareRia
 
                 UInt32 pcbData = 0;
 
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IsAttachedSign(sign) ? 0u : CMSG_DETACHED_FLAG, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                 try
@@ -358,7 +358,7 @@ namespace BrareRia
 
                 // Attached and detached containers are opened differently, depending on what
                 // IsAttachedSign reports for the stream.
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IsAttachedSign(sign) ? 0u : CMSG_DETACHED_FLAG, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                 try
@@ -415,7 +415,7 @@ namespace BrareRia
 
                 UInt32 pcbData = 0;
 
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IsAttachedSign(sign) ? 0u : CMSG_DETACHED_FLAG, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                 try
@@ -486,13 +486,13 @@ namespace BrareRia
                                 if (NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_SIGNER_UNAUTH_ATTR_PARAM, (uint)i, psignerAttr, ref pcbData))
                                 {
                                     CRYPT_ATTRIBUTES signerAttr = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(psignerAttr, typeof(CRYPT_ATTRIBUTES));
-                                    int atrPtr = 0;
+                                    int attrOffset = 0;
                                     for (int j = 0; j < signerAttr.cAttr; j++)
                                     {
                                         // Attributes sit in a contiguous native array. The address
                                         // advances by the marshalled struct size for each entry.
-                                        CRYPT_ATTRIBUTE currentAttr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(signerAttr.rgAttr.ToInt64() + atrPtr), typeof(CRYPT_ATTRIBUTE));
-                                        atrPtr += Marshal.SizeOf(currentAttr);
+                                        CRYPT_ATTRIBUTE currentAttr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(signerAttr.rgAttr.ToInt64() + attrOffset), typeof(CRYPT_ATTRIBUTE));
+                                        attrOffset += Marshal.SizeOf(currentAttr);
                                         // Only attributes with this OID are parsed as timestamps. All
                                         // others are ignored.
                                         if (currentAttr.pszObjId == "1.2.840.113549.1.9.16.2.14")
@@ -599,7 +599,7 @@ namespace BrareRia
 
                 UInt32 pcbData = 0;
 
-                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(65537 /*X509_ASN_ENCODING | PKCS_7_ASN_ENCODING*/, IsAttachedSign(sign) ? 0u : 4u /*CMSG_DETACHED_FLAG*/, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hMsg = NativeMethods.CryptMsgOpenToDecode(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, IsAttachedSign(sign) ? 0u : CMSG_DETACHED_FLAG, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при открытии подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                 try
@@ -630,9 +630,9 @@ namespace BrareRia
                         //пробуем получить данные
                         if (!NativeMethods.CryptMsgGetParam(hMsg, (uint)CryptMsgParam.CMSG_CERT_PARAM, (uint)i, pcert, ref pcbData))
                             throw new CryptoException("Ошибка при разборе подписи", new Win32Exception(Marshal.GetLastWin32Error()));
-                        byte[] bcrl = new byte[(int)pcbData];
-                        Marshal.Copy(pcert, bcrl, 0, bcrl.Length);
-                        result.Add(bcrl);
+                        byte[] bcert = new byte[(int)pcbData];
+                        Marshal.Copy(pcert, bcert, 0, bcert.Length);
+                        result.Add(bcert);
 
                     }
                 }
