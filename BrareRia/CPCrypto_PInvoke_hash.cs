@@ -43,7 +43,7 @@ namespace BrareRia
                     IntPtr prov = IntPtr.Zero;
                     // CRYPT_VERIFYCONTEXT acquires a context without a key container, which is
                     // enough for hashing and needs no private key.
-                    if (!NativeMethods.CryptAcquireContext(out prov, null, CryptoProviderName, (uint)CryptoProviderType, CRYPT_VERIFYCONTEXT))
+                    if (!NativeMethods.CryptAcquireContext(out prov, null, CryptoProviderName, CryptoProviderType, CRYPT_VERIFYCONTEXT))
                         throw new CryptoException("Не удалось получить контекст криптопровайдера!", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     try
@@ -151,7 +151,7 @@ namespace BrareRia
                     // which keeps the structure and its delegate alive until the using block ends.
                     memory.AllocData(streamInfo);
 
-                    var hMsg = NativeMethods.CryptMsgOpenToEncode(NativeMethods.MY_ENCODING_TYPE, 4u, NativeMethods.CMSG_HASHED, hashInfoPtr, null, IntPtr.Zero);
+                    var hMsg = NativeMethods.CryptMsgOpenToEncode(NativeMethods.MY_ENCODING_TYPE, CMSG_DETACHED_FLAG, NativeMethods.CMSG_HASHED, hashInfoPtr, null, IntPtr.Zero);
                     if (hMsg == IntPtr.Zero) throw new CryptoException("Ошибка при создании подписи", new Win32Exception(Marshal.GetLastWin32Error()));
 
                     try
@@ -222,28 +222,28 @@ namespace BrareRia
         /// </summary>
         private DateTime? _GetSignDate(CRYPT_ATTRIBUTES authAttrs)
         {
-            var ptr = 0;
+            var offset = 0;
             for (int i = 0; i < authAttrs.cAttr; i++)
             {
                 // rgAttr is an unmanaged array, so each element is reached by adding the marshaled
                 // struct size to the base address.
-                var attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(authAttrs.rgAttr.ToInt64() + ptr), typeof(CRYPT_ATTRIBUTE));
-                ptr += Marshal.SizeOf(attr);
+                var attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(authAttrs.rgAttr.ToInt64() + offset), typeof(CRYPT_ATTRIBUTE));
+                offset += Marshal.SizeOf(attr);
 
                 if (attr.pszObjId == szOID_RSA_signingTime)
                 {
                     var attrblob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(attr.rgValue, typeof(CRYPTOAPI_BLOB));
 
                     uint cbData = 0;
-                    // Encoding type 1 is passed literally here, while other calls use
+                    // Only X509_ASN_ENCODING is passed here, while other calls use
                     // MY_ENCODING_TYPE.
-                    if (NativeMethods.CryptDecodeObject(1u, szOID_RSA_signingTime, attrblob.pbData, attrblob.cbData, 0, IntPtr.Zero, ref cbData))
+                    if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_RSA_signingTime, attrblob.pbData, attrblob.cbData, 0, IntPtr.Zero, ref cbData))
                     {
                         using (var memory = new MemoryManager())
                         {
                             var data = memory.Alloc(cbData, false);
 
-                            if (NativeMethods.CryptDecodeObject(1u, szOID_RSA_signingTime, attrblob.pbData, attrblob.cbData, 0, data, ref cbData))
+                            if (NativeMethods.CryptDecodeObject(X509_ASN_ENCODING, szOID_RSA_signingTime, attrblob.pbData, attrblob.cbData, 0, data, ref cbData))
                             {
                                 // The decoded value is a FILETIME, read as a 64-bit count of
                                 // 100-ns ticks since 1601 UTC.
@@ -266,11 +266,11 @@ namespace BrareRia
         {
             var res = new List<ISignAttribute>();
             //parsing attributes
-            var ptr = 0;
+            var offset = 0;
             for (int i = 0; i < authAttrs.cAttr; i++)
             {
-                var attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(authAttrs.rgAttr.ToInt64() + ptr), typeof(CRYPT_ATTRIBUTE));
-                ptr += Marshal.SizeOf(attr);
+                var attr = (CRYPT_ATTRIBUTE)Marshal.PtrToStructure(new IntPtr(authAttrs.rgAttr.ToInt64() + offset), typeof(CRYPT_ATTRIBUTE));
+                offset += Marshal.SizeOf(attr);
 
                 var oid = attr.pszObjId;
                 var attrblob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(attr.rgValue, typeof(CRYPTOAPI_BLOB));
@@ -338,7 +338,7 @@ namespace BrareRia
                             if (!NativeMethods.CryptMsgGetParam(hMsg, CMSG_ENCRYPTED_DIGEST, dwSigner, blob.pbData, ref blob.cbData))
                                 throw new CryptoException("Файл подписи поврежден", new Win32Exception(Marshal.GetLastWin32Error()));
 
-                            res.Add(new SignTimestampAttribute(this, oid, attrblob, (object)blob));
+                            res.Add(new SignTimestampAttribute(this, oid, attrblob, blob));
                         }
                         break;
                     // For this timestamp OID, the content is read from the message. A zero-length
@@ -360,7 +360,7 @@ namespace BrareRia
                             }
                             else
                             {
-                                res.Add(new SignTimestampAttribute(this, oid, attrblob, (object)blob));
+                                res.Add(new SignTimestampAttribute(this, oid, attrblob, blob));
                             }
                         }
                         break;
@@ -514,14 +514,14 @@ namespace BrareRia
                         var buff = new byte[1024 * 1024];
                         using (var sha256 = new SHA256Managed())
                         {
-                            long remainder = 0;
-                            while (remainder < len)
+                            long offset = 0;
+                            while (offset < len)
                             {
                                 // The content is copied in slices of at most 1 MB. For example, a
                                 // 2.5 MB content is hashed in blocks of 1 MB, 1 MB and 0.5 MB.
-                                int block = (int)Math.Min(buff.Length, len - remainder);
-                                Marshal.Copy(new IntPtr(content.ToInt64() + remainder), buff, 0, block);
-                                remainder += block;
+                                int block = (int)Math.Min(buff.Length, len - offset);
+                                Marshal.Copy(new IntPtr(content.ToInt64() + offset), buff, 0, block);
+                                offset += block;
                                 sha256.TransformBlock(buff, 0, block, null, 0);
                             }
 
