@@ -44,9 +44,9 @@ namespace BrareRia {
             tmp = String.Format("Поиск {2} сертификатов '{3}' в хранилище {0} @ {1}", storeName, storeLocation, findType, findValue);
             LastLog += tmp + "\n";
             System.Diagnostics.Trace.TraceInformation(tmp);
-            int cont = 0;
+            int found = 0;
             foreach (X509Certificate2 c in store.Certificates.Find(findType, findValue, false)) {
-                cont++;
+                found++;
                 tmp = String.Format("Сертификат #{0} ({1}) от {2} до {3}", c.Thumbprint, c.Subject, c.NotBefore, c.NotAfter);
                 LastLog += tmp + "\n";
                 System.Diagnostics.Trace.TraceInformation(tmp);
@@ -97,16 +97,16 @@ namespace BrareRia {
             // The second pass runs only when the built-in Find matched nothing by thumbprint or
             // serial number. It compares the value with spaces removed and ignores case, so a
             // value pasted with spaces, such as "ab cd 12", still matches.
-            if (cont == 0 && (findType == X509FindType.FindByThumbprint || findType == X509FindType.FindBySerialNumber)) {
+            if (found == 0 && (findType == X509FindType.FindByThumbprint || findType == X509FindType.FindBySerialNumber)) {
                 tmp = String.Format("Повторный поиск {2} сертификатов '{3}' в хранилище {0} @ {1}", storeName, storeLocation, findType, findValue);
                 LastLog += tmp + "\n";
                 System.Diagnostics.Trace.TraceInformation(tmp);
-                cont = 0;
+                found = 0;
                 string findText = findValue.ToString().Replace(" ", "");
                 foreach (X509Certificate2 c in store.Certificates) {
                     if (findType == X509FindType.FindByThumbprint && String.Compare(c.Thumbprint, findText, true) != 0) continue;
                     if (findType == X509FindType.FindBySerialNumber && String.Compare(c.SerialNumber, findText, true) != 0) continue;
-                    cont++;
+                    found++;
                     tmp = String.Format("Сертификат #{0} ({1}) от {2} до {3}", c.Thumbprint, c.Subject, c.NotBefore, c.NotAfter);
                     LastLog += tmp + "\n";
                     System.Diagnostics.Trace.TraceInformation(tmp);
@@ -193,7 +193,7 @@ namespace BrareRia {
         /// </summary>
         public bool Test(bool testSign, bool testEncrypt, out string Result) {
             Result = "Тестирование криптосистемы: " + Version.ToString() + "\n";
-            byte[] data = new byte[CRYPT_ARCHIVE];
+            byte[] data = new byte[256];
             new Random().NextBytes(data);
             CRYPT_KEY_PROV_INFO info = new CRYPT_KEY_PROV_INFO();
             X509KeyUsageExtension ku;
@@ -258,12 +258,12 @@ namespace BrareRia {
                     else Result += "skip\n";
                     Result += "Проверка ЭП: ";
                     if (testSign && (ku == null || ku.KeyUsages.HasFlag(X509KeyUsageFlags.DigitalSignature))) {
-                        var buffer1 = Check(data, sign, SignCheckMode.Full);
-                        if (buffer1 == null) throw new Exception("null");
+                        var signs = Check(data, sign, SignCheckMode.Full);
+                        if (signs == null) throw new Exception("null");
                         // The signature is made over the same data, so verification must find
                         // exactly one signature and it must be valid.
-                        if (buffer1.Count != 1) throw new Exception(String.Format("число подписей {0}", buffer1.Count));
-                        if(!buffer1[0].Valid)  throw new Exception(buffer1[0].Error);
+                        if (signs.Count != 1) throw new Exception(String.Format("число подписей {0}", signs.Count));
+                        if(!signs[0].Valid)  throw new Exception(signs[0].Error);
                         Result += "ok\n";
                     }
                     else Result += "skip\n";
@@ -305,9 +305,9 @@ namespace BrareRia {
                 var attr = attr_.Value;
                 // rgValue points to one blob, because cValue is always 1. The bytes are copied out
                 // before mm is disposed, since disposal frees the native memory.
-                CRYPTOAPI_BLOB buffer = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(attr.rgValue, typeof(CRYPTOAPI_BLOB));
-                byte[] ret = new byte[buffer.cbData];
-                Marshal.Copy(buffer.pbData, ret, 0, (int)buffer.cbData);
+                CRYPTOAPI_BLOB blob = (CRYPTOAPI_BLOB)Marshal.PtrToStructure(attr.rgValue, typeof(CRYPTOAPI_BLOB));
+                byte[] ret = new byte[blob.cbData];
+                Marshal.Copy(blob.pbData, ret, 0, (int)blob.cbData);
                 return ret;
             }
         }
@@ -342,20 +342,20 @@ namespace BrareRia {
                         }
                     }
                     byte[] vala = encobj.GetBytes(val);
-                    CERT_NAME_VALUE cert = new CERT_NAME_VALUE {
+                    CERT_NAME_VALUE nameValue = new CERT_NAME_VALUE {
                         dwValueType = valType,
                         Value = new CRYPTOAPI_BLOB {
                             cbData = (uint)vala.Length,
                             pbData = mm.AllocData(vala),
                         },
                     };
-                    IntPtr p_cert = mm.AllocData(cert);
+                    IntPtr p_value = mm.AllocData(nameValue);
                     uint encoded = 0;
                     // Each CryptEncodeObject pair here queries the size first and then encodes
                     // into a buffer of that size. Any failure returns null.
-                    if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, encType, p_cert, IntPtr.Zero, ref encoded)) {
+                    if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, encType, p_value, IntPtr.Zero, ref encoded)) {
                         IntPtr p_enc = mm.Alloc(encoded);
-                        if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, encType, p_cert, p_enc, ref encoded)) {
+                        if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, encType, p_value, p_enc, ref encoded)) {
                             CRYPTOAPI_BLOB blob = new CRYPTOAPI_BLOB {
                                 cbData = encoded,
                                 pbData = p_enc,
@@ -373,15 +373,15 @@ namespace BrareRia {
             {
                 byte[] val = Value as byte[];
                 if (val != null) {
-                    CRYPTOAPI_BLOB cert = new CRYPTOAPI_BLOB {
+                    CRYPTOAPI_BLOB octets = new CRYPTOAPI_BLOB {
                         cbData = (uint)val.Length,
                         pbData = mm.AllocData(val),
                     };
-                    IntPtr p_cert = mm.AllocData(cert);
+                    IntPtr p_value = mm.AllocData(octets);
                     uint encoded = 0;
-                    if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OCTET_STRING, p_cert, IntPtr.Zero, ref encoded)) {
+                    if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OCTET_STRING, p_value, IntPtr.Zero, ref encoded)) {
                         IntPtr p_enc = mm.Alloc(encoded);
-                        if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OCTET_STRING, p_cert, p_enc, ref encoded)) {
+                        if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OCTET_STRING, p_value, p_enc, ref encoded)) {
                             CRYPTOAPI_BLOB blob = new CRYPTOAPI_BLOB {
                                 cbData = encoded,
                                 pbData = p_enc,
@@ -427,11 +427,11 @@ namespace BrareRia {
         /// string. The result is a one-value attribute under OID, in memory owned by mm.
         /// </summary>
         CRYPT_ATTRIBUTE? _CreateUserOidAttribute(MemoryManager mm, string OID, string Value) {
-            IntPtr p_cert = mm.AllocData(mm.AllocData(Value, false));
+            IntPtr p_value = mm.AllocData(mm.AllocData(Value, false));
             uint encoded = 0;
-            if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OBJECT_IDENTIFIER, p_cert, IntPtr.Zero, ref encoded)) {
+            if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OBJECT_IDENTIFIER, p_value, IntPtr.Zero, ref encoded)) {
                 IntPtr p_enc = mm.Alloc(encoded);
-                if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OBJECT_IDENTIFIER, p_cert, p_enc, ref encoded)) {
+                if (NativeMethods.CryptEncodeObject(X509_ASN_ENCODING, X509_OBJECT_IDENTIFIER, p_value, p_enc, ref encoded)) {
                     CRYPTOAPI_BLOB blob = new CRYPTOAPI_BLOB {
                         cbData = encoded,
                         pbData = p_enc,
