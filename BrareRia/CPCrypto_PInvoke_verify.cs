@@ -168,7 +168,7 @@ namespace BrareRia
                     }
                     uint iL = 4;
                     IntPtr ptr3 = local.Alloc(iL, false);
-                    if (!NativeMethods.CryptMsgGetParam(handle, 1, 0, ptr3, ref iL))
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_TYPE_PARAM, 0, ptr3, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w3 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -177,8 +177,8 @@ namespace BrareRia
                         list.Add(info);
                         return list;
                     }
-                    int iCount = Marshal.ReadInt32(ptr3);
-                    if (iCount != 2) // проверка на подписанность
+                    int msgType = Marshal.ReadInt32(ptr3);
+                    if (msgType != CMSG_SIGNED) // проверка на подписанность
                     {
                         info = new SignInfo(false) { Valid = false, SignErrorCode = 3, Error = "Файл не подписан" };
                         list.Add(info);
@@ -186,8 +186,8 @@ namespace BrareRia
                     }
 
                     iL = 4;
-                    IntPtr ptrCerts = local.Alloc(iL, false);
-                    if (!NativeMethods.CryptMsgGetParam(handle, 13, 0, ptrCerts, ref iL))
+                    IntPtr ptrCrlCount = local.Alloc(iL, false);
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CRL_COUNT_PARAM, 0, ptrCrlCount, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w4 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -196,15 +196,15 @@ namespace BrareRia
                         list.Add(info);
                         return list;
                     }
-                    var crlCount = Marshal.ReadInt32(ptrCerts);
+                    var crlCount = Marshal.ReadInt32(ptrCrlCount);
                     var crls = new CRLInfo[crlCount];
                     for (int i = 0; i < crlCount ; i++)
                     {
                         iL = 0;
-                        if (!NativeMethods.CryptMsgGetParam(handle, 14, (uint)i, IntPtr.Zero, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CRL_PARAM, (uint)i, IntPtr.Zero, ref iL))
                             continue;
                         IntPtr ptrCrl = local.Alloc(iL, false);
-                        if (!NativeMethods.CryptMsgGetParam(handle, 14, (uint)i, ptrCrl, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CRL_PARAM, (uint)i, ptrCrl, ref iL))
                             continue;
                         byte[] arrCrl = new byte[iL];
                         Marshal.Copy(ptrCrl, arrCrl, 0, (int)iL);
@@ -217,8 +217,8 @@ namespace BrareRia
                     }
 
                     iL = 4;
-                    IntPtr ptrAttrs = local.Alloc(iL, false);
-                    if (!NativeMethods.CryptMsgGetParam(handle, 11, 0, ptrAttrs, ref iL))
+                    IntPtr ptrCertCount = local.Alloc(iL, false);
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CERT_COUNT_PARAM, 0, ptrCertCount, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w5 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -227,25 +227,25 @@ namespace BrareRia
                         list.Add(info);
                         return list;
                     }
-                    var certCount = Marshal.ReadInt32(ptrAttrs);
+                    var certCount = Marshal.ReadInt32(ptrCertCount);
                     var certs = new X509Certificate[certCount];
                     for (int i = 0; i < certCount; i++)
                     {
                         iL = 0;
-                        if (!NativeMethods.CryptMsgGetParam(handle, 12, (uint)i, IntPtr.Zero, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CERT_PARAM, (uint)i, IntPtr.Zero, ref iL))
                             continue;
                         IntPtr ptrCrt = local.Alloc(iL, false);
-                        if (!NativeMethods.CryptMsgGetParam(handle, 12, (uint)i, ptrCrt, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CERT_PARAM, (uint)i, ptrCrt, ref iL))
                             continue;
-                        byte[] arrCrl = new byte[iL];
-                        Marshal.Copy(ptrCrt, arrCrl, 0, (int)iL);
-                        certs[i] = new X509Certificate(arrCrl);
+                        byte[] arrCert = new byte[iL];
+                        Marshal.Copy(ptrCrt, arrCert, 0, (int)iL);
+                        certs[i] = new X509Certificate(arrCert);
                     }
 
                     hCertStore = NativeMethods.CertOpenStore(CERT_STORE_PROV_MSG, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, IntPtr.Zero, 0, handle);
 
                     iL = 4;
-                    if (!NativeMethods.CryptMsgGetParam(handle, 5, 0, ptr3, ref iL))
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_COUNT_PARAM, 0, ptr3, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w6 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -255,17 +255,17 @@ namespace BrareRia
                         return list;
                     }
 
-                    int iCount2 = Marshal.ReadInt32(ptr3);
-                    for (uint i = 0; i < iCount2; i++)
+                    int signerCount = Marshal.ReadInt32(ptr3);
+                    for (uint i = 0; i < signerCount; i++)
                     {
                         uint iL2 = 0;
-                        if (!NativeMethods.CryptMsgGetParam(handle, 7, i, IntPtr.Zero, ref iL2))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_CERT_INFO_PARAM, i, IntPtr.Zero, ref iL2))
                         {
                             throw new CryptoException("Ошибка при получении информации о подписантах", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
 
                         IntPtr ptrCertInfo = local.Alloc((int)iL2, true);
-                        if (!NativeMethods.CryptMsgGetParam(handle, 7, i, ptrCertInfo, ref iL2))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_CERT_INFO_PARAM, i, ptrCertInfo, ref iL2))
                         {
                             throw new CryptoException("Ошибка при получении информации о подписантах", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
@@ -276,10 +276,10 @@ namespace BrareRia
 
                         if (ptrCert == IntPtr.Zero)//ищем сертификат подписанта в хранилище AddressBook
                         {
-                            var upmf = new X509Store(StoreName.AddressBook, storeLocation);
-                            upmf.Open(OpenFlags.ReadOnly);
-                            ptrCert = NativeMethods.CertGetSubjectCertificateFromStore(upmf.StoreHandle, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, ptrCertInfo);
-                            upmf.Close();
+                            var addressBook = new X509Store(StoreName.AddressBook, storeLocation);
+                            addressBook.Open(OpenFlags.ReadOnly);
+                            ptrCert = NativeMethods.CertGetSubjectCertificateFromStore(addressBook.StoreHandle, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, ptrCertInfo);
+                            addressBook.Close();
                         }
 
 
@@ -293,11 +293,11 @@ namespace BrareRia
                         {
                             throw new CryptoException("Файл подписи поврежден", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
-                        byte[] ary = new byte[iL];
-                        Marshal.Copy(pDigest, ary, 0, ary.Length);
+                        byte[] digest = new byte[iL];
+                        Marshal.Copy(pDigest, digest, 0, digest.Length);
 
                         string id = "";
-                        foreach (byte b in ary)
+                        foreach (byte b in digest)
                             id += b.ToString("X2");
 
                         info = new SignInfo(false) { id = id, Present = true, CRLs = crls, Certs = certs };
@@ -326,9 +326,9 @@ namespace BrareRia
                                     CERT_NAME_INFO nameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(pNameInfo, typeof(CERT_NAME_INFO));
 
                                     string sIssuer = "";
-                                    string s2_far;
-                                    string s3_far;
-                                    sIssuer = ConvertCertNameInfoToString(nameInfo, DateTime.Now, out s2_far, out s3_far);
+                                    string dnOIDs;
+                                    string dnTypeErrors;
+                                    sIssuer = ConvertCertNameInfoToString(nameInfo, DateTime.Now, out dnOIDs, out dnTypeErrors);
                                     
                                     info.cert = load(sid, sIssuer);
                                     if (info.cert == null)
@@ -358,13 +358,13 @@ namespace BrareRia
                             var vpa = new CMSG_CTRL_VERIFY_SIGNATURE_EX_PARA()
                             {
                                 cbSize = (uint)Marshal.SizeOf(typeof(CMSG_CTRL_VERIFY_SIGNATURE_EX_PARA)),
-                                dwSignerType = 2,
+                                dwSignerType = CMSG_VERIFY_SIGNER_CERT,
                                 hCryptProv = IntPtr.Zero,
                                 pvSigner = info.cert.Handle,
                                 dwSignerIndex = i
                             };
                             IntPtr verify_para = local.AllocData(vpa);
-                            if (!NativeMethods.CryptMsgControl(handle, 0, 19, verify_para))
+                            if (!NativeMethods.CryptMsgControl(handle, 0, CMSG_CTRL_VERIFY_SIGNATURE_EX, verify_para))
                             {
                                 info.Valid = false;
                                 var win32 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -374,29 +374,29 @@ namespace BrareRia
                             else info.Valid = true;
                         }
 
-                        CRYPTOAPI_BLOB blob2 = new CRYPTOAPI_BLOB();
+                        CRYPTOAPI_BLOB signerInfoBlob = new CRYPTOAPI_BLOB();
 
                         iL = 0;
                         // подписанные атрибуты
-                        if (NativeMethods.CryptMsgGetParam(handle, 9, i, IntPtr.Zero, ref iL))
+                        if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_AUTH_ATTR_PARAM, i, IntPtr.Zero, ref iL))
                         {
                             IntPtr pData = local.Alloc((int)iL, false);
-                            if (NativeMethods.CryptMsgGetParam(handle, 9, i, pData, ref iL))
+                            if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_AUTH_ATTR_PARAM, i, pData, ref iL))
                             {
                                 CRYPT_ATTRIBUTES attrs = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(pData, typeof(CRYPT_ATTRIBUTES));
-                                info.AAttrs = _GetAttributes(handle, file, blob2, i, attrs);
+                                info.AAttrs = _GetAttributes(handle, file, signerInfoBlob, i, attrs);
                             }
                         }
 
                         if (CheckMode == SignCheckMode.Full)
                         {
-                            if (!NativeMethods.CryptMsgGetParam(handle, 39, i, IntPtr.Zero, ref blob2.cbData))
+                            if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CMS_SIGNER_INFO_PARAM, i, IntPtr.Zero, ref signerInfoBlob.cbData))
                             {
                                 throw new CryptoException("Ошибка при получении информации о подписи", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                             }
-                            blob2.pbData = local.Alloc(blob2.cbData, true);
+                            signerInfoBlob.pbData = local.Alloc(signerInfoBlob.cbData, true);
 
-                            if (!NativeMethods.CryptMsgGetParam(handle, 39, i, blob2.pbData, ref blob2.cbData))
+                            if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CMS_SIGNER_INFO_PARAM, i, signerInfoBlob.pbData, ref signerInfoBlob.cbData))
                             {
                                 throw new CryptoException("Ошибка при получении информации о подписи", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                             }
@@ -404,13 +404,13 @@ namespace BrareRia
 
                             // неподписанные атрибуты
                             iL = 0;
-                            if (NativeMethods.CryptMsgGetParam(handle, 10, i, IntPtr.Zero, ref iL))
+                            if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_UNAUTH_ATTR_PARAM, i, IntPtr.Zero, ref iL))
                             {
                                 IntPtr pData = local.Alloc((int)iL, false);
-                                if (NativeMethods.CryptMsgGetParam(handle, 10, i, pData, ref iL))
+                                if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_UNAUTH_ATTR_PARAM, i, pData, ref iL))
                                 {
                                     CRYPT_ATTRIBUTES attrs = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(pData, typeof(CRYPT_ATTRIBUTES));
-                                    info.UAttrs = _GetAttributes(handle, file, blob2, i, attrs);
+                                    info.UAttrs = _GetAttributes(handle, file, signerInfoBlob, i, attrs);
                                 }
                             }
                         }
