@@ -448,37 +448,37 @@ namespace BrareRia
                 // сначала проверка формата файла
                 if (signfile.m_aChilds.Count < 2)
                     throw new CryptoException("Неверный формат файла (1)!");
-                ASN1.Types.ObjectIdentifier p1 = signfile.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
-                if (p1 == null)
+                ASN1.Types.ObjectIdentifier objType = signfile.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
+                if (objType == null)
                     throw new CryptoException("Неверный формат файла (2)!");
-                if (p1.sValue != szOID_RSA_signedData)
+                if (objType.sValue != szOID_RSA_signedData)
                     throw new CryptoException("Неверный формат файла (3)!");
-                ASN1.Types.CustomC os = signfile.m_aChilds[1] as ASN1.Types.CustomC;
-                if (os == null)
+                ASN1.Types.CustomC objCustom1 = signfile.m_aChilds[1] as ASN1.Types.CustomC;
+                if (objCustom1 == null)
                     throw new CryptoException("Неверный формат файла (4)!");
-                if (os.m_aChilds.Count == 0)
+                if (objCustom1.m_aChilds.Count == 0)
                     throw new CryptoException("Неверный формат файла (5)!");
-                ASN1.Types.Sequence q = os.m_aChilds[0] as ASN1.Types.Sequence;
-                if (q == null)
+                ASN1.Types.Sequence seqCustom = objCustom1.m_aChilds[0] as ASN1.Types.Sequence;
+                if (seqCustom == null)
                     throw new CryptoException("Неверный формат файла (6)!");
-                if (q.m_aChilds.Count < 3)
+                if (seqCustom.m_aChilds.Count < 3)
                     throw new CryptoException("Неверный формат файла (7)!");
-                ASN1.Types.Sequence qs = q.m_aChilds[2] as ASN1.Types.Sequence;
-                if (qs == null)
+                ASN1.Types.Sequence content = seqCustom.m_aChilds[2] as ASN1.Types.Sequence;
+                if (content == null)
                     throw new CryptoException("Неверный формат файла (8)!");
-                if (qs.m_aChilds.Count < 2)
+                if (content.m_aChilds.Count < 2)
                     throw new CryptoException("Неверный формат файла (9)!");
-                ASN1.Types.ObjectIdentifier os2 = qs.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
-                if (os2 == null)
+                ASN1.Types.ObjectIdentifier objOID = content.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
+                if (objOID == null)
                     throw new CryptoException("Неверный формат файла (10)!");
-                if (os2.sValue != szOID_RSA_data)
+                if (objOID.sValue != szOID_RSA_data)
                     throw new CryptoException("Неверный формат файла (11)!");
-                ASN1.Types.CustomC qsoc = qs.m_aChilds[1] as ASN1.Types.CustomC;
-                if (qsoc == null)
+                ASN1.Types.CustomC objCustom2 = content.m_aChilds[1] as ASN1.Types.CustomC;
+                if (objCustom2 == null)
                     throw new CryptoException("Неверный формат файла (12)!");
 
                 //remove filedata
-                qs.m_aChilds.Remove(qsoc);
+                content.m_aChilds.Remove(objCustom2);
 
                 //save
                 sign.SetLength(0);
@@ -509,7 +509,7 @@ namespace BrareRia
             for (int j = 0; j < nodes.Count; j++)
             {
                 XmlNode node = nodes[j];
-                XmlElement m_SignedInfo = (XmlElement)node.SelectSingleNode("ds:SignedInfo", ns);
+                XmlElement signedInfoElement = (XmlElement)node.SelectSingleNode("ds:SignedInfo", ns);
                 XmlDocument signedInfo = new XmlDocument()
                 {
                     PreserveWhitespace = true,
@@ -521,8 +521,8 @@ namespace BrareRia
                 try
                 {
                     System.Security.Cryptography.Xml.Transform transform;
-                    string l3 = node.SelectSingleNode("ds:SignedInfo/ds:CanonicalizationMethod/@Algorithm", ns).InnerText;
-                    switch (l3)
+                    string canonicalizationMethod = node.SelectSingleNode("ds:SignedInfo/ds:CanonicalizationMethod/@Algorithm", ns).InnerText;
+                    switch (canonicalizationMethod)
                     {
                         case "http://www.w3.org/2001/10/xml-exc-c14n#":
                             transform = new System.Security.Cryptography.Xml.XmlDsigExcC14NTransform();
@@ -531,48 +531,48 @@ namespace BrareRia
                             transform = new System.Security.Cryptography.Xml.XmlDsigC14NTransform();
                             break;
                         default:
-                            throw new NotSupportedException("Неизвестный метод: " + l3);
+                            throw new NotSupportedException("Неизвестный метод: " + canonicalizationMethod);
                     }
 
                     var cert = new X509Certificate2(Convert.FromBase64String(node.SelectSingleNode("ds:KeyInfo/ds:X509Data/ds:X509Certificate", ns).InnerText));
                     var sign = Convert.FromBase64String(node.SelectSingleNode("ds:SignatureValue", ns).InnerText);
                     Array.Reverse(sign);
 
-                    string l5 = node.SelectSingleNode("ds:SignedInfo/ds:SignatureMethod/@Algorithm", ns).InnerText;
+                    string signatureMethod = node.SelectSingleNode("ds:SignedInfo/ds:SignatureMethod/@Algorithm", ns).InnerText;
 
-                    var attrs = GetPropagatedAttributes(m_SignedInfo);
+                    var attrs = GetPropagatedAttributes(signedInfoElement);
 
                     if (attrs != null)
                     {
-                        foreach (XmlAttribute local1 in attrs)
+                        foreach (XmlAttribute attr in attrs)
                         {
-                            if (!m_SignedInfo.HasAttribute(local1.Name))
+                            if (!signedInfoElement.HasAttribute(attr.Name))
                             {
-                                XmlAttribute local2 = m_SignedInfo.OwnerDocument.CreateAttribute(local1.Name);
-                                local2.Value = local1.Value;
-                                m_SignedInfo.SetAttributeNode(local2);
+                                XmlAttribute attrCopy = signedInfoElement.OwnerDocument.CreateAttribute(attr.Name);
+                                attrCopy.Value = attr.Value;
+                                signedInfoElement.SetAttributeNode(attrCopy);
                             }
                         }
                     }
 
-                    signedInfo.LoadXml(m_SignedInfo.OuterXml);
+                    signedInfo.LoadXml(signedInfoElement.OuterXml);
                     transform.LoadInput(signedInfo);
-                    var crypto_api1 = new CPCrypto_PInvoke(KnownProviders.Auto, null);
-                    crypto_api1.SetSelfCertificate(cert, null, null);
+                    var crypto = new CPCrypto_PInvoke(KnownProviders.Auto, null);
+                    crypto.SetSelfCertificate(cert, null, null);
 
                     byte[] hashresult;
                     using (var ms = transform.GetOutput() as MemoryStream)
                     {
-                        hashresult = crypto_api1.LowHash(ms, null);
+                        hashresult = crypto.LowHash(ms, null);
                     }
 
-                    info = crypto_api1.LowCheck(hashresult, sign, cert);
+                    info = crypto.LowCheck(hashresult, sign, cert);
                     if (info.Valid)
                     {
-                        foreach (XmlElement subnode4 in node.SelectNodes("ds:SignedInfo/ds:Reference", ns))
+                        foreach (XmlElement reference in node.SelectNodes("ds:SignedInfo/ds:Reference", ns))
                         {
-                            string URI = subnode4.SelectSingleNode("@URI", ns).InnerText;
-                            var hash = Convert.FromBase64String(subnode4.SelectSingleNode("ds:DigestValue", ns).InnerText);
+                            string URI = reference.SelectSingleNode("@URI", ns).InnerText;
+                            var hash = Convert.FromBase64String(reference.SelectSingleNode("ds:DigestValue", ns).InnerText);
                             if (string.IsNullOrEmpty(URI)) //_ALL_ but not ENVELOPED
                             {
                                 signedInfo.LoadXml(SignedXmlContent.Replace("\r\n", "\n"));
@@ -583,9 +583,9 @@ namespace BrareRia
                             }
                             object obj2 = signedInfo;
 
-                            foreach (XmlElement transformd in subnode4.SelectNodes("ds:Transforms/ds:Transform", ns))
+                            foreach (XmlElement transformNode in reference.SelectNodes("ds:Transforms/ds:Transform", ns))
                             {
-                                string att = transformd.Attributes["Algorithm"].Value;
+                                string att = transformNode.Attributes["Algorithm"].Value;
                                 switch (att)
                                 {
                                     case "http://www.w3.org/2000/09/xmldsig#enveloped-signature":
@@ -594,9 +594,9 @@ namespace BrareRia
                                         {
                                             continue;
                                         }
-                                        foreach (XmlNode local7 in signedInfo.SelectNodes("//ds:Signature", ns).Cast<XmlNode>().Skip<XmlNode>(j))
+                                        foreach (XmlNode signature in signedInfo.SelectNodes("//ds:Signature", ns).Cast<XmlNode>().Skip<XmlNode>(j))
                                         {
-                                            local7.ParentNode.RemoveChild(local7);
+                                            signature.ParentNode.RemoveChild(signature);
                                         }
                                         obj2 = signedInfo;
                                         break;
@@ -624,9 +624,9 @@ namespace BrareRia
 
                             InnerXMLMessage = System.Text.Encoding.UTF8.GetString((obj2 as System.IO.MemoryStream).ToArray());
 
-                            var digest17 = crypto_api1.LowHash(obj2 as MemoryStream, null);
+                            var digest = crypto.LowHash(obj2 as MemoryStream, null);
 
-                            if (!EqualArrays(hash, digest17, false))
+                            if (!EqualArrays(hash, digest, false))
                             {
                                 info.Valid = false;
                                 info.SignErrorCode = -1;
@@ -682,7 +682,7 @@ namespace BrareRia
 
         /// <summary>
         /// Получение из исходных атрибутов (и родительских элементов) для элемента SignedInfo для 
-        /// последующего добавления их (в случае отсутствия) в m_SignedInfo для проверки подписи. 
+        /// последующего добавления их (в случае отсутствия) в signedInfoElement для проверки подписи. 
         /// </summary>
         private List<XmlAttribute> GetPropagatedAttributes(XmlElement elem)
         {
