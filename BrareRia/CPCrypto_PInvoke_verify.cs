@@ -168,7 +168,7 @@ namespace BrareRia
                     }
                     uint iL = 4;
                     IntPtr ptr3 = local.Alloc(iL, false);
-                    if (!NativeMethods.CryptMsgGetParam(handle, 1, 0, ptr3, ref iL))
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_TYPE_PARAM, 0, ptr3, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w3 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -177,8 +177,8 @@ namespace BrareRia
                         list.Add(info);
                         return list;
                     }
-                    int iCount = Marshal.ReadInt32(ptr3);
-                    if (iCount != 2) // проверка на подписанность
+                    int msgType = Marshal.ReadInt32(ptr3);
+                    if (msgType != CMSG_SIGNED) // проверка на подписанность
                     {
                         info = new SignInfo(false) { Valid = false, SignErrorCode = 3, Error = "Файл не подписан" };
                         list.Add(info);
@@ -186,8 +186,8 @@ namespace BrareRia
                     }
 
                     iL = 4;
-                    IntPtr ptrCerts = local.Alloc(iL, false);
-                    if (!NativeMethods.CryptMsgGetParam(handle, 13, 0, ptrCerts, ref iL))
+                    IntPtr ptrCrlCount = local.Alloc(iL, false);
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CRL_COUNT_PARAM, 0, ptrCrlCount, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w4 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -196,15 +196,15 @@ namespace BrareRia
                         list.Add(info);
                         return list;
                     }
-                    var crlCount = Marshal.ReadInt32(ptrCerts);
+                    var crlCount = Marshal.ReadInt32(ptrCrlCount);
                     var crls = new CRLInfo[crlCount];
                     for (int i = 0; i < crlCount ; i++)
                     {
                         iL = 0;
-                        if (!NativeMethods.CryptMsgGetParam(handle, 14, (uint)i, IntPtr.Zero, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CRL_PARAM, (uint)i, IntPtr.Zero, ref iL))
                             continue;
                         IntPtr ptrCrl = local.Alloc(iL, false);
-                        if (!NativeMethods.CryptMsgGetParam(handle, 14, (uint)i, ptrCrl, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CRL_PARAM, (uint)i, ptrCrl, ref iL))
                             continue;
                         byte[] arrCrl = new byte[iL];
                         Marshal.Copy(ptrCrl, arrCrl, 0, (int)iL);
@@ -217,8 +217,8 @@ namespace BrareRia
                     }
 
                     iL = 4;
-                    IntPtr ptrAttrs = local.Alloc(iL, false);
-                    if (!NativeMethods.CryptMsgGetParam(handle, 11, 0, ptrAttrs, ref iL))
+                    IntPtr ptrCertCount = local.Alloc(iL, false);
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CERT_COUNT_PARAM, 0, ptrCertCount, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w5 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -227,25 +227,25 @@ namespace BrareRia
                         list.Add(info);
                         return list;
                     }
-                    var certCount = Marshal.ReadInt32(ptrAttrs);
+                    var certCount = Marshal.ReadInt32(ptrCertCount);
                     var certs = new X509Certificate[certCount];
                     for (int i = 0; i < certCount; i++)
                     {
                         iL = 0;
-                        if (!NativeMethods.CryptMsgGetParam(handle, 12, (uint)i, IntPtr.Zero, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CERT_PARAM, (uint)i, IntPtr.Zero, ref iL))
                             continue;
                         IntPtr ptrCrt = local.Alloc(iL, false);
-                        if (!NativeMethods.CryptMsgGetParam(handle, 12, (uint)i, ptrCrt, ref iL))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CERT_PARAM, (uint)i, ptrCrt, ref iL))
                             continue;
-                        byte[] arrCrl = new byte[iL];
-                        Marshal.Copy(ptrCrt, arrCrl, 0, (int)iL);
-                        certs[i] = new X509Certificate(arrCrl);
+                        byte[] arrCert = new byte[iL];
+                        Marshal.Copy(ptrCrt, arrCert, 0, (int)iL);
+                        certs[i] = new X509Certificate(arrCert);
                     }
 
                     hCertStore = NativeMethods.CertOpenStore(CERT_STORE_PROV_MSG, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, IntPtr.Zero, 0, handle);
 
                     iL = 4;
-                    if (!NativeMethods.CryptMsgGetParam(handle, 5, 0, ptr3, ref iL))
+                    if (!NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_COUNT_PARAM, 0, ptr3, ref iL))
                     {
                         info = new SignInfo(false) { Valid = false };
                         var w6 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -255,17 +255,17 @@ namespace BrareRia
                         return list;
                     }
 
-                    int iCount2 = Marshal.ReadInt32(ptr3);
-                    for (uint i = 0; i < iCount2; i++)
+                    int signerCount = Marshal.ReadInt32(ptr3);
+                    for (uint i = 0; i < signerCount; i++)
                     {
                         uint iL2 = 0;
-                        if (!NativeMethods.CryptMsgGetParam(handle, 7, i, IntPtr.Zero, ref iL2))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_CERT_INFO_PARAM, i, IntPtr.Zero, ref iL2))
                         {
                             throw new CryptoException("Ошибка при получении информации о подписантах", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
 
                         IntPtr ptrCertInfo = local.Alloc((int)iL2, true);
-                        if (!NativeMethods.CryptMsgGetParam(handle, 7, i, ptrCertInfo, ref iL2))
+                        if (!NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_CERT_INFO_PARAM, i, ptrCertInfo, ref iL2))
                         {
                             throw new CryptoException("Ошибка при получении информации о подписантах", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
@@ -276,10 +276,10 @@ namespace BrareRia
 
                         if (ptrCert == IntPtr.Zero)//ищем сертификат подписанта в хранилище AddressBook
                         {
-                            var upmf = new X509Store(StoreName.AddressBook, storeLocation);
-                            upmf.Open(OpenFlags.ReadOnly);
-                            ptrCert = NativeMethods.CertGetSubjectCertificateFromStore(upmf.StoreHandle, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, ptrCertInfo);
-                            upmf.Close();
+                            var addressBook = new X509Store(StoreName.AddressBook, storeLocation);
+                            addressBook.Open(OpenFlags.ReadOnly);
+                            ptrCert = NativeMethods.CertGetSubjectCertificateFromStore(addressBook.StoreHandle, MessageEncodingType.X509_ASNEncoding | MessageEncodingType.PKCS_7_ASNEncoding, ptrCertInfo);
+                            addressBook.Close();
                         }
 
 
@@ -293,11 +293,11 @@ namespace BrareRia
                         {
                             throw new CryptoException("Файл подписи поврежден", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
-                        byte[] ary = new byte[iL];
-                        Marshal.Copy(pDigest, ary, 0, ary.Length);
+                        byte[] digest = new byte[iL];
+                        Marshal.Copy(pDigest, digest, 0, digest.Length);
 
                         string id = "";
-                        foreach (byte b in ary)
+                        foreach (byte b in digest)
                             id += b.ToString("X2");
 
                         info = new SignInfo(false) { id = id, Present = true, CRLs = crls, Certs = certs };
@@ -326,9 +326,9 @@ namespace BrareRia
                                     CERT_NAME_INFO nameInfo = (CERT_NAME_INFO)Marshal.PtrToStructure(pNameInfo, typeof(CERT_NAME_INFO));
 
                                     string sIssuer = "";
-                                    string s2_far;
-                                    string s3_far;
-                                    sIssuer = ConvertCertNameInfoToString(nameInfo, DateTime.Now, out s2_far, out s3_far);
+                                    string dnOIDs;
+                                    string dnTypeErrors;
+                                    sIssuer = ConvertCertNameInfoToString(nameInfo, DateTime.Now, out dnOIDs, out dnTypeErrors);
                                     
                                     info.cert = load(sid, sIssuer);
                                     if (info.cert == null)
@@ -358,13 +358,13 @@ namespace BrareRia
                             var vpa = new CMSG_CTRL_VERIFY_SIGNATURE_EX_PARA()
                             {
                                 cbSize = (uint)Marshal.SizeOf(typeof(CMSG_CTRL_VERIFY_SIGNATURE_EX_PARA)),
-                                dwSignerType = 2,
+                                dwSignerType = CMSG_VERIFY_SIGNER_CERT,
                                 hCryptProv = IntPtr.Zero,
                                 pvSigner = info.cert.Handle,
                                 dwSignerIndex = i
                             };
                             IntPtr verify_para = local.AllocData(vpa);
-                            if (!NativeMethods.CryptMsgControl(handle, 0, 19, verify_para))
+                            if (!NativeMethods.CryptMsgControl(handle, 0, CMSG_CTRL_VERIFY_SIGNATURE_EX, verify_para))
                             {
                                 info.Valid = false;
                                 var win32 = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -374,29 +374,29 @@ namespace BrareRia
                             else info.Valid = true;
                         }
 
-                        CRYPTOAPI_BLOB blob2 = new CRYPTOAPI_BLOB();
+                        CRYPTOAPI_BLOB signerInfoBlob = new CRYPTOAPI_BLOB();
 
                         iL = 0;
                         // подписанные атрибуты
-                        if (NativeMethods.CryptMsgGetParam(handle, 9, i, IntPtr.Zero, ref iL))
+                        if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_AUTH_ATTR_PARAM, i, IntPtr.Zero, ref iL))
                         {
                             IntPtr pData = local.Alloc((int)iL, false);
-                            if (NativeMethods.CryptMsgGetParam(handle, 9, i, pData, ref iL))
+                            if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_AUTH_ATTR_PARAM, i, pData, ref iL))
                             {
                                 CRYPT_ATTRIBUTES attrs = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(pData, typeof(CRYPT_ATTRIBUTES));
-                                info.AAttrs = _GetAttributes(handle, file, blob2, i, attrs);
+                                info.AAttrs = _GetAttributes(handle, file, signerInfoBlob, i, attrs);
                             }
                         }
 
                         if (CheckMode == SignCheckMode.Full)
                         {
-                            if (!NativeMethods.CryptMsgGetParam(handle, 39, i, IntPtr.Zero, ref blob2.cbData))
+                            if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CMS_SIGNER_INFO_PARAM, i, IntPtr.Zero, ref signerInfoBlob.cbData))
                             {
                                 throw new CryptoException("Ошибка при получении информации о подписи", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                             }
-                            blob2.pbData = local.Alloc(blob2.cbData, true);
+                            signerInfoBlob.pbData = local.Alloc(signerInfoBlob.cbData, true);
 
-                            if (!NativeMethods.CryptMsgGetParam(handle, 39, i, blob2.pbData, ref blob2.cbData))
+                            if (!NativeMethods.CryptMsgGetParam(handle, CMSG_CMS_SIGNER_INFO_PARAM, i, signerInfoBlob.pbData, ref signerInfoBlob.cbData))
                             {
                                 throw new CryptoException("Ошибка при получении информации о подписи", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                             }
@@ -404,13 +404,13 @@ namespace BrareRia
 
                             // неподписанные атрибуты
                             iL = 0;
-                            if (NativeMethods.CryptMsgGetParam(handle, 10, i, IntPtr.Zero, ref iL))
+                            if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_UNAUTH_ATTR_PARAM, i, IntPtr.Zero, ref iL))
                             {
                                 IntPtr pData = local.Alloc((int)iL, false);
-                                if (NativeMethods.CryptMsgGetParam(handle, 10, i, pData, ref iL))
+                                if (NativeMethods.CryptMsgGetParam(handle, CMSG_SIGNER_UNAUTH_ATTR_PARAM, i, pData, ref iL))
                                 {
                                     CRYPT_ATTRIBUTES attrs = (CRYPT_ATTRIBUTES)Marshal.PtrToStructure(pData, typeof(CRYPT_ATTRIBUTES));
-                                    info.UAttrs = _GetAttributes(handle, file, blob2, i, attrs);
+                                    info.UAttrs = _GetAttributes(handle, file, signerInfoBlob, i, attrs);
                                 }
                             }
                         }
@@ -448,37 +448,37 @@ namespace BrareRia
                 // сначала проверка формата файла
                 if (signfile.m_aChilds.Count < 2)
                     throw new CryptoException("Неверный формат файла (1)!");
-                ASN1.Types.ObjectIdentifier p1 = signfile.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
-                if (p1 == null)
+                ASN1.Types.ObjectIdentifier objType = signfile.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
+                if (objType == null)
                     throw new CryptoException("Неверный формат файла (2)!");
-                if (p1.sValue != szOID_RSA_signedData)
+                if (objType.sValue != szOID_RSA_signedData)
                     throw new CryptoException("Неверный формат файла (3)!");
-                ASN1.Types.CustomC os = signfile.m_aChilds[1] as ASN1.Types.CustomC;
-                if (os == null)
+                ASN1.Types.CustomC objCustom1 = signfile.m_aChilds[1] as ASN1.Types.CustomC;
+                if (objCustom1 == null)
                     throw new CryptoException("Неверный формат файла (4)!");
-                if (os.m_aChilds.Count == 0)
+                if (objCustom1.m_aChilds.Count == 0)
                     throw new CryptoException("Неверный формат файла (5)!");
-                ASN1.Types.Sequence q = os.m_aChilds[0] as ASN1.Types.Sequence;
-                if (q == null)
+                ASN1.Types.Sequence seqCustom = objCustom1.m_aChilds[0] as ASN1.Types.Sequence;
+                if (seqCustom == null)
                     throw new CryptoException("Неверный формат файла (6)!");
-                if (q.m_aChilds.Count < 3)
+                if (seqCustom.m_aChilds.Count < 3)
                     throw new CryptoException("Неверный формат файла (7)!");
-                ASN1.Types.Sequence qs = q.m_aChilds[2] as ASN1.Types.Sequence;
-                if (qs == null)
+                ASN1.Types.Sequence content = seqCustom.m_aChilds[2] as ASN1.Types.Sequence;
+                if (content == null)
                     throw new CryptoException("Неверный формат файла (8)!");
-                if (qs.m_aChilds.Count < 2)
+                if (content.m_aChilds.Count < 2)
                     throw new CryptoException("Неверный формат файла (9)!");
-                ASN1.Types.ObjectIdentifier os2 = qs.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
-                if (os2 == null)
+                ASN1.Types.ObjectIdentifier objOID = content.m_aChilds[0] as ASN1.Types.ObjectIdentifier;
+                if (objOID == null)
                     throw new CryptoException("Неверный формат файла (10)!");
-                if (os2.sValue != szOID_RSA_data)
+                if (objOID.sValue != szOID_RSA_data)
                     throw new CryptoException("Неверный формат файла (11)!");
-                ASN1.Types.CustomC qsoc = qs.m_aChilds[1] as ASN1.Types.CustomC;
-                if (qsoc == null)
+                ASN1.Types.CustomC objCustom2 = content.m_aChilds[1] as ASN1.Types.CustomC;
+                if (objCustom2 == null)
                     throw new CryptoException("Неверный формат файла (12)!");
 
                 //remove filedata
-                qs.m_aChilds.Remove(qsoc);
+                content.m_aChilds.Remove(objCustom2);
 
                 //save
                 sign.SetLength(0);
@@ -509,7 +509,7 @@ namespace BrareRia
             for (int j = 0; j < nodes.Count; j++)
             {
                 XmlNode node = nodes[j];
-                XmlElement m_SignedInfo = (XmlElement)node.SelectSingleNode("ds:SignedInfo", ns);
+                XmlElement signedInfoElement = (XmlElement)node.SelectSingleNode("ds:SignedInfo", ns);
                 XmlDocument signedInfo = new XmlDocument()
                 {
                     PreserveWhitespace = true,
@@ -521,8 +521,8 @@ namespace BrareRia
                 try
                 {
                     System.Security.Cryptography.Xml.Transform transform;
-                    string l3 = node.SelectSingleNode("ds:SignedInfo/ds:CanonicalizationMethod/@Algorithm", ns).InnerText;
-                    switch (l3)
+                    string canonicalizationMethod = node.SelectSingleNode("ds:SignedInfo/ds:CanonicalizationMethod/@Algorithm", ns).InnerText;
+                    switch (canonicalizationMethod)
                     {
                         case "http://www.w3.org/2001/10/xml-exc-c14n#":
                             transform = new System.Security.Cryptography.Xml.XmlDsigExcC14NTransform();
@@ -531,48 +531,48 @@ namespace BrareRia
                             transform = new System.Security.Cryptography.Xml.XmlDsigC14NTransform();
                             break;
                         default:
-                            throw new NotSupportedException("Неизвестный метод: " + l3);
+                            throw new NotSupportedException("Неизвестный метод: " + canonicalizationMethod);
                     }
 
                     var cert = new X509Certificate2(Convert.FromBase64String(node.SelectSingleNode("ds:KeyInfo/ds:X509Data/ds:X509Certificate", ns).InnerText));
                     var sign = Convert.FromBase64String(node.SelectSingleNode("ds:SignatureValue", ns).InnerText);
                     Array.Reverse(sign);
 
-                    string l5 = node.SelectSingleNode("ds:SignedInfo/ds:SignatureMethod/@Algorithm", ns).InnerText;
+                    string signatureMethod = node.SelectSingleNode("ds:SignedInfo/ds:SignatureMethod/@Algorithm", ns).InnerText;
 
-                    var attrs = GetPropagatedAttributes(m_SignedInfo);
+                    var attrs = GetPropagatedAttributes(signedInfoElement);
 
                     if (attrs != null)
                     {
-                        foreach (XmlAttribute local1 in attrs)
+                        foreach (XmlAttribute attr in attrs)
                         {
-                            if (!m_SignedInfo.HasAttribute(local1.Name))
+                            if (!signedInfoElement.HasAttribute(attr.Name))
                             {
-                                XmlAttribute local2 = m_SignedInfo.OwnerDocument.CreateAttribute(local1.Name);
-                                local2.Value = local1.Value;
-                                m_SignedInfo.SetAttributeNode(local2);
+                                XmlAttribute attrCopy = signedInfoElement.OwnerDocument.CreateAttribute(attr.Name);
+                                attrCopy.Value = attr.Value;
+                                signedInfoElement.SetAttributeNode(attrCopy);
                             }
                         }
                     }
 
-                    signedInfo.LoadXml(m_SignedInfo.OuterXml);
+                    signedInfo.LoadXml(signedInfoElement.OuterXml);
                     transform.LoadInput(signedInfo);
-                    var crypto_api1 = new CPCrypto_PInvoke(KnownProviders.Auto, null);
-                    crypto_api1.SetSelfCertificate(cert, null, null);
+                    var crypto = new CPCrypto_PInvoke(KnownProviders.Auto, null);
+                    crypto.SetSelfCertificate(cert, null, null);
 
                     byte[] hashresult;
                     using (var ms = transform.GetOutput() as MemoryStream)
                     {
-                        hashresult = crypto_api1.LowHash(ms, null);
+                        hashresult = crypto.LowHash(ms, null);
                     }
 
-                    info = crypto_api1.LowCheck(hashresult, sign, cert);
+                    info = crypto.LowCheck(hashresult, sign, cert);
                     if (info.Valid)
                     {
-                        foreach (XmlElement subnode4 in node.SelectNodes("ds:SignedInfo/ds:Reference", ns))
+                        foreach (XmlElement reference in node.SelectNodes("ds:SignedInfo/ds:Reference", ns))
                         {
-                            string URI = subnode4.SelectSingleNode("@URI", ns).InnerText;
-                            var hash = Convert.FromBase64String(subnode4.SelectSingleNode("ds:DigestValue", ns).InnerText);
+                            string URI = reference.SelectSingleNode("@URI", ns).InnerText;
+                            var hash = Convert.FromBase64String(reference.SelectSingleNode("ds:DigestValue", ns).InnerText);
                             if (string.IsNullOrEmpty(URI)) //_ALL_ but not ENVELOPED
                             {
                                 signedInfo.LoadXml(SignedXmlContent.Replace("\r\n", "\n"));
@@ -583,9 +583,9 @@ namespace BrareRia
                             }
                             object obj2 = signedInfo;
 
-                            foreach (XmlElement transformd in subnode4.SelectNodes("ds:Transforms/ds:Transform", ns))
+                            foreach (XmlElement transformNode in reference.SelectNodes("ds:Transforms/ds:Transform", ns))
                             {
-                                string att = transformd.Attributes["Algorithm"].Value;
+                                string att = transformNode.Attributes["Algorithm"].Value;
                                 switch (att)
                                 {
                                     case "http://www.w3.org/2000/09/xmldsig#enveloped-signature":
@@ -594,9 +594,9 @@ namespace BrareRia
                                         {
                                             continue;
                                         }
-                                        foreach (XmlNode local7 in signedInfo.SelectNodes("//ds:Signature", ns).Cast<XmlNode>().Skip<XmlNode>(j))
+                                        foreach (XmlNode signature in signedInfo.SelectNodes("//ds:Signature", ns).Cast<XmlNode>().Skip<XmlNode>(j))
                                         {
-                                            local7.ParentNode.RemoveChild(local7);
+                                            signature.ParentNode.RemoveChild(signature);
                                         }
                                         obj2 = signedInfo;
                                         break;
@@ -624,9 +624,9 @@ namespace BrareRia
 
                             InnerXMLMessage = System.Text.Encoding.UTF8.GetString((obj2 as System.IO.MemoryStream).ToArray());
 
-                            var digest17 = crypto_api1.LowHash(obj2 as MemoryStream, null);
+                            var digest = crypto.LowHash(obj2 as MemoryStream, null);
 
-                            if (!EqualArrays(hash, digest17, false))
+                            if (!EqualArrays(hash, digest, false))
                             {
                                 info.Valid = false;
                                 info.SignErrorCode = -1;
@@ -682,7 +682,7 @@ namespace BrareRia
 
         /// <summary>
         /// Получение из исходных атрибутов (и родительских элементов) для элемента SignedInfo для 
-        /// последующего добавления их (в случае отсутствия) в m_SignedInfo для проверки подписи. 
+        /// последующего добавления их (в случае отсутствия) в signedInfoElement для проверки подписи. 
         /// </summary>
         private List<XmlAttribute> GetPropagatedAttributes(XmlElement elem)
         {
