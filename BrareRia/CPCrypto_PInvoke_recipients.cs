@@ -104,12 +104,9 @@ namespace BrareRia
 		/// </summary>
 		public byte[] DecryptKey(byte[] RecipientsData, string ExchangePassword)
 		{
-			const uint CMSG_KEY_TRANS_RECIPIENT = 1;
-			const uint CERT_ID_ISSUER_SERIAL_NUMBER = 1;
-
 			Trace.CorrelationManager.StartLogicalOperation("Расшифровка");
 			IntPtr hMsg = IntPtr.Zero;
-			X509Store store = null, store2 = null;
+			X509Store store = null, machineStore = null;
 			IntPtr pCert = IntPtr.Zero, hKey = IntPtr.Zero, ephemPubKeyDescr = IntPtr.Zero, sessionKeyDescr = IntPtr.Zero, hash = IntPtr.Zero, hPasswordKey = IntPtr.Zero;
 			bool bPresetCert = false;
 			try
@@ -165,8 +162,8 @@ namespace BrareRia
 					// certificate found in both resolves to the user copy.
 					if ( storeLocation == StoreLocation.CurrentUser )
 					{
-						store2 = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-						store2.Open(OpenFlags.ReadOnly);
+						machineStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+						machineStore.Open(OpenFlags.ReadOnly);
 					}
 
 					string strErrors = "";
@@ -239,9 +236,9 @@ namespace BrareRia
 						{
 							pCert = NativeMethods.CertGetSubjectCertificateFromStore(store.StoreHandle, (uint)(EncodingType.X509_ASN_ENCODING | EncodingType.PKCS_7_ASN_ENCODING), pCertInfo);
 						}
-						if ( pCert == IntPtr.Zero && store2 != null )
+						if ( pCert == IntPtr.Zero && machineStore != null )
 						{
-							pCert = NativeMethods.CertGetSubjectCertificateFromStore(store2.StoreHandle, (uint)(EncodingType.X509_ASN_ENCODING | EncodingType.PKCS_7_ASN_ENCODING), pCertInfo);
+							pCert = NativeMethods.CertGetSubjectCertificateFromStore(machineStore.StoreHandle, (uint)(EncodingType.X509_ASN_ENCODING | EncodingType.PKCS_7_ASN_ENCODING), pCertInfo);
 						}
 
 						if ( pCert == IntPtr.Zero )
@@ -443,7 +440,7 @@ namespace BrareRia
 				if ( ephemPubKeyDescr != IntPtr.Zero ) NativeMethods.CryptDestroyKey(ephemPubKeyDescr);
 				if ( hKey != IntPtr.Zero ) NativeMethods.CryptDestroyKey(hKey);
 				if ( pCert != IntPtr.Zero && !bPresetCert ) NativeMethods.CertFreeCertificateContext(pCert);
-				if ( store2 != null ) store2.Close();
+				if ( machineStore != null ) machineStore.Close();
 				if ( store != null ) store.Close();
 				NativeMethods.CryptMsgClose(hMsg);
 				this.writeStream = null;
