@@ -29,7 +29,7 @@ namespace BrareRia
                     // 24-byte struct, entry 2 is read at rgExtension + 48.
                     CERT_EXTENSION extension = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(info.rgExtension.ToInt64() + (i * Marshal.SizeOf(typeof(CERT_EXTENSION)))), typeof(CERT_EXTENSION));
 
-                    // Если это CRSDistPoints то разбираем на точки
+                    // Если это CRLDistPoints то разбираем на точки
                     if (extension.pszObjId == _OID.szOID_CRL_DIST_POINTS)
                     {
                         uint Size = 0;
@@ -160,7 +160,7 @@ namespace BrareRia
                     for (var i = 0; i < info.cExtension; i++)
                     {
                         CERT_EXTENSION extension = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(info.rgExtension.ToInt64() + (i * Marshal.SizeOf(typeof(CERT_EXTENSION)))), typeof(CERT_EXTENSION));
-                        // Если это CRSDistPoints то разбираем на точки
+                        // Если это CRLDistPoints то разбираем на точки
                         if (extension.pszObjId == _OID.szOID_CRL_DIST_POINTS)
                         {
                             // CRLPresent means only that the extension exists. It stays true even

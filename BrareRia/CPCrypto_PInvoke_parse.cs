@@ -29,7 +29,7 @@ namespace BrareRia
 			{
 				IntPtr ipRequest = m.AllocData(pkcs7Raw);
 
-				//читаем СertSignedContent. Открываем разобранную в Asn.1 в виде последовательности структуру
+				//читаем CertSignedContent. Открываем разобранную в Asn.1 в виде последовательности структуру
 				UInt32 DecodedDataLen = 0;
 				// Every CryptDecodeObject pair follows the same pattern: the first call with a
 				// null buffer only returns the required size in DecodedDataLen, the second fills a

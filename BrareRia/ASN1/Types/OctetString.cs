@@ -86,7 +86,7 @@ namespace ASN1.Types
                     if (skipData && m_aByteValue.Count > 32)
                     /// Если среды значений больше 32 для любого типа данных что не UTF8, IA5, Teletex или Printable
                     {
-                         /// То выискиваем первые 16 cимволов и дикодируем их
+                         /// То выискиваем первые 16 символов и дикодируем их
                         for (int i = 0; i < 16; i++)
                         {
                             b = m_aByteValue[i];
