@@ -293,11 +293,11 @@ namespace BrareRia
                         {
                             throw new CryptoException("Файл подписи поврежден", new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()));
                         }
-                        byte[] digest = new byte[iL];
-                        Marshal.Copy(pDigest, digest, 0, digest.Length);
+                        byte[] encryptedDigest = new byte[iL];
+                        Marshal.Copy(pDigest, encryptedDigest, 0, encryptedDigest.Length);
 
                         string id = "";
-                        foreach (byte b in digest)
+                        foreach (byte b in encryptedDigest)
                             id += b.ToString("X2");
 
                         info = new SignInfo(false) { id = id, Present = true, CRLs = crls, Certs = certs };
