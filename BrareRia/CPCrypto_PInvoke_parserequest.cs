@@ -21,7 +21,7 @@ namespace BrareRia
         {
             // X509_ASN_ENCODING combined with PKCS_7_ASN_ENCODING, the usual pair CryptoAPI takes
             // for certificate structures.
-            const UInt32 ENCODING_TYPE = X509_ASN_ENCODING | PKCS_7_ASN_ENCODING;
+            const UInt32 ENCODING_TYPE = _DefaultEncodingType;
             CertRequestUserInfo rv = null;
             KeyUsage = 0;
             AltName = null;
